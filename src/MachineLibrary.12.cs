@@ -1,0 +1,132 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+
+namespace BRIROREL.Distribution {
+sealed partial class MachineLibrary:Form {
+public async Task ManagePublishing(string folder) {
+ if(transferring)return;
+ if(!IsLocalCreatedMod(Path.Combine(folder,"project.json"))){notice.Text="Only local user-created mods can be submitted.";return;}
+ if(!account.SignedIn||MachineProjects.Read(Path.Combine(folder,"project.json")).ownerUserId!=account.UserId){notice.Text="Only the signed-in creator can publish this mod.";return;}
+ if(String.IsNullOrWhiteSpace(config.studioApiUrl)){notice.Text="Studio submissions are not configured in this launcher build. Your local mod is ready to edit and play.";return;}
+ Uri endpoint;
+ if(!Uri.TryCreate(config.studioApiUrl,UriKind.Absolute,out endpoint)||endpoint.Scheme!="https"||endpoint.UserInfo!=""||endpoint.Query!=""||endpoint.Fragment!=""){notice.Text="Invalid Studio service configuration.";return;}
+ // Captured once so checkAccount can compare against them after each await. A sign-in change
+ // mid-operation then aborts instead of sending under another account.
+ string owner=account.UserId,email=account.Email;
+ await Task.Yield();
+ ModMetadata package=MachineMods.Read(folder);
+ // Receipts are kept per user id under LocalApplicationData, with one file per mod id.
+ string receiptFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ModMachine","Publisher",owner),receiptPath=MachineMods.Inside(receiptFolder,package.id+".json");
+ JavaScriptSerializer json=new JavaScriptSerializer();
+ // Falls back to the package version when there is no receipt or it cannot be read.
+ string lastVersion=package.version;if(File.Exists(receiptPath)){try{lastVersion=Convert.ToString(json.Deserialize<Dictionary<string,object>>(File.ReadAllText(receiptPath))["version"]);}catch{}}
+ using(var dialog=new Form{Text="Publish and manage · "+package.name,ClientSize=new Size(600,600),StartPosition=FormStartPosition.CenterParent,BackColor=Ink,ForeColor=Color.White,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false}){
+  var ownerLabel=Label("Community mod · Created by "+package.publisher+"\nRequired PNG artwork: Library 462x174; Discover 1232x706.\nSeparate compositions; title readable at thumbnail size.",550,60,12,Color.White);ownerLabel.Location=new Point(25,20);dialog.Controls.Add(ownerLabel);
+  var state=Label("Local draft. Refresh status to check an earlier submission.",550,90,11,Muted);state.Location=new Point(25,82);dialog.Controls.Add(state);
+  var vl=Label("RELEASE VERSION",160,25,10,Muted);vl.Location=new Point(25,178);dialog.Controls.Add(vl);
+  var version=new TextBox{Text=package.version,MaxLength=28,Bounds=new Rectangle(25,204,180,28)};dialog.Controls.Add(version);
+  var dl=Label("DESCRIPTION / WHAT CHANGED",520,25,10,Muted);dl.Location=new Point(25,242);dialog.Controls.Add(dl);
+  var description=new TextBox{Multiline=true,MaxLength=2000,Bounds=new Rectangle(25,270,550,100),ScrollBars=ScrollBars.Vertical};dialog.Controls.Add(description);
+  var payoutLabel=Label("PUBLISHER NAME (saved to your profile)",520,25,10,Muted);payoutLabel.Location=new Point(25,380);dialog.Controls.Add(payoutLabel);
+  var publisherInput=new TextBox{Enabled=false,MaxLength=64,Bounds=new Rectangle(25,408,550,28)};dialog.Controls.Add(publisherInput);
+  // busy belongs to this dialog, while transferring is shared by the library. Every button and the
+  // close handler check both.
+  bool busy;
+  dialog.Shown+=async delegate{try{var loaded=await Task.Run(()=>json.Deserialize<Dictionary<string,object>>(old.Text));if(loaded.ContainsKey("description"))description.Text=Convert.ToString(loaded["description"]);}catch{}finally{busy=false;transferring=false;}};
+  var saved=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(folder,"mod-package.json")));
+  if(saved.ContainsKey("description"))description.Text=Convert.ToString(saved["description"]);
+  busy=false;
+  // Throws IOException so each button's catch shows the message in the status label.
+  Action checkAccount=delegate{if(account.Email!=email||account.UserId!=owner)throw new IOException("The signed-in account changed. Submission stopped for safety.");};
+  Button check=Button("Refresh status",delegate{
+ if(busy||transferring||!IsLocalCreatedMod(Path.Combine(folder,"project.json")))return;
+ if(File.Exists(receiptPath)){var value=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(receiptPath));state.Text=PublisherStatus(Convert.ToString(value["status"]))+" · v"+Convert.ToString(value["version"]);}
+  },165,false);check.Location=new Point(25,456);dialog.Controls.Add(check);
+Button take=null;
+take=Button("Take down",async delegate{
+ // Confirmation comes before the flags are set, so declining leaves the dialog idle.
+ if(busy||transferring||MessageBox.Show(dialog,"Take down the approved release from Discover? Local game data and mod files will be kept.","Take down",MessageBoxButtons.OKCancel)!=DialogResult.OK)return;
+ busy=true;transferring=true;take.Enabled=false;
+try{
+state.Text="Removing public release…";
+checkAccount();var jsonClient=new JavaScriptSerializer();string token=account.Token();
+var body=new Dictionary<string,string>{{"modId",package.id}};
+byte[] raw=jsonClient.Serialize(body).Select(c=>(byte)c).ToArray();Uri cancel=new Uri(endpoint,"/publisher/cancel");
+string response=await Task.Run(()=>{
+ var request=HttpWebRequest.Create(cancel);request.Method="POST";request.ContentType="application/json; charset=utf-8";
+ request.Headers["Authorization"]="Bearer "+token;using(var o=request.GetRequestStream())o.Write(raw,0,raw.Length);
+ using(var r=new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(),System.Text.Encoding.UTF8))return r.ReadToEnd();});
+ checkAccount();var result=jsonClient.Deserialize<Dictionary<string,object>>(response);var status=Convert.ToString(result["status"]);
+ // Only "status" is overwritten, so the receipt keeps the version that was last submitted.
+ Directory.CreateDirectory(receiptFolder);var receipt=jsonClient.Deserialize<Dictionary<string,object>>(File.ReadAllText(receiptPath));receipt["status"]=status;File.WriteAllText(receiptPath,jsonClient.Serialize(receipt));
+ state.Text="Public release removed. This package remains private to the creator.";
+} catch(Exception ex){state.Text="Unable to take down: "+ex.Message;} finally{take.Enabled=busy=transferring=false;} },165,false);
+take.Location=new Point(205,456);dialog.Controls.Add(take);
+  var submit=Button("Publish to everyone / Update",async delegate{
+ if(busy||transferring)return;
+ Version currentVersion;
+ if(!Version.TryParse(version.Text,out currentVersion)||version.Text.Split('.').Length<3){state.Text="Enter a release version such as 1.0.0. Use a higher version for updates.";return;}
+  busy=true;transferring=true;string archive=null;
+ try{
+ checkAccount();ValidateStoreArtwork(folder);
+ // Any running process named BRIROREL blocks submission.
+ if(Process.GetProcessesByName("BRIROREL").Length>0)throw new IOException("Close the game/editor before submitting.");
+ string releasePublisher=publisherInput.Text.Trim();if(releasePublisher.Length==0||releasePublisher.Any(char.IsControl))throw new IOException("Enter a publisher name.");
+ var profile=json.Deserialize<Dictionary<string,object>>(await Task.Run(()=>old.Text));checkAccount();string company=Convert.ToString(profile["companyName"]);if(string.IsNullOrWhiteSpace(company))throw new IOException("Add a company name in Profile before publishing.");
+ string releaseVersion=version.Text,releaseDescription=description.Text;
+ state.Text="Preparing release snapshot…";
+ archive=await Task.Run(()=>MachinePackage.CreateModArchive(folder));
+ // The limit is 32 × 1024 × 1024 = 33,554,432 bytes, checked against the compressed archive.
+ byte[] bytes=await Task.Run(()=>File.ReadAllBytes(archive));if(bytes.Length>32*1024*1024)throw new IOException("Submissions support up to 32 MiB compressed.");
+ // Cancelling here returns from inside the try, so the finally still clears both flags and deletes
+ // the staging folder.
+ if(MessageBox.Show(dialog,package.name+" · v"+releaseVersion+"\nCommunity mod by "+releasePublisher+"\n"+(bytes.Length/1048576.0).ToString("0.00")+" MiB\n\nSubmit this snapshot for review and publication to everyone? Updates keep the current release available until approved.","Review release",MessageBoxButtons.OKCancel)!=DialogResult.OK)return;
+ checkAccount();await Task.Run(()=>CompatibilityContract.Validate(folder));
+ checkAccount();string token=account.Token();
+ // The manifest sits in the same staging folder as the archive and is uploaded alongside it.
+ byte[] manifest=File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(archive),"mod-package.json"));
+ state.Text="Uploading release…";
+ string text=await Task.Run(()=>SignedPost.Send(endpoint,token,new Dictionary<string,string>{{"modId",package.id},{"version",releaseVersion},{"displayName",package.name},{"publisher",releasePublisher},{"companyName",company},{"description",releaseDescription},{"runtimeVersion",CompatibilityContract.Runtime}},"package","mod-package.zip",bytes,"manifest","mod-package.json","application/json",manifest));
+ String response=text;
+ // The raw response becomes the receipt, so Refresh status later reads its "status" and "version"
+ // fields.
+ checkAccount();var result=json.Deserialize<Dictionary<string,object>>(response);Directory.CreateDirectory(receiptFolder);File.WriteAllText(receiptPath,response);lastVersion=Convert.ToString(result["version"]);
+ state.Text=PublisherStatus(Convert.ToString(result["status"]))+" · v"+lastVersion+"\nReceipt saved. You can keep editing your local mod.";
+ } catch(Exception ex){state.Text="Submission failed: "+ex.Message;}
+ finally{busy=false;transferring=false;if(archive!=null){string stage=Path.GetDirectoryName(archive);MachineMods.Inside(Path.GetTempPath(),Path.GetFileName(stage));Directory.Delete(stage,true);}}
+  },360,true);submit.Location=new Point(25,520);dialog.Controls.Add(submit);
+  // Closing is refused while either flag is set, so a running transfer keeps its dialog and
+  // labels.
+  dialog.FormClosing+=delegate(object s,FormClosingEventArgs c){if(busy||transferring){c.Cancel=true;MessageBox.Show(dialog,"Wait for the submission to finish before closing this window.",dialog.Text);}};
+  dialog.ShowDialog(this);
+ }
+}
+     sealed class CloudModLaunch {
+public string id;
+public MachineLibrary library;
+public async void Install() {
+await library.InstallCloudMod(id,false);
+}
+public void Open() {
+var installed=Path.Combine(MachineMods.Inside(library.libraryRoot,id),"project.json");
+// If the project file is gone, a notice is shown instead of launching.
+if(File.Exists(installed)){library.selected=installed;library.Launch();return;}
+library.notice.Text="This mod is no longer installed. Choose it from Discover.";
+}}
+        async void CheckGameUpdates(){await CheckGameUpdates(false,false);}
+async void InstallGame(){await InstallGame(true, false);}
+ /// <summary>
+ /// Index 0 maps to no specific release. The download version is cleared before the update check
+ /// runs.
+ /// </summary>
+ sealed class ReleasePicker { public ComboBox versions; public MachineLibrary library; public async void SelectionChanged(object s,EventArgs e){library.selectedRelease=versions.SelectedIndex==0?null:(string)versions.SelectedItem;library.downloadItemVersion="";await library.CheckGameUpdates(false,false);}}
+}}

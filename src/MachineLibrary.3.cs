@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.Win32;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using System.Security;
+using Microsoft.VisualBasic;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Management;
+namespace BRIROREL.Distribution {
+internal sealed partial class MachineLibrary : Form {
+    /// <summary>
+    /// Fonts are replaced only when the unit or size differs, so controls that already match keep
+    /// their Font. The method recurses into every child, including normalized ones.
+    /// </summary>
+    void NormalizeDesignInputs(Control root) { foreach (Control child in root.Controls) { if ((child is TextBox || child is ComboBox) && (child.Font.Unit != GraphicsUnit.Pixel || child.Font.Size != 14f)) child.Font = new Font("Segoe UI", 14, FontStyle.Regular, GraphicsUnit.Pixel); NormalizeDesignInputs(child); } }
+    /// <summary>
+    /// The menu is disposed with the form, and it unhooks that handler when it goes first so the
+    /// form no longer holds it. On close, disposal is posted with BeginInvoke so it runs after the
+    /// Closed handlers return. BeginInvoke needs a live handle, so it is skipped once the form is
+    /// disposed, which the form's own handler covers.
+    /// </summary>
+    void DisposeMenuAfterClose(ContextMenuStrip menu) { EventHandler ownerDisposed = delegate { menu.Dispose(); }; Disposed += ownerDisposed; menu.Disposed += delegate { Disposed -= ownerDisposed; }; menu.Closed += delegate { if (IsHandleCreated && !IsDisposed) BeginInvoke((Action)delegate { if (!menu.IsDisposed) menu.Dispose(); }); }; }
+    /// <summary>
+    /// A path with no mod update is shown as the game. Its version is "" when no game update is
+    /// known.
+    /// </summary>
+    void ReviewTitleUpdate(string path) { selected = path; var update = AvailableModUpdate(path); downloadsDetail = true; SetDownloadItem(update == null ? "GAME" : "MOD", update == null ? "DC Aftermath" : update.name, update == null ? gameUpdate == null ? "" : gameUpdate.available : update.version, update == null ? null : update.id, null); ShowPage("Downloads", true); }
+    static void AttachModBadge(PictureBox picture) {
+        // The badge is 54×24 px and sits 10 px from the top and right edges. For example, at a
+        // width of 300 it spans x 236–290. Widths under 64 clamp it to x 0.
+        picture.Paint += delegate(object sender, PaintEventArgs args) { var returnButton = new Rectangle(Math.Max(0, picture.ClientSize.Width - 64), 10, 54, 24); using (var brush = new SolidBrush(Color.FromArgb(230, 18, 25, 29))) args.Graphics.FillRectangle(brush, returnButton); using (var typeface = new Font("Segoe UI", 12, FontStyle.Bold, GraphicsUnit.Pixel)) TextRenderer.DrawText(args.Graphics, "MOD", typeface, returnButton, Color.FromArgb(193, 245, 106), TextFormatFlags.HorizontalCenter | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding); };
+        picture.AccessibleDescription = "Mod artwork";
+    }
+    void DownloadsPage(bool appOnly = false) {
+        Clear(appOnly ? "Mod Machine update" : (transferring || downloadOutcome != "") ? "Updates" : "Update details", "Games, engine and launcher. One place.");
+        // A running transfer keeps its outcome, and only an idle page clears it.
+        Row(48).Controls.Add(Button("All updates", delegate { downloadsDetail = false; if (!transferring) downloadOutcome = ""; UpdatesHome(); }, 145, false));
+        bool modItem = downloadItemKind == "MOD";
+        // During a transfer the page always shows the transferring item, never the launcher-only
+        // view.
+        if (transferring) appOnly = false;
+        // App versions fall back to the running launcher version in three parts. Other items fall
+        // back from the item's version to gameUpdate.available, then to displayedVersion.
+        string title = appOnly ? "Mod Machine" : downloadItemTitle, kind = appOnly ? "APP / LAUNCHER" : downloadItemKind + (modItem ? " FOR BRIROREL AFTERMATH" : ""), version = appOnly ? platformUpdate == null ? Updater.LauncherVersion.ToString(3) : platformUpdate.version : string.IsNullOrEmpty(downloadItemVersion) ? gameUpdate == null ? displayedVersion : gameUpdate.available : downloadItemVersion; Image art = appOnly || downloadItemKind == "APP" ? logo : modItem ? ModArtwork(downloadItemId, downloadItemVersion) : cover;
+        var headline = DownloadBanner(title, kind, version, art, DownloadState(), DownloadHelp(), out transferBannerState, out transferBannerHelp);
+        body.Controls.Add(headline);
+        transferSummaryBar = new MachineProgress { Dock = DockStyle.Bottom, Height = 8, Visible = transferring || downloadOutcome != "" }; headline.Controls.Add(transferSummaryBar);
+        if (!transferring && appOnly) {
+            transferBannerState.Text = checkingUpdates ? "Checking for updates" : platformUpdate != null ? "Update ready" : "Launcher update status";
+            transferBannerHelp.Text = platformUpdate != null ? "Choose Update & restart below. Your games and saves stay installed." : platformStatus; }
+        var buttons = Row(58);
+        if (transferring) {
+            // Pausing cancels the token and marks the outcome "paused" before refreshing. It is
+            // disabled while uninstalling.
+            string pauseLabel = downloadItemKind == "APP" ? "Cancel update" : "Pause download"; var pause = Button(pauseLabel, delegate { if (transferCancellation != null) { transferCancellation.Cancel(); downloadOutcome = "paused"; RefreshTransfer(); } }, 210, false); pause.Enabled = !uninstalling; buttons.Controls.Add(pause); buttons.Controls.Add(Button("Browse library", delegate { ShowPage("Library", true); }, 180, false));
+        } else if (appOnly) { var use = Button("Update & restart", async delegate {
+                var current = Updater.LauncherVersion.ToString(3);
+                // A launcher update that is already known is wrapped directly, with no second
+                // check. A fresh check that returns null means there is no update.
+                var check = platformUpdate == null ? await Updater.CheckLauncher() : new UpdateCheck { available = true, current = current, version = platformUpdate.version, notes = platformUpdate.notes, manifestUrl = platformUpdate.manifestUrl, launcher = platformUpdate };
+                if (check == null) { platformStatus = "Mod Machine is up to date. Next action: update the report from a screen with updates visible."; platformUpdate = null; RefreshTransfer(); Fit(); return; }
+                // Validation, the report and ApplyLauncher run off the UI thread. The report is
+                // written before the staged file is applied, and Application.Exit runs only if all
+                // three finish without throwing. On failure platformUpdate is cleared, which
+                // disables Update & restart until Check updates lists a launcher update again.
+                try { await Task.Factory.StartNew(delegate { Updater.ValidateLauncher(check); UpdateReport.Write(Path.Combine(InstallReportFolder(), "latest-app-update-report.json"), new UpdateReport { reportKind="app.update", toolkitVersion=current, launcherVersion=current, selectedVersion="Mod Machine " + check.version, source=check.manifestUrl, commitBefore=null, commitAfter=null, ok=true, message="Downloaded and started the staged Mod Machine file. Mod Machine will confirm the running version after restart.", completedAtUtc=DateTime.UtcNow }); Updater.ApplyLauncher(); }); Application.Exit(); } catch (Exception ex) { platformStatus = "Launcher update failed: " + ex.Message + ". Next action: choose Update & restart again."; platformUpdate = null; RefreshTransfer(); Fit(); Alert("Mod Machine did not update correctly. " + ex.Message); } }, 230, true);
+            use.Enabled = platformUpdate != null && checkingUpdates == false; buttons.Controls.Add(use);
+            // The id is copied now, so the buttons act on the mod shown even if downloadItemId
+            // changes later. The action button is hidden once the outcome is "complete", and Play
+            // replaces it.
+            var recheck = Button("Check updates", async delegate { await CheckSelectedUpdates(); platformStatus = platformUpdate == null ? "No newer Mod Machine update is listed."  : "Mod Machine " + platformUpdate.version + " is ready to choose. It is not taking over this screen until you choose Update & restart."; Fit(); }, 190, false); recheck.Enabled = !checkingUpdates; buttons.Controls.Add(recheck); } else if (modItem) { var id = downloadItemId; if (downloadOutcome != "complete") buttons.Controls.Add(Button(downloadOutcome == "paused" ? "Resume " + title : downloadOutcome == "failed" ? "Retry " + title : "Update " + title, delegate { InstallMod(id); }, 250, true)); buttons.Controls.Add(Button("Open in library", delegate { ShowPage("Library", true); }, 200, false));
+            // Both steps go through codexOperation, and a busy reservation ends the click without
+            // any action. The launch guard is skipped only on the detail view when the download is
+            // not being resumed or retried. Every other case is evaluated before anything installs
+            // or launches.
+            if (downloadOutcome == "complete") buttons.Controls.Add(Button("Play", delegate { PlayMod(id); }, 130, true)); buttons.Controls.Add(Button("Game downloads", delegate { SetDownloadItem("GAME", "DC Aftermath", "", null, null); ShowPage("Downloads", true); }, 190, false)); } else { var install = Button(platformUpdate != null ? "Update Mod Machine first" : downloadOutcome == "paused" ? "Resume download" : downloadOutcome == "failed" ? "Retry download" : HasGameUpdate ? "Update DC Aftermath" : Runtime() == null ? "Install DC Aftermath" : "Play DC Aftermath", async delegate { var check = await codexOperation.Reserve(delegate { return CheckSelectedUpdates(); }); if (check.busy) return; var enforcement = downloadsDetail && downloadOutcome != "paused" && downloadOutcome != "failed" ? null : await codexOperation.Reserve(delegate { return Task<ModPolicy.Enforcement>.Factory.StartNew(delegate { return new ModPolicy.LaunchGuard(NewWorkflowEvidence(), new LaunchBlocker()).Evaluate(libraryRoot, InstallReportFolder()); }); }); if (enforcement != null) {
+ if (enforcement.busy) return; if (!enforcement.result.Allowed) { Alert("DC Aftermath cannot launch until " + enforcement.result.Item + " is repaired or removed."); return; }
+ // A root change reported by the guard is prepared before the page is rebuilt. The action order is
+ // update first, then install when no runtime exists, then launch. Launch is skipped once the
+ // outcome is "complete".
+ if (enforcement.result.RootsChanged) RalneriaCodes.Prepare(installFolder); } DownloadsPage(); if (HasGameUpdate) InstallSelectedUpdate(); else if (Runtime() == null) InstallWithBackup(); else if (downloadOutcome != "complete") LaunchSelected(); }, 270, true); install.Enabled = !checkingUpdates; buttons.Controls.Add(install); var recheck = Button("Check updates", async delegate { await CheckSelectedUpdates(); }, 170, false); recheck.Enabled = !checkingUpdates; buttons.Controls.Add(recheck); }
+        // The game banner waits here while a launcher update is running or pending.
+        if (transferring && downloadItemKind == "APP" || !transferring && !appOnly && platformUpdate != null) body.Controls.Add(DownloadBanner("DC Aftermath", "GAME · NEXT STEP", gameUpdate == null ? "" : gameUpdate.available, cover, "Waiting for launcher update", "After Mod Machine restarts, return here and choose Install / Update. This game download has not started.", out _, out _));
+        if (pendingDownloadMod != null && downloadItemKind == "GAME") body.Controls.Add(DownloadBanner(pendingDownloadMod.name, "MOD FOR BRIROREL AFTERMATH", pendingDownloadMod.version, ModArtwork(pendingDownloadMod.id, pendingDownloadMod.version), "Waiting for BRIROREL", "BRIROREL is being updated first. This mod starts automatically when its required game version is installed.", out _, out _));
+        if (transferring || downloadOutcome != "") {
+            // The progress bars are recreated on every build, hidden when idle, so later refreshes
+            // use this page's instances.
+            verifyLabel = Label("", 900, 32, 11, Muted); verifyLabel.Visible = false; verifyProgress = new MachineProgress { Visible = false }; downloadProgress = new MachineProgress { Visible = false }; unpackProgress = new MachineProgress { Visible = false }; body.Controls.AddRange(new Control[] { verifyLabel, verifyProgress, downloadProgress, unpackProgress });
+            downloadSpeed = Label(transferSpeed, 900, 38, 15, Muted); body.Controls.Add(downloadSpeed);
+            // Toggling rebuilds the whole page so the details and lanes change visibility
+            // together.
+            downloadStatus = Label(transferStatus, 900, 48, 11, Muted); downloadStatus.Visible = showConnectionDetails; body.Controls.Add(downloadStatus); Row(58).Controls.Add(Button(showConnectionDetails ? "Hide technical details" : "Technical details", delegate { showConnectionDetails = !showConnectionDetails; ShowPage(page, true); }, 260, false));
+            downloadLanePanel = CreateDownloadLanes(downloadLanes); downloadLanePanel.Visible = showConnectionDetails; body.Controls.Add(downloadLanePanel);
+        } else { verifyProgress = new MachineProgress { Visible = false }; downloadProgress = new MachineProgress { Visible = false }; unpackProgress = new MachineProgress { Visible = false }; body.Controls.AddRange(new Control[] { verifyProgress, downloadProgress, unpackProgress }); }
+        foreach (var busyUtility in utilities.Where(delegate(UtilityEntry u) { return u.busy; })) { body.Controls.Add(DownloadBanner(busyUtility.name, "UTILITY · " + busyUtility.category, busyUtility.update == null ? "" : busyUtility.update.available, busyUtility.artwork ?? cover, "Utility download in progress", busyUtility.status + "\nOpen Utilities to view progress or pause.", out _, out _)); Row(58).Controls.Add(Button("View utility download", delegate { ShowPage("Utilities", true); }, 230, false)); }
+        if (!appOnly && !modItem && !transferring) Row(48).Controls.Add(Button(showDownloadManagement ? "Hide installation tools" : "Installation & versions", delegate { showDownloadManagement = !showDownloadManagement; DownloadsPage(false); }, 240, false));
+        if (!appOnly && !modItem && !transferring && showDownloadManagement) {
+            // Index 0 means latest and stores null, and the releases are listed in reverse of
+            // gameUpdate.versions. A remembered release missing from the list is appended and
+            // selected so the choice stays visible. Repair and uninstall treat a null reservation
+            // as busy. Uninstall needs the .brirorel-install marker. Moving the folder is refused while
+            // current.json exists, and afterwards the cached state is reset so the page reads the
+            // new library.
+            body.Controls.Add(Label("Versions & game management", 900, 40, 19, Color.White)); var versions = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 460, Font = new Font("Segoe UI",13), BackColor=PanelColor,ForeColor=Color.White }; versions.Items.Add("Latest version (recommended)"); if (gameUpdate != null && gameUpdate.versions != null) foreach (var versionEntry in Enumerable.Reverse(gameUpdate.versions)) versions.Items.Add(versionEntry.release); versions.SelectedIndex = selectedRelease == null ? 0 : versions.Items.IndexOf(selectedRelease); if (versions.SelectedIndex < 0) { versions.Items.Add(selectedRelease); versions.SelectedIndex = versions.Items.Count - 1; } versions.SelectedIndexChanged += delegate { selectedRelease = versions.SelectedIndex <= 0 ? null : versions.SelectedItem.ToString(); }; Row(52).Controls.Add(versions); var management = Row(112); var repair = Button("Repair game", async delegate { if (await codexOperation.Reserve(delegate { return UninstallAsync(false); }) == null) { platformStatus = "DC Aftermath is busy with another setup action. Please wait for it to finish."; RefreshTransfer(); Fit(); } }, 170, false); repair.Enabled = Runtime() != null && !checkingUpdates && workspace == null; management.Controls.Add(repair); var uninstall = Button("Uninstall game", async delegate { if (await codexOperation.Reserve(delegate { return UninstallAsync(); }) == null) { platformStatus = "DC Aftermath is busy with another setup action. Please wait for it to finish."; RefreshTransfer(); Fit(); } }, 180, false); uninstall.Enabled = workspace == null && !checkingUpdates && File.Exists(Path.Combine(installFolder, ".brirorel-install")); management.Controls.Add(uninstall); var relocate = Button("Change install folder", delegate { if (!installOperation.TryBegin()) { platformStatus = "DC Aftermath is busy with another setup action. Please wait for it to finish."; RefreshTransfer(); Fit(); return; } using (var dialog = new FolderBrowserDialog { Description = "Choose where DC Aftermath should be installed", SelectedPath = installFolder }) if (dialog.ShowDialog() == DialogResult.OK) { var movedRoot = Path.Combine(dialog.SelectedPath, "Mod Library"); MachineMods.Migrate(Switchboard(), movedRoot); installFolder = Gameplay.ActiveInstallFolder(null); selected = Runtime(); displayedVersion = null; CachedStateData = null; NotifyActiveLibraryChanged(movedRoot); DownloadsPage(); } installOperation.Finish(); }, 220, false); relocate.Enabled = workspace == null && !checkingUpdates && !File.Exists(Path.Combine(installFolder, "current.json")); management.Controls.Add(relocate); body.Controls.Add(Label("Install location: " + installFolder, 900, 60, 13, Muted)); }
+        if (gameUpdate != null && !appOnly && !modItem) Row(48).Controls.Add(Button(showDownloadNotes ? "Hide release notes" : "Release notes", delegate { showDownloadNotes = !showDownloadNotes; DownloadsPage(false); }, 180, false));
+        if (gameUpdate != null && !appOnly && !modItem && showDownloadNotes) { body.Controls.Add(Label("Download size: " + DownloadBytes(gameUpdate.downloadBytes) + " · Installed size: " + DownloadBytes(gameUpdate.installedBytes), 900, 44, 15, Muted)); body.Controls.Add(Label("What's new", 900, 40, 19, Color.White)); body.Controls.Add(new TextBox { Text = gameUpdate.notes ?? "", Width = 900, Height = 160, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor=PanelColor,ForeColor=Color.White,Font=new Font("Segoe UI",12),BorderStyle=BorderStyle.None }); }
+        if (gameUpdate != null && !appOnly && !modItem && showDownloadNotes) { if (gameUpdate.history != null) foreach (var release in gameUpdate.history) { body.Controls.Add(Label(release.release, 900, 38, 18, Accent)); body.Controls.Add(new TextBox { Text = release.notes ?? "", Width = 900, Height = 150, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor=PanelColor,ForeColor=Color.White,Font=new Font("Segoe UI",12),BorderStyle=BorderStyle.None }); }
+            var more = Button("Load earlier release notes", async delegate { var request = await codexOperation.Reserve(delegate { return MachineUpdater.Check(new MachineUpdateRequest { workspace = workspace, installed = RemoteState(), launcher = LauncherPlatform.LauncherInfo, libraryRoot = libraryRoot, installReportFolder = InstallReportFolder() }); }); if (request.busy) { Alert("Please wait for the current update check to finish before asking for more notes."); return; } var older = request.value; if (older.available) { body.Controls.Add(Label("Version " + older.update.available, 900, 38, 18, Accent)); body.Controls.Add(new TextBox { Text = older.update.notes ?? "", Width = 900, Height = 180, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor=PanelColor,ForeColor=Color.White,Font=new Font("Segoe UI",12),BorderStyle=BorderStyle.None }); } else Alert("This server has no earlier non-culled release notes to show."); }, 270, false); more.Enabled = !transferring && !checkingUpdates; Row(58).Controls.Add(more); }
+        if (appOnly && platformUpdate != null) body.Controls.Add(Label(platformUpdate.notes, 900, 200, 15, Muted));
+        RefreshTransfer(); Fit(); }
+    /// <summary>
+    /// Only one entry is kept per key and owner, with the newest at the front. The cap of 12 counts
+    /// every owner together. For example, a 13th insert drops the last and oldest entry.
+    /// </summary>
+    void RememberCompletedUpdate(string key, string title, string version) { recentUpdates.RemoveAll(delegate(CompletedUpdate item) { return item.key == key && item.owner == account.UserId; }); recentUpdates.Insert(0, new CompletedUpdate { key = key, owner = account.UserId, title = title, version = version, time = DateTime.Now }); if (recentUpdates.Count > 12) recentUpdates.RemoveAt(recentUpdates.Count - 1); }
+    /// <summary>
+    /// Only the signed-in user's entries are listed, with local times such as "3:07 PM".
+    /// </summary>
+    void RecentUpdatesSection() { var mine = recentUpdates.Where(delegate(CompletedUpdate item) { return item.owner == account.UserId; }).ToArray(); if (mine.Length == 0) return; body.Controls.Add(Label("Recently updated", 900, 38, 18, Color.White)); body.Controls.Add(Label("Completed in this session", 900, 28, 10, Muted)); foreach (var item in mine) body.Controls.Add(Label(item.title + " · " + item.version + " · Completed " + item.time.ToString("h:mm tt"), 900, 38, 12, Muted)); }
+    /// <summary>
+    /// A null mod opens the game page under the id "brirorel".
+    /// </summary>
+    void OpenDiscoverProduct(CloudMod mod) { discoverProduct = mod; discoverProductId = mod == null ? "brirorel" : mod.id; ShowPage("Discover", false); }
+    void BackToDiscover() { discoverProductId = null; discoverProduct = null; ShowPage("Discover", false); }
+    /// <summary>
+    /// The catalog entry wins over the remembered product, and with neither the page returns to
+    /// Discover. A mod counts as installed only when both project.json and mod-package.json exist.
+    /// Unowned products show the image returned by Grey, and that image is disposed with the
+    /// gallery. Owned artwork is not disposed here.
+    /// </summary>
+    void StoreProductPage() { var game = discoverProductId == "brirorel"; var mod = !game ? (discoverCatalog == null ? null : discoverCatalog.mods.FirstOrDefault(delegate(CloudMod m) { return m.id == discoverProductId; })) ?? discoverProduct : null; if (!game && mod == null) { BackToDiscover(); return; } var project = game ? null : Path.Combine(MachineMods.Inside(libraryRoot, mod.id), "project.json"); var installed = game ? Runtime() != null : File.Exists(project) && File.Exists(Path.Combine(Path.GetDirectoryName(project),"mod-package.json")); var owned = accountOwnsGame == true; Clear(game ? "DC Aftermath" : mod.name, game ? "Mod Machine Games · Game" : mod.PublisherLabel + " · Mod for DC Aftermath"); Row(48).Controls.Add(Button("Back to Discover", BackToDiscover, 180, false)); var artwork = game ? banner : CloudArtwork(mod, true); var gallery = new MachineBanner { Artwork = owned ? artwork : Grey(artwork), Height = 706, FitArtwork = true, Tag="store-main-artwork", Margin=new Padding(0,0,0,12) }; if (!owned) { var greyArtwork = gallery.Artwork; gallery.Disposed += delegate { if (greyArtwork != null) greyArtwork.Dispose(); }; } body.Controls.Add(gallery); body.Controls.Add(Label(game ? "Combined-arms sandbox. Vehicles, infantry and your battlefield." : mod.description ?? "", 900, 68, 14, Color.White)); body.Controls.Add(Label(game ? "Windows x64 · DC Aftermath" : "Requires DC Aftermath · Build " + mod.minimumBuild + " or newer", 900, 32, 11, Muted)); body.Controls.Add(Label(owned ? installed ? "Installed on this PC" : "Not installed on this PC" : "BRIROREL access is required to install and play.", 900, 32, 12, Muted)); var actions = Row(58);
+        // accountOwnsGame has three states: false offers Redeem code and null offers Check access.
+        // After a refresh, an owned title already present opens the library, an owned title
+        // missing starts the unlock, and a still-unknown state raises an alert. A mod's New Update
+        // also appears when only the game has an update.
+        if (!owned) { var command = Button(accountOwnsGame == false ? "Redeem code" : "Check access", async delegate { var access = await codexOperation.Reserve(delegate { return RefreshDc2Access(true); }); if (access.busy) return; if (accountOwnsGame == true && TitleOwnership.OwnsTitle(libraryRoot, TitleCodes.DC2Code)) { OpenInLibrary(); return; } if (accountOwnsGame == true) { StartUpdateUnlock(); return; } if (accountOwnsGame == null) Alert("Mod Machine could not check account access. Please try again."); }, 170, true); command.Enabled = account.SignedIn && !refreshingAccess; actions.Controls.Add(command); } else if (installed) { actions.Controls.Add(Button("Open in Library", OpenInLibrary, 180, true)); if (game ? HasGameUpdate : AvailableModUpdate(project) != null || HasGameUpdate) actions.Controls.Add(Button("New Update", UpdateInstalledProduct, 140, false)); }
+        else { var acquisition = Button("Install", async delegate { var request = await codexOperation.Reserve(delegate { return ModPolicy.AccessStore.Verified(account, libraryRoot, Gameplay.ActiveLibraryRules()); }); if (request.busy) return; if (!request.value.Allowed) { if (accountOwnsGame == true) Alert("Your saved BRIROREL verification receipt is missing or damaged. Please check for Mod Machine updates or contact support."); else if (TitleOwnership.Inspect(libraryRoot).Any(delegate(ProtectedFile item) { return item.Item == TitleCodes.DC2Code; })) Alert("The protected BRIROREL payload was found without an active account receipt. Sign in to that account and verify ownership."); ShowPage("Shop", true); return; } if (transferring || checkingUpdates || utilities.Any(delegate(UtilityEntry u) { return u.busy; })) return; if (game) { showDownloadNotes = false; InstallWithBackup(); } else { InstallModFlow(mod); } }, 150, true); acquisition.Enabled = !transferring && !checkingUpdates && !utilities.Any(delegate(UtilityEntry u) { return u.busy; }); actions.Controls.Add(acquisition); }
+        // The mod button gets the project path only when the mod is installed.
+        actions.Controls.Add(ModThisButton(installed ? project : null, 150, game ? null : mod)); if (!game) { body.Controls.Add(Label("Version " + mod.version, 900, 30, 11, Muted)); } else if (gameUpdate != null) body.Controls.Add(Label("Download: " + DownloadBytes(gameUpdate.downloadBytes) + " · " + gameUpdate.available, 900, 30, 11, Muted)); Fit(); }
+}
+}

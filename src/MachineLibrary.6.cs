@@ -1,0 +1,756 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.IO.MemoryMappedFiles;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace BRIROREL.Distribution {
+internal sealed partial class MachineLibrary : Form {
+    void Fit() {
+        // Re-entrancy guard: resizing children can raise layout events that call back here. During
+        // UpdatePage the outermost call fits once, after rendering.
+        if (fitting || pageUpdateDepth > 0) return;
+        fitting=true; int scroll=-body.AutoScrollPosition.Y;
+        body.SuspendLayout(); body.AutoScroll=false;
+        NormalizeDesignInputs(body);
+        body.Padding=Padding.Empty;
+        bool discoverDetail = page=="Discover" && !String.IsNullOrEmpty(discoverProductId);
+        try {
+        foreach(Control c in body.Controls) {
+            // Studio children fill the width less 28 px. Reports children other than
+            // "report-board" are held between 620 and 1040. Everything else is at least 620 px
+            // wide.
+            c.Width = page=="Studio" ? Math.Max(1, body.ClientSize.Width - 28) : page=="Reports" && (string)c.Tag != "report-board" ? Math.Min(1040, Math.Max(620, body.ClientSize.Width - 28)) : Math.Max(620, body.ClientSize.Width - 28);
+            if(discoverDetail) c.Width = Math.Min(1232, c.Width);
+            // Keeps the 1232:706 artwork ratio. For example, width 616 gives height 353.
+            if(Object.Equals(c.Tag, "store-main-artwork")) c.Height = (int)Math.Round(c.Width * 706.0 / 1232.0);
+            if((string)c.Tag=="cards"||(string)c.Tag=="discover-cards") {
+                int columns=Math.Max(1,c.Width/286);
+                // Applies only when every child is a store card. A mixed or empty panel keeps the
+                // 286 px grid.
+                if(page=="Discover" && c.Controls.Count>0 && c.Controls.Cast<Control>().All(x=>Object.Equals(x.Tag,"store-card"))) {
+                    columns=Math.Max(1,c.Width/360);
+                    // Card width is what remains after a 16 px gap per column, capped at 616. For
+                    // example, width 1232 gives 3 columns of (1232-48)/3 = 394.
+                    int aspectWidth=Math.Min(616,(c.Width-columns*16)/columns);
+                    foreach(Control card in c.Controls) card.Width=aspectWidth;
+                    // Recounts with the real card pitch, since cards narrower than 360 may fit
+                    // more per row. For example, 1232/(394+16) = 3.
+                    columns=Math.Max(1,c.Width/(aspectWidth+16));
+                }
+                // Height is the tallest child including margins, times the row count rounded up: 7
+                // cards in 3 columns give 3 rows. An empty panel still gets one 282 px row.
+                c.Height = c.Controls.Cast<Control>().Select(x=>x.Height+x.Margin.Vertical).DefaultIfEmpty(282).Max()*
+                    Math.Max(1,(c.Controls.Count+columns-1)/columns);
+            }
+        }
+        } finally {
+        // In finally so the viewport sizing, scroll restore and the reset of fitting happen even
+        // when sizing throws. Otherwise fitting would stay true and every later Fit would be
+        // skipped.
+        var studioViewport=body.Controls.Cast<Control>().FirstOrDefault(c=>Object.Equals(c.Tag,"studio-viewport"));
+        if(studioViewport!=null) {
+            // Sums everything visible besides the viewport, so the viewport takes exactly the
+            // remaining client height, at least 1 px.
+            int fixedHeight=body.Padding.Vertical+body.Controls.Cast<Control>().Where(c=>c!=studioViewport&&c.Visible).Sum(c=>c.Height+c.Margin.Vertical);
+            studioViewport.Height=Math.Max(1,body.ClientSize.Height-fixedHeight-studioViewport.Margin.Vertical);
+        }
+        // The studio viewport replaces page scrolling, so with it present the page is pinned to
+        // the top.
+        body.AutoScroll=studioViewport==null;
+        body.ResumeLayout(true); body.PerformLayout();
+        body.AutoScrollPosition=new Point(0,studioViewport==null?scroll:0);
+        fitting=false;
+        }
+    }
+
+    /// <summary>
+    /// Maps a nominal size onto fixed pixel steps: 10→12, 13→16, 21→20, and anything over 22→30.
+    /// </summary>
+    static Label Label(string text,int width,int height,float size,Color color){
+        return new Label{Text=text,AutoEllipsis=true,Width=width,Height=height,ForeColor=color,
+            Font=new Font("Segoe UI",size<=10?12:size<=12?14:size<=15?16:size<=18?18:size<=22?20:30,FontStyle.Regular,GraphicsUnit.Pixel),Margin=new Padding(0,0,0,10)};
+    }
+    Button Button(string text,Action action,int width=180,bool primary=false){
+        var button=new MachineButton{Font=new Font("Segoe UI",14,FontStyle.Regular,GraphicsUnit.Pixel),Text=text,Width=width,Height=38,FlatStyle=FlatStyle.Flat,BackColor=primary?Accent:PanelColor,ForeColor=primary?Ink:Color.White,Margin=new Padding(0,0,10,10),Cursor=Cursors.Hand};
+        // "Install" matches in any case, "New Update" only exactly. Both override the primary
+        // colours.
+        if(String.Equals(text,"Install",StringComparison.OrdinalIgnoreCase)||text=="New Update") {
+            button.BackColor=Color.FromArgb(255,125,20);
+            button.ForeColor=Ink;
+        }
+        if(String.Equals(text,"Mod this!",StringComparison.OrdinalIgnoreCase)){
+            button.BackColor=Color.FromArgb(126,63,205);
+            button.ForeColor=Color.White;
+        }
+        button.FlatAppearance.BorderColor=Color.FromArgb(52,58,62);
+        // Every button action runs through Guard, so an action that throws shows a warning instead
+        // of reaching the message loop.
+        button.Click+=delegate{Guard(action);};
+        return button;
+    }
+    /// <summary>
+    /// Exceptions are shown and swallowed here; callers never see them.
+    /// </summary>
+    void Guard(Action action) {
+        try { action(); } catch(Exception e) { notice.Text=e.Message; MessageBox.Show(this,e.Message,"Mod Machine",MessageBoxButtons.OK,MessageBoxIcon.Warning); }
+    }
+    void Clear(string title,string subtitle){
+        RefreshUpdateStrip();
+        // Snapshots first because disposing a control removes it from the collection being walked.
+        foreach(Control c in body.Controls.Cast<Control>().ToArray()) c.Dispose();
+        body.Controls.Clear();
+        body.Controls.Add(Label(title,900,36,21,Color.White));
+        body.Controls.Add(Label(subtitle,900,28,10,Muted));
+    }
+    void RefreshUpdateStrip() {
+        var modUpdate=account.SignedIn?AvailableModUpdate(selected):null;
+        // The strip stays hidden, but its text and button state are still kept current.
+        updateStrip.Visible=false;
+        updateStripText.Text=modUpdate!=null?modUpdate.name+" update available · "+modUpdate.version:
+            "DC Aftermath update available · "+(gameUpdate==null?"":gameUpdate.available);
+        updateStripAction.Text=transferring?"Downloading…":platformUpdate!=null?"Update launcher first":"Update now";
+        // accountOwnsGame is compared with true, so any other value disables the action.
+        updateStripAction.Enabled=!transferring&&!checkingUpdates&&accountOwnsGame==true&&workspace==null;
+        if(navigation.ContainsKey("Downloads")) {
+            bool light=HasGameUpdate||modUpdate!=null||projects.Where(File.Exists).Any(p=>AvailableModUpdate(p)!=null)||
+                platformUpdate!=null||utilities.Any(u=>u.HasUpdate);
+            navigation["Downloads"].Text=light?"Updates · New":"Updates";
+        }
+    }
+    async Task UpdateGameLatest() {
+        if(account.SignedIn&&accountOwnsGame==true)
+            gameUpdate=await Task.Run(()=>RequestJson<CloudUpdate>("v1/machine/update",new {productId="product_brirorel",channel=config.channel}));
+    }
+    FlowLayoutPanel Row(int height=58) {
+        var r=new FlowLayoutPanel{Width=Math.Max(620,body.ClientSize.Width-28),Height=height,WrapContents=true};body.Controls.Add(r);return r;
+    }
+    IEnumerable<T> CardPage<T>(string key,IEnumerable<T> source,Action refresh){
+        T[] items=source.ToArray();
+        int offset; if(!cardOffsets.TryGetValue(key,out offset)) offset=0;
+        // Clamps a stored offset to the start of the last page after the list shrinks. For
+        // example, 10 items at 4 per page gives (9/4)*4 = 8. An empty list gives 0.
+        offset=Math.Min(offset,Math.Max(0,((items.Length-1)/CardsPerPage)*CardsPerPage));
+        cardOffsets[key]=offset;
+        if(items.Length>CardsPerPage){
+            var pager=Row(48); pager.Tag="card-pager";
+            // The handlers capture the offset clamped for this render. refresh must rerun CardPage
+            // so the stored value is clamped again.
+            var previous=Button("Previous",()=>{cardOffsets[key]=Math.Max(0,offset-CardsPerPage);refresh();},110);
+            previous.Enabled=offset>0; pager.Controls.Add(previous);
+            pager.Controls.Add(Label((offset+1)+"–"+Math.Min(items.Length,offset+CardsPerPage)+" of "+items.Length,200,34,12,Muted));
+            var next=Button("Next",()=>{cardOffsets[key]=offset+CardsPerPage;refresh();},110);
+            next.Enabled=offset+CardsPerPage<items.Length; pager.Controls.Add(next);
+        }
+        return items.Skip(offset).Take(CardsPerPage);
+    }
+    void ReloadProjects() {
+        // Bumping the generation makes any RefreshProjectsAsync already running drop its result.
+        projectGeneration++;
+        projects.Clear(); string shared=MachineProjects.SharedLibraries;
+        if(workspace!=null) {
+            try { MachineProjects.RegisterLibrary(shared,libraryRoot); }
+            catch(Exception e) { notice.Text=e.Message; }
+        }
+        projects.AddRange(MachineProjects.Discover(libraryRoot,shared,message=>notice.Text=message));
+        // A selection that is no longer among the discovered projects is cleared.
+        if(selected!=null && !projects.Contains(selected)) selected=null;
+    }
+    async Task RefreshProjectsAsync() {
+        int generation=++projectGeneration; string sharedLibraries=MachineProjects.SharedLibraries;
+        var skipped=new List<string>();
+        // skipped.Add runs on the worker thread. The list is only read after the await.
+        var found=await Task.Run(()=>MachineProjects.Discover(libraryRoot,sharedLibraries,skipped.Add));
+        // A newer reload started meanwhile, so its result wins.
+        if(generation!=projectGeneration) return;
+        projects.Clear(); projects.AddRange(found.Where(File.Exists));
+        if(selected!=null && !projects.Contains(selected)) selected=null;
+        // Only the first skipped-project message is shown. With none, the current notice stays.
+        notice.Text=skipped.FirstOrDefault()??notice.Text;
+    }
+    string Runtime() {
+        if(workspace!=null){
+            // Throws when the pointer file is missing, so a workspace without one never falls back
+            // to the installed release.
+            string pointer=File.ReadAllText(Path.Combine(workspace,"build","playtest-current.txt")).Trim();
+            // Only letters, digits and hyphens are allowed, so the pointer cannot hold separators
+            // or dots and the path stays inside build\playtests.
+            if(pointer.Length>80||pointer.Any(c=>!Char.IsLetterOrDigit(c)&&c!='-')) throw new IOException("Invalid local build pointer.");
+            string local=Path.Combine(workspace,"build","playtests",pointer,"BRIROREL.exe");
+            if(File.Exists(local)) return local;
+        }
+        string current=Path.Combine(installFolder,"current.json");
+        if(File.Exists(current)){
+            var release=new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(current));
+            // The same character rule, capped at 128 characters, keeps the release path inside the
+            // releases folder.
+            if(release.current!=null&&release.current.Length<=128&&release.current.All(c=>Char.IsLetterOrDigit(c)||c=='-')){
+                string brirorel=Path.Combine(installFolder,"releases",release.current,"BRIROREL.exe");
+                if(File.Exists(brirorel)) return brirorel;
+            }
+        }
+        return null;
+    }
+    async void Launch() {
+        string folder=null;
+        try {
+            string executable=Runtime(); if(executable==null) throw new FileNotFoundException("Install or choose a version before you play.");
+            if(workspace!=null){
+                string pointer=Path.Combine(workspace,"build","playtest-current.txt");
+                // Fingerprints the pointer's text before the release script runs, with 0 when it
+                // is absent. It is only compared within this process.
+                int before=File.Exists(pointer)?File.ReadAllText(pointer).GetHashCode():0;
+                folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot));
+                if(MachineInstallation.BuildRelease(libraryRoot)){
+                    notice.Text="Relinking your editor build…";
+                    await Task.Run(()=>MachineInstallation.TryRunPublic(Path.Combine(workspace,"scripts","release-windows.ps1"),"-Platform","windows-x64","-NoTags"));
+                    await Task.Run(()=>MachineMods.Restore(folder));
+                    // The script moved the pointer to a new build, so mods are synced and prepared
+                    // again for it.
+                    if(File.Exists(pointer)&&File.ReadAllText(pointer).GetHashCode()!=before){
+                        MachineMods.Sync(workspace,libraryRoot);
+                        folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot));
+                    }
+                    // Re-resolved because relinking may have changed which build the pointer
+                    // names.
+                    executable=Runtime();
+                }
+            } else {
+                await Task.Run(()=>MachineMods.Sync(null,libraryRoot));
+            }
+            var arguments=new List<string>();
+            if(config.playerName!=null)arguments.Add("--player="+config.playerName);
+            if(workspace!=null)arguments.AddRange(new[]{"--brirorel-dev","--log","--log-level=warning"});
+            // Each launch runs a copy named with the launcher's process id and the current tick
+            // count, so it does not collide with a copy still running from an earlier launch.
+            string launched=Path.Combine(Path.GetDirectoryName(executable),"BRIROREL-MachineBoot-"+Process.GetCurrentProcess().Id+"-"+DateTime.UtcNow.Ticks+".exe");
+            File.Copy(executable,launched,true);
+            var start=new ProcessStartInfo(launched);
+            if(arguments.Count>0) start.Arguments=String.Join(" ",arguments.Select(MachineInstallation.Quote));
+            try{Directory.SetCurrentDirectory(Path.GetDirectoryName(launched));}catch{}
+            var game=Process.Start(start); notice.Text="DC Aftermath is running.";
+            var launcher=Application.OpenForms.OfType<MachineLibrary>().FirstOrDefault();
+            // In a workspace the launcher only hides, so it stays alive in edit mode. Otherwise
+            // the window closes.
+            if(launcher!=null&&workspace!=null){launcher.DevEditMode=true;launcher.WindowState=FormWindowState.Minimized;launcher.ShowInTaskbar=false;Hide();}
+            else if(launcher!=null) launcher.Close(); else Close();
+            WaitForStart(game,Path.Combine(installFolder,"last-launch.log"));
+            WatchModEdits(game,folder);
+        } catch(Exception e){notice.Text=e.Message;MessageBox.Show(this,e.Message,"Could not launch",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+    }
+    static void WatchModEdits(Process process,string folder) {
+        // folder is only set in the workspace branch of Launch, so ordinary launches capture
+        // nothing.
+        if(process==null||folder==null) return;
+        Task.Run(delegate {
+            process.WaitForExit();
+            // The error goes to a file in the mod folder because the launcher window may already
+            // be closed.
+            try{MachineMods.Capture(folder);}catch(Exception e){File.WriteAllText(Path.Combine(folder,"editor-save-error.txt"),e.Message);}
+        });
+    }
+    string GameVersion(){
+        try{
+            string r=Runtime(); if(r==null)return "Not installed";
+            if(workspace!=null){
+                string build=Path.GetFileName(Path.GetDirectoryName(r));
+                // Takes a version token from the build folder name, e.g. "build-v12-x64" gives
+                // "v12". Without one, the whole folder name is shown.
+                var local=Regex.Match(build,@"(?:^|-)(v[0-9]+)(?:-|$)");
+                return (local.Success?local.Groups[1].Value:build)+" (local)";
+            }
+            using(var updater=new Updater(config,installFolder,CancellationToken.None))return updater.Describe();
+        }
+        catch(Exception){return "Version unavailable";}
+    }
+    Task<string> GameVersionAsync() {
+        string pointer=workspace!=null?Path.Combine(workspace,"build","playtest-current.txt"):Path.Combine(installFolder,"current.json");
+        string identity;
+        try{
+            string executable=Runtime();
+            string installRecord=executable==null?null:Path.Combine(Path.GetDirectoryName(executable),".brirorel-release.json");
+            FileInfo pointerInfo=new FileInfo(pointer), installInfo=installRecord==null?null:new FileInfo(installRecord);
+            // The identity is built from the paths, write times and sizes of the pointer and the
+            // release record. Unchanged files reuse the cached read.
+            identity=pointer+"|"+(pointerInfo.Exists?pointerInfo.LastWriteTimeUtc.Ticks+":"+pointerInfo.Length:"missing")+"|"+
+                executable+"|"+(installInfo!=null&&installInfo.Exists?installInfo.LastWriteTimeUtc.Ticks+":"+installInfo.Length:"missing");
+        } catch(Exception) { identity=pointer+"|unavailable"; }
+        // A new read starts only when the identity changes. Otherwise every caller shares the same
+        // task.
+        if(versionRead==null||identity!=versionIdentity){
+            versionIdentity=identity; versionRead=Task.Run(()=>GameVersion());
+        }
+        return versionRead;
+    }
+    async void RefreshGameVersion() {
+        displayedVersion="Reading installation…";
+        // The suffix appears only when the latest release differs from the one last installed.
+        displayedVersion=(await GameVersionAsync())+(latestRelease!=null&&lastInstalledRelease!=latestRelease?"  ·  "+latestRelease+" available":"");
+    }
+    async Task StartupUpdate() {
+        // Only replaces the idle text, so an existing message is not hidden.
+        if(notice.Text=="Ready") notice.Text="Checking for updates…";
+        try { await CheckGameUpdates(); notice.Text=gameUpdate.available!=null?gameUpdate.available+" is available.":gameUpdate.installed+" is installed."; }
+        catch(Exception e) { notice.Text="Update check unavailable: "+e.Message; }
+        await RefreshProjectsAsync(); if(page=="Mods") ShowPage("Mods");
+    }
+    async Task CheckGameUpdates(bool launcherOnly=false,bool includeHistory=false) {
+        // Reset first so an early return or a failure leaves no stale release note.
+        latestRelease=null;
+        var identity=MachineCredentialStore.Read(config.host); bool cookieAccount=account.SignedIn&&MachineCredentialStore.CookieMode(account);
+        // With no stored identity and no cookie account, a launcher-only check keeps the last game
+        // result.
+        if(identity==null&&!cookieAccount) { if(!launcherOnly)gameUpdate=null; latestRelease=MachineUpdater.DefaultPatchNotes(null); return; }
+        string channel=workspace!=null?"local":(cookieAccount?account.Channel:identity.Channel);
+        if(launcherOnly) {
+            using(var updater=new Updater(config,installFolder,CancellationToken.None))
+                platformUpdate=await Task.Run(()=>updater.CheckPlatformUpdateAsync());
+        } else {
+            // Workspaces use AppCheckOverride instead of an updater. A null resource in using is
+            // allowed.
+            using(var updater=workspace==null?new Updater(config,installFolder,CancellationToken.None):null) {
+                var check = updater==null ? AppCheckOverride : await Task.Run(()=>updater.CheckAppAsync());
+                // KeepNext is only taken from a real updater check with history requested.
+                if(includeHistory && updater!=null) MachineUpdater.KeepNext=check.KeepNext;
+                gameUpdate=check;
+                if(account.SignedIn&&accountOwnsGame==true) await UpdateGameLatest();
+            }
+            // A full check clears the platform update. Only a launcher-only check sets it.
+            platformUpdate=null;
+        }
+        var patchProduct=accountOwnsGame==true?account.GameProductId:"product_brirorel";
+        latestRelease=MachineUpdater.UsesPatchNotes(patchProduct,workspace!=null,channel)
+            ?MachineUpdater.DefaultPatchNotes(patchProduct):null;
+    }
+    async void ManageUpdates() {
+        notice.Text="Reviewing everything we offer…";
+        // Captured before ReloadProjects and ShowPage, which can change this.page, so the same
+        // page is shown again afterwards.
+        string page=this.page; ReloadProjects();
+        try {
+            await Task.Run(()=>CheckGameUpdates(false,true));
+            foreach(var utility in utilities) utility.RefreshState(Path.Combine(installFolder,"current.json"));
+            ShowPage(page);
+            var updates=new List<object[]>();
+            if(HasGameUpdate) updates.Add(new object[]{Label("Full game",360,30,13,Muted),Label(DisplayUpdateVersion(gameUpdate.available??gameUpdate.installed),260,30,13,Accent),Button("New Update",delegate{Guard(delegate{InstallGame();});},170,true)});
+            else if(gameUpdate!=null&&gameUpdate.installed!=null) updates.Add(new object[]{Label("Full game",360,30,13,Muted),Label(DisplayUpdateVersion(gameUpdate.installed),260,30,13,Accent),Label("Installed",170,30,13,Muted)});
+            foreach(var mod in projects.Where(p=>File.Exists(p)).Select(AvailableModUpdate).Where(m=>m!=null)) {
+                if(mod.status=="update") updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.version,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{MachineMods.SetInstallingVersion(libraryRoot+"\\"+mod.id,"installing");RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
+                else if(mod.installed!=null) updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.installed,260,30,13,Accent),Label(String.Equals(mod.status,"archived",StringComparison.OrdinalIgnoreCase)?(String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"):(MachineUpdater.ModIsInstalledVersion(mod)?"New version pushed":String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"),170,30,13,Muted)});
+            }
+            if(platformUpdate!=null) updates.Add(new object[]{Label("Mod Machine",360,30,13,Muted),Label(platformUpdate.available,260,30,13,Accent),Button("Re-Pull",delegate{Guard(()=>RunPlatformUpdate(false));},170,true)});
+            foreach(var utility in utilities) if(utility.HasUpdate) updates.Add(new object[]{Label(utility.Utility.name,360,30,13,Muted),Label(utility.LatestVersion,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{utility.MarkInstalling();RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
+            updates.Add(new object[]{Label("Patch Notes",360,30,13,Muted),Label(DateTime.Now.ToString("h:mm tt"),260,30,13,Muted),Button(latestRelease==null?"View":"New Update",()=>ShowPatchNotes(),170,latestRelease!=null)});
+            body.Controls.Clear();
+            body.Controls.Add(Label("Updates",900,36,21,Ink));
+            body.Controls.Add(Label(updates.Count==0?"Everything is current.":updates.Count==1&&updates[0][2] is Button?updates[0][1].ToString():"Live updates are available.",900,28,10,Muted));
+            var table=new FlowLayoutPanel{Width=900,Height=34,Margin=new Padding(0,16,0,0)};
+            foreach(var heading in new[]{"Item","Version","Status"}) table.Controls.Add(new Label{Text=heading,Width=heading=="Item"?360:heading=="Version"?260:170,Height=30,Font=new Font("Segoe UI",8,FontStyle.Bold,GraphicsUnit.Pixel),ForeColor=Muted});
+            body.Controls.Add(table);
+            foreach(var update in updates) {
+                var row=Row(48);
+                row.Controls.Add((Label)update[0]); row.Controls.Add((Label)update[1]); row.Controls.Add((Control)update[2]);
+            }
+            if(updates.Count==0){var quiet=Label("There are no unread updates.",900,40,12,Muted);quiet.Margin=new Padding(0,10,0,0);body.Controls.Add(quiet);}
+            Fit();
+        } catch(Exception e) {
+            notice.Text=e.Message; ShowPage(page);
+            MessageBox.Show(this,"One or more updates could not be checked. The affected item remains active until you retry.\n\n"+e.Message,"Mod Machine",MessageBoxButtons.OK,MessageBoxIcon.Warning);
+        }
+    }
+    void SaveLibrarySettings() {
+        var values=new Dictionary<string,string>{{"installFolder",installFolder}};
+        values["publisher"]=publisherName;
+        if(gameFolderOverride!=null) values["gameFolderOverride"]=gameFolderOverride;
+        // Written to a temp file and swapped in, so the settings file is either old or new, never
+        // partial. File.Replace needs an existing target, hence Move on the first save.
+        string temp=settingsPath+".tmp"; File.WriteAllText(temp,new JavaScriptSerializer().Serialize(values));
+        if(File.Exists(settingsPath)) File.Replace(temp,settingsPath,null); else File.Move(temp,settingsPath);
+    }
+    void SetGameFolder(string path) {
+        string root=MachineInstallation.ValidateGameFolder(path);
+        // Checked against the current folder, so an installed game is never moved.
+        if(File.Exists(Path.Combine(installFolder,"current.json")))
+            throw new IOException("A game is already installed here. Uninstall it before choosing a different install folder; this action does not move installed games.");
+        string oldFolder=installFolder,oldOverride=gameFolderOverride;
+        installFolder=root; gameFolderOverride=root;
+        try {SaveLibrarySettings();}
+        catch {installFolder=oldFolder;gameFolderOverride=oldOverride;throw;}
+        // The cached version and progress belonged to the old folder.
+        gameUpdate=null;versionRead=null;versionIdentity=null;displayedVersion="Not installed";
+        verifyPercent=downloadPercent=unpackPercent=transferPercent=0;transferStatus="Install folder changed. Ready to check the release.";transferSpeed="";
+    }
+    async Task ChangeGameFolder() {
+        if(transferring){MessageBox.Show(this,"Wait for the current transfer to finish.","Mod Machine",MessageBoxButtons.OK,MessageBoxIcon.Information);return;}
+        using(var dialog=new FolderBrowserDialog()) {
+            dialog.Description="Choose the folder where BRIROREL.exe should be installed.";
+            dialog.ShowNewFolderButton=true;
+            // The current folder may fail validation; the dialog then opens at its default.
+            try{dialog.SelectedPath=MachineInstallation.ValidateGameFolder(installFolder);}catch{}
+            if(dialog.ShowDialog(this)!=DialogResult.OK||dialog.SelectedPath==installFolder)return;
+            try{SetGameFolder(dialog.SelectedPath);}
+            catch(Exception e){notice.Text=e.Message;MessageBox.Show(this,e.Message,"Could Not Change Install Folder",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
+            ShowPage(page,false);
+            await Task.Run(()=>CheckGameUpdates());
+            // null here means there was no identity to check with, so no install is offered.
+            if(gameUpdate==null)return;
+            ShowPage(page,false);
+            var result=MessageBox.Show(this,"The game was not installed in the previous folder. Install the current game release in this folder now? Progress is saved if you cancel.","Install Game Here?",MessageBoxButtons.YesNo,MessageBoxIcon.Question);
+            if(result==DialogResult.Yes)InstallGame();
+        }
+    }
+    Panel CreateDownloadLanes(DownloadLaneState state) {
+        // Four lanes at a 44 px pitch: the label sits at i*44 and the bar 27 px lower. 184 px
+        // covers all four.
+        var panel=new Panel{Width=900,Height=184,Margin=new Padding(0,0,0,14),Tag="download-lanes"};
+        // Controls are added label then bar, so lane i has its label at index i*2 and its bar at
+        // i*2+1. RefreshDownloadLanes relies on this order.
+        for(int i=0;i<4;i++){
+            var label=Label("",860,20,13,Muted); label.Top=i*44; panel.Controls.Add(label);
+            var bar=new MachineProgress{Left=0,Top=i*44+27,Width=860,Height=8}; panel.Controls.Add(bar);
+        }
+        panel.Resize+=delegate{foreach(Control child in panel.Controls)child.Width=panel.Width;};
+        RefreshDownloadLanes(panel,state);
+        return panel;
+    }
+    void RefreshDownloadLanes(Panel panel,DownloadLaneState state) {
+        if(panel==null||panel.IsDisposed)return;
+        for(int i=0;i<4;i++){
+            // 100L keeps the product in long range for large files. For example, 512 MB of 2 GB
+            // gives 25. An unknown total (0) shows 0% and no byte counts.
+            int percent=state.total[i]>0?(int)Math.Min(100,100L*state.received[i]/state.total[i]):0;
+            ((Label)panel.Controls[i*2]).Text="Connection "+(i+1)+" · "+(state.status[i]=="Waiting"?"Idle — no action needed":state.status[i])+
+                (state.total[i]>0?" · "+percent+"% · "+DownloadBytes(state.received[i])+" / "+DownloadBytes(state.total[i]):"");
+            ((MachineProgress)panel.Controls[i*2+1]).Value=percent;
+        }
+    }
+    Action<int,long,long,string> ObserveDownloadLanes(DownloadLaneState state,Action refresh) {
+        // Progress<T> is built on the UI thread here, so a Report from a worker runs this handler
+        // on the UI thread.
+        var observer=new Progress<Tuple<int,long,long,string>>(value=>{
+            // Drops slots outside 0–3 and any report that arrives after the form is disposed.
+            if(IsDisposed||value.Item1<0||value.Item1>=4)return;
+            state.received[value.Item1]=value.Item2;state.total[value.Item1]=value.Item3;state.status[value.Item1]=value.Item4;
+            refresh();
+        });
+        return (slot,received,total,status)=>((IProgress<Tuple<int,long,long,string>>)observer).Report(Tuple.Create(slot,received,total,status));
+    }
+    static string DownloadBytes(long bytes) {
+        // Uses binary units, e.g. 3221225472 bytes gives "3.00 GB". Under 1 KB still prints KB,
+        // e.g. 512 gives "0.5 KB".
+        if(bytes>=1L<<30) return (bytes/1073741824.0).ToString("0.00")+" GB";
+        if(bytes>=1L<<20) return (bytes/1048576.0).ToString("0.0")+" MB";
+        return (bytes/1024.0).ToString("0.0")+" KB";
+    }
+    void RefreshTransfer() {
+        // Each control is checked because a re-rendered page disposes the ones from earlier
+        // renders.
+        RefreshDownloadBanner();
+        RefreshDownloadLanes(downloadLanePanel,downloadLanes);
+        if(downloadStatus!=null&&!downloadStatus.IsDisposed)downloadStatus.Text=transferStatus;
+        if(downloadSpeed!=null&&!downloadSpeed.IsDisposed)downloadSpeed.Text=transferSpeed;
+        if(downloadProgress!=null&&!downloadProgress.IsDisposed)
+            downloadProgress.Value=Math.Max(0,Math.Min(100,uninstalling?transferPercent:downloadPercent));
+        if(verifyProgress!=null&&!verifyProgress.IsDisposed)verifyProgress.Value=verifyPercent;
+        if(verifyLabel!=null&&!verifyLabel.IsDisposed)verifyLabel.Text="1. Verify existing files · "+verifyPercent+"%";
+        if(unpackProgress!=null&&!unpackProgress.IsDisposed)unpackProgress.Value=Math.Max(0,Math.Min(100,unpackPercent));
+        if(transferring) notice.Text=downloadItemTitle+" · "+DownloadState();
+    }
+    async Task UninstallGame() {
+        if(transferring||!ConfirmMachineWork("Uninstall Game","Stop the game and uninstall the full game? Patch notes, downloads, settings, mods, and saves remain."))return;
+        CancelTransfer(); transferring=true;downloadActive=true;uninstalling=true;ShowPage("Updates");RefreshDownloadCard();
+        EnterMachineBusy(CutTransition.UninstallGame);
+        await RefreshBusyFrame();
+        try {
+            var plan=new MachineLibrary.UninstallPlan();
+            var uninstalled=await Task.Run(()=>{
+                var stopped=new MachineUpdater.StopReport();
+                transferCancel=new CancellationTokenSource();SaveOptionalSettings();RefreshTransfer();
+                using(var updater=new Updater(config,installFolder,transferCancel.Token))
+                    plan.Scope=updater.ScopeFilesForUninstall();
+                MachineInstallation.StopInstalledRuntimes(installFolder,true,stopped);
+                try{using(var updater=new Updater(config,installFolder,transferCancel.Token))unInstall=updater.Uninstall(false, plan.Scope);}
+                finally{try{Directory.Delete(Path.Combine(installFolder,"filebase"),true);}catch{}}
+                return stopped;
+            });
+            runningGame=null;RemoveLaunchShortcuts();ReloadProjects();selected=null;
+            ResetLaunchLibrary();
+            var installed=new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(installFolder,"current.json")));
+            gameUpdate=new UpdateCheck{installed=installed.displayVersion??"Not installed",available=null};
+            lastInstalledRelease=null;
+            ClearTransferProgress();
+            // Locked files are reported when processes were found but none stopped, or when any
+            // hold failed.
+            notice.Text = (uninstalled.ProcessesFound>0 && uninstalled.Stopped<=0) || uninstalled.FailedHolds.Length>0
+                ?"The game was uninstalled, but some locked files still need retrying."
+                :"The game was uninstalled from this computer.";
+            RefreshGameVersion();
+            ShowPage(ProductAvailable()?"Library":"Home");
+        } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Uninstall cancelled.";}
+        catch(Exception e){ ClearTransferProgress();notice.Text=e.Message==null?"Uninstall could not finish.":e.Message;MessageBox.Show(this,e.Message,"Could Not Uninstall",MessageBoxButtons.OK,MessageBoxIcon.Warning);ResetLaunchLibrary();ShowPage(page);}
+        finally{uninstalling=false;transferring=false;downloadActive=false;transferCancel=null;RefreshDownloadBanner();RestoreFrame();}
+    }
+    async Task RepairTitle(string project) {
+        // The reinstall only proceeds for the project that is still selected.
+        if(transferring||selected!=project){notice.Text="Select this mod again before reinstalling.";return;}
+        if(!ConfirmMachineWork("Reinstall Title","Reinstall this installed mod from its local package?",project))return;
+        bool disposeBeforeCommit=project==selected;
+        if(disposeBeforeCommit) ReleaseActiveProject();
+        CancelTransfer(); transferring=true;downloadActive=true;ShowPage("Updates");RefreshDownloadCard();
+        try {
+            var scope=await Task.Run(()=>{
+                transferCancel=new CancellationTokenSource();MachineInstallation.BuildWithProgress(project,transferCancel.Token,VerifyObserver,message=>notice.Text=message);SaveOptionalSettings();RefreshTransfer();return MachineMods.Scan(project);
+            });
+            if(!scope.Ok) throw new IOException("Fix the mod scope before reinstalling.");
+            var Item=Path.Combine(project,"Packaging","Package.json");string name;using(var r=File.OpenText(Item))name=(string)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.ReadToEnd())["name"];
+            MachineProjects.AddRecent(libraryRoot,project,name);ReloadProjects();
+            selected=project;notice.Text=name+" reinstalled.";ClearTransferProgress();ShowPage("Mods",!disposeBeforeCommit);
+        } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Reinstall cancelled.";ShowPage(page);}
+        catch(Exception e){ ClearTransferProgress();notice.Text=e.Message;MessageBox.Show(this,e.Message,"Could not Reinstall",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+        finally{transferring=false;downloadActive=false;transferCancel=null;RefreshDownloadBanner();}
+    }
+    async Task UninstallMod(string project) {
+        if(transferring)return; if(!ConfirmMachineWork("Uninstall Mod","Remove this mod from your library? Installed files and registry entries will be removed. Saves are kept.",project))return;
+        var name=MachineProjects.Name(project, Path.Combine(project,"Packaging","Package.json"));
+        // Only a project path other than the imported library counts as external. External mods
+        // are addressed under "External\" and their folder is deleted.
+        var folder=Path.GetFileName(project); string external=Path.GetFullPath(project)==Path.GetFullPath(MachineProjects.ImportedLibrary)?"":"External\\";
+        EnterMachineBusy(CutTransition.UninstallMod);
+        transferring=true; selected=null;
+        ReloadProjects();
+        ShowPage("Updates");
+        try{
+            var scope=await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None))return updater.UninstallMod(external+folder);});
+            if(external!=""){MachineMods.ForgetThumbnail(project);Directory.Delete(project,true);}
+            ReloadProjects(); await RefreshProjectsAsync();
+            // Catalog entries match by product id: "mod/<packageId>", or "engine/core" when the
+            // package has no id.
+            var target=scope.packageId==null?"engine/core":"mod/"+scope.packageId;
+            // The uninstalled page is shown only once the manifest no longer lists the target.
+            if(!File.Exists(MachineInstallation.Manifest)||!File.ReadAllText(MachineInstallation.Manifest).Contains(target))
+                foreach(var mod in discoverCatalog?.mods??new CloudMod[0])if(mod.productId==target){ShowUninstalledMod(new ModPackage{id=mod.id,name=mod.name});break;}
+            notice.Text=name+" uninstalled. Drag the folder in to install again.";
+        }catch(Exception e){notice.Text=e.Message;MessageBox.Show(this,"Uninstall failed. The installed mod was left active.\n\n"+e.Message,"Uninstall Mod",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
+        finally { transferring=false; ReleaseMachineBusy(); RefreshUpdateStrip(); }
+    }
+    void ShowUninstalledMod(ModPackage package) {
+        selected=null; ReloadProjects(); ShowPage("Discover",true);
+        var target=discoverCatalog==null?null:discoverCatalog.mods.FirstOrDefault(m=>m.id==package.id);
+        if(target!=null) ShowModDetails(target);
+        else {
+            Clear(package.name,"Uninstalled - saves preserved");
+            body.Controls.Add(Label("This mod is no longer installed. Choose its original package to install it again.",900,60,12,Muted));
+            Row().Controls.Add(Button("Install from package",ImportProject,210,true));
+            Row().Controls.Add(Button("Back to Discover",()=>ShowPage("Discover",true)));
+            Fit();
+        }
+        notice.Text=package.name+" uninstalled. Saves preserved.";
+    }
+    async Task InstallGame(bool platformOnly=false,bool repair=false) {
+        if(await SwitchPublisher())return;
+        // A platform-only update does not need a signed-in purchase.
+        if(transferring||!platformOnly&&(account.Token==null||account.GameProductId==null)){if(!platformOnly)notice.Text="Choose a purchased game before installing.";return;}
+        EnterMachineBusy(platformOnly?CutTransition.InstallMachine:CutTransition.InstallGame);
+        await RefreshBusyFrame();
+        verifyPercent=downloadPercent=unpackPercent=transferPercent=0;
+        ShowPage("Updates");
+        runningGame=null;
+        CancelTransfer();
+        if(platformOnly){
+            await RunPlatformUpdate(true);
+            RestoreFrame();return;
+        }
+        CloudUpdate check;
+        try{
+            check=await Task.Run(()=>RequestJson<CloudUpdate>("v1/machine/update",new {productId=account.GameProductId,channel=config.channel}));
+            // When the release wants a newer Mod Machine and does not force the game update, the
+            // platform updates first and the game install stops here.
+            if(check.currentTarget!=null&&!String.IsNullOrEmpty(check.currentTarget.wantsMod)&&check.mustUpdate!=true){
+                notice.Text="Updating the Mod Machine before the game…";
+                await RunPlatformUpdate(true);
+                RestoreFrame();return;
+            }
+        }catch(Exception e){notice.Text=e.Message;RestoreFrame();return;}
+        transferCancel=new CancellationTokenSource();transferring=true;downloadActive=true;
+        // No health record means a fresh install. Otherwise only changed files are checked and
+        // fetched.
+        transferStatus=GameHealthRecord(Path.Combine(installFolder,"current.json"))==null?"Installing the full game…"
+            :"Checking the game and updating what changed…";
+        // The check is handed to Install only when it carries a package URL or hash, or a CLI URL
+        // with a non-empty hash.
+        bool downloadedPackage = check.packageUrl!=null || check.sha256!=null ||
+            (check.cliUrl!=null&&!String.IsNullOrEmpty(check.cliSha256));
+        try {
+            downloadItemTitle=check.available??"DC Aftermath";
+            gameUpdate=new UpdateCheck{installed="Not installed",available=check.available};
+            downloadStatus=Label("Preparing the selected connection lanes.",860,30,12,Muted);
+            verifyPercent=downloadPercent=unpackPercent=0;
+            downloadProgress=new MachineProgress{Width=860,Height=8};
+            downloadLanePanel=CreateDownloadLanes(downloadLanes=new DownloadLaneState());
+            ShowPage("Updates");RestoreFrame();
+            verifyProgress=new MachineProgress{Width=860,Height=8,Margin=new Padding(0,0,0,12)};
+            verifyLabel=Label("1. Verify existing files · 0%",860,30,12,Muted);
+            downloadSpeed=Label("",860,30,11,Muted);
+            unpackProgress=new MachineProgress{Width=860,Height=8,Margin=new Padding(0,0,0,10)};
+            Row(202).Controls.AddRange(new Control[]{downloadSpeed,verifyLabel,verifyProgress});
+            var transferActions=Row();
+            // Declared first so the handler can read and change its own text.
+            Button pauseButton=null;
+            pauseButton=Button("Pause",async delegate{
+                if(pauseButton.Text=="Pause"){
+                    pauseButton.Enabled=false; notice.Text="Pausing at the next safe file boundary…";
+                    try{
+                        await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None))updater.PauseInstall();});
+                        CancelTransfer(); notice.Text="Download paused. Progress has been saved.";
+                        if(healthPanel!=null) ShowPage("Library");
+                    }catch(Exception e){notice.Text=e.Message;}
+                } else {
+                    CancelTransfer();transferCancel=new CancellationTokenSource();transferring=true;downloadActive=true;
+                    // Resume reruns InstallGame without awaiting it.
+                    notice.Text="Resuming from the first missing piece…";InstallGame();
+                }
+            },170,true);
+            transferActions.Controls.Add(pauseButton);
+            transferActions.Controls.Add(Label("You can pause and come back later. Progress stays safe on this computer.",540,30,11,Muted));
+            RefreshDownloadBanner();
+            // Captured before the worker swaps transferCancel, so the linked source below hangs
+            // off the original.
+            CancellationToken token=transferCancel==null?CancellationToken.None:transferCancel.Token;
+            var packages=new List<InstalledPackage>();
+            var revisions=new List<TitleRevision>();
+            bool forceHealthRebuild=false;
+            Activate(); await WaitForTransferUi(null, "prepare");
+            if(repair)notice.Text="Repairing damaged game files…";
+            var result=await Task.Run(()=>{
+                CancellationTokenSource outer=transferCancel;
+                // Linked to the outer token, so cancelling the outer source still stops this work.
+                // The outer source is put back and the linked one disposed in finally.
+                transferCancel=CancellationTokenSource.CreateLinkedTokenSource(token);Updater updater=null;
+                var progress=verificationObserver;
+                var transfer=downloadObserver;
+                var unpack=unpackObserver;
+                // Item1 is the total and Item2 the count done, and a negative total means
+                // finished. For example, 30 of 120 gives 25.
+                var health=new Progress<Tuple<int,int>>(value=>verifyPercent=value.Item1<0?100:100*value.Item2/value.Item1);
+                Action<string,string,string>[] activeMachineInstalls=null;
+                HashSet<string>[] installedMachineRuntimeFiles=null; string[] installedMachineRuntimes=null;
+                try {
+                   using(var boot=bootState=new MachineBootState(Path.Combine(installFolder,"boot.lock"),"Mod Machine Update"))
+                    using(updater=new Updater(config,installFolder,transferCancel.Token)) {
+                    MachineInstallation.DiagnosticReport(updater.Describe(), "transfer checkpoint");
+                    // Snapshot of the selected mod taken before any files change. Restore uses it
+                    // after the install.
+                    var before=MachineMods.Snapshot(selected,false);
+                    var runtimes=updater.InstalledMachineRuntimeComponents();
+                    if(runtimes.Length!=0){
+                        notice.Text="Updating installed mods in memory…";
+                        var current=runtimes.Select(updater.PreparePatchedComponent).ToArray();
+                        activeMachineInstalls=current.Select(c=>c.Install).ToArray();
+                        installedMachineRuntimes=runtimes.Select(c=>c.Install).ToArray();
+                        // File lists of the patched components. Files absent from them are pruned
+                        // after the install.
+                        installedMachineRuntimeFiles=current.Select(c=>new HashSet<string>(c.Files.Select(file=>file.Path),StringComparer.OrdinalIgnoreCase)).ToArray();
+                    }
+                    bool downloadedUpdate=updater.Install(progress,transfer,health,unpack,new List<InstalledPackage>(),new List<TitleRevision>(),downloadedPackage?check:null,activeMachineInstalls,null,bootState);
+                    // Targets are activated only after Install returns.
+                    if(activeMachineInstalls!=null) MachineInstallation.ActivateComponentTargets(installFolder,activeMachineInstalls);
+                    MachineInstallation.DiagnosticReport(updater.Describe(), "transfer checkpoint");
+                    packages.AddRange(updater.InstallCharacterPackages(transfer,progress,new List<Tuple<string,string>>(),health,new List<TitleRevision>()));
+                    updater.InstallExtras(transfer,progress,new List<string>(),new List<Tuple<string,string>>());
+                    revisions.AddRange(updater.InstallTitleRevisions(transfer,progress,health));
+                    bootState.ReportPhase(TransferPhase.InstallingUpdate,"Starting the Mod Machine…","Finishing the safe installation handoff.",verifyPercent,downloadPercent,100,0,true);
+                    var restored=MachineMods.Restore(selected,before,true,libraryRoot);
+                    MachineInstallation.RefreshMachineInstallRecords(installFolder,before);
+                    if(installedMachineRuntimeFiles!=null)
+                        for(int i=0;i<installedMachineRuntimeFiles.Length;i++)
+                            MachineInstallation.PruneRemovedComponentFiles(Path.Combine(installFolder,installedMachineRuntimes[i]),installedMachineRuntimeFiles[i]);
+                    PruneStagedDownloads(forceHealthRebuild);
+                    // True when anything was downloaded, restored or rebuilt.
+                    return (Tuple<bool,string>)new Tuple<bool,string>(downloadedUpdate||restored.Length>0 || forceHealthRebuild,restored);
+                    }
+                } finally {
+                    CancellationTokenSource combined=transferCancel;
+                    transferCancel=outer;if(combined!=null)combined.Dispose();
+                    ((IDisposable)updater)?.Dispose();
+                }
+            });
+            packages.AddRange(revisions.Select(item=>new InstalledPackage{id=item.id,name=item.name}));
+            ReloadProjects();
+            var installed=GameHealthRecord(Path.Combine(installFolder,"current.json"));
+            if(File.Exists(Path.Combine(installFolder,"current.json"))){
+                var currentRelease=new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(installFolder,"current.json")));
+                // Empty string when the record has no executable hash, so it still differs from
+                // null.
+                lastInstalledRelease=currentRelease==null?null:currentRelease.executableSha256??"";
+                gameUpdate=new UpdateCheck{installed=installed.installed,available=null};
+            }
+            ClearTransferProgress();
+            // The up-to-date message needs a health record and no change from this run.
+            notice.Text = installed!=null && !result.Item1
+                ?"Checked "+(installed.checked_??installed.installed)+"; the release is already up to date."
+                :"DC Aftermath is downloaded and ready.";
+            // Verification runs in the background without being awaited.
+            ShowPage("Library");_=VerifyInstalledGameAsync(true, false);
+        } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Transfer paused. Your place is saved; pick it back up when you are ready.";var terminal=TerminalExitStartArguments();if(terminal!=null)LaunchTerminalExit(terminal);else if(page=="Library")ShowPage("Library");else ShowPage(page);}
+        catch(Exception e){ ClearTransferProgress();bool junction=e.Message.IndexOf("reparse",StringComparison.OrdinalIgnoreCase)>=0||e.Message.IndexOf("junction",StringComparison.OrdinalIgnoreCase)>=0;notice.Text=junction?"That file is protected in your library. Choose your own copy before Mod Machine uses it.":"Download paused. Nothing already verified needs to be redownloaded.";MessageBox.Show(this,(junction?"Mod Machine could not transfer that file because Windows protected it.\n\nChoose your own copy in the mod, then resume or retry.":"Mod Machine could not finish safely. Nothing already verified was discarded.")+"\n\n"+e.Message,"Transfer Paused",MessageBoxButtons.OK,MessageBoxIcon.Warning);if(ModDownloadActive)ShowPage("Updates");else ShowPage(ProductAvailable()?"Library":"Home");}
+        finally {
+            transferring=false;downloadActive=false;transferCancel=null;
+            RefreshDownloadBanner();
+        }
+        // Runs after the flags are cleared, so the Mods page renders outside a transfer.
+        if(ModDownloadActive){
+            verifyPercent=unpackPercent=downloadPercent=100;transferStatus="Installed and ready to enable.";
+            RefreshTransfer();notice.Text="Your download is installed and ready to enable.";ShowPage("Mods");notice.Text=downloadItemTitle+" is installed and ready to enable.";}
+    }
+    void UpdatePage(Action render) {
+        // Only the outermost call suspends layout and drawing and restores the scroll position.
+        // Nested calls render straight into the same pass and leave the final Fit to it.
+        if(pageUpdateDepth++>0) {
+            try { render(); } finally { pageUpdateDepth--; }
+            return;
+        }
+        int scroll=-body.AutoScrollPosition.Y; string shown=page;
+        bool redraw=body.IsHandleCreated&&body.Visible;
+        // Paired with the same message sent with 1 in the innermost finally, so every path that
+        // sends this one also sends that one and invalidates, even when render, ResumeLayout or
+        // Fit throws.
+        if(redraw) SendMessage(body.Handle,11,IntPtr.Zero,IntPtr.Zero);
+        body.SuspendLayout();
+        try { render(); }
+        finally {
+            try { body.ResumeLayout(true); }
+            finally {
+                // The depth drops before Fit runs because Fit returns at once while
+                // pageUpdateDepth is above zero. Swapping these two steps would leave the
+                // outermost update with no final layout pass.
+                pageUpdateDepth--;
+                try {
+                    Fit();
+                    // Scroll position is kept only when render left the same page showing. A page
+                    // switch starts at the top.
+                    body.AutoScrollPosition=new Point(0,page==shown?scroll:0);
+                } finally {
+                    if(redraw) { SendMessage(body.Handle,11,(IntPtr)1,IntPtr.Zero); body.Invalidate(true); }
+                }
+            }
+        }
+    }
+    void ShowPage(string target,bool rediscover=true) {
+        // The detail view survives only a Library re-render without rediscovery.
+        if(target!="Library"||rediscover) titleDetails=false;
+        UpdatePage(()=>RenderPage(target,rediscover));
+    }
+}
+}

@@ -1,0 +1,488 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Microsoft.VisualBasic;
+using Microsoft.Win32;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.WinForms;
+
+namespace BRIROREL.Distribution {
+    sealed partial class MachineLibrary : Form {
+        async void ReportsPage() {
+            Clear("Your reports", "");
+            body.Controls.Add(Label("Loading your reports…", 900, 80, 12f, Muted));
+            // Each load bumps reportsGeneration, and every later step compares against it. A
+            // result from an older load, or one that arrives after the user left the Reports page,
+            // is dropped instead of drawn over the current page.
+            var generation = ++reportsGeneration;
+            // The email is captured now so that thumbnails and previews requested later use the
+            // account this list was loaded for.
+            var email = account.Email;
+            string json;
+            try { json = await Task.Run(() => account.ListReports()); }
+            catch (Exception error) {
+                // The form may have closed or the page changed during the await, so nothing is
+                // drawn unless this is still the newest load.
+                if (IsDisposed || generation != reportsGeneration || page != "Reports") return;
+                Clear("Your reports", "");
+                body.Controls.Add(Label("Could not load reports: " + StudioHtml.PlainText(error.Message), 900, 80, 12f, Accent));
+                return;
+            }
+            if (IsDisposed || generation != reportsGeneration || page != "Reports") return;
+            Clear("Your reports", "Your last 20 reports from the past 30 days.");
+            var jss = new JavaScriptSerializer();
+            var rows = jss.DeserializeObject(json) as object[];
+            // A null or non-array payload is treated the same as an empty list.
+            if (rows == null || rows.Length == 0) { body.Controls.Add(Label("You have not reported anything yet.", 900, 48, 12f, Muted)); Fit(); return; }
+            // Each row must deserialize to a JSON object holding kind, id, status, public_code,
+            // text and has_image. A missing key throws here.
+            foreach (System.Collections.Generic.Dictionary<string, object> item in rows) {
+                string kind = Convert.ToString(item["kind"]), id = Convert.ToString(item["id"]);
+                // RoundtripKind keeps a trailing Z or an offset, so ToLocalTime converts from the
+                // right zone before the "g" short date and time format is applied.
+                body.Controls.Add(Label(kind + " · " + Convert.ToString(item["status"]) + " · " + DateTime.Parse(Convert.ToString(item["public_code"]), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("g"), 900, 32, 13f, Accent));
+                body.Controls.Add(Label(Convert.ToString(item["text"]), 900, 60, 11f, System.Drawing.Color.White));
+                var divider = new Panel { Width = 900, Height = 1, Margin = new System.Windows.Forms.Padding(0, 8, 0, 8), BackColor = BorderColor };
+                body.Controls.Add(divider);
+                if (Convert.ToBoolean(item["has_image"])) {
+                    var picture = new PictureBox { Width = 420, Height = 236, MaximumSize = new System.Drawing.Size(640, 360), SizeMode = PictureBoxSizeMode.Zoom, BackColor = PanelColor, Cursor = Cursors.Hand };
+                    // A click fetches and decodes the full image again instead of reusing the
+                    // thumbnail. A failed fetch is ignored, and BeginInvoke moves the preview back
+                    // to the UI thread.
+                    EventHandler open = (s, a) => Task.Run(() => account.ReportImage(email, id)).ContinueWith(task => {
+                        if (task.IsFaulted) return;
+                        var image = DecodeReportImage(task.Result);
+                        BeginInvoke(new System.Action(() => PreviewReportImage(image)));
+                    });
+                    picture.Click += open;
+                    body.Controls.Add(picture);
+                    LoadReportImage(picture, id, email, generation);
+                    body.Controls.Add(Label("Select image to enlarge.", 900, 24, 10f, Muted));
+                }
+                body.Controls.Add(new Panel { Width = 900, Height = 18 });
+            }
+            Fit();
+        }
+
+        static System.Drawing.Image DecodeReportImage(string encoded) {
+            byte[] data = Convert.FromBase64String(encoded);
+            // Image.FromStream needs its stream kept open for the image's lifetime, so the decoded
+            // image is copied into a new Bitmap; the stream and the first image can then be
+            // disposed and the caller owns the copy.
+            using (var stream = new MemoryStream(data)) using (var image = System.Drawing.Image.FromStream(stream)) return new Bitmap(image);
+        }
+        void PreviewReportImage(System.Drawing.Image image) {
+            using (var viewer = new Form { Text="Report image", Size=new Size(1100,750), StartPosition=FormStartPosition.CenterParent, BackColor=BackColor })
+            { viewer.Controls.Add(new PictureBox { Dock = DockStyle.Fill, Image = image, SizeMode = PictureBoxSizeMode.Zoom }); viewer.ShowDialog(this); }
+        }
+        async void LoadReportImage(PictureBox picture, string id, string email, int generation) {
+            try {
+                await Task.Run(async () => {
+                    string encoded = account.ReportImage(email, id);
+                    var image = await Task.Run(() => DecodeReportImage(encoded));
+                    BeginInvoke(new System.Action(() => {
+                        // A discarded image is disposed here because nothing else holds it, so
+                        // stale loads do not leak GDI+ images.
+                        if (IsDisposed || generation != reportsGeneration || page != "Reports" || picture.IsDisposed) { image.Dispose(); return; }
+                        picture.Image = image;
+                    }));
+                });
+            } catch(Exception error) { Log("Reported image failed: " + error.Message); }
+        }
+
+        void NewReportPage() {
+            // Bumping the generation here makes any reports list or thumbnail still loading
+            // discard itself rather than draw onto this form.
+            reportsGeneration++;
+            Clear("New report", "Report a BRIROREL bug or request a feature. Attach an image to show the problem.");
+            var email = account.Email;
+            // Created once per visit to this page, so every submit attempt from it, including a
+            // retry after a failure, sends the same client ID. The response's duplicate flag then
+            // picks the message.
+            var clientId = "launcher-" + Guid.NewGuid().ToString("N");
+            body.Controls.Add(Label("Type", 900, 26, 11f, Muted));
+            var kind = new System.Windows.Forms.ComboBox { Width = 280, DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList };
+            kind.Items.AddRange(new object[]{"Bug","Feature request"}); kind.SelectedIndex=0; body.Controls.Add(kind);
+            var mod = AccountField("Game / mod ID", "brirorel", 100);
+            body.Controls.Add(Label("What happened? What did you expect?", 900, 30, 11f, Muted));
+            var text = new TextBox { Width = 900, Height = 160, MaxLength = 4096, Multiline = true, BorderStyle = BorderStyle.None, ScrollBars = ScrollBars.None, BackColor = PanelColor, ForeColor = Color.White };
+            body.Controls.Add(text);
+            var picture = new PictureBox { Width = 420, Height = 236, MaximumSize = new System.Drawing.Size(640, 360), SizeMode = PictureBoxSizeMode.Zoom, BackColor = PanelColor, Visible = false };
+            // The preview Bitmap is owned by this page and is disposed with the PictureBox.
+            body.Controls.Add(picture); picture.Disposed += (s,a)=>picture.Image?.Dispose();
+            string encoded = "";
+            var status = Label("Optional image: PNG, JPEG or BMP (up to 20 MB).", 900, 44, 11f, Muted); body.Controls.Add(status);
+            var row = Row(58);
+            row.Controls.Add(Button("Attach image", () => {
+                using (var dialog = new OpenFileDialog { Filter = "Images|*.png;*.jpg;*.jpeg;*.bmp", Title="Attach report image" }) {
+                    if (dialog.ShowDialog(this)!=DialogResult.OK) return;
+                    // 20 * 1048576 = 20,971,520 bytes. The size is checked before the whole file
+                    // is read into memory.
+                    if (new FileInfo(dialog.FileName).Length>20*1048576) { notice.Text="Image may not exceed 20 MiB."; return; }
+                    byte[] data = File.ReadAllBytes(dialog.FileName);
+                    // Decoding proves the file is an image before anything changes. The old
+                    // preview is disposed only after the new one loads, so a failed load leaves
+                    // the previous attachment in place.
+                    using (var stream = new MemoryStream(data)) using (var loaded = System.Drawing.Image.FromStream(stream)) { picture.Image?.Dispose(); picture.Image=new Bitmap(loaded); }
+                    // The raw file bytes are sent, not the re-encoded Bitmap. Base64 grows them by
+                    // 4/3, so a 20,971,520-byte file becomes 27,962,028 characters.
+                    encoded=Convert.ToBase64String(data); picture.Visible=true; status.Text=Path.GetFileName(dialog.FileName); Fit();
+                }
+            }, 170, false));
+            row.Controls.Add(Button("Remove image", () => { picture.Image?.Dispose(); picture.Image=null; picture.Visible=false; encoded=""; Fit(); }, 170, false));
+            var submitRow = Row(58);
+            // Declared before assignment so the click lambda can refer to its own button.
+            Button submit = null;
+            submit = Button("Submit report", async () => {
+                // Disabled to stop a second submit while one is in flight. It is re-enabled only
+                // on failure, because success replaces the page.
+                submit.Enabled=false; notice.Text="Submitting report…";
+                try {
+                    string result = await Task.Run(() => account.SubmitReport(email, kind.SelectedIndex==0 ? "bug" : "feature", mod.Text, text.Text, encoded, clientId));
+                    var response = new JavaScriptSerializer().DeserializeObject(result) as System.Collections.Generic.Dictionary<string,object>;
+                    // A response without a duplicate key throws and is reported as a failed
+                    // submit.
+                    bool duplicate=Convert.ToBoolean(response["duplicate"]);
+                    text.Text=""; picture.Image?.Dispose(); picture.Image=null; picture.Visible=false; encoded="";
+                    MessageBox.Show(this, duplicate ? "That report has already been submitted." : "Thank you. Your report was submitted.", "Report submitted", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    ReportsPage();
+                } catch(Exception error) { Log("Report failed: " + error.Message); notice.Text=error.Message; submit.Enabled=true; }
+            }, 190, true);
+            submitRow.Controls.Add(submit); submitRow.Controls.Add(Button("Cancel", () => ReportsPage(), 140, false));
+            Fit();
+        }
+        void RedeemPage() {
+            Clear("Redeem a code", "Add a game to your library");
+            body.Controls.Add(Label(redeemMessage, 900, 68, 12f, Accent));
+            if (!account.SignedIn) {
+                body.Controls.Add(Label("Sign in to choose the account that will own this game. Signing in does not redeem a game code.", 900, 60, 12f, Muted));
+                Row(58).Controls.Add(Button("Sign in", () => ShowPage("Account", true), 180, true));
+            }
+            else {
+                body.Controls.Add(Label("Redeeming for " + account.Email, 900, 32, 12f, Muted));
+                var activation = AccountField("Game activation code", "", 100);
+                Row(58).Controls.Add(Button("Redeem code", async () => {
+                    // RedeemPage rebuilds the whole page, so the outcome is kept in redeemMessage,
+                    // and the rebuild disables every control while accountBusy is set.
+                    accountBusy=true; redeemMessage="Redeeming…"; RedeemPage();
+                    string message;
+                    try { await account.RedeemAsync(activation.Text); activation.Text=""; message="Code redeemed. You now have access to the assigned game."; }
+                    catch (Exception error) { message="Could not redeem code: "+error.Message; }
+                    accountBusy=false; redeemMessage=message; RedeemPage();
+                }, 180, true));
+                Row(58).Controls.Add(Button("View library", () => ShowPage("Library", true), 180, false));
+                body.Controls.Add(Label("Use the game code from your invitation. Email sign-in codes only verify your identity.", 900, 60, 11f, Muted));
+            }
+            // Every control, including navigation buttons, is disabled while an account call or a
+            // transfer is running. The next rebuild re-enables them.
+            foreach (Control control in body.Controls) control.Enabled=!accountBusy && !transferring;
+            Fit();
+        }
+        TextBox AccountField(string label, string value, int max = 256) {
+            body.Controls.Add(Label(label, 900, 24, 11f, Muted));
+            var box = new TextBox { Text = value, MaxLength = max, Width = 520, Height = 32, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AccessibleName = label };
+            Row(48).Controls.Add(box); return box;
+        }
+        async Task AccountAction(Func<string> action) {
+            // AccountPage redraws from accountBusy and accountMessage, so the busy state is set
+            // before the call and cleared afterwards.
+            accountBusy = true; accountMessage = "Contacting Mod Machine…"; AccountPage();
+            string message;
+            try { message = await Task.Run(action); }
+            catch (Exception error) { message = error.Message; Log("Account failed: " + error.Message); }
+            // The window may have closed during the call, and rebuilding a disposed form must be
+            // avoided.
+            if (IsDisposed) return; accountBusy = false; accountMessage = message; AccountPage();
+        }
+        async void PublishingProfileFields() {
+            var current = account.ReadProfile();
+            body.Controls.Add(Label("Publisher display details", 900, 34, 17f, Color.White));
+            var company = AccountField("Company", current.company, 120);
+            body.Controls.Add(Label("Publisher profile picture (optional square PNG)", 900, 24, 11f, Muted));
+            var picturePath = new TextBox { ReadOnly = true, Width = 620, Height = 32, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AccessibleName = "Publisher profile picture path" };
+            var pictureRow = Row(48); pictureRow.Controls.Add(picturePath); pictureRow.Controls.Add(Button("Choose PNG…", () => { using (var dialog = new OpenFileDialog { Filter = "PNG files|*.png|Images|*.png;*.jpg;*.jpeg;*.bmp", Title="Choose profile picture" }) if (dialog.ShowDialog(this)==DialogResult.OK) { picturePath.Text=dialog.FileName; notice.Text="Selected "+Path.GetFileName(dialog.FileName)+"."; } }, 160, false));
+            if (!String.IsNullOrEmpty(current.picture)) body.Controls.Add(Label("Current upload: " + current.picture, 900, 24, 10f, Muted));
+            var row = Row(58);
+            row.Controls.Add(Button("Save publisher profile", async () => {
+                accountBusy = true; AccountPage();
+                string message; byte[] picture = null; string name = current.picture;
+                // The chosen file must be a square from 128 to 4,096 pixels wide. The stored name
+                // always ends in .png whatever the source format. With no file chosen, the current
+                // picture name is sent with null bytes.
+                try { if (!String.IsNullOrWhiteSpace(picturePath.Text)) { picture = await Task.Run(() => { using (var image = System.Drawing.Image.FromFile(picturePath.Text)) { if (image.Width!=image.Height||image.Width<128||image.Width>4096) throw new InvalidOperationException("Profile picture must be a square between 128 and 4,096 pixels."); return File.ReadAllBytes(picturePath.Text); } }); name = Path.GetFileNameWithoutExtension(picturePath.Text)+".png"; }
+                    account.SaveProfile(company.Text, name, picture); message = "Your account details were saved."; }
+                catch (Exception error) { message = error.Message; }
+                if (IsDisposed) return; accountBusy=false; accountMessage=message; AccountPage();
+            }, 230, true)); row.Controls.Add(Button("Cancel", () => AccountPage(), 140, false));
+        }
+        void ProfileFolder(string title, string path) {
+            body.Controls.Add(Label(title, 900, 26, 12f, Color.White));
+            var box = new TextBox { Text = path, ReadOnly = true, Width = 900, Height = 32, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AccessibleName = title };
+            body.Controls.Add(box);
+            var row = Row(58);
+            // Open folder is disabled when the folder does not exist. Copy path stays available
+            // either way.
+            var open = Button("Open folder", () => { Process.Start(new ProcessStartInfo(path) { UseShellExecute = true }); }, 150, false); open.Enabled = Directory.Exists(path); row.Controls.Add(open);
+            row.Controls.Add(Button("Copy path", () => Clipboard.SetText(path), 140, false));
+        }
+        void AccountPage() {
+            Clear(account.SignedIn ? "Your profile" : "Sign in", account.SignedIn ? account.Email : "Your Mod Machine account");
+            RefreshProfile();
+            if (account.SignedIn) {
+                body.Controls.Add(Label("Signed in · " + (accountAdmin ? "Administrator" : "Player") + " · Sign in again by " + account.SignInExpiresUtc.ToLocalTime().ToString("MMM d, yyyy"), 900, 36, 12f, Muted));
+                Row(54).Controls.Add(Button("Log out", async () => {
+                    accountBusy=true; AccountPage();
+                    string message = "Signed out.";
+                    try { await Task.Run(() => account.Logout()); message = "Signed out."; }
+                    catch(Exception error) { message = "Signed out locally; " + error.Message; }
+                    // The local sign-out is completed even when the server call fails, and the
+                    // message then says the sign-out was local only.
+                    if (IsDisposed) return; accountBusy=false; accountAdmin=false; accountMessage=message; account.Save(); AccountPage();
+                }, 120, false));
+            }
+            // A signed-out page always shows the message. A signed-in page hides it when it is
+            // empty or one of the two routine sign-in prompts.
+            if (!account.SignedIn || (!String.IsNullOrWhiteSpace(accountMessage) && accountMessage != "Sign in with your email and password." && accountMessage != "Signed in.")) body.Controls.Add(Label(accountMessage, 900, 48, 12f, Accent));
+            if (!account.SignedIn) {
+                var email = AccountField("Email", accountEmail);
+                if (authMode == "verify") {
+                    // Only letters and digits are kept, in upper case, so "ab12-cd34 ef" becomes
+                    // "AB12CD34EF" (10 characters). The field allows 12 characters so separators
+                    // fit.
+                    var code = AccountField("Email verification code", "", 12); Row(58).Controls.Add(Button("Verify email", async () => { string cleaned=new string((code.Text??"").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant(); if (cleaned.Length!=10) { accountMessage="Enter the complete 10-character verification code."; AccountPage(); return; } accountBusy=true; accountMessage="Checking verification code…"; AccountPage(); string result; try { result=await Task.Run(() => account.VerifyEmail(email.Text, cleaned)); } catch(Exception error) { result=error.Message; } accountBusy=false; accountMessage=result; AccountPage(); }, 190, true));
+                } else {
+                    TextBox firstName=null, lastName=null;
+                    if (authMode=="create") { firstName=AccountField("First name", "", 100); lastName=AccountField("Last name", "", 100); }
+                    var password = AccountField(authMode == "login" ? "Password" : "New password", "", 128); password.UseSystemPasswordChar = true;
+                    TextBox confirmation=null; TextBox code=null;
+                    if (authMode!="login") { confirmation=AccountField("Confirm password", "", 128); confirmation.UseSystemPasswordChar = true; }
+                    if (authMode=="setup") code=AccountField("Email verification code", "", 12);
+                    Row(58).Controls.Add(Button(authMode=="login" ? "Sign in" : authMode=="create" ? "Create account" : "Save password & sign in", async () => {
+                        // confirmation is null only in login mode, and the authMode test
+                        // short-circuits before it is read.
+                        if (authMode!="login" && password.Text != confirmation.Text) { accountMessage="The passwords do not match."; AccountPage(); return; }
+                        accountBusy=true; accountMessage = authMode=="login" ? "Signing in…" : authMode=="create" ? "Creating your account…" : "Saving password…"; AccountPage();
+                        // The setup path only upper-cases the code. It does not strip separators
+                        // as the verify path does.
+                        string result; try { result = authMode=="login" ? await Task.Run(() => account.SignIn(email.Text, password.Text)) : authMode=="create" ? await Task.Run(() => account.Register(firstName.Text, lastName.Text, email.Text)) : await Task.Run(() => account.Setup(email.Text, code.Text.ToUpperInvariant(), password.Text)); } catch(Exception error) { result=error.Message; }
+                        accountBusy = false; accountMessage = result; AccountPage();
+                    }, 240, true));
+                    if (authMode=="setup") Row(58).Controls.Add(Button("Send verification code", async () => { accountBusy=true; accountMessage="Sending verification email…"; AccountPage(); string result; try { result=await Task.Run(() => account.Start(email.Text)); } catch(Exception error) { result=error.Message; } accountBusy=false; accountMessage=result; AccountPage(); }, 220, false));
+                }
+                var links=Row(58);
+                // From login this goes to create. From create, setup or verify it always returns
+                // to login.
+                links.Controls.Add(Button(authMode=="login" ? "Create account" : "Back to sign in", () => { authMode=authMode=="login" ? "create" : "login"; accountMessage=""; AccountPage(); }, 190, false));
+                if (authMode=="login") links.Controls.Add(Button("Forgot / set password", () => { authMode="setup"; accountMessage=""; AccountPage(); }, 220, false));
+                body.Controls.Add(Label("Sign-in stays saved for 90 days. Passwords are never saved on this PC. Email verification is used for new accounts and password recovery.", 900, 60, 11f, Muted));
+            }
+            else {
+                body.Controls.Add(Label("Publishing", 900, 38, 18f, Color.White));
+                body.Controls.Add(Label(PublisherEnabled ? "Studio access enabled" : "Studio access requires administrator approval", 900, 30, 12f, Muted));
+                var profileRow = Row(54);
+                profileRow.Controls.Add(Button(showPublishingProfile ? "Hide publishing details" : "Company & publisher", () => { showPublishingProfile = !showPublishingProfile; AccountPage(); }, 230, false));
+                profileRow.Controls.Add(Button("Refresh access", async () => {
+                    notice.Text="Refreshing Studio access…";
+                    // After a refresh, the administrator flag and the Studio tab follow the new
+                    // access. The Publishing page is redrawn only if it is the one showing.
+                    try { await Task.Run(() => account.RefreshAccess()); accountAdmin=account.IsAdministrator; account.Save(); publishTab.Visible=PublisherEnabled; if (PublisherEnabled && page=="Publishing") Publishing(null); notice.Text="Studio access refreshed."; } catch(Exception error) { notice.Text=error.Message; }
+                    AccountPage();
+                }, 160, false));
+                if (showPublishingProfile) PublishingProfileFields();
+                body.Controls.Add(Label("On this computer", 900, 38, 18f, Color.White));
+                var folderRow = Row(48);
+                folderRow.Controls.Add(Button(showProfileFolders ? "Hide local folders" : "Local folders", () => { showProfileFolders=!showProfileFolders; AccountPage(); }, 190, false));
+                // The body's control count is recorded first, so every control the three
+                // ProfileFolder calls add can be hidden together below. They are always built, and
+                // the toggle only changes Visible.
+                int profileFolderStart=body.Controls.Count;
+                ProfileFolder("Working directory", Path.GetDirectoryName(libraryRoot));
+                ProfileFolder("Games directory", installFolder);
+                ProfileFolder("Mods and projects", libraryRoot);
+                for (int i=profileFolderStart;i<body.Controls.Count;i++) body.Controls[i].Visible=showProfileFolders;
+                var supportRow=Row(48);
+                supportRow.Controls.Add(Button(showProfileSupport ? "Hide reporting details" : "Privacy & diagnostics", () => { showProfileSupport=!showProfileSupport; AccountPage(); }, 230, false));
+                if (showProfileSupport) {
+                    body.Controls.Add(Label("Mod Machine reports installations, game launches, session length, average gameplay FPS and earned career points to administrators. Raw logs stay local.", 900, 60, 12f, Muted));
+                    body.Controls.Add(Label("Optional PC report: share CPU, GPUs and drivers, RAM and Windows version with administrators. No serial numbers or computer name. Replaces your previous PC report.", 900, 64, 12f, Muted));
+                    Row(58).Controls.Add(Button("Share PC specifications", async () => {
+                        accountBusy=true; accountMessage="Collecting PC details…"; AccountPage();
+                        string message;
+                        try { await Task.Run(() => account.ReportHardware(HardwareReport.Collect())); message="Your PC specifications were shared."; }
+                        catch(Exception error) { message=error.Message; }
+                        if (IsDisposed) return; accountBusy=false; accountMessage=message; AccountPage();
+                    }, 240, false));
+                }
+                if (accountAdmin) {
+                    var adminRow=Row(58);
+                    adminRow.Controls.Add(Button(showProfileAdmin ? "Hide administration" : "Administration", () => { showProfileAdmin=!showProfileAdmin; AccountPage(); }, 210, false));
+                }
+                if (accountAdmin && showProfileAdmin) {
+                    body.Controls.Add(Label("Administration · DC Aftermath", 900, 36, 17f, Color.White));
+                    var uses = AccountField("Maximum redemptions (1–10000)", "1", 5);
+                    var days = AccountField("Code expires after days (1–365)", "30", 3);
+                    Row(58).Controls.Add(Button("Create activation code", async () => {
+                        accountBusy=true; accountMessage="Creating code…"; AccountPage();
+                        string message; try { var result=await Task.Run(() => account.CreateActivation(uses.Text)); var js=new JavaScriptSerializer().DeserializeObject(result) as Dictionary<string,object>; message="Released "+Convert.ToString(js["activation_code"])+" (one use); this is your last chance to copy it. ID: "+Convert.ToString(js["id"])+"."; } catch(Exception error) { message=error.Message; }
+                        accountBusy=false; accountMessage=message; AccountPage();
+                    }, 220, true));
+                    // The new code appears only in accountMessage, so it is repeated in a
+                    // read-only text box where it can be selected and copied.
+                    body.Controls.Add(new TextBox { Text=accountMessage, ReadOnly=true, Multiline=true, Width=900, Height=80, BackColor=PanelColor, ForeColor=Color.White, ScrollBars=ScrollBars.Vertical });
+                    var uid = AccountField("Player account UUID (from Supabase Users)", "", 36);
+                    var adminActions = Row(58);
+                    // The foreach variable is fresh on each pass, so each button's lambda keeps
+                    // its own value of remove: false for Grant and true for Revoke.
+                    foreach (bool remove in new[] { false, true }) {
+                        adminActions.Controls.Add(Button(remove ? "Revoke access" : "Grant access", async () => {
+                            accountBusy=true; accountMessage=(remove?"Revoking ":"Granting ")+"Dark Color access…"; AccountPage();
+                            string result; try { result=await Task.Run(() => account.SetAccess(uid.Text, "brirorel", remove)); } catch(Exception error) { result=error.Message; }
+                            accountBusy=false; accountMessage=result; AccountPage();
+                        }, 160, false));
+                    }
+                    var cid = AccountField("Activation code ID to disable", "", 36);
+                    Row(58).Controls.Add(Button("Disable code", async () => {
+                        accountBusy=true; accountMessage="Disabling code…"; AccountPage();
+                        string result; try { result=await Task.Run(() => account.DisableActivation(cid.Text)); } catch(Exception error) { result=error.Message; }
+                        accountBusy=false; accountMessage=result; AccountPage();
+                    }, 160, false));
+                }
+            }
+            foreach (Control control in body.Controls) control.Enabled=!accountBusy && !transferring;
+            Fit();
+        }
+        string VerifyStudio() { return StudioRequest("/api/health", null, null); }
+        string DownloadStudioPackage() {
+            // Progress may be reported off the UI thread, so updates are marshalled with
+            // BeginInvoke and skipped once the form is disposed.
+            return StudioPackage.Ensure(text => { if (!IsDisposed) BeginInvoke(new System.Action(() => notice.Text = text)); });
+        }
+        static bool EditorEntry(UtilityEntry entry) { return entry.id == "mme"; }
+
+        string ValidateStudioEndpoint() {
+            return StudioRequest("/api/health", null, null);
+        }
+
+        string RefreshStudioAccess() { return StudioRequest("/api/access", account.Token(), null); }
+        static void UpdateWindows() { Process.Start(new ProcessStartInfo("ms-settings:windowsupdate") { UseShellExecute = true }); }
+        static void WindowsDetails() { Process.Start(new ProcessStartInfo("winver.exe") { UseShellExecute = true }); }
+        void ResetStudio() { OpenStudioAgent(); }
+        void SessionStudio() { StudioSetup(); }
+        void OpenStudioUrl() { OpenStudioAgent(); }
+        void StudioNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs args) {
+            Uri uri;
+            // The scheme, host and port must exactly match studioEndpoint as a string, because
+            // GetLeftPart(Authority) drops the path and any default port. studioEndpoint therefore
+            // needs the same form, with no path or trailing slash, or every navigation is
+            // cancelled.
+            if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out uri) || uri.GetLeftPart(UriPartial.Authority) != studioEndpoint) args.Cancel = true;
+        }
+        /// <summary>
+        /// Marking new-window requests handled without supplying a window stops the Studio view
+        /// from opening pop-ups.
+        /// </summary>
+        static void StudioNewWindow(object sender, CoreWebView2NewWindowRequestedEventArgs args) { args.Handled = true; }
+        /// <summary>
+        /// Every permission request from the Studio view is denied.
+        /// </summary>
+        static void StudioPermission(object sender, CoreWebView2PermissionRequestedEventArgs args) { args.State = CoreWebView2PermissionState.Deny; }
+        void ShowStatus() { Publishing(null); }
+        static bool ActionBusy(UtilityEntry entry) { return entry.busy; }
+        static bool UpdateBusy(UtilityEntry entry) { return entry.busy; }
+        async Task RefreshMacines() {
+            // Update checks are skipped while a download is running or updates are queued.
+            if (!CanUseUtilities || downloadPhase != "" || queuedUpdateNames.Count != 0) return;
+            // A newer check or a closed form makes this one skip rendering.
+            var generation = ++utilityGeneration;
+            // The editor entry is left out of the utilities list.
+            var snapshot = MachUtilities.DiscoverInstalled().Where(entry => !EditorEntry(entry)).ToArray();
+            // With no installed tools, no update check runs and nothing is re-rendered.
+            if (snapshot.Length == 0) { notice.Text = "No Mod Machine tools found. Install & Launch downloads them on first use."; return; }
+            await Task.Run(() => {
+                foreach (var entry in snapshot) entry.CheckForUpdates();
+            });
+            if (IsDisposed || generation != utilityGeneration) return;
+            RenderUtilities();
+        }
+        static bool HasUpdate(UtilityEntry entry) { return entry.HasUpdate; }
+        static string QueuedText(Tuple<string,Func<Task>> task) { return task.Item1; }
+        bool CompletedUpdateStillStaged() { return !IsDisposed && downloadOutcome == "complete"; }
+        /// <summary>
+        /// The completed update must be first in the queue. RemoveAt(0) throws on an empty list.
+        /// </summary>
+        void ForgetCompletedUpdate(string name) { queuedUpdateNames.RemoveAt(0); downloadOutcome = ""; }
+        static bool ActionBusy2(UtilityEntry entry) { return entry.busy; }
+        bool HasDarkColorAccess() { return account.HasGame("brirorel"); }
+
+        static void OpenEngineFolder(Updater u) { u.OpenStandaloneEngine(); }
+        static void OpenHostFolder(Updater u) { u.OpenServer(); }
+        static void OpenServerFolder(Updater u) { u.OpenServer(); }
+        static bool MmeCandidate(UtilityEntry entry) { return entry.id == "mme"; }
+        static bool StandaloneCandidate(UtilityEntry entry) { return entry.id == "buggyracer-server"; }
+
+        /// <summary>
+        /// Releasing mouse capture and sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (2) makes
+        /// Windows treat the press as a title-bar drag, so the window can be moved by this area.
+        /// </summary>
+        void Drag(object s, MouseEventArgs e) { if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)0x2, IntPtr.Zero); } }
+        void OpenAccount() { ShowPage("Account", true); }
+        void MinimizeWindow() { WindowState = FormWindowState.Minimized; }
+        void ToggleMaximize() { WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; }
+        /// <summary>
+        /// The action button stays 174 px from the strip's right edge. The text width is never less
+        /// than 120 px.
+        /// </summary>
+        void UpdateStripResized(object s, EventArgs e) { updateStripAction.Location = new Point(updateStrip.Width - 174, 8); updateStripText.Width = Math.Max(120, updateStrip.Width - 200); }
+        void BodyResized(object s, EventArgs e) { Fit(); }
+        void CheckSignIn(object s, EventArgs e) {
+            // A missed sign-in does not interrupt startup maintenance, a transfer, or the Account
+            // and Library pages.
+            if (!account.SignedIn && !startupMaintenance && !transferring && page != "Account" && page != "Library") {
+                accountMessage = "Please sign in again. Saved sign-in lasts 90 days.";
+                ShowPage("Account", true);
+            }
+        }
+        void LibraryClosing(object s, FormClosingEventArgs e) {
+            if (transferring) {
+                // Closing during a transfer is refused for now. Cancellation is requested and
+                // closeAfterTransfer records that a close is pending.
+                e.Cancel = true; closeAfterTransfer = true; transferCancellation.Cancel();
+                transferStatus = "Stopping safely before closing…"; RefreshTransfer();
+            }
+        }
+        /// <summary>
+        /// libraryRoot is registered in the shared list only when a workspace exists. Discovery
+        /// progress messages are ignored.
+        /// </summary>
+        List<string> DiscoverProjects() { var shared = MachineProjects.SharedLibraries; if (workspace != null) MachineProjects.RegisterLibrary(shared, libraryRoot); return MachineProjects.Discover(libraryRoot, shared, m => {}); }
+        bool ProjectsSupported() { return account.HasGame("brirorel"); }
+        static bool HasPackage(string x) { return MachineProjects.Read(x).package != null; }
+        void ShowTransfer(Tuple<string,int> p) { transferStatus = p.Item1; transferPercent = p.Item2; RefreshTransfer(); }
+        /// <summary>
+        /// The Updater is disposed after the check, and the check cannot be cancelled.
+        /// </summary>
+        CloudMods CheckMods() { using (var u = new Updater(config, installFolder, CancellationToken.None, null, null)) return u.CheckMods(); }
+        static bool IsPackage(string x) { return MachineProjects.Read(x).package != null; }
+        static bool ActionBusy3(UtilityEntry entry) { return entry.busy; }
+        bool DarkColorAccess() { return account.HasGame("brirorel"); }
+        void ShowTransfer2(Tuple<string,int> p) { transferStatus = p.Item1; transferPercent = p.Item2; RefreshTransfer(); }
+        void SpeedText(string p) { transferSpeed = p; RefreshTransfer(); }
+        void RefreshDownloadLaneUi() { RefreshDownloadLanes(downloadLanePanel, downloadLanes); }
+        /// <summary>
+        /// The percentage goes to the field for its phase. Any other phase name still updates
+        /// downloadPhase but leaves every percentage unchanged.
+        /// </summary>
+        void ShowTransfer3(Tuple<string,int> p) { downloadPhase=p.Item1; if(p.Item1=="verify")verifyPercent=p.Item2; else if(p.Item1=="download") downloadPercent=p.Item2; else if(p.Item1=="unpack") unpackPercent=p.Item2; RefreshTransfer(); }
+    }
+}
