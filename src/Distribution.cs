@@ -23,6 +23,7 @@ namespace BRIROREL.Distribution
     }
     public sealed class Envelope { public string payload; public string signature; }
     public sealed class ReleaseRef { public int sequence; public string release; public string manifestSha256; }
+    public sealed class EngineRequirement { public string product; public string release; public int sequence; public int abi; public string manifestSha256; }
     public sealed class Head {
         public int schemaVersion;
         public int sequence;

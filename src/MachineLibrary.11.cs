@@ -1,6 +1,3 @@
-using BRIROREL.Core;
-using BRIROREL.Mods;
-using BRIROREL.Runtime;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -22,14 +22,6 @@ internal sealed partial class MachineLibrary : Form
         if (Runtime() != null && !HasGameUpdate && platformUpdate == null && downloadOutcome != "paused" && downloadOutcome != "failed") { selected = null; Launch(); return; }
         await InstallGame(false, false);
     }
-    private async Task UpdateAllContent()
-    {
-        // Returns without doing anything while any download, update queue or utility is busy.
-        if (transferring || updateQueueRunning || utilities.Any(u => u.busy)) return;
-        await Task.WhenAll(CheckGameUpdates(false, false), BrowseCloudMods());
-        foreach (UtilityEntry u in utilities) { ReadUtilityInstallation(u); if (u.Installed) await UtilityAction(u, "check", false); }
-        if (!IsDisposed) ShowPage("Downloads", true);
-    }
     private async Task DiscoverHeroAction(CloudMod mod, bool game)
     {
         if (game) { selected = null; selectedRelease = null; await InstallGame(false, false); }

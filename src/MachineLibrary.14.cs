@@ -23,20 +23,6 @@ namespace BRIROREL.Distribution
             await UtilityAction(entry, action, false);
         }
 
-        /// <summary>
-        /// Runs tasks in order. canContinue is checked before each task and succeeded after it. An
-        /// empty list starts nothing.
-        /// </summary>
-        private static async Task RunUpdateTasks(IEnumerable<Tuple<string, Func<Task>>> tasks, Func<bool> canContinue, Func<bool> succeeded, Action<string> started)
-        {
-            foreach (var task in tasks)
-            {
-                if (!canContinue()) break;
-                started(task.Item1);
-                await task.Item2();
-                if (!succeeded()) break;
-            }
-        }
 
         private async Task UpdateSelectedPage()
         {

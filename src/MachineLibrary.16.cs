@@ -144,44 +144,5 @@ sealed partial class MachineLibrary:Form {
   await RefreshOwnership(false);
  }
 
- async Task CheckGameUpdates(bool includeHistory,bool manual){
-  if(string.IsNullOrWhiteSpace(config.UpdateUrl)){if(manual)notice.Text="Set UpdateUrl in mod-machine/launcher.ini to check automatic updates.";return;}
-  string directory=workspace??installFolder;platformChecked=false;platformUpdate=null;ShowPage("App updates",false);
-  try{
-   //Check the launcher release first; once it is current, check the selected local game.
-   await Task.Run(()=>{
-    try{
-     using(var updater=new Updater(config,directory,updateCancellation.Token)){platformUpdate=updater.CheckLauncher();}
-     // A failed launcher check leaves platformUpdate null, so the game check below still runs.
-     platformStatus=platformUpdate==null?"Mod Machine is up to date":"Available: "+platformUpdate.version;
-    }catch(Exception exception){platformUpdate=null;platformStatus="Could not check Mod Machine updates: "+exception.Message;}
-   });
-   // A pending launcher update stops here; the game is not checked until the launcher is current.
-   if(platformUpdate!=null){platformChecked=true;ShowPage("App updates",false);return;}
-   //A mods-only install (no platform, game, or local image) has no signed manifest to
-   //compare against: rebootstrap it NOW instead of waiting until Play is pressed.
-   if(string.IsNullOrWhiteSpace(workspace) && MachineStore.FallbackVersion(installFolder) &&
-      await MachineStore.Repair(config,installFolder,updateCancellation.Token))notice.Text="Restored the newest bundled game files.";
-   var requestedRelease=workspace==null?null:workspace; //null: Stable. A date id pins a revision.
-   var rev=await Task.Run(()=>{using(var updater=new Updater(config,directory,updateCancellation.Token)){
-     updater.TargetRelease=requestedRelease;return updater.CheckUpdates(includeHistory);}});
-   if(workspace==null)UpdateCatalog.Store(installFolder,rev.catalog);
-   // An available update marks the game as not installed.
-   updateInfo=rev;platformChecked=true;if(rev.available)gameInstalled=false;
-   if(!updateCancellation.IsCancellationRequested)ShowPage("App updates",false);
-  }catch(WebException exception){
-   var response=exception.Response as HttpWebResponse;string proxyError=response==null?null:response.Headers["X-Proxy-Error"];
-   // The device is registered but the check is not retried in this call.
-   if(exception.Status==WebExceptionStatus.ProtocolError&&response!=null&&response.StatusCode==HttpStatusCode.Forbidden&&proxyError=="device-token-required"&&account.SignedIn)await account.RegisterDevice();
-   else if(exception.Status==WebExceptionStatus.ProtocolError&&response!=null&&response.StatusCode==HttpStatusCode.NotFound&&proxyError=="release-not-found")updateInfo=new UpdateInfo(false,"1","","","","The selected release was not found.",false,0,0,"","",new UpdateRelease[0],new UpdateBuild[0]);
-   //Do not reveal whether a URL, email, or token is wrong; show the signed-out prompt.
-   else if(exception.Status==WebExceptionStatus.ProtocolError&&response!=null&&response.StatusCode==HttpStatusCode.Unauthorized && account.SignedIn)account.Sever();
-   // Only release-not-found is not reported as a failure; the 403 and 401 cases still are.
-   if(exception.Status!=WebExceptionStatus.ProtocolError||response==null||response.StatusCode!=HttpStatusCode.NotFound||proxyError!="release-not-found"){platformStatus="Could not check: "+exception.Message;notice.Text="Update check failed: "+exception.Message;}
-  }
-  catch(Exception exception){platformStatus="Could not check: "+exception.Message;notice.Text="Update check failed: "+exception.Message;}
-  // Set on every path, so the page never stays in the checking state after an error.
-  platformChecked=true;if(!updateCancellation.IsCancellationRequested)ShowPage("App updates",false);
- }
 }
 }

@@ -294,45 +294,12 @@ internal sealed partial class MachineLibrary : Form {
         }
         return versionRead;
     }
-    async void RefreshGameVersion() {
-        displayedVersion="Reading installation…";
-        // The suffix appears only when the latest release differs from the one last installed.
-        displayedVersion=(await GameVersionAsync())+(latestRelease!=null&&lastInstalledRelease!=latestRelease?"  ·  "+latestRelease+" available":"");
-    }
     async Task StartupUpdate() {
         // Only replaces the idle text, so an existing message is not hidden.
         if(notice.Text=="Ready") notice.Text="Checking for updates…";
         try { await CheckGameUpdates(); notice.Text=gameUpdate.available!=null?gameUpdate.available+" is available.":gameUpdate.installed+" is installed."; }
         catch(Exception e) { notice.Text="Update check unavailable: "+e.Message; }
         await RefreshProjectsAsync(); if(page=="Mods") ShowPage("Mods");
-    }
-    async Task CheckGameUpdates(bool launcherOnly=false,bool includeHistory=false) {
-        // Reset first so an early return or a failure leaves no stale release note.
-        latestRelease=null;
-        var identity=MachineCredentialStore.Read(config.host); bool cookieAccount=account.SignedIn&&MachineCredentialStore.CookieMode(account);
-        // With no stored identity and no cookie account, a launcher-only check keeps the last game
-        // result.
-        if(identity==null&&!cookieAccount) { if(!launcherOnly)gameUpdate=null; latestRelease=MachineUpdater.DefaultPatchNotes(null); return; }
-        string channel=workspace!=null?"local":(cookieAccount?account.Channel:identity.Channel);
-        if(launcherOnly) {
-            using(var updater=new Updater(config,installFolder,CancellationToken.None))
-                platformUpdate=await Task.Run(()=>updater.CheckPlatformUpdateAsync());
-        } else {
-            // Workspaces use AppCheckOverride instead of an updater. A null resource in using is
-            // allowed.
-            using(var updater=workspace==null?new Updater(config,installFolder,CancellationToken.None):null) {
-                var check = updater==null ? AppCheckOverride : await Task.Run(()=>updater.CheckAppAsync());
-                // KeepNext is only taken from a real updater check with history requested.
-                if(includeHistory && updater!=null) MachineUpdater.KeepNext=check.KeepNext;
-                gameUpdate=check;
-                if(account.SignedIn&&accountOwnsGame==true) await UpdateGameLatest();
-            }
-            // A full check clears the platform update. Only a launcher-only check sets it.
-            platformUpdate=null;
-        }
-        var patchProduct=accountOwnsGame==true?account.GameProductId:"product_brirorel";
-        latestRelease=MachineUpdater.UsesPatchNotes(patchProduct,workspace!=null,channel)
-            ?MachineUpdater.DefaultPatchNotes(patchProduct):null;
     }
     async void ManageUpdates() {
         notice.Text="Reviewing everything we offer…";
@@ -468,40 +435,6 @@ internal sealed partial class MachineLibrary : Form {
         if(unpackProgress!=null&&!unpackProgress.IsDisposed)unpackProgress.Value=Math.Max(0,Math.Min(100,unpackPercent));
         if(transferring) notice.Text=downloadItemTitle+" · "+DownloadState();
     }
-    async Task UninstallGame() {
-        if(transferring||!ConfirmMachineWork("Uninstall Game","Stop the game and uninstall the full game? Patch notes, downloads, settings, mods, and saves remain."))return;
-        CancelTransfer(); transferring=true;downloadActive=true;uninstalling=true;ShowPage("Updates");RefreshDownloadCard();
-        EnterMachineBusy(CutTransition.UninstallGame);
-        await RefreshBusyFrame();
-        try {
-            var plan=new MachineLibrary.UninstallPlan();
-            var uninstalled=await Task.Run(()=>{
-                var stopped=new MachineUpdater.StopReport();
-                transferCancel=new CancellationTokenSource();SaveOptionalSettings();RefreshTransfer();
-                using(var updater=new Updater(config,installFolder,transferCancel.Token))
-                    plan.Scope=updater.ScopeFilesForUninstall();
-                MachineInstallation.StopInstalledRuntimes(installFolder,true,stopped);
-                try{using(var updater=new Updater(config,installFolder,transferCancel.Token))unInstall=updater.Uninstall(false, plan.Scope);}
-                finally{try{Directory.Delete(Path.Combine(installFolder,"filebase"),true);}catch{}}
-                return stopped;
-            });
-            runningGame=null;RemoveLaunchShortcuts();ReloadProjects();selected=null;
-            ResetLaunchLibrary();
-            var installed=new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(installFolder,"current.json")));
-            gameUpdate=new UpdateCheck{installed=installed.displayVersion??"Not installed",available=null};
-            lastInstalledRelease=null;
-            ClearTransferProgress();
-            // Locked files are reported when processes were found but none stopped, or when any
-            // hold failed.
-            notice.Text = (uninstalled.ProcessesFound>0 && uninstalled.Stopped<=0) || uninstalled.FailedHolds.Length>0
-                ?"The game was uninstalled, but some locked files still need retrying."
-                :"The game was uninstalled from this computer.";
-            RefreshGameVersion();
-            ShowPage(ProductAvailable()?"Library":"Home");
-        } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Uninstall cancelled.";}
-        catch(Exception e){ ClearTransferProgress();notice.Text=e.Message==null?"Uninstall could not finish.":e.Message;MessageBox.Show(this,e.Message,"Could Not Uninstall",MessageBoxButtons.OK,MessageBoxIcon.Warning);ResetLaunchLibrary();ShowPage(page);}
-        finally{uninstalling=false;transferring=false;downloadActive=false;transferCancel=null;RefreshDownloadBanner();RestoreFrame();}
-    }
     async Task RepairTitle(string project) {
         // The reinstall only proceeds for the project that is still selected.
         if(transferring||selected!=project){notice.Text="Select this mod again before reinstalling.";return;}
@@ -557,162 +490,6 @@ internal sealed partial class MachineLibrary : Form {
             Fit();
         }
         notice.Text=package.name+" uninstalled. Saves preserved.";
-    }
-    async Task InstallGame(bool platformOnly=false,bool repair=false) {
-        if(await SwitchPublisher())return;
-        // A platform-only update does not need a signed-in purchase.
-        if(transferring||!platformOnly&&(account.Token==null||account.GameProductId==null)){if(!platformOnly)notice.Text="Choose a purchased game before installing.";return;}
-        EnterMachineBusy(platformOnly?CutTransition.InstallMachine:CutTransition.InstallGame);
-        await RefreshBusyFrame();
-        verifyPercent=downloadPercent=unpackPercent=transferPercent=0;
-        ShowPage("Updates");
-        runningGame=null;
-        CancelTransfer();
-        if(platformOnly){
-            await RunPlatformUpdate(true);
-            RestoreFrame();return;
-        }
-        CloudUpdate check;
-        try{
-            check=await Task.Run(()=>RequestJson<CloudUpdate>("v1/machine/update",new {productId=account.GameProductId,channel=config.channel}));
-            // When the release wants a newer Mod Machine and does not force the game update, the
-            // platform updates first and the game install stops here.
-            if(check.currentTarget!=null&&!String.IsNullOrEmpty(check.currentTarget.wantsMod)&&check.mustUpdate!=true){
-                notice.Text="Updating the Mod Machine before the game…";
-                await RunPlatformUpdate(true);
-                RestoreFrame();return;
-            }
-        }catch(Exception e){notice.Text=e.Message;RestoreFrame();return;}
-        transferCancel=new CancellationTokenSource();transferring=true;downloadActive=true;
-        // No health record means a fresh install. Otherwise only changed files are checked and
-        // fetched.
-        transferStatus=GameHealthRecord(Path.Combine(installFolder,"current.json"))==null?"Installing the full game…"
-            :"Checking the game and updating what changed…";
-        // The check is handed to Install only when it carries a package URL or hash, or a CLI URL
-        // with a non-empty hash.
-        bool downloadedPackage = check.packageUrl!=null || check.sha256!=null ||
-            (check.cliUrl!=null&&!String.IsNullOrEmpty(check.cliSha256));
-        try {
-            downloadItemTitle=check.available??"DC Aftermath";
-            gameUpdate=new UpdateCheck{installed="Not installed",available=check.available};
-            downloadStatus=Label("Preparing the selected connection lanes.",860,30,12,Muted);
-            verifyPercent=downloadPercent=unpackPercent=0;
-            downloadProgress=new MachineProgress{Width=860,Height=8};
-            downloadLanePanel=CreateDownloadLanes(downloadLanes=new DownloadLaneState());
-            ShowPage("Updates");RestoreFrame();
-            verifyProgress=new MachineProgress{Width=860,Height=8,Margin=new Padding(0,0,0,12)};
-            verifyLabel=Label("1. Verify existing files · 0%",860,30,12,Muted);
-            downloadSpeed=Label("",860,30,11,Muted);
-            unpackProgress=new MachineProgress{Width=860,Height=8,Margin=new Padding(0,0,0,10)};
-            Row(202).Controls.AddRange(new Control[]{downloadSpeed,verifyLabel,verifyProgress});
-            var transferActions=Row();
-            // Declared first so the handler can read and change its own text.
-            Button pauseButton=null;
-            pauseButton=Button("Pause",async delegate{
-                if(pauseButton.Text=="Pause"){
-                    pauseButton.Enabled=false; notice.Text="Pausing at the next safe file boundary…";
-                    try{
-                        await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None))updater.PauseInstall();});
-                        CancelTransfer(); notice.Text="Download paused. Progress has been saved.";
-                        if(healthPanel!=null) ShowPage("Library");
-                    }catch(Exception e){notice.Text=e.Message;}
-                } else {
-                    CancelTransfer();transferCancel=new CancellationTokenSource();transferring=true;downloadActive=true;
-                    // Resume reruns InstallGame without awaiting it.
-                    notice.Text="Resuming from the first missing piece…";InstallGame();
-                }
-            },170,true);
-            transferActions.Controls.Add(pauseButton);
-            transferActions.Controls.Add(Label("You can pause and come back later. Progress stays safe on this computer.",540,30,11,Muted));
-            RefreshDownloadBanner();
-            // Captured before the worker swaps transferCancel, so the linked source below hangs
-            // off the original.
-            CancellationToken token=transferCancel==null?CancellationToken.None:transferCancel.Token;
-            var packages=new List<InstalledPackage>();
-            var revisions=new List<TitleRevision>();
-            bool forceHealthRebuild=false;
-            Activate(); await WaitForTransferUi(null, "prepare");
-            if(repair)notice.Text="Repairing damaged game files…";
-            var result=await Task.Run(()=>{
-                CancellationTokenSource outer=transferCancel;
-                // Linked to the outer token, so cancelling the outer source still stops this work.
-                // The outer source is put back and the linked one disposed in finally.
-                transferCancel=CancellationTokenSource.CreateLinkedTokenSource(token);Updater updater=null;
-                var progress=verificationObserver;
-                var transfer=downloadObserver;
-                var unpack=unpackObserver;
-                // Item1 is the total and Item2 the count done, and a negative total means
-                // finished. For example, 30 of 120 gives 25.
-                var health=new Progress<Tuple<int,int>>(value=>verifyPercent=value.Item1<0?100:100*value.Item2/value.Item1);
-                Action<string,string,string>[] activeMachineInstalls=null;
-                HashSet<string>[] installedMachineRuntimeFiles=null; string[] installedMachineRuntimes=null;
-                try {
-                   using(var boot=bootState=new MachineBootState(Path.Combine(installFolder,"boot.lock"),"Mod Machine Update"))
-                    using(updater=new Updater(config,installFolder,transferCancel.Token)) {
-                    MachineInstallation.DiagnosticReport(updater.Describe(), "transfer checkpoint");
-                    // Snapshot of the selected mod taken before any files change. Restore uses it
-                    // after the install.
-                    var before=MachineMods.Snapshot(selected,false);
-                    var runtimes=updater.InstalledMachineRuntimeComponents();
-                    if(runtimes.Length!=0){
-                        notice.Text="Updating installed mods in memory…";
-                        var current=runtimes.Select(updater.PreparePatchedComponent).ToArray();
-                        activeMachineInstalls=current.Select(c=>c.Install).ToArray();
-                        installedMachineRuntimes=runtimes.Select(c=>c.Install).ToArray();
-                        // File lists of the patched components. Files absent from them are pruned
-                        // after the install.
-                        installedMachineRuntimeFiles=current.Select(c=>new HashSet<string>(c.Files.Select(file=>file.Path),StringComparer.OrdinalIgnoreCase)).ToArray();
-                    }
-                    bool downloadedUpdate=updater.Install(progress,transfer,health,unpack,new List<InstalledPackage>(),new List<TitleRevision>(),downloadedPackage?check:null,activeMachineInstalls,null,bootState);
-                    // Targets are activated only after Install returns.
-                    if(activeMachineInstalls!=null) MachineInstallation.ActivateComponentTargets(installFolder,activeMachineInstalls);
-                    MachineInstallation.DiagnosticReport(updater.Describe(), "transfer checkpoint");
-                    packages.AddRange(updater.InstallCharacterPackages(transfer,progress,new List<Tuple<string,string>>(),health,new List<TitleRevision>()));
-                    updater.InstallExtras(transfer,progress,new List<string>(),new List<Tuple<string,string>>());
-                    revisions.AddRange(updater.InstallTitleRevisions(transfer,progress,health));
-                    bootState.ReportPhase(TransferPhase.InstallingUpdate,"Starting the Mod Machine…","Finishing the safe installation handoff.",verifyPercent,downloadPercent,100,0,true);
-                    var restored=MachineMods.Restore(selected,before,true,libraryRoot);
-                    MachineInstallation.RefreshMachineInstallRecords(installFolder,before);
-                    if(installedMachineRuntimeFiles!=null)
-                        for(int i=0;i<installedMachineRuntimeFiles.Length;i++)
-                            MachineInstallation.PruneRemovedComponentFiles(Path.Combine(installFolder,installedMachineRuntimes[i]),installedMachineRuntimeFiles[i]);
-                    PruneStagedDownloads(forceHealthRebuild);
-                    // True when anything was downloaded, restored or rebuilt.
-                    return (Tuple<bool,string>)new Tuple<bool,string>(downloadedUpdate||restored.Length>0 || forceHealthRebuild,restored);
-                    }
-                } finally {
-                    CancellationTokenSource combined=transferCancel;
-                    transferCancel=outer;if(combined!=null)combined.Dispose();
-                    ((IDisposable)updater)?.Dispose();
-                }
-            });
-            packages.AddRange(revisions.Select(item=>new InstalledPackage{id=item.id,name=item.name}));
-            ReloadProjects();
-            var installed=GameHealthRecord(Path.Combine(installFolder,"current.json"));
-            if(File.Exists(Path.Combine(installFolder,"current.json"))){
-                var currentRelease=new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(installFolder,"current.json")));
-                // Empty string when the record has no executable hash, so it still differs from
-                // null.
-                lastInstalledRelease=currentRelease==null?null:currentRelease.executableSha256??"";
-                gameUpdate=new UpdateCheck{installed=installed.installed,available=null};
-            }
-            ClearTransferProgress();
-            // The up-to-date message needs a health record and no change from this run.
-            notice.Text = installed!=null && !result.Item1
-                ?"Checked "+(installed.checked_??installed.installed)+"; the release is already up to date."
-                :"DC Aftermath is downloaded and ready.";
-            // Verification runs in the background without being awaited.
-            ShowPage("Library");_=VerifyInstalledGameAsync(true, false);
-        } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Transfer paused. Your place is saved; pick it back up when you are ready.";var terminal=TerminalExitStartArguments();if(terminal!=null)LaunchTerminalExit(terminal);else if(page=="Library")ShowPage("Library");else ShowPage(page);}
-        catch(Exception e){ ClearTransferProgress();bool junction=e.Message.IndexOf("reparse",StringComparison.OrdinalIgnoreCase)>=0||e.Message.IndexOf("junction",StringComparison.OrdinalIgnoreCase)>=0;notice.Text=junction?"That file is protected in your library. Choose your own copy before Mod Machine uses it.":"Download paused. Nothing already verified needs to be redownloaded.";MessageBox.Show(this,(junction?"Mod Machine could not transfer that file because Windows protected it.\n\nChoose your own copy in the mod, then resume or retry.":"Mod Machine could not finish safely. Nothing already verified was discarded.")+"\n\n"+e.Message,"Transfer Paused",MessageBoxButtons.OK,MessageBoxIcon.Warning);if(ModDownloadActive)ShowPage("Updates");else ShowPage(ProductAvailable()?"Library":"Home");}
-        finally {
-            transferring=false;downloadActive=false;transferCancel=null;
-            RefreshDownloadBanner();
-        }
-        // Runs after the flags are cleared, so the Mods page renders outside a transfer.
-        if(ModDownloadActive){
-            verifyPercent=unpackPercent=downloadPercent=100;transferStatus="Installed and ready to enable.";
-            RefreshTransfer();notice.Text="Your download is installed and ready to enable.";ShowPage("Mods");notice.Text=downloadItemTitle+" is installed and ready to enable.";}
     }
     void UpdatePage(Action render) {
         // Only the outermost call suspends layout and drawing and restores the scroll position.

@@ -15,7 +15,6 @@ using System.IO.Compression;
 using System.Management;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using BRIROREL.UpdateKit;
 
 namespace BRIROREL.Distribution
 {

@@ -126,8 +126,6 @@ namespace BRIROREL.Distribution {
 		private readonly Dictionary<string, Image> discoverArtwork;
 		private readonly Dictionary<string, Image> projectArtworkCache;
 		private bool refreshingAccess;
-		private DateTime accessRefreshedAt;
-		private string accessRefreshedEmail;
 		private Task<string> versionRead;
 		private string versionIdentity;
 		private bool refreshingVersion;
@@ -147,7 +145,6 @@ namespace BRIROREL.Distribution {
 		private string installReportedEmail;
 		private bool? accountOwnsGame;
 		private bool accountPublisher;
-		private string publisherAccessEmail;
 		private string accountMessage;
 		private string accountEmail;
 		private string authMode;
@@ -332,34 +329,6 @@ namespace BRIROREL.Distribution {
 			} finally { creatingStudioMod = false; }
 		}
 		/// <summary>
-		/// Polls attach-info up to 300 times about 2 s apart. "settled" closes the form, and
-		/// "ready" hosts the mod full-window. An unsuccessful run restores the normal view and
-		/// keeps polling, and a null session ends the loop.
-		/// </summary>
-		private async Task AttachStudioBrowser(Control message, string owner, string email, string windowsDescription) {
-			Control host = null;
-			for (int wait = 0; wait < 300; wait++) {
-				string session = studioSession, bearer = account.AccessToken;
-				string response = session == null ? null : StudioRequest("/__studio/attach-info", bearer, session);
-				Dictionary<string, object> attach = response == null ? null : new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(response);
-				if (attach == null) break;
-				if ((string)attach["status"] == "settled") { Close(); return; }
-				if ((string)attach["status"] == "ready" && attach["mod"] != null) {
-					root.Visible = false; host = new Panel { Dock = DockStyle.Fill, BackColor = Ink }; Controls.Add(host); host.BringToFront();
-					closeAfterTransfer = true; DialogResult = DialogResult.None;
-					bool ok = await ExecuteStudioMod(attach["mod"], host, owner, email, windowsDescription);
-					if (ok) { Close(); return; }
-					if (IsDisposed) return;
-					Controls.Remove(host); host.Dispose(); host = null; closeAfterTransfer = false; root.Visible = true; continue;
-				}
-				if (message != null && !message.IsDisposed) { message.Text = (string)attach["message"]; message.ForeColor = Muted; }
-				await Task.Delay(2000);
-			}
-			if (host != null) { Controls.Remove(host); host.Dispose(); }
-			if (message != null && !message.IsDisposed) { message.Text = "Studio closed. Reopen Create with agent to attach to your local Studio."; message.ForeColor = Gold; }
-			if (!IsDisposed && (host != null || !IsHandleCreated)) Show();
-		}
-		/// <summary>
 		/// Returns null when Mod this! is allowed, otherwise the message to show. The publisher
 		/// check comes last, so ownership and install problems are reported first. With
 		/// validateContent false only display reads are used, which keeps button enabling cheap.
@@ -418,64 +387,6 @@ namespace BRIROREL.Distribution {
 			dialog.Controls.Add(ok); dialog.Controls.Add(cancel); dialog.AcceptButton = ok; dialog.CancelButton = cancel;
 			dialog.Shown += delegate { nameInput.Focus(); nameInput.SelectAll(); };
 			modName = nameInput; publisher = publisherInput; return dialog;
-		}
-		/// <summary>
-		/// Repeats every precondition after the dialog, because sign-in, downloads or permission
-		/// may change while it is open.
-		/// </summary>
-		private async Task ModThis(string source, CloudMod cloud = null) {
-			Form dialog = ModThisDialog(cloud == null ? MachineProjects.Read(source).name : cloud.title, out TextBox input, out TextBox publisherInput); if (dialog.ShowDialog(this) != DialogResult.OK) return;
-			string name = input.Text.Trim(); string publisher = publisherInput.Text.Trim();
-			try {
-				if (!account.SignedIn || accountOwnsGame != true) { notice.Text = "You must own the required game before using Mod this!."; return; }
-				string runtime = Runtime();
-				if (runtime == null) { notice.Text = "Download the game before using Mod this!."; return; }
-				// Clearing discoverCatalog forces the catalogue to load again after the new mod is
-				// made.
-				discoverCatalog = null; MachineMods.CheckDependencies(); if (cloud != null) source = Path.Combine(MachineMods.Inside(libraryRoot, cloud.id), "project.json");
-				// An installed package must carry the cloud id and resolve its dependencies. An
-				// installed cloud folder without a package must lie inside libraryRoot.
-				ModPackage selectedPackage = null; ModPackage seedPackage = null; if (source != null && File.Exists(source)) { MachineProject selectedProject = MachineProjects.ReadForDisplay(source); selectedPackage = selectedProject.package; if (selectedPackage != null) { seedPackage = MachineMods.Read(Path.GetDirectoryName(source)); if (cloud != null && seedPackage.id != cloud.id) throw new IOException("That cloud mod is not installed on this machine."); string configured = Path.GetDirectoryName(source); MachineMods.Resolve(configured, projects.Where(p => File.Exists(p) && MachineProjects.Read(p).package != null).Select(Path.GetDirectoryName), MachineMods.GameBuild(Path.GetDirectoryName(runtime)), delegate(string id) { return accountOwnsGame == true; }); } else if (cloud != null && source != null) { MachineProject empty = MachineProjects.Read(source); if (empty.path == null || source.IndexOf(libraryRoot, StringComparison.OrdinalIgnoreCase) != 0) throw new IOException("That cloud mod is not installed on this machine."); } }
-				if (!PublisherEnabled) { notice.Text = "An administrator must enable publisher access before you can mod this title."; return; }
-				string owner = account.Email;
-				if (!IsDisposed) { studioCreationPanel.Controls.Clear(); System.Windows.Forms.Label opening = Label("Loading your Studio Mod. Installing Tools: Allow Always for first-time setup—it ends with a quick game check.", 590, 38, 12, Muted); opening.Location = new Point(0, 16); studioCreationPanel.Controls.Add(opening); studioCreationPanel.Visible = true; studioCreationPanel.BringToFront(); }
-				// Network and file work runs off the UI thread. The UI is only updated after the
-				// await.
-				var outcome = await Task.Run(async delegate {
-					await ConfigurePublisherStorage();
-					await RenewStudioSession(account.Email, account.Email);
-					StudioRequest("/__studio/clear?session=" + studioSession);
-					StudioRequest("/__studio/account", owner);
-					if (seedPackage != null) { string opened = StudioRequest("/__studio/open-mod?id=" + Uri.EscapeDataString(seedPackage.id) + "&session=" + studioSession); if (!Equals(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(opened)["status"], true)) throw new IOException("Studio could not load that installed package."); }
-					Dictionary<string, object> response = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(StudioRequest("/__studio/mod-this?version=" + Uri.EscapeDataString(launcherVersion) + "&name=" + Uri.EscapeDataString(name) + "&studioPublisher=" + Uri.EscapeDataString(publisher) + "&session=" + studioSession + "&source=" + Uri.EscapeDataString(source) + "&access=" + Uri.EscapeDataString(account.AccessToken) + "&email=" + Uri.EscapeDataString(account.Email)));
-					string modId = (string)response["modId"];
-					if (seedPackage != null) provenanceConfirmedPackages.Add(seedPackage.id);
-					// While the parent is still published, its current package hashes must match
-					// the ones the user chose. Otherwise the parent changed between browsing and
-					// deriving.
-					bool unpublished = false; if (cloud != null) { unpublished = (bool)new JavaScriptSerializer().DeserializeObject(publicationCheck.DownloadString(cloudEndpoint + "mods/" + Uri.EscapeDataString(cloud.id))); if (!unpublished) { CloudMod parentMetadata = GetJson<CloudMod>(cloud.id); if (parentMetadata.package == null || parentMetadata.package.contentSha256 != cloud.package.contentSha256 || parentMetadata.package.packageSha256 != cloud.package.packageSha256) throw new IOException("The parent Cloud Mod changed before its download could be attached."); } }
-					string contentSha = (string)new JavaScriptSerializer().DeserializeObject(StudioRequest("/__studio/content-sha?session=" + Uri.EscapeDataString(studioSession)));
-					bool canUpload = downloadLimit > 0;
-					if (cloud != null) {
-						Directory.CreateDirectory(contributionLedgerPath);
-						string ledgerPath = Path.Combine(contributionLedgerPath, cloud.id + ".json");
-						Dictionary<string, object> ledger = File.Exists(ledgerPath) ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(ledgerPath)) : null;
-						// Each parent version allows one contribution. Rerunning with identical
-						// content is allowed, but changed content for the same version must go
-						// through Update.
-						if (ledger != null && Convert.ToString(ledger["version"]) == Convert.ToString(cloud.publishedVersion) && (string)ledger["contentSha256"] != contentSha) throw new IOException("This mod already has a contribution for that version. Use Update to submit changed code.");
-						// The ledger is written only on the first contribution and never
-						// overwritten here.
-						if (ledger == null) File.WriteAllText(ledgerPath, new JavaScriptSerializer().Serialize(new { version = cloud.publishedVersion, modId = modId, linked = true, contentSha256 = contentSha }));
-					}
-					// runningPath is preferred, and url is the fallback.
-					return new { modId, url = (string)(response.ContainsKey("runningPath") ? response["runningPath"] : response["url"]), message = (string)response["message"], response, canUpload, unpublished };
-				});
-				head = 220; Navigate(outcome.url, true);
-				notice.Text = outcome.message;
-				await AttachStudioBrowser(notice, account.Email, account.Email, account.Title);
-				StopObsoleteStudio(account.Email); try { File.Delete(builtinStudioProject); } catch { }
-			} catch (Exception error) { notice.Text = error.Message; }
 		}
 		private void RenameMod(string path) {
 			if (!IsLocalCreatedMod(path)) { notice.Text = "Only local user-created mods can be renamed."; return; }

@@ -86,20 +86,6 @@ namespace BRIROREL.Distribution {
             using (var viewer = new Form { Text="Report image", Size=new Size(1100,750), StartPosition=FormStartPosition.CenterParent, BackColor=BackColor })
             { viewer.Controls.Add(new PictureBox { Dock = DockStyle.Fill, Image = image, SizeMode = PictureBoxSizeMode.Zoom }); viewer.ShowDialog(this); }
         }
-        async void LoadReportImage(PictureBox picture, string id, string email, int generation) {
-            try {
-                await Task.Run(async () => {
-                    string encoded = account.ReportImage(email, id);
-                    var image = await Task.Run(() => DecodeReportImage(encoded));
-                    BeginInvoke(new System.Action(() => {
-                        // A discarded image is disposed here because nothing else holds it, so
-                        // stale loads do not leak GDI+ images.
-                        if (IsDisposed || generation != reportsGeneration || page != "Reports" || picture.IsDisposed) { image.Dispose(); return; }
-                        picture.Image = image;
-                    }));
-                });
-            } catch(Exception error) { Log("Reported image failed: " + error.Message); }
-        }
 
         void NewReportPage() {
             // Bumping the generation here makes any reports list or thumbnail still loading
@@ -162,48 +148,10 @@ namespace BRIROREL.Distribution {
             submitRow.Controls.Add(submit); submitRow.Controls.Add(Button("Cancel", () => ReportsPage(), 140, false));
             Fit();
         }
-        void RedeemPage() {
-            Clear("Redeem a code", "Add a game to your library");
-            body.Controls.Add(Label(redeemMessage, 900, 68, 12f, Accent));
-            if (!account.SignedIn) {
-                body.Controls.Add(Label("Sign in to choose the account that will own this game. Signing in does not redeem a game code.", 900, 60, 12f, Muted));
-                Row(58).Controls.Add(Button("Sign in", () => ShowPage("Account", true), 180, true));
-            }
-            else {
-                body.Controls.Add(Label("Redeeming for " + account.Email, 900, 32, 12f, Muted));
-                var activation = AccountField("Game activation code", "", 100);
-                Row(58).Controls.Add(Button("Redeem code", async () => {
-                    // RedeemPage rebuilds the whole page, so the outcome is kept in redeemMessage,
-                    // and the rebuild disables every control while accountBusy is set.
-                    accountBusy=true; redeemMessage="Redeeming…"; RedeemPage();
-                    string message;
-                    try { await account.RedeemAsync(activation.Text); activation.Text=""; message="Code redeemed. You now have access to the assigned game."; }
-                    catch (Exception error) { message="Could not redeem code: "+error.Message; }
-                    accountBusy=false; redeemMessage=message; RedeemPage();
-                }, 180, true));
-                Row(58).Controls.Add(Button("View library", () => ShowPage("Library", true), 180, false));
-                body.Controls.Add(Label("Use the game code from your invitation. Email sign-in codes only verify your identity.", 900, 60, 11f, Muted));
-            }
-            // Every control, including navigation buttons, is disabled while an account call or a
-            // transfer is running. The next rebuild re-enables them.
-            foreach (Control control in body.Controls) control.Enabled=!accountBusy && !transferring;
-            Fit();
-        }
         TextBox AccountField(string label, string value, int max = 256) {
             body.Controls.Add(Label(label, 900, 24, 11f, Muted));
             var box = new TextBox { Text = value, MaxLength = max, Width = 520, Height = 32, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AccessibleName = label };
             Row(48).Controls.Add(box); return box;
-        }
-        async Task AccountAction(Func<string> action) {
-            // AccountPage redraws from accountBusy and accountMessage, so the busy state is set
-            // before the call and cleared afterwards.
-            accountBusy = true; accountMessage = "Contacting Mod Machine…"; AccountPage();
-            string message;
-            try { message = await Task.Run(action); }
-            catch (Exception error) { message = error.Message; Log("Account failed: " + error.Message); }
-            // The window may have closed during the call, and rebuilding a disposed form must be
-            // avoided.
-            if (IsDisposed) return; accountBusy = false; accountMessage = message; AccountPage();
         }
         async void PublishingProfileFields() {
             var current = account.ReadProfile();
