@@ -59,6 +59,42 @@ namespace BRIROREL.Distribution
     {
       string n="My Mod of "+source; foreach(char c in Path.GetInvalidFileNameChars()) n=n.Replace(c,'-'); n=n.TrimEnd(' ','.'); if(n.Length>48)n=n.Substring(0,48); return n.TrimEnd(' ','.');
     }
+    /// <summary>
+    /// The creation templates in the order the Studio page lists them, each with the id of the
+    /// parent it builds on ("brirorel" is the base game), as Create resolves them.
+    /// </summary>
+    public static readonly IList<KeyValuePair<string,string>> Definitions = new List<KeyValuePair<string,string>>
+    {
+      new KeyValuePair<string,string>("BRIROREL","brirorel"),
+      new KeyValuePair<string,string>("Tanks","brirorel-mod-example"),
+      new KeyValuePair<string,string>("Buggy Racer","buggyracer"),
+      new KeyValuePair<string,string>("blank","brirorel"),
+    }.AsReadOnly();
+    /// <summary>
+    /// Creates a template mod in root and returns its folder. The parents a template can build on
+    /// are the packaged mods listed in root and in sourceRoot's Mods folder; staging folders,
+    /// whose names start with a dot, are skipped.
+    /// </summary>
+    public static string CreateMod(string root, string sourceRoot, string template, string name, string publisher, string ownerUserId)
+    {
+      IEnumerable<string> parents=new[]{root,Path.Combine(sourceRoot,"Mods")}.Where(Directory.Exists).SelectMany(Directory.GetDirectories)
+        .Where(folder=>!Path.GetFileName(folder).StartsWith(".")&&File.Exists(Path.Combine(folder,"project.json"))&&MachineProjects.ReadForDisplay(Path.Combine(folder,"project.json")).package!=null).ToList();
+      return Path.GetDirectoryName(Create(root,name,publisher,template,parents,ownerUserId));
+    }
+    /// <summary>
+    /// A folder name made from a display title: characters Windows refuses in file names become
+    /// '-', leading dots and trailing dots or spaces go, at most 48 characters remain, and a
+    /// reserved device name gets a '-mod' suffix.
+    /// </summary>
+    public static string SafeFolder(string title)
+    {
+      char[] refused=Path.GetInvalidFileNameChars().Concat("\\/:*?\"<>|").ToArray();
+      string n=new string((title??"").Select(c=>char.IsControl(c)||refused.Contains(c)?'-':c).ToArray()).Trim().TrimStart('.',' ').TrimEnd(' ','.');
+      if(n.Length>48)n=n.Substring(0,48).TrimEnd(' ','.');
+      if(n.Length==0) throw new IOException("This upload has no title to name its folder.");
+      if(System.Text.RegularExpressions.Regex.IsMatch(n,"^(CON|PRN|AUX|NUL|COM[1-9¹²³]|LPT[1-9¹²³])(?:\\.|$)",System.Text.RegularExpressions.RegexOptions.IgnoreCase)) n+="-mod";
+      return n;
+    }
     public static string CreateFrom(string root, string name, string publisher, string source, IEnumerable<string> parents, string ownerUserId=null) { return Create(root,name,publisher,"BRIROREL",parents,source,ownerUserId); }
     public static string Create(string root, string name, string publisher, string template, IEnumerable<string> parents, string ownerUserId=null) { return Create(root,name,publisher,template,parents,null,ownerUserId); }
     private static string Create(string root,string name,string publisher,string template,IEnumerable<string> parents,string source,string ownerUserId)
@@ -204,6 +240,10 @@ namespace BRIROREL.Distribution
     public string artworkId,artworkVersion;
     public long size;
     public int minimumBuild, maximumBuild;
+    // Library state, not catalogue data: the version of this mod in the local library (null when it
+    // is not there) and "update" when the catalogue's version is newer, else "installed". Filled by
+    // the library (ReadModState); the signed catalogue never carries them.
+    [System.Web.Script.Serialization.ScriptIgnore] public string installed, status;
     public bool IsCommunity { get{return publisherType=="community" || (id??"").StartsWith("user-",StringComparison.Ordinal);} }
     public string PublisherLabel { get{return IsCommunity?"Community mod":publisherType=="official"?"Mod Machine Games":"Publisher unverified";} }
   }

@@ -18,6 +18,8 @@ namespace BRIROREL.Distribution
         public string engineInstallRoot = "";
         public string feedBaseUrl = "";
         public string channel = "stable";
+        // Name given to the game as --player=<name> when the library starts it; none when unset.
+        public string playerName;
         public string publicKeyModulus = "";
         public string publicKeyExponent = "AQAB";
     }

@@ -143,6 +143,22 @@ namespace BRIROREL.Distribution
             };
         }
 
+        /// <summary>
+        /// Mod Machine's local storage root (%LocalAppData%\ModMachine). Studio downloads keep their
+        /// Mods, Manifests and .cache folders under it, next to the projects library.
+        /// </summary>
+        public static string Source()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine");
+        }
+        /// <summary>
+        /// Reads the signed launcher listing for the chosen install folder. The listing is returned
+        /// only when it names a build newer than the running one; otherwise the result is null.
+        /// </summary>
+        public LauncherRelease CheckForPlatformUpdate(CancellationToken token)
+        {
+            using (Updater u = new Updater(config, InstallDirectory, token, null)) return u.CheckLauncher();
+        }
         private void LabelAt(string text,int x,int y,int width,int height,float size,Color color)
         {Controls.Add(new Label{Text=text,Bounds=new Rectangle(x,y,width,height),Font=new Font("Segoe UI",size),ForeColor=color});}
         private void Style(Button button,string text,int x,int y,int width)
@@ -209,7 +225,7 @@ namespace BRIROREL.Distribution
             try
             {
                 result=await Task.Run(delegate {
-                    using(Updater u=new Updater(config,directory,cancellation.Token))
+                    using(Updater u=new Updater(config,directory,cancellation.Token,null))
                     {launcherUpdate=u.CheckLauncher();return launcherUpdate==null?u.CheckUpdates(false):null;}
                 });
                 available = result;

@@ -20,6 +20,6 @@ public sealed class RateLimitException : IOException {
   return DateTime.UtcNow.AddSeconds(fallbackSeconds);
  }
 }
-public sealed class AccountSession { public string access_token, refresh_token; public long expires_at, login_expires_at; public AccountUser user; }
+public sealed class AccountSession { public string access_token, refresh_token; public long expires_at, login_expires_at; public AccountUser user; public bool admin, publisher; public string publisher_email; }
 public sealed class AccountUser { public string id, email; }
 }

@@ -71,7 +71,7 @@ namespace BRIROREL.Distribution
 				checkAccount();
 				// The receipt is written only after the submission succeeded and the account still
 				// matches.
-				File.WriteAllText(target.receiptPath, target.json.Serialize(new { modId = target.package.id, publisher = company, version = releaseVersion, userId = target.owner, sha256 = target.package.sha256, submittedAt = DateTime.UtcNow.ToString("o") }));
+				File.WriteAllText(target.receiptPath, target.json.Serialize(new { modId = target.package.id, publisher = company, version = releaseVersion, userId = target.owner, sha256 = Updater.Hash(bytes), submittedAt = DateTime.UtcNow.ToString("o") }));
 				Distribution.LocalMods.SavePublisher(target.library.account.ProjectDirectory, archive, company);
 				// Later status checks ask about this version.
 				target.lastVersion = Convert.ToString(releaseVersion);
@@ -84,6 +84,24 @@ namespace BRIROREL.Distribution
 		}
 		public void OnClosing(object s, FormClosingEventArgs e) { if (busy) e.Cancel = true; }
 		public string GetProfile() { return target.library.account.RpcAs(target.email, "mm_get_publishing_profile", new { }); }
+		}
+	}
+	/// <summary>
+	/// Remembers, for the local mod archives an account submitted, the company name each went out
+	/// under: a JSON object in the account's folder, keyed by archive file name, replaced as a whole
+	/// through a temporary file.
+	/// </summary>
+	internal static class LocalMods
+	{
+		public static void SavePublisher(string directory, string archive, string company)
+		{
+			string path = Path.Combine(directory, "local-mod-publishers.json");
+			var serializer = new JavaScriptSerializer();
+			var entries = (File.Exists(path) ? serializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) : null) ?? new Dictionary<string, string>();
+			entries[Path.GetFileName(archive)] = company;
+			Directory.CreateDirectory(directory);
+			string temp = path + ".tmp"; File.WriteAllText(temp, serializer.Serialize(entries));
+			if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
 		}
 	}
 }

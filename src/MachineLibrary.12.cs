@@ -12,7 +12,7 @@ using System.Web.Script.Serialization;
 
 namespace BRIROREL.Distribution {
 sealed partial class MachineLibrary:Form {
-public async Task ManagePublishing(string folder) {
+public async Task PublishStudioMod(string folder) {
  if(transferring)return;
  if(!IsLocalCreatedMod(Path.Combine(folder,"project.json"))){notice.Text="Only local user-created mods can be submitted.";return;}
  if(!account.SignedIn||MachineProjects.Read(Path.Combine(folder,"project.json")).ownerUserId!=account.UserId){notice.Text="Only the signed-in creator can publish this mod.";return;}
@@ -23,7 +23,7 @@ public async Task ManagePublishing(string folder) {
  // mid-operation then aborts instead of sending under another account.
  string owner=account.UserId,email=account.Email;
  await Task.Yield();
- ModMetadata package=MachineMods.Read(folder);
+ ModPackage package=MachineMods.Read(folder);
  // Receipts are kept per user id under LocalApplicationData, with one file per mod id.
  string receiptFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ModMachine","Publisher",owner),receiptPath=MachineMods.Inside(receiptFolder,package.id+".json");
  JavaScriptSerializer json=new JavaScriptSerializer();
@@ -41,7 +41,7 @@ public async Task ManagePublishing(string folder) {
   // busy belongs to this dialog, while transferring is shared by the library. Every button and the
   // close handler check both.
   bool busy;
-  dialog.Shown+=async delegate{try{var loaded=await Task.Run(()=>json.Deserialize<Dictionary<string,object>>(old.Text));if(loaded.ContainsKey("description"))description.Text=Convert.ToString(loaded["description"]);}catch{}finally{busy=false;transferring=false;}};
+  dialog.Shown+=async delegate{try{var loaded=await Task.Run(()=>json.Deserialize<Dictionary<string,object>>(old.Text));if(loaded.ContainsKey("description"))description.Text=Convert.ToString(loaded["description"]);publisherInput.Text=Convert.ToString(loaded.ContainsKey("publisherName")?loaded["publisherName"]:null);if(string.IsNullOrWhiteSpace(publisherInput.Text)&&loaded.ContainsKey("companyName"))publisherInput.Text=Convert.ToString(loaded["companyName"]);publisherInput.Enabled=true;}catch{}finally{busy=false;transferring=false;}};
   var saved=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(folder,"mod-package.json")));
   if(saved.ContainsKey("description"))description.Text=Convert.ToString(saved["description"]);
   busy=false;
@@ -108,8 +108,106 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
   // labels.
   dialog.FormClosing+=delegate(object s,FormClosingEventArgs c){if(busy||transferring){c.Cancel=true;MessageBox.Show(dialog,"Wait for the submission to finish before closing this window.",dialog.Text);}};
   dialog.ShowDialog(this);
+  // The outcome stays in the notice after the dialog closes; the Studio page replies with it.
+  notice.Text=state.Text;
  }
 }
+ /// <summary>
+ /// The signed-in publisher's saved publishing profile ({publisherName, companyName, ...}). Text
+ /// asks the account service each time it is read, so it is read off the UI thread.
+ /// </summary>
+ PublishingProfile old{get{return new PublishingProfile(account,account.Email);}}
+ sealed class PublishingProfile{
+  readonly MachineAccount account;readonly string email;
+  public PublishingProfile(MachineAccount account,string email){this.account=account;this.email=email;}
+  public string Text{get{return account.RpcAs(email,"mm_get_publishing_profile",new{});}}
+ }
+ /// <summary>
+ /// Package work for this library: installing a chosen package, and staging the archive of a
+ /// submission.
+ /// </summary>
+ PackageTools MachinePackage{get{return new PackageTools(this);}}
+ sealed class PackageTools{
+  readonly MachineLibrary owner;
+  public PackageTools(MachineLibrary owner){this.owner=owner;}
+  /// <summary>
+  /// Installs the package at source (a .mmmod.zip, a mod folder with mod-package.json, a file in
+  /// such a folder, or a folder holding exactly one .mmmod.zip) into library, against the game at
+  /// runtime (BRIROREL.exe or its folder) and the installed parents, with the signed-in account's
+  /// game access. Returns the installed project.json.
+  /// </summary>
+  public string InstallPath(string source,string runtime,string library,string[] parents){
+   string game=File.Exists(runtime)?Path.GetDirectoryName(runtime):runtime;
+   Func<string,bool> owns=key=>owner.account.SignedIn&&owner.account.HasGame(key);
+   if(Directory.Exists(source)&&!File.Exists(Path.Combine(source,"mod-package.json"))){
+    string[] archives=Directory.GetFiles(source,"*.mmmod.zip");
+    if(archives.Length!=1)throw new IOException(archives.Length==0?"No mod package was found in this folder.":"This folder holds several mod packages. Choose one .mmmod.zip file.");
+    source=archives[0];
+   }
+   if(File.Exists(source)&&source.EndsWith(".mmmod.zip",StringComparison.OrdinalIgnoreCase))return MachineMods.InstallArchive(source,library,game,parents,owns);
+   if(File.Exists(source))source=Path.GetDirectoryName(source);
+   return MachineMods.Install(source,library,game,parents,owns);
+  }
+  /// <summary>
+  /// Stages a snapshot of the mod (mod-package.json, README and overrides) in its own %TEMP%
+  /// folder and returns the archive made there; the staged mod-package.json sits beside it.
+  /// </summary>
+  public string CreateModArchive(string folder){return MachineStudio.Snapshot(folder);}
+ }
+ /// <summary>
+ /// The runtime a submission is checked against: the BRIROREL build installed on this PC.
+ /// </summary>
+ ModCompatibility CompatibilityContract{get{return new ModCompatibility(this);}}
+ sealed class ModCompatibility{
+  readonly MachineLibrary owner;
+  public ModCompatibility(MachineLibrary owner){this.owner=owner;}
+  string RuntimeFolder(){string exe=owner.Runtime();if(exe==null)throw new IOException("Install BRIROREL before publishing, so the mod can be checked against the game.");return Path.GetDirectoryName(exe);}
+  /// <summary>The installed game build, sent with a submission as its runtimeVersion.</summary>
+  public string Runtime{get{return MachineMods.GameBuild(RuntimeFolder()).ToString(System.Globalization.CultureInfo.InvariantCulture);}}
+  /// <summary>
+  /// Checks the mod's whole dependency chain against the installed game and mods, as installing
+  /// or playing it would: game access, parents present at their exact versions, the build range
+  /// and the builds its gameplay extensions need.
+  /// </summary>
+  public void Validate(string folder){
+   IEnumerable<string> installed=owner.projects.ToArray().Where(p=>File.Exists(p)&&MachineProjects.Read(p).package!=null).Select(Path.GetDirectoryName).Where(d=>!string.Equals(Path.GetFullPath(d),Path.GetFullPath(folder),StringComparison.OrdinalIgnoreCase)).ToList();
+   MachineMods.Resolve(folder,installed,MachineMods.GameBuild(RuntimeFolder()),key=>owner.account.SignedIn&&owner.account.HasGame(key));
+  }
+ }
+ /// <summary>
+ /// Sends a submission to the publishing service as a multipart form made as the signed-in
+ /// account (its bearer token): the text fields, the package archive and its manifest, POSTed
+ /// to /publisher/submit beside /publisher/cancel. Returns the response body. A JSON error body
+ /// becomes an IOException with its "error" text; other failures read as the service being
+ /// unavailable, as in PublisherRequest.
+ /// </summary>
+ static class SignedPost{
+  public static string Send(Uri endpoint,string token,Dictionary<string,string> fields,string fileField,string fileName,byte[] file,string manifestField,string manifestName,string manifestType,byte[] manifest){
+   string boundary="----ModMachine"+Guid.NewGuid().ToString("N");
+   byte[] payload;
+   using(var body=new MemoryStream()){
+    Action<string> text=value=>{byte[] bytes=System.Text.Encoding.UTF8.GetBytes(value);body.Write(bytes,0,bytes.Length);};
+    foreach(var field in fields)text("--"+boundary+"\r\nContent-Disposition: form-data; name=\""+field.Key+"\"\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n"+field.Value+"\r\n");
+    text("--"+boundary+"\r\nContent-Disposition: form-data; name=\""+fileField+"\"; filename=\""+fileName+"\"\r\nContent-Type: application/zip\r\n\r\n");body.Write(file,0,file.Length);text("\r\n");
+    text("--"+boundary+"\r\nContent-Disposition: form-data; name=\""+manifestField+"\"; filename=\""+manifestName+"\"\r\nContent-Type: "+manifestType+"\r\n\r\n");body.Write(manifest,0,manifest.Length);text("\r\n");
+    text("--"+boundary+"--\r\n");
+    payload=body.ToArray();
+   }
+   var request=(HttpWebRequest)WebRequest.Create(new Uri(endpoint,"/publisher/submit"));
+   request.Method="POST";request.ContentType="multipart/form-data; boundary="+boundary;request.ContentLength=payload.Length;
+   request.Timeout=120000;request.ReadWriteTimeout=120000;request.AllowAutoRedirect=false;request.Headers["Authorization"]="Bearer "+token;
+   try{
+    using(var output=request.GetRequestStream())output.Write(payload,0,payload.Length);
+    using(var response=request.GetResponse())using(var reader=new StreamReader(response.GetResponseStream(),System.Text.Encoding.UTF8))return reader.ReadToEnd();
+   }catch(WebException ex){
+    string error=null;
+    if(ex.Response!=null)using(var response=ex.Response)using(var reader=new StreamReader(response.GetResponseStream())){
+     try{var data=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(reader.ReadToEnd());object value;if(data!=null&&data.TryGetValue("error",out value))error=Convert.ToString(value);}catch(ArgumentException){}catch(InvalidOperationException){}
+    }
+    throw new IOException(error??"Publishing service unavailable. Retry after checking your connection and sign-in.");
+   }
+  }
+ }
      sealed class CloudModLaunch {
 public string id;
 public MachineLibrary library;
@@ -119,10 +217,10 @@ await library.InstallCloudMod(id,false);
 public void Open() {
 var installed=Path.Combine(MachineMods.Inside(library.libraryRoot,id),"project.json");
 // If the project file is gone, a notice is shown instead of launching.
-if(File.Exists(installed)){library.selected=installed;library.Launch();return;}
+if(File.Exists(installed)){library.selected=installed;library.Play();return;}
 library.notice.Text="This mod is no longer installed. Choose it from Discover.";
 }}
-        async void CheckGameUpdates(){await CheckGameUpdates(false,false);}
+        async Task CheckGameUpdates(){await CheckGameUpdates(false,false);}
 async void InstallGame(){await InstallGame(true, false);}
  /// <summary>
  /// Index 0 maps to no specific release. The download version is cleared before the update check

@@ -19,7 +19,7 @@ internal sealed partial class MachineLibrary : Form
         if (accountOwnsGame != true && platformUpdate == null) { ShowPage("Redeem code", true); return; }
         // Launch only when a runtime exists, no game or platform update is pending, and the last
         // download is neither paused nor failed. Otherwise InstallGame resumes or updates.
-        if (Runtime() != null && !HasGameUpdate && platformUpdate == null && downloadOutcome != "paused" && downloadOutcome != "failed") { selected = null; Launch(); return; }
+        if (Runtime() != null && !HasGameUpdate && platformUpdate == null && downloadOutcome != "paused" && downloadOutcome != "failed") { selected = null; Play(); return; }
         await InstallGame(false, false);
     }
     private async Task DiscoverHeroAction(CloudMod mod, bool game)

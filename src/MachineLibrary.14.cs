@@ -24,6 +24,22 @@ namespace BRIROREL.Distribution
         }
 
 
+        /// <summary>
+        /// The last queued download finished: a mod or utility step sets downloadOutcome to
+        /// "complete" only when its install succeeded (StartDownload clears it before each step).
+        /// </summary>
+        private bool downloadSuccess { get { return downloadOutcome == "complete"; } }
+
+        /// <summary>
+        /// A queued step starts: it leaves the queue list and the download view is reset for it.
+        /// </summary>
+        private void StartDownload(string title)
+        {
+            queuedUpdateNames.Remove(title);
+            downloadOutcome = "";
+            downloadsDetail = true;
+        }
+
         private async Task UpdateSelectedPage()
         {
             // A non-null cancel marks a utility action in progress, so that also blocks the queue.
@@ -44,10 +60,10 @@ namespace BRIROREL.Distribution
                 if ((accountOwnsGame == true) && cloud != null)
                 {
                     string id = cloud.id;
-                    tasks.Add(Tuple.Create(cloud.name, new Func<Task>(async delegate { await ApplyModUpdate(id); })));
+                    tasks.Add(Tuple.Create(cloud.name, new Func<Task>(async delegate { await InstallCloudMod(id, false); })));
                 }
             }
-            foreach (UtilityEntry entry in utilities.Where(function => function.update != null && function.update.available))
+            foreach (UtilityEntry entry in utilities.Where(function => function.update != null && function.update.updateAvailable))
                 tasks.Add(Tuple.Create(entry.name, new Func<Task>(async delegate { selectedUtility = entry.id; SetDownloadItem("UTILITY", entry.name, entry.update.available, entry.id, null); await UtilityAction(entry, "install", false); downloadOutcome = string.IsNullOrEmpty(entry.outcome) ? "complete" : entry.outcome; })));
             downloadsDetail = false;
             updateQueueRunning = true;

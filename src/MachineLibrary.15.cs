@@ -123,6 +123,8 @@ namespace BRIROREL.Distribution
         private DateTime accessRefreshedAt = DateTime.MinValue;
         private string accessRefreshedEmail;
         private string publisherAccessEmail;
+        // The store product that mm_owns checks; the same id the machine update request names.
+        private const string GameProductId = "product_brirorel";
         private async Task RefreshAccountAccess(bool force)
         {
             // True until the first refresh finishes, which forces one redraw even if nothing

@@ -78,7 +78,7 @@ sealed partial class MachineLibrary:Form {
     string project=selected==null?null:MachineProjects.Read(selected).map;
     string projectData=selected==null?null:startInfo.EnvironmentVariables["MOD_MACHINE_PROJECT_USERDATA"];
     notice.Text="Verifying game launch…";var installed=await GameVersionAsync();
-    await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None)){
+    await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None,null)){
       updater.Recover();
       // Recover and GameVersionAsync can take long enough for an account switch, so the account is
       // checked again right before launch.
@@ -105,6 +105,9 @@ sealed partial class MachineLibrary:Form {
  }
 
  //Applies the read version to the header only if it changed.
+ //Plays the given project (null for the base game): it becomes the selection, which Play launches.
+ void Play(string path){selected=path;Play();}
+
  async void RefreshGameVersion(){
   if(refreshingVersion)return;
   refreshingVersion=true;

@@ -29,7 +29,7 @@ namespace BRIROREL.Distribution
               string directory = installFolder;
               // The launcher check runs alongside the game check; if a launcher package is
               // applied, the process exits at once.
-              Task launcher = Task.Run(() => { if (LauncherPackage.ApplyAvailable(directory)) Environment.Exit(0); });
+              Task launcher = Task.Run(() => { if (ApplyLauncherPackage(directory)) Environment.Exit(0); });
               if (!launcherOnly && account.SignedIn)
               {
                   libraryUpdateChecked = true;
@@ -41,7 +41,7 @@ namespace BRIROREL.Distribution
                       // The selected release is copied before the background check starts, so the
                       // check uses the value from this moment.
                       var requestedRelease = selectedRelease;
-                      Task<UpdateInfo> gameCheck = Task.Run(() => new Updater(config, installFolder).Check(includeHistory, null, requestedRelease));
+                      Task<UpdateInfo> gameCheck = Task.Run(() => { using (var updater = new Updater(config, installFolder, updateCancellation.Token, null) { TargetRelease = requestedRelease }) return updater.CheckUpdates(includeHistory); });
                       UpdateInfo result = null; Exception failed = null;
                       // The error is held so the launcher task is always awaited before it is
                       // rethrown.
@@ -122,6 +122,38 @@ namespace BRIROREL.Distribution
           finally { transferring = false; uninstalling = false; transferCancellation.Dispose(); transferCancellation = null; gameUpdate = null; }
           // With closeAfterTransfer set, the form closes instead of checking again.
           if (closeAfterTransfer) Close(); else { ShowPage("Downloads", true); await CheckGameUpdates(false); }
+      }
+
+      /// <summary>
+      /// Launcher half of CheckGameUpdates, run on a worker thread. The signed launcher listing is
+      /// recorded in platformUpdate and platformStatus. When it names a build newer than this one,
+      /// the build is downloaded and verified into the updater cache and its replacement process is
+      /// started; true then tells the caller to exit so the replacement can take over.
+      /// </summary>
+      private bool ApplyLauncherPackage(string directory)
+      {
+          using (var updater = new Updater(config, directory, updateCancellation.Token, null))
+          {
+              LauncherRelease listed;
+              try { listed = updater.CheckLauncher(); }
+              catch (Exception error) { platformUpdate = null; platformStatus = "Could not check Mod Machine updates: " + error.Message; throw; }
+              platformUpdate = listed;
+              platformStatus = listed == null ? "Mod Machine is up to date" : "Available: " + listed.version;
+              if (listed == null) return false;
+              string staged = updater.DownloadLauncher(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "updater"));
+              updater.StartLauncherReplacement(staged, Application.ExecutablePath, directory);
+              return true;
+          }
+      }
+
+      /// <summary>
+      /// Shows one progress report of a running transfer: the status line, its percent and the
+      /// speed text, then refreshes the visible transfer controls.
+      /// </summary>
+      private void ApplyTransfer(string status, int percent, string speed)
+      {
+          transferStatus = status; transferPercent = percent; transferSpeed = speed;
+          RefreshTransfer();
       }
   }
 }

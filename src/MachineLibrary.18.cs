@@ -21,7 +21,7 @@ namespace BRIROREL.Distribution
 			// A null project means the base game; clearing the release restores the current
 			// published version.
 			if (project == null) { selectedRelease = null; await InstallGame(false, true); }
-			else { var folder = Path.GetDirectoryName(project); var package = MachineMods.Read(folder); try { if (discoverCatalog == null) discoverCatalog = await Task.Run(() => this.Catalog()); } catch (Exception ex) { notice.Text = "Catalog unavailable; choose the original package to repair: " + ex.Message; } if (discoverCatalog != null && discoverCatalog.mods.Any(x => x.id == package.id)) await InstallCloudMod(package.id, true); else { using (var picker = new OpenFileDialog { Title = "Choose the original mod package to restore", Filter = "Mod package|*.mmmod.zip", CheckFileExists = true }) { if (picker.ShowDialog(this) != DialogResult.OK) return; try { if (Process.GetProcessesByName("BRIROREL").Length != 0) throw new IOException("Close the game/editor before repairing."); var exe = Runtime(); if (exe == null) throw new IOException("Install the base game first."); var parents = projects.Where(p => Directory.Exists(Path.GetDirectoryName(p))).Select(Path.GetDirectoryName).ToArray(); transferring = true; var id = await Task.Run(() => MachineMods.Install(picker.FileName, libraryRoot, exe, parents)); selected = id; ReloadProjects(); } catch (Exception ex) { notice.Text = "Repair failed: " + ex.Message; } finally { transferring = false; ShowPage("Library", true); } } } }
+			else { var folder = Path.GetDirectoryName(project); var package = MachineMods.Read(folder); try { if (discoverCatalog == null) discoverCatalog = await Task.Run(() => FetchDiscoverCatalog()); } catch (Exception ex) { notice.Text = "Catalog unavailable; choose the original package to repair: " + ex.Message; } if (discoverCatalog != null && discoverCatalog.mods.Any(x => x.id == package.id)) await InstallCloudMod(package.id, true); else { using (var picker = new OpenFileDialog { Title = "Choose the original mod package to restore", Filter = "Mod package|*.mmmod.zip", CheckFileExists = true }) { if (picker.ShowDialog(this) != DialogResult.OK) return; try { if (Process.GetProcessesByName("BRIROREL").Length != 0) throw new IOException("Close the game/editor before repairing."); var exe = Runtime(); if (exe == null) throw new IOException("Install the base game first."); var parents = projects.Where(p => Directory.Exists(Path.GetDirectoryName(p))).Select(Path.GetDirectoryName).ToArray(); transferring = true; var id = await Task.Run(() => MachineMods.InstallArchive(picker.FileName, libraryRoot, Path.GetDirectoryName(exe), parents, key => account.SignedIn && account.HasGame(key), true, null, null, true)); selected = id; ReloadProjects(); } catch (Exception ex) { notice.Text = "Repair failed: " + ex.Message; } finally { transferring = false; ShowPage("Library", true); } } } }
 		}
 
 		async Task Uninstall(string project)
@@ -42,7 +42,7 @@ namespace BRIROREL.Distribution
 			if (!platformOnly && !account.SignedIn) { ShowPage("Account", true); return; }
 			// Returns silently while any utility's installed state differs from its record or pack
 			// version, or while a workspace is open for a game install.
-			if (transferring || checkingUpdates || launching || utilities.Any(x => x.Installed != utility(x.Id) || x.pack != null && x.pack.info != null && utilityPack(x.Id) != null && x.Installed.GetVersion() != utilityPack(x.Id).info.Version) || !platformOnly && workspace != null) return;
+			if (transferring || checkingUpdates || launching || utilities.Any(IsUtilityRunning) || !platformOnly && workspace != null) return;
 			// A pending launcher update skips the ownership check, so the app can update without a
 			// game licence.
 			if (!platformOnly && platformUpdate == null)
@@ -61,11 +61,11 @@ namespace BRIROREL.Distribution
 			transferPercent = 0; transferStatus = "Preparing download…"; transferSpeed = ""; verifyPercent = 0; downloadPercent = 0; unpackPercent = 0; downloadLanes = new DownloadLaneState(); SetDownloadItem(platformOnly || platformUpdate != null ? "APP" : "GAME", platformOnly || platformUpdate != null ? "Mod Machine" : "DC Aftermath", platformOnly || platformUpdate != null ? (platformUpdate == null ? "" : platformUpdate.version) : (gameUpdate == null ? "" : gameUpdate.available)); ShowPage(platformOnly ? "App updates" : "Downloads", true);
 			// Reports whose text contains "%" drive the overall status bar; any other text is
 			// treated as a detail line.
-			var progress = new Progress<Tuple<string, int>>(state => { if (state.Item1.Contains("%")) { downloadsDetail = false; transferStatus = state.Item1; transferPercent = state.Item2; } else { downloadsDetail = true; downloadDetail = state.Item1; downloadPercent = state.Item2; } });
-			var speed = new Progress<string>(value => { transferSpeed = value; if (downloadsDetail) downloadRate = value; });
+			var progress = new Progress<Tuple<string, int>>(state => { if (state.Item1.Contains("%")) { downloadsDetail = false; transferStatus = state.Item1; transferPercent = state.Item2; } else { downloadsDetail = true; transferStatus = state.Item1; downloadPercent = state.Item2; } RefreshTransfer(); });
+			var speed = new Progress<string>(value => { transferSpeed = value; RefreshTransfer(); });
 			var laneProgress = ObserveDownloadLanes(downloadLanes, () => Invalidate());
-			var phases = new Progress<Tuple<string, int>>(state => { downloadsDetail = true; downloadDetail = state.Item1; downloadPercent = state.Item2; });
-			var identity = new Progress<bool>(value => { downloadTitle = value ? "Mod Machine" : "DC Aftermath"; downloadBackdrop = value ? DC2Distribution.Properties.Resources.MachineBackdrop : downloadBackdrop; page = "Downloads"; Invalidate(); });
+			var phases = new Progress<Tuple<string, int>>(ReportGamePhase);
+			var identity = new Progress<bool>(rj);
 			bool restart = false;
 			try
 			{

@@ -34,7 +34,7 @@ namespace BRIROREL.Distribution {
 
         private void OfferStudioActions(List<Button> actions, string path) {
             // Without an installed runtime this opens update management instead of launching.
-            actions.Add(PrimaryButton("Start Modded Game", delegate { selected = path; if (Runtime() == null) ManageUpdates(); else Launch(); }));
+            actions.Add(PrimaryButton("Start Modded Game", delegate { selected = path; if (Runtime() == null) ManageUpdates(); else Play(); }));
             actions.Add(GhostButton("Publish", async delegate { await PublishStudioMod(Path.GetDirectoryName(path)); }, true));
         }
 
@@ -43,7 +43,7 @@ namespace BRIROREL.Distribution {
             MachineProject p = null;
             // Paths are compared case-insensitively, as Windows paths are; no match leaves p null
             // and the header shows the generic title.
-            foreach (MachineProject candidate in projects)
+            foreach (MachineProject candidate in DetailProjects())
                 if (String.Equals(candidate.path, path, StringComparison.OrdinalIgnoreCase)) { p = candidate; break; }
             MachineBanner art = new MachineBanner(p == null ? null : p.banner);
             if (art.Image != null) {
@@ -69,7 +69,7 @@ namespace BRIROREL.Distribution {
                     if (accountOwnsGame == false) ShowPage("Redeem code", true);
                     else await RefreshOwnership(true);
                 } else if (Runtime() == null) ManageUpdates();
-                else Launch();
+                else Play();
             }));
             // A null path stands for the base game rather than a mod.
             actions.Add(GhostButton(path == null ? "Check for Updates" : "Open", delegate {
@@ -80,10 +80,10 @@ namespace BRIROREL.Distribution {
             // Repair and Uninstall appear only for a mod path or when the game runtime is
             // installed.
             if (path != null || Runtime() != null) {
-                actions.Add(GhostButton("Repair", async delegate { await RepairTitle(path); }));
+                actions.Add(GhostButton("Repair", async delegate { await Repair(path); }));
                 actions.Add(HeroDangerButton("Uninstall", async delegate {
                     if (path == null) await UninstallGame();
-                    else await UninstallMod(path);
+                    else await Uninstall(path);
                 }));
             }
             Panel updateBanner = null;
@@ -140,7 +140,7 @@ namespace BRIROREL.Distribution {
         }
 
         private List<Button> OpenMod(CloudMod mod) {
-            string root = Path.Combine(ProjectRoot, mod.dir);
+            string root = MachineMods.Inside(libraryRoot, mod.id);
             bool installed = Runtime() != null && File.Exists(Path.Combine(root, "project.json")) && File.Exists(Path.Combine(root, "mod-package.json"));
             string action = Runtime() == null ? "Install game" : installed ? "Play" : "Install mod";
             List<Button> actions = new List<Button>();
@@ -152,7 +152,7 @@ namespace BRIROREL.Distribution {
                     // reloaded and the details are shown again instead of launching.
                     if (!File.Exists(Path.Combine(root, "project.json")) || !File.Exists(Path.Combine(root, "mod-package.json"))) { selected = null; ReloadProjects(); ShowModDetails(mod); return; }
                     selected = Path.Combine(root, "project.json");
-                    Launch(); return;
+                    Play(); return;
                 }
                 if (accountOwnsGame != true) { ShowPage("Redeem code", true); notice.Text = "This mod requires BRIROREL game access."; return; }
                 await InstallCloudMod(mod.id, false);
@@ -165,5 +165,57 @@ namespace BRIROREL.Distribution {
             // Both requests run concurrently, and this completes only when both have finished.
             await Task.WhenAll(new Task[] { BrowseCloudMods(), CheckGameUpdates(false, false) });
         }
+
+        // The font family every page uses for its text.
+        private const string UiFontName = "Segoe UI";
+
+        /// <summary>
+        /// The listed projects with their detail-header state filled in. Unreadable projects are
+        /// skipped. The banner is the project's own branding\discover-main.png (the 1232:706 art
+        /// the header lays out), and every project runs on BRIROREL, so outside a development
+        /// workspace it needs game access, as the Library hero also decides.
+        /// </summary>
+        private IEnumerable<MachineProject> DetailProjects() {
+            foreach (string file in projects.ToArray()) {
+                MachineProject project = DisplayProjectOrNull(file);
+                if (project == null) continue;
+                project.path = file;
+                project.title = project.name;
+                project.status = project.userCreated ? "Local project" : "Installed";
+                project.banner = Path.Combine(Path.GetDirectoryName(file), "overrides", "assets", "branding", "discover-main.png");
+                project.needsAccess = workspace == null && project.dependency == "brirorel";
+                yield return project;
+            }
+        }
+
+        /// <summary>
+        /// The main action of a header: the accent-filled button.
+        /// </summary>
+        private Button PrimaryButton(string text, Action action) { return FitHeroButton(Button(text, action, 180, true)); }
+
+        /// <summary>
+        /// A secondary action drawn as an outline on the page background. An accent button gets
+        /// accent text and outline so it stands out from the plain secondary actions.
+        /// </summary>
+        private Button GhostButton(string text, Action action, bool accent = false) {
+            Button button = Button(text, action, 180, false);
+            button.BackColor = Ink; button.ForeColor = accent ? Accent : Color.White;
+            button.FlatAppearance.BorderColor = accent ? Accent : Color.FromArgb(52, 58, 62);
+            return FitHeroButton(button);
+        }
+
+        /// <summary>
+        /// A destructive action, in the same red as the Library's "Delete mod" button.
+        /// </summary>
+        private Button HeroDangerButton(string text, Action action) {
+            Button button = Button(text, action, 180, false);
+            button.BackColor = Color.FromArgb(155, 48, 62); button.ForeColor = Color.White;
+            return FitHeroButton(button);
+        }
+
+        /// <summary>
+        /// Sizes a header button to its text with 20 px either side, and never below 120 px.
+        /// </summary>
+        private static Button FitHeroButton(Button button) { button.Width = Math.Max(120, TextRenderer.MeasureText(button.Text, button.Font).Width + 40); return button; }
     }
 }

@@ -70,7 +70,7 @@ namespace BRIROREL.Distribution
                 if (nm.Length == 0) { MessageBox.Show("Give your mod a name.", "Studio", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 try
                 {
-                    var folder = MachineStudio.CreateMod(StudioRoot(), Launcher.Source(), template.Text == "Vehicle Mod" ? "Buggy Racer" : template.Text, nm);
+                    var folder = MachineStudio.CreateMod(StudioRoot(), Launcher.Source(), template.Text == "Vehicle Mod" ? "Buggy Racer" : template.Text, nm, publisherName, account.UserId);
                     File.WriteAllText(Path.Combine(folder, "mod-info.txt"), "Publisher: " + publisherName + Environment.NewLine + "DisplayName: " + nm + Environment.NewLine + "Template: " + (template.Text == "Vehicle Mod" ? "Buggy Racer" : template.Text) + Environment.NewLine + "PublishedGameModId: default" + Environment.NewLine + "Version: 1.0.0" + Environment.NewLine);
                     OpenStudioAgent();
                 }
@@ -156,7 +156,7 @@ namespace BRIROREL.Distribution
                         if (MessageBox.Show(message, "Uploaded mods", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
                         // The empty array makes this a zero-length POST. Reopening the page
                         // reloads the list with the new status.
-                        try { PublisherRequest(endpoint, "/api/mods/" + Convert.ToString(item["id"]) + "/delist", await account.AccessToken(), new byte[0]); Open("Publishing"); }
+                        try { PublisherRequest(endpoint, "/api/mods/" + Convert.ToString(item["id"]) + "/delist", await System.Threading.Tasks.Task.Run(() => account.Token()), new byte[0]); Open("Publishing"); }
                         catch (Exception ex) { MessageBox.Show(ex.Message, "Mod Machine", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                     }); card.Controls.Add(unlist); card.BringToFront(); }
                     body.Controls.Add(card);
@@ -320,6 +320,156 @@ namespace BRIROREL.Distribution
                 // Outside the verify and unpack phases the bar shows download progress.
                 transferSummaryBar.Value = downloadPhase == "verify" ? verifyPercent : downloadPhase == "unpack" ? unpackPercent : downloadPercent;
                 transferSummaryBar.FillColor = Accent;
+            }
+        }
+
+        void Open(string target) { ShowPage(target, true); }
+        /// <summary>
+        /// Reads publisher access again from the account service, skipping the 30 s reuse window.
+        /// </summary>
+        System.Threading.Tasks.Task SyncAccess() { return RefreshAccountAccess(true); }
+        /// <summary>
+        /// The publisher name file of the signed-in account, in its folder under
+        /// %LOCALAPPDATA%\ModMachine\Publisher beside its submission receipts.
+        /// </summary>
+        string PublisherProfilePath()
+        {
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Publisher", account.UserId);
+            Directory.CreateDirectory(folder);
+            return Path.Combine(folder, "publisher-name.txt");
+        }
+        /// <summary>
+        /// Studio creates its mods in the library, where they are listed under User Created.
+        /// </summary>
+        string StudioRoot() { return libraryRoot; }
+        /// <summary>
+        /// The colour of a publishing status: accepted in the accent colour, work in progress in
+        /// orange, changes requested in the warning colour, anything else muted.
+        /// </summary>
+        static Color Status(string status)
+        {
+            return status == "accepted" ? Accent : status == "pending" || status == "publishing" ? UpdateOrange : status == "rejected" ? Color.FromArgb(255, 185, 90) : Muted;
+        }
+        static Label Label(string text, int width, int height, float size, Color color, Point location)
+        {
+            var label = Label(text, width, height, size, color); label.Location = location; return label;
+        }
+        /// <summary>
+        /// A named action button that docks to the right edge of the card it is added to, so
+        /// several actions line up side by side.
+        /// </summary>
+        Button Button(string text, string name, Action action)
+        {
+            var button = Button(text, action, 180, false); button.Name = name; button.Dock = DockStyle.Right; return button;
+        }
+        /// <summary>
+        /// A card action: danger draws it in the red of the other destructive buttons, dockRight
+        /// docks it to the card's right edge.
+        /// </summary>
+        Button Button(string text, bool danger, bool dockRight, Action action)
+        {
+            var button = Button(text, action, 180, false);
+            if (danger) { button.BackColor = Color.FromArgb(155, 48, 62); button.ForeColor = Color.White; }
+            if (dockRight) button.Dock = DockStyle.Right;
+            return button;
+        }
+        /// <summary>
+        /// Writes through a temporary file that is then swapped in, so the file is either old or
+        /// new, never partial. File.Replace needs an existing target, hence Move on the first write.
+        /// </summary>
+        static void AtomicWrite(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            var temp = path + ".tmp"; File.WriteAllText(temp, text);
+            if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
+        }
+        /// <summary>
+        /// A mod to select, as "mod:" plus its id (the key MachineProjects.Discover gives packaged
+        /// projects), once the library list holds it.
+        /// </summary>
+        string selectedModId;
+        void CommitState() { SaveLibrarySettings(); }
+        /// <summary>
+        /// Reloads the library list and selects the mod named by selectedModId when it is listed.
+        /// </summary>
+        void RefreshInstall()
+        {
+            ReloadProjects();
+            if (selectedModId == null) return;
+            foreach (var project in projects)
+            {
+                try { if (MachineProjects.ReadForDisplay(project).package != null && "mod:" + MachineMods.ReadMetadata(Path.GetDirectoryName(project)).id == selectedModId) { selected = project; selectedModId = null; break; } }
+                catch (IOException) { }
+            }
+        }
+        void Notify(string text) { notice.Text = text; }
+        /// <summary>
+        /// True when the control is this window or still sits inside it, i.e. the page that made it
+        /// is still shown.
+        /// </summary>
+        bool IsAncestorOrSelf(Control control) { return control != null && !control.IsDisposed && (control == this || Contains(control)); }
+
+        static class MachineUi
+        {
+            /// <summary>
+            /// A label that wraps its text within width and grows to fit it, never below
+            /// minHeight; spacing is the gap kept below it.
+            /// </summary>
+            public static Label WrapLabel(string text, int width, float spacing, float size, Color color, int minHeight)
+            {
+                var label = Label(text, width, minHeight, size, color);
+                label.AutoEllipsis = false; label.Margin = new Padding(0, 0, 0, (int)spacing);
+                label.Height = Math.Max(minHeight, TextRenderer.MeasureText(text, label.Font, new Size(width, int.MaxValue), TextFormatFlags.WordBreak).Height);
+                return label;
+            }
+            /// <summary>
+            /// Text from the service made safe to show: control characters become spaces, runs of
+            /// white space collapse, and at most 48 characters (the catalog's name limit) remain.
+            /// </summary>
+            public static string Public(string text)
+            {
+                var clean = System.Text.RegularExpressions.Regex.Replace(text ?? "", @"[\p{Cc}\s]+", " ").Trim();
+                return clean.Length > 48 ? clean.Substring(0, 48).TrimEnd() : clean;
+            }
+            /// <summary>
+            /// Lightens target while the pointer is over area or any of its children, and restores
+            /// its colour when the pointer leaves.
+            /// </summary>
+            public static void TrackHover(Control area, Control target)
+            {
+                var normal = target.BackColor;
+                var hover = Color.FromArgb(Math.Min(255, normal.R + 14), Math.Min(255, normal.G + 14), Math.Min(255, normal.B + 14));
+                EventHandler enter = delegate { target.BackColor = hover; };
+                EventHandler leave = delegate { if (!target.IsDisposed && !target.ClientRectangle.Contains(target.PointToClient(Cursor.Position))) target.BackColor = normal; };
+                area.MouseEnter += enter; area.MouseLeave += leave;
+                area.ControlAdded += delegate (object sender, ControlEventArgs e) { e.Control.MouseEnter += enter; e.Control.MouseLeave += leave; };
+                foreach (Control child in area.Controls) { child.MouseEnter += enter; child.MouseLeave += leave; }
+            }
+            /// <summary>
+            /// Gives the text to assistive technology as the control's description and raises a
+            /// description change for it.
+            /// </summary>
+            public static void AnnounceForAccessibility(string text, Control control)
+            {
+                control.AccessibleDescription = text;
+                var library = control as MachineLibrary;
+                if (library != null) library.AccessibilityNotifyClients(AccessibleEvents.DescriptionChange, -1);
+            }
+        }
+
+        /// <summary>
+        /// Plain downloads for the publishing pages. Each call uses its own WebClient, because one
+        /// WebClient cannot run two requests at once.
+        /// </summary>
+        static class Http
+        {
+            public static async System.Threading.Tasks.Task<string> DownloadStringTaskAsync(Uri address)
+            {
+                using (var client = new WebClient { Encoding = System.Text.Encoding.UTF8 }) return await client.DownloadStringTaskAsync(address);
+            }
+            public static async System.Threading.Tasks.Task DownloadFileTaskAsync(string address, string file)
+            {
+                using (var client = new WebClient()) await client.DownloadFileTaskAsync(new Uri(address), file);
             }
         }
     }

@@ -15,14 +15,14 @@ namespace BRIROREL.Distribution
         /// against the runtime. Any other project.json is copied as a new library project, along
         /// with its sibling userdata folder. The install runs off the UI thread.
         /// </summary>
-        async void AddMod() { using (var d = new OpenFileDialog { Filter = "Mod Machine package or project|*.mmmod.zip;mod-package.json;project.json", Title = "Install a mod or add an existing project" }) { if (d.ShowDialog(this) != DialogResult.OK) return; if (d.FileName.EndsWith(".mmmod.zip", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(d.FileName) == "mod-package.json" || MachineProjects.Read(d.FileName).package != null) { try { string runtime; string[] parents; string source; string selectedMod; runtime = Runtime(); if (runtime == null) { notice.Text = "Install BRIROREL first."; ManageUpdates(); return; } parents = projects.Where(x => MachineProjects.Read(x).package != null).Select(Path.GetDirectoryName).ToArray(); source = Path.GetDirectoryName(d.FileName); notice.Text = "Checking dependency access…"; selectedMod = await Task.Run(() => MachinePackage.InstallPath(source, runtime, libraryRoot, parents)); selected = selectedMod; ReloadProjects(); ShowPage("Library", true); } catch (Exception x) { notice.Text = "Mod installation failed: " + x.Message; } return; } var p = MachineProjects.Read(d.FileName); var created = MachineProjects.Create(libraryRoot, p.name, p.kind, p.map); var data = Path.Combine(Path.GetDirectoryName(d.FileName), "userdata"); if (Directory.Exists(data)) CopyData(data, Path.Combine(Path.GetDirectoryName(created), "userdata")); selected = created; ReloadProjects(); ShowPage("Library", true); } }
+        async void ImportProject() { using (var d = new OpenFileDialog { Filter = "Mod Machine package or project|*.mmmod.zip;mod-package.json;project.json", Title = "Install a mod or add an existing project" }) { if (d.ShowDialog(this) != DialogResult.OK) return; if (d.FileName.EndsWith(".mmmod.zip", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(d.FileName) == "mod-package.json" || MachineProjects.Read(d.FileName).package != null) { try { string runtime; string[] parents; string source; string selectedMod; runtime = Runtime(); if (runtime == null) { notice.Text = "Install BRIROREL first."; ManageUpdates(); return; } parents = projects.Where(x => MachineProjects.Read(x).package != null).Select(Path.GetDirectoryName).ToArray(); source = Path.GetDirectoryName(d.FileName); notice.Text = "Checking dependency access…"; selectedMod = await Task.Run(() => MachinePackage.InstallPath(source, runtime, libraryRoot, parents)); selected = selectedMod; ReloadProjects(); ShowPage("Library", true); } catch (Exception x) { notice.Text = "Mod installation failed: " + x.Message; } return; } var p = MachineProjects.Read(d.FileName); var created = MachineProjects.Create(libraryRoot, p.name, p.kind, p.map); var data = Path.Combine(Path.GetDirectoryName(d.FileName), "userdata"); if (Directory.Exists(data)) CopyData(data, Path.Combine(Path.GetDirectoryName(created), "userdata")); selected = created; ReloadProjects(); ShowPage("Library", true); } }
         /// <summary>
         /// The email is captured before any await, so a sign-in change mid-run still reports and
         /// records the user who started it. installReportedEmail is set even when the version is
         /// "Not installed". That user is then skipped for the rest of the session. A thrown
         /// exception leaves it unset, so a later call retries.
         /// </summary>
-        async Task ReportInstall() { if (account.SignedIn && workspace == null && installReportedEmail != account.Email) { var email = account.Email; try { var marker = Path.Combine(Application.StartupPath, ".mod-machine-install"); if (File.Exists(marker) && File.ReadAllText(marker) == "MOD_MACHINE_PLATFORM_V1\n") { await Task.Run(() => MachineStartup.ReinstallFixedModsOnce()); var version = await GameVersionAsync(); await Task.Run(() => { MachineTelemetry.Flush(account); if (version != "Not installed") MachineTelemetry.Report(account, email, "mm_report_game_install", new { game = "brirorel", version, installed = true }); }); installReportedEmail = email; } } catch (Exception) { } } }
+        async Task ReportInstall() { if (account.SignedIn && workspace == null && installReportedEmail != account.Email) { var email = account.Email; try { var marker = Path.Combine(Application.StartupPath, ".mod-machine-install"); if (File.Exists(marker) && File.ReadAllText(marker) == "MOD_MACHINE_PLATFORM_V1\n") { var version = await GameVersionAsync(); await Task.Run(() => { MachineTelemetry.Flush(account); if (version != "Not installed") MachineTelemetry.Report(account, email, "mm_report_game_install", new { game = "brirorel", version, installed = true }); }); installReportedEmail = email; } } catch (Exception) { } } }
         /// <summary>
         /// The result is dropped if the form is gone, the page changed, the account switched, or a
         /// newer generation started. A negative generation skips only the generation check. The
@@ -40,5 +40,86 @@ namespace BRIROREL.Distribution
         /// fallback.
         /// </summary>
         static string ReportField(Dictionary<string, object> data, string key, string fallback) { object value; return data != null && data.TryGetValue(key, out value) && value != null && value.ToString() != "" ? value.ToString() : fallback; }
+        /// <summary>
+        /// A primary (accent) button that raises click with itself as the sender.
+        /// </summary>
+        Button Primary(string text, EventHandler click) { Button button = null; button = Button(text, () => click(button, EventArgs.Empty), 180, true); return button; }
+        /// <summary>
+        /// A text link; its action runs through Guard like a button's.
+        /// </summary>
+        Control Link(string text, Action action)
+        {
+            var link = new LinkLabel { Text = text, AutoSize = false, Width = 298, Height = 28, LinkColor = Accent, ActiveLinkColor = Color.White, VisitedLinkColor = Accent, LinkBehavior = LinkBehavior.HoverUnderline, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0, 0, 10, 4) };
+            link.LinkClicked += delegate { Guard(action); };
+            return link;
+        }
+        /// <summary>
+        /// Replaces the page body with one layout control sized to the visible body.
+        /// </summary>
+        void ReplacePage(Control layout)
+        {
+            RefreshUpdateStrip();
+            foreach (Control c in body.Controls.Cast<Control>().ToArray()) c.Dispose();
+            body.Controls.Clear();
+            // The body is a flow panel, which does not honour Fill; the height is set instead.
+            layout.Dock = DockStyle.None;
+            layout.Height = Math.Max(240, body.ClientSize.Height - 20);
+            body.Controls.Add(layout);
+            Fit();
+        }
+        /// <summary>
+        /// Opens the new-report page for the account that opened the reports list.
+        /// </summary>
+        void ReportProblem(string email) { if (account.SignedIn && account.Email == email) NewReportPage(); else ReportsPage(); }
+    }
+    /// <summary>
+    /// JSON read the way the rest of the launcher reads it (JavaScriptSerializer).
+    /// </summary>
+    internal static class MachineJson
+    {
+        public static object Read(TextReader reader) { return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1024 * 1024 }.DeserializeObject(reader.ReadToEnd()); }
+        /// <summary>
+        /// The value as a JSON object, or null when it is not one.
+        /// </summary>
+        public static Dictionary<string, object> Dict(object value) { return value as Dictionary<string, object>; }
+    }
+    /// <summary>
+    /// Report screenshots for the reports board.
+    /// </summary>
+    internal static class MachineImages
+    {
+        /// <summary>
+        /// Loads an image from a local path or an https address (at most 20 MiB) and returns a
+        /// copy scaled to fit width by height, or null when it cannot be read.
+        /// </summary>
+        public static Image Load(string source, int width, int height)
+        {
+            try
+            {
+                byte[] data;
+                Uri uri;
+                if (Uri.TryCreate(source, UriKind.Absolute, out uri) && uri.Scheme == Uri.UriSchemeHttps)
+                {
+                    var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri);
+                    request.Timeout = 20000; request.ReadWriteTimeout = 20000; request.AllowAutoRedirect = false;
+                    using (var response = request.GetResponse()) using (var stream = response.GetResponseStream()) using (var output = new MemoryStream())
+                    {
+                        var buffer = new byte[65536]; int read;
+                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) { if (output.Length + read > 20 * 1048576L) return null; output.Write(buffer, 0, read); }
+                        data = output.ToArray();
+                    }
+                }
+                else if (File.Exists(source)) data = File.ReadAllBytes(source);
+                else return null;
+                using (var stream = new MemoryStream(data)) using (var image = Image.FromStream(stream))
+                {
+                    double scale = Math.Min(1.0, Math.Min((double)width / image.Width, (double)height / image.Height));
+                    var copy = new Bitmap(Math.Max(1, (int)(image.Width * scale)), Math.Max(1, (int)(image.Height * scale)));
+                    using (var graphics = Graphics.FromImage(copy)) graphics.DrawImage(image, 0, 0, copy.Width, copy.Height);
+                    return copy;
+                }
+            }
+            catch (Exception) { return null; }
+        }
     }
 }

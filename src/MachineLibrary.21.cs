@@ -177,6 +177,9 @@ namespace BRIROREL.Distribution
 		{
 			Clear("New Report", "Tell the team what happened - DorreTo will be alerted");
 			var email = account.Email;
+			// Created once per visit to this page, so every submit attempt from it, including a
+			// retry after a failure, sends the same client ID.
+			var clientId = "launcher-" + Guid.NewGuid().ToString("N");
 			ComboBox kind = Combo("Choose type...", new[] { "Bug report", "Feature request" });
 			TextBox mod = Input("Game mod");
 			TextBox text = Input("What happened?");
@@ -253,6 +256,16 @@ namespace BRIROREL.Distribution
 		void RedeemPage()
 		{
 			Clear("Redeem Code", "Pick a mod pack or one fancy mod, then redeem your code");
+			// redeemMessage has no initial value; no message is shown until an action sets one.
+			if (redeemMessage == null) redeemMessage = "";
+			if (!account.SignedIn)
+			{
+				if (redeemMessage.Length > 0) body.Controls.Add(Label(redeemMessage, 900, 68, 12f, Accent));
+				body.Controls.Add(Label("Sign in to choose the account that will own this game. Signing in does not redeem a game code.", 900, 60, 12f, Muted));
+				Row(58).Controls.Add(Button("Sign in", () => ShowPage("Account", true), 180, true));
+				Fit();
+				return;
+			}
 			TextBox activation = Input("Game activation code");
 			body.Controls.Add(activation);
 
@@ -271,10 +284,13 @@ namespace BRIROREL.Distribution
 			body.Controls.Add(Act("Activate requested game", redeemAction));
 			
 			var inventoryRow = Row(68);
-			Action refreshInventory = delegate { redeemMessage = ""; RedeemPage(); };
+			Action refreshInventory = delegate { LoadGameAccess(true); };
 			inventoryRow.Controls.Add(Button("Refresh game access", refreshInventory, 210));
 			
 			var inventory = account.Inventory;
+			// The access list is read with the entitlement check after every account action; when
+			// it was never read for this account, it is read once now and the page redrawn.
+			if (inventory == null && inventoryRequestedFor != account.UserId) LoadGameAccess(false);
 			var hasEntries = false;
 			if (inventory != null)
 			{
@@ -311,6 +327,63 @@ namespace BRIROREL.Distribution
 			if (redeemMessage.Length > 0) body.Controls.Add(Label(redeemMessage, 900, 44, 11f, redeemMessage.IndexOf("added") >= 0 ? Noto : Muted));
 			Fit();
 		}
+
+		// The account whose game-access list the Redeem page last asked for, so a failed read is
+		// not repeated on every redraw.
+		string inventoryRequestedFor;
+		/// <summary>
+		/// Re-checks the game entitlement, which also reads the access list, then redraws the
+		/// Redeem page if it is still showing. With announce the page says it is checking and the
+		/// message is cleared afterwards; otherwise only a failure replaces the message.
+		/// </summary>
+		async void LoadGameAccess(bool announce)
+		{
+			string user = inventoryRequestedFor = account.UserId;
+			if (announce) { redeemMessage = "Checking game access…"; RedeemPage(); }
+			string message = "";
+			try
+			{
+				bool owns = await Task.Run(() => account.CheckEntitlement(MachineAccount.GameKey));
+				if (account.UserId == user) accountOwnsGame = owns;
+			}
+			catch (Exception error) { message = "Could not check game access: " + error.Message; }
+			if (IsDisposed || page != "Redeem code" || accountBusy) return;
+			if (announce || message.Length > 0) redeemMessage = message;
+			RedeemPage();
+		}
+		/// <summary>
+		/// A text box showing placeholder as a hint while it is empty and unfocused; the caller
+		/// adds it to the page.
+		/// </summary>
+		TextBox Input(string placeholder)
+		{
+			var box = new TextBox { Width = 520, Height = 32, MaxLength = 4096, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AccessibleName = placeholder, Margin = new Padding(0, 0, 0, 10) };
+			var hint = new Label { Text = placeholder, Dock = DockStyle.Fill, ForeColor = Muted, BackColor = PanelColor, Cursor = Cursors.IBeam };
+			hint.Click += delegate { box.Focus(); };
+			box.Controls.Add(hint);
+			EventHandler sync = delegate { hint.Visible = box.TextLength == 0 && !box.Focused; };
+			box.TextChanged += sync; box.GotFocus += sync; box.LostFocus += sync;
+			return box;
+		}
+		/// <summary>
+		/// A drop-down list of items; placeholder names it for accessibility. The caller adds it
+		/// and picks the selection.
+		/// </summary>
+		ComboBox Combo(string placeholder, string[] items)
+		{
+			var box = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 280, BackColor = PanelColor, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, AccessibleName = placeholder, Margin = new Padding(0, 0, 0, 10) };
+			box.Items.AddRange(items);
+			return box;
+		}
+		/// <summary>
+		/// The page's main action button; the caller adds it.
+		/// </summary>
+		Button Act(string text, Action action) { return Button(text, action, 220, true); }
+		bool Ask(string message, string title) { return MessageBox.Show(this, message, title, MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes; }
+		/// <summary>
+		/// The colour of a success message (a code that added access): the accent green.
+		/// </summary>
+		static Color Noto { get { return Accent; } }
 
 		bool IsPublisher(string email)
 		{

@@ -52,6 +52,9 @@ namespace BRIROREL.Distribution
                             {
                                 accountPublisher = publisherAvailable;
                                 publisherAccessEmail = publisherEmail;
+                                // The account keeps the same flags for the Studio agent, which
+                                // checks them there.
+                                account.RecordAccess(publisherEmail, accountAdmin, publisherAvailable);
                             }
                         }
                         catch { accountPublisher = false; }
@@ -83,6 +86,33 @@ namespace BRIROREL.Distribution
                 }
             }
         }
+        // The email the installed launcher was last reported for, so each account is reported
+        // once a session.
+        private string launcherReportedEmail;
+        /// <summary>
+        /// Reports this launcher's version for the signed-in account, once per email a session,
+        /// through the telemetry queue (kept and retried when the service is unreachable). Only an
+        /// installed launcher reports: its folder carries the platform marker, and a development
+        /// workspace never reports.
+        /// </summary>
+        private async Task ReportInstalledLauncher()
+        {
+            if (!account.SignedIn || workspace != null || launcherReportedEmail == account.Email) return;
+            string email = account.Email;
+            try
+            {
+                string marker = System.IO.Path.Combine(Application.StartupPath, ".mod-machine-install");
+                if (!System.IO.File.Exists(marker) || System.IO.File.ReadAllText(marker) != MachineInstallation.Marker) return;
+                await Task.Run(delegate { MachineTelemetry.Report(account, email, "mm_report_launcher_install", new { p_version = Updater.LauncherVersion.ToString(3) }); });
+                launcherReportedEmail = email;
+            }
+            catch (Exception) { }
+        }
+        /// <summary>
+        /// Ownership and publisher access for the signed-in account; RefreshAccountAccess does
+        /// the work (30 s throttle unless forced).
+        /// </summary>
+        private Task RefreshOwnership(bool force) { return RefreshAccountAccess(force); }
         private async void AccountProfileFields()
         {
             // Capture the account this page was built for; save and load are dropped if it

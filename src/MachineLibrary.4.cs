@@ -9,6 +9,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using System.Globalization;
+// A release check answers with the feed's UpdateInfo, for the game and the engine alike.
+using ReleaseDetails = BRIROREL.Distribution.UpdateInfo;
+using EngineReleaseDetails = BRIROREL.Distribution.UpdateInfo;
 
 namespace BRIROREL.Distribution
 {
@@ -120,7 +124,7 @@ namespace BRIROREL.Distribution
 				LauncherRelease launcher = await Task.Run(() => new Launcher(config, workspace).CheckForPlatformUpdate(updateCancellation.Token));
 				// A matching version clears platformUpdate. A non-null value only means the
 				// versions differ.
-				platformUpdate = launcher.latestVersion == Machine.AppVersion ? null : launcher;
+				platformUpdate = launcher == null || launcher.version == Machine.AppVersion ? null : launcher;
 			}
 			catch (OperationCanceledException)
 			{
@@ -134,8 +138,37 @@ namespace BRIROREL.Distribution
 			{
 				checkingUpdates = false;
 			}
-			Event("Updates", platformUpdate == null ? "The first available update has been checked." : "The first available update was checked. Launcher " + platformUpdate.name + " is available.");
+			Event("Updates", platformUpdate == null ? "The first available update has been checked." : "The first available update was checked. Launcher " + platformUpdate.version + " is available.");
 			ShowPage(page, true);
+		}
+
+		/// <summary>
+		/// Identity of the running launcher.
+		/// </summary>
+		private static class Machine
+		{
+			/// <summary>
+			/// The running version in the four-part form that launcher listings carry
+			/// (ValidateLauncher requires the revision part).
+			/// </summary>
+			public static string AppVersion { get { return Updater.LauncherVersion.ToString(4); } }
+		}
+
+		/// <summary>
+		/// Appends one line, "time [area] text", to activity.log beside library-settings.json; the
+		/// log starts over once it passes 1 MB. It is only a record: a write that fails is
+		/// dropped, so logging never stops the work it describes.
+		/// </summary>
+		private void Event(string area, string text)
+		{
+			try
+			{
+				string path = Path.Combine(Path.GetDirectoryName(settingsPath), "activity.log");
+				if (File.Exists(path) && new FileInfo(path).Length > 1024 * 1024) File.Delete(path);
+				File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " [" + area + "] " + text + Environment.NewLine);
+			}
+			catch (IOException) { }
+			catch (UnauthorizedAccessException) { }
 		}
 
 		/// <summary>
@@ -159,9 +192,9 @@ namespace BRIROREL.Distribution
 				utilitySummaryBar.Dock = DockStyle.Bottom;
 				utilitySummaryBar.Height = 6;
 				downloadHero.Controls.Add(utilitySummaryBar);
-				// Pausing cancels both the global token and the update token, which stops the
-				// download and any request linked to either.
-				Row(52).Controls.Add(Button("Pause download", delegate { cancel.Cancel(); updateCancellation.Cancel(); }, 170, false));
+				// Pausing cancels the installing utility's own token, which stops its download and
+				// any request linked to it; the window's updateCancellation stays live for later work.
+				Row(52).Controls.Add(Button("Pause download", delegate { if (activeUtility.cancel != null) activeUtility.cancel.Cancel(); }, 170, false));
 				foreach (string queuedTitle in queuedUpdateNames)
 				{
 					body.Controls.Add(Label(queuedTitle + " · Queued", 900, 32, 11f, Muted));
@@ -279,6 +312,89 @@ namespace BRIROREL.Distribution
 			Fit();
 		}
 
+		// The release checks that "Update all" runs before it queues anything. releaseCheckedAt
+		// is the Stopwatch timestamp of the last pair of checks that both finished.
+		private Task<ReleaseDetails> latestReleaseTask;
+		private Task<EngineReleaseDetails> latestEngineReleaseTask;
+		private long releaseCheckedAt;
+		private GameReleaseSource downloader { get { return new GameReleaseSource(this); } }
+		/// <summary>
+		/// The standalone engine ("mme" utility entry); null if the list has none.
+		/// </summary>
+		private EngineInstaller installer { get { UtilityEntry engine = utilities.Find(delegate(UtilityEntry u) { return u.id == "mme"; }); return engine == null ? null : new EngineInstaller(this, engine); } }
+
+		/// <summary>
+		/// The game's release source for "Update all": the feed check of the install folder
+		/// (Updater.CheckUpdates), whose answer becomes gameUpdate, which UpdateAllContent reads.
+		/// A workspace build is managed locally, and a PC without an install folder has nothing to
+		/// check: both answer null and leave gameUpdate as it is.
+		/// </summary>
+		private sealed class GameReleaseSource
+		{
+			private readonly MachineLibrary library;
+			public GameReleaseSource(MachineLibrary library) { this.library = library; }
+			public UpdateInfo CheckForUpdate()
+			{
+				if (library.workspace != null || library.installFolder == null) return null;
+				using (Updater updater = new Updater(library.config, library.installFolder, library.updateCancellation.Token, null, null))
+				{
+					return library.gameUpdate = updater.CheckUpdates(false);
+				}
+			}
+		}
+
+		private sealed class EngineState
+		{
+			public readonly bool Installed;
+			public readonly bool UpdateAvailable;
+			public EngineState(bool installed, bool updateAvailable) { Installed = installed; UpdateAvailable = updateAvailable; }
+		}
+
+		/// <summary>
+		/// The standalone engine as "Update all" sees it. Snapshot reads the installed version
+		/// once (ReadUtilityInstallation, on the UI thread) and reports the entry's state; the
+		/// check runs the engine's feed check and keeps the answer on the entry.
+		/// </summary>
+		private sealed class EngineInstaller
+		{
+			private readonly MachineLibrary library;
+			private readonly UtilityEntry engine;
+			public EngineInstaller(MachineLibrary library, UtilityEntry engine) { this.library = library; this.engine = engine; }
+			public EngineState Snapshot()
+			{
+				library.ReadUtilityInstallation(engine);
+				return new EngineState(engine.Installed, engine.HasUpdate);
+			}
+			public EngineReleaseDetails CheckForUpdate() { return library.CheckUtilityRelease(engine); }
+		}
+
+		/// <summary>
+		/// One utility's release check as UtilityAction's "check" does it, but without its busy
+		/// state or page refresh, so it can run on a worker thread: the installed version is read
+		/// (the engine always, others once current.json exists), then the feed, and both are kept
+		/// on the entry.
+		/// </summary>
+		private UpdateInfo CheckUtilityRelease(UtilityEntry entry)
+		{
+			string folder = UtilityFolder(entry);
+			using (Updater updater = new Updater(UtilityConfig(entry), folder, updateCancellation.Token, null, null))
+			{
+				if (entry.id == "mme") entry.installed = updater.DescribeStandaloneEngine();
+				else if (File.Exists(Path.Combine(folder, "current.json"))) entry.installed = updater.Describe();
+				entry.update = entry.id == "mme" ? updater.CheckStandaloneEngine() : updater.CheckUpdates(false);
+				entry.checkedRelease = true;
+				return entry.update;
+			}
+		}
+
+		/// <summary>
+		/// The engine step of "Update all": the engine utility's own install action.
+		/// </summary>
+		private Task StartEngineUpdate()
+		{
+			return UtilityAction(utilities.Find(delegate(UtilityEntry u) { return u.id == "mme"; }), "install", false);
+		}
+
 		/// <summary>
 		/// Queue order: game, mods, engine, utilities with updates, then utilities whose last
 		/// action was an install that was not paused.
@@ -288,16 +404,16 @@ namespace BRIROREL.Distribution
 			List<Tuple<string, Func<Task>>> tasks = new List<Tuple<string, Func<Task>>>();
 			if (HasGameUpdate)
 			{
-				tasks.Add(Tuple.Create<string, Func<Task>>("Catálogo oficial", delegate { downloadOutcome = ""; downloadItemTitle = "Catálogo oficial"; downloadsDetail = false; return StartUpdate("install", false); }));
+				tasks.Add(Tuple.Create<string, Func<Task>>("Catálogo oficial", delegate { downloadOutcome = ""; downloadItemTitle = "Catálogo oficial"; downloadsDetail = false; return InstallGame(false, false); }));
 			}
 			foreach (string projectItem in projects)
 			{
-				Asset modAsset = AvailableModUpdate(projectItem);
+				CloudMod modAsset = AvailableModUpdate(projectItem);
 				if (modAsset != null)
 				{
 					string projectCaptured = projectItem;
-					string title = GameTitle(projectItem);
-					tasks.Add(Tuple.Create<string, Func<Task>>(title, delegate { return StartModInstall(projectCaptured, modAsset, title); }));
+					string title = MachineProjects.ReadForDisplay(projectItem).name;
+					tasks.Add(Tuple.Create<string, Func<Task>>(title, delegate { return InstallCloudMod(modAsset.id, false); }));
 				}
 			}
 			// The engine is only queued when it is both installed and reports an update.
@@ -656,9 +772,9 @@ namespace BRIROREL.Distribution
 					}
 					if (entry.busy)
 					{
-						// Cancelling updateCancellation makes CurrentlyOwned false for every
-						// running request, not just this entry's.
-						controls.Controls.Add(Button("Cancel", delegate { updateCancellation.Cancel(); }, 100, false));
+						// Cancelling stops this entry's own linked token only, so later utility
+						// actions can still start.
+						controls.Controls.Add(Button("Cancel", delegate { if (entry.cancel != null) entry.cancel.Cancel(); }, 100, false));
 					}
 					body.Controls.Add(Label(UtilityFolder(entry), 900, 40, 14f, Muted));
 					body.Controls.Add(Label("Settings and logs are preserved across updates." + (entry.id == "brirorel-server" ? " Players must use the same BRIROREL build as the server." : ""), 900, 48, 11f, Muted));
@@ -725,10 +841,61 @@ namespace BRIROREL.Distribution
 					update.SetBounds(hero.Width - 145, 122, 130, 44);
 				}
 			};
+			// The artwork was added first, which puts it in front of every later child; it goes
+			// behind the title and buttons that are laid over it.
+			art.SendToBack();
 			body.Controls.Add(hero);
 			// Setting the width after the hero is added lets the Resize handler position the
 			// children. The width never drops below 620.
 			hero.Width = Math.Max(620, body.ClientSize.Width - 4);
+		}
+
+		/// <summary>
+		/// Lays out the hero title: the text on one line along the lower edge of the 302-pixel
+		/// artwork, 16 pixels in and at most width wide, cut with an ellipsis when longer.
+		/// </summary>
+		private static void SetVerificationText(Label label, string text, int width)
+		{
+			label.Text = text;
+			label.AutoEllipsis = true;
+			label.SetBounds(16, 302 - label.Height - 12, width, label.Height);
+		}
+
+		/// <summary>
+		/// Utilities may be checked in the background only while signed in (every page but the
+		/// Library needs it) and while no transfer, update queue or utility action is running.
+		/// </summary>
+		private bool CanUseUtilities { get { return account.SignedIn && !transferring && !updateQueueRunning && !utilities.Any(delegate(UtilityEntry u) { return u.busy; }); } }
+		/// <summary>
+		/// Counts background utility refreshes, so only the newest one renders.
+		/// </summary>
+		private int utilityGeneration;
+		private UtilityShelf MachUtilities { get { return new UtilityShelf(this); } }
+		/// <summary>
+		/// The utilities list as the background refresh sees it.
+		/// </summary>
+		private sealed class UtilityShelf
+		{
+			private readonly MachineLibrary library;
+			public UtilityShelf(MachineLibrary library) { this.library = library; }
+			/// <summary>
+			/// The entries installed on this PC; each entry's installed version is read once
+			/// first (ReadUtilityInstallation).
+			/// </summary>
+			public UtilityEntry[] DiscoverInstalled()
+			{
+				foreach (UtilityEntry entry in library.utilities) library.ReadUtilityInstallation(entry);
+				return library.utilities.Where(delegate(UtilityEntry entry) { return entry.Installed; }).ToArray();
+			}
+		}
+		/// <summary>
+		/// Shows the refreshed utilities: the Utilities or Engine page is rebuilt when it is the
+		/// page in view; elsewhere only the update indicator is brought up to date.
+		/// </summary>
+		private void RenderUtilities()
+		{
+			if (page == "Utilities" || page == "Engine") UtilitiesPage();
+			else RefreshUpdateStrip();
 		}
 	}
 }

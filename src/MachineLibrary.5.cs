@@ -9,6 +9,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using System.Collections.Concurrent;
 using System.Reflection;
+using System.Net;
+using System.Security.Cryptography;
 
 namespace BRIROREL.Distribution
 {
@@ -103,6 +105,34 @@ namespace BRIROREL.Distribution
         public MachineLibrary(Config config, string installFolder = null, string initialPage = "Discover")
         {
             this.config = config;
+            // The window's own state comes first: the settings read below can already write to
+            // the notice bar, and the artwork loads fill the utilities and discoverArtwork.
+            recentUpdates = new List<CompletedUpdate>();
+            queuedUpdateNames = new List<string>();
+            updateCancellation = new System.Threading.CancellationTokenSource();
+            content = new Panel();
+            updateStrip = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = PanelColor, Visible = false };
+            body = new FlowLayoutPanel();
+            projects = new List<string>();
+            notice = new Label();
+            navigation = new Dictionary<string, Button>();
+            discoverArtwork = new Dictionary<string, Image>();
+            projectArtworkCache = new Dictionary<string, Image>();
+            cardOffsets = new Dictionary<string, int>();
+            // Both tick handlers below (sign-in and catalogue changes) run every five minutes.
+            sessionClock = new System.Windows.Forms.Timer { Interval = 5 * 60 * 1000 };
+            // The catalogue watched for changes is the signed mod catalogue the Discover page
+            // loads (Updater.CheckMods).
+            catalogUrl = (config.feedBaseUrl ?? "").TrimEnd('/') + "/channels/mods-" + config.channel + ".json";
+            // The utilities this launcher offers. "mme" is the standalone Mod Machine Engine (the
+            // Engine page); its catalogue channel must be engine-stable, the channel the engine
+            // installs use. The server follows the game's channel, because players must run the
+            // same BRIROREL build as the server. Their artwork is loaded below.
+            utilities = new List<UtilityEntry>
+            {
+                new UtilityEntry { id = "mme", name = "Mod Machine Engine", category = "Engine", description = "Standalone runtime with a playable showcase.", requirements = "Runs on its own · no game installation needed", folderName = "engine", channel = "engine-stable", feedPath = "engine", open = u => u.OpenStandaloneEngine() },
+                new UtilityEntry { id = "brirorel-server", name = "BRIROREL Server", category = "Hosting", description = "Dedicated server for hosting BRIROREL multiplayer matches.", requirements = "Same BRIROREL build as the players", folderName = "brirorel-server", channel = config.channel, feedPath = "server", open = u => u.OpenServer() },
+            };
             // The nearest ancestor with both CMakeLists.txt and a mods folder is taken as the
             // workspace.
             for (DirectoryInfo d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
@@ -133,11 +163,11 @@ namespace BRIROREL.Distribution
             // The game folder override wins over the resolved directory.
             if(gameFolderOverride!=null)this.installFolder=gameFolderOverride;
             // Find yields null for an absent id, so utilities must contain "mme" and
-            // "buggyracer-server".
+            // "brirorel-server".
             utilities.Find(u => u.id=="mme").artwork = LoadImage("mod-machine-engine-cover.png");
             blankCover = LoadImage("blank-cover.png");
             buggyCover = LoadImage("buggyracer-cover.png");
-            utilities.Find(u => u.id=="buggyracer-server").artwork = buggyCover;
+            utilities.Find(u => u.id=="brirorel-server").artwork = buggyCover;
             planesCover = LoadImage("planes-cover.png");
             tanksCover = LoadImage("tanks-cover.png");
             dogsCover = LoadImage("dogs-of-war-cover.png");
@@ -173,7 +203,7 @@ namespace BRIROREL.Distribution
             body.Dock=DockStyle.Fill; body.AutoScroll=true; body.FlowDirection=FlowDirection.TopDown; body.WrapContents=false;
             updateStripText=Label("",400,38,11F,Color.White);updateStripText.Location=new Point(14,12);
             updateStripAction=Button("Update now",async()=>{string id=discoverProductId??(discoverProduct!=null?discoverProduct.id:null);bool hasBuild=false,canPlay=false;if(id!=null){var stream=LocalClient.Stream(id);hasBuild=stream.releases.Length>0;canPlay=hasBuild||(stream.playable&&LocalClient.Play(id,false));}
-                if(hasBuild){if(hasBuild)MachineTelemetry.Update(account,discoverProduct!=null?discoverProduct.projectName:studioHome.name,"Started update check");await ImportSelectedUpdate(canPlay);}else ShowPage((discoverProductId??"").StartsWith("utility:",StringComparison.Ordinal)?"Utilities":"Downloads");
+                if(hasBuild){if(hasBuild)MachineTelemetry.Update(account,discoverProduct!=null?discoverProduct.name:studioHome.name,"Started update check");await ImportSelectedUpdate(canPlay);}else ShowPage((discoverProductId??"").StartsWith("utility:",StringComparison.Ordinal)?"Utilities":"Downloads");
             },160,true);
             updateStrip.Controls.Add(updateStripText);updateStrip.Controls.Add(updateStripAction);updateStrip.Resize+=delegate{updateStripAction.Location=new Point(updateStrip.Width-174,8);updateStripText.Width=Math.Max(120,updateStrip.Width-200);};
             content.Controls.Add(body); content.Controls.Add(updateStrip);
@@ -182,15 +212,15 @@ namespace BRIROREL.Distribution
             Controls.Add(content); Controls.Add(side); Controls.Add(notice); Controls.Add(header); body.SizeChanged += delegate{Fit();}; ShowPage(initialPage, true); RefreshProjectsAsync();
             // Both tick handlers share one timer; this one leaves the Account and Library pages
             // and active transfers alone.
-            sessionClock.Tick+=delegate{if(!account.SignedIn&&!startupMaintenance&&!transferring&&page!="Account"&&page!="Library"){accountMessage="Please sign in again. Saved sign-in lasts 90 days."; ShowPage("Account", true);}};
+            sessionClock.Tick+=delegate{try{if(!account.SignedIn&&!startupMaintenance&&!transferring&&page!="Account"&&page!="Library"){accountMessage="Please sign in again. Saved sign-in lasts 90 days."; ShowPage("Account", true);}}catch(Exception error){notice.Text="Sign-in check failed · "+error.Message;}};
             // Errors are shown in the notice, because an exception thrown from an async void
             // handler would bring the process down.
-            sessionClock.Start();sessionClock.Tick+=async delegate{if(account.SignedIn&&!transferring){notice.Text="Checking for changes…";try{var result=await Task.Run(()=>new Catalog(catalogUrl).Changes());if(result.Changed)await RefreshProductsAsync();else notice.Text="Up to date · "+result.Revision;}catch(Exception error){notice.Text="Live service unavailable · "+error.Message;}}};
+            sessionClock.Start();sessionClock.Tick+=async delegate{if(account.SignedIn&&!transferring){notice.Text="Checking for changes…";try{var result=await Task.Run(()=>new Catalog(catalogUrl).Changes());if(result.Changed)await BrowseCloudMods();else notice.Text="Up to date · "+result.Revision;}catch(Exception error){notice.Text="Live service unavailable · "+error.Message;}}};
             FormClosing += delegate(object s, FormClosingEventArgs e)
             {if(transferring){e.Cancel=true;closeAfterTransfer=true;transferCancellation.Cancel();transferStatus="Stopping safely before closing…";RefreshTransfer();}};
             // During startup maintenance the updater check is skipped; otherwise it runs after a 1
             // s delay, with errors ignored.
-            Shown += async delegate { if (startupMaintenance) return; if (studioUrl.StartsWith("http://127.0.0.1:")) notice.Text = "Receiving release and catalogue updates…"; await System.Threading.Tasks.Task.Delay(1000);
+            Shown += async delegate { if (startupMaintenance) return; if (studioEndpoint.StartsWith("http://127.0.0.1:")) notice.Text = "Receiving release and catalogue updates…"; await System.Threading.Tasks.Task.Delay(1000);
                 try { await EnsureGameUpdater(); } catch { } };
             Activated += async delegate { try { if (await EnsureGameUpdater()) ShowPage(page, false); } catch { } };
         }
@@ -201,6 +231,181 @@ namespace BRIROREL.Distribution
             using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(name))
             using (Image image = Image.FromStream(stream))
                 return new Bitmap(image);
+        }
+        /// <summary>
+        /// The signed mod catalogue that the session clock watches (set in the constructor).
+        /// </summary>
+        private readonly string catalogUrl;
+        /// <summary>
+        /// The home product of this launcher, the base game. The update strip names it when no
+        /// Discover mod is in view.
+        /// </summary>
+        private readonly CloudMod studioHome = new CloudMod { id = "brirorel", name = "DC Aftermath" };
+        private bool ensuringGameUpdater;
+        /// <summary>
+        /// An installed game folder carries its own copy of this launcher, "BRIROREL Launcher.exe",
+        /// with the Play and Update shortcuts (Updater.InstallLauncher, written when the game is
+        /// installed). When that copy is missing or older than the running launcher, for example
+        /// after the launcher updated itself, it is written again, and true asks the caller to
+        /// re-render. Nothing is done (false) in a workspace, without an installed game, during a
+        /// transfer, when the running launcher is that copy, or while a call is still running,
+        /// since every Activated event asks again.
+        /// </summary>
+        private async Task<bool> EnsureGameUpdater()
+        {
+            if (ensuringGameUpdater || transferring || workspace != null || installFolder == null || Runtime() == null) return false;
+            ensuringGameUpdater = true;
+            try
+            {
+                string folder = installFolder, running = Application.ExecutablePath;
+                System.Threading.CancellationToken token = updateCancellation.Token;
+                return await Task.Run(() =>
+                {
+                    string copy = Path.Combine(folder, "BRIROREL Launcher.exe");
+                    if (String.Equals(Path.GetFullPath(copy), Path.GetFullPath(running), StringComparison.OrdinalIgnoreCase)) return false;
+                    if (File.Exists(copy))
+                    {
+                        // A copy that is not a readable assembly is replaced like an old one.
+                        try { if (AssemblyName.GetAssemblyName(copy).Version >= Updater.LauncherVersion) return false; }
+                        catch (BadImageFormatException) { }
+                    }
+                    using (Updater updater = new Updater(config, folder, token, null, null)) updater.InstallLauncher(running);
+                    return true;
+                });
+            }
+            finally { ensuringGameUpdater = false; }
+        }
+        /// <summary>
+        /// What this PC holds of the Discover products, for the update strip.
+        /// </summary>
+        private LocalProducts LocalClient { get { return new LocalProducts(this); } }
+        private sealed class LocalProducts
+        {
+            private readonly MachineLibrary library;
+            public LocalProducts(MachineLibrary library) { this.library = library; }
+            public sealed class ReleaseStream { public string[] releases; public bool playable; }
+            /// <summary>
+            /// The installed releases of one product and whether it can start here. The game
+            /// ("brirorel") lists the release folders of its install folder; a "utility:&lt;id&gt;"
+            /// lists its utility folder's releases; a mod lists the version installed in the
+            /// library, which plays when the game itself is installed.
+            /// </summary>
+            public ReleaseStream Stream(string id)
+            {
+                if (id.StartsWith("utility:", StringComparison.Ordinal))
+                {
+                    UtilityEntry entry = library.utilities.Find(u => "utility:" + u.id == id);
+                    if (entry == null) return new ReleaseStream { releases = new string[0] };
+                    library.ReadUtilityInstallation(entry);
+                    return new ReleaseStream { releases = Releases(Path.Combine(library.UtilityFolder(entry), "releases")), playable = entry.Installed };
+                }
+                bool gameInstalled = library.Runtime() != null;
+                if (id == "brirorel")
+                    return new ReleaseStream { releases = library.installFolder == null ? new string[0] : Releases(Path.Combine(library.installFolder, "releases")), playable = gameInstalled };
+                string folder = MachineMods.Inside(library.libraryRoot, id);
+                if (!File.Exists(Path.Combine(folder, "mod-package.json"))) return new ReleaseStream { releases = new string[0] };
+                return new ReleaseStream { releases = new[] { MachineMods.ReadMetadata(folder).version }, playable = gameInstalled };
+            }
+            /// <summary>
+            /// Whether the product can start from this PC: the game once installed, a mod once it
+            /// and the game are installed. With start set it is also started, through the
+            /// library's Play of that project (the base game for "brirorel").
+            /// </summary>
+            public bool Play(string id, bool start)
+            {
+                if (id.StartsWith("utility:", StringComparison.Ordinal) || library.Runtime() == null) return false;
+                string project = id == "brirorel" ? null : Path.Combine(MachineMods.Inside(library.libraryRoot, id), "project.json");
+                if (project != null && !File.Exists(project)) return false;
+                if (start) library.Play(project);
+                return true;
+            }
+            private static string[] Releases(string folder)
+            {
+                return Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName).ToArray() : new string[0];
+            }
+        }
+        /// <summary>
+        /// "Update now" on the update strip, for the Discover product in view once a local build
+        /// of it is known: a utility installs its update; otherwise a pending launcher update goes
+        /// first, then the mod's catalogue update, else the game install or update. A product that
+        /// can start from here then opens in the Library, selected and ready to play.
+        /// </summary>
+        private async Task ImportSelectedUpdate(bool canPlay)
+        {
+            string id = discoverProductId ?? (discoverProduct != null ? discoverProduct.id : null);
+            UtilityEntry utility = id == null ? null : utilities.Find(u => "utility:" + u.id == id);
+            if (utility != null) { await UtilityAction(utility, "install", false); return; }
+            string project = id == null || id == "brirorel" ? null : Path.Combine(MachineMods.Inside(libraryRoot, id), "project.json");
+            CloudMod update = project == null ? null : AvailableModUpdate(project);
+            if (platformUpdate != null) await InstallGame(true, false);
+            else if (update != null) await InstallCloudMod(update.id, false);
+            else await InstallGame(false, false);
+            if (IsDisposed || !canPlay || transferring) return;
+            selected = project;
+            ShowPage("Library", true);
+        }
+    }
+    /// <summary>
+    /// The live catalogue service. Changes() fetches one catalogue document and tells whether it
+    /// differs from the copy seen at the previous poll of the same address; the revision is the
+    /// start of the SHA-256 of its bytes. It only detects a change: the reload that follows goes
+    /// through the Updater, which verifies the signature. Endpoint(name) is the base address of
+    /// a catalogue service, read from the descriptor resource of that name, {"endpoint":"https://…"}.
+    /// Both accept only HTTPS addresses without user info, query or fragment, as the release
+    /// feed and the Studio service do.
+    /// </summary>
+    internal sealed class Catalog
+    {
+        private const int MaxDocument = 32 * 1024 * 1024;
+        private static readonly ConcurrentDictionary<string, string> seen = new ConcurrentDictionary<string, string>();
+        private readonly string url;
+        public Catalog(string url) { this.url = url; }
+        public sealed class Change { public bool Changed; public string Revision; }
+        public Change Changes()
+        {
+            Uri address = Secure(url, "The catalogue service requires a secure HTTPS address.");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(address);
+            request.AllowAutoRedirect = false; request.Timeout = 30000; request.ReadWriteTimeout = 30000; request.UserAgent = "BRIROREL-Launcher/1";
+            request.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+            byte[] document;
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (Stream stream = response.GetResponseStream())
+            using (MemoryStream copy = new MemoryStream())
+            {
+                if (response.StatusCode != HttpStatusCode.OK) throw new IOException("The catalogue service answered " + (int)response.StatusCode + ".");
+                byte[] buffer = new byte[81920]; int read;
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    if (copy.Length + read > MaxDocument) throw new IOException("The catalogue document is too large.");
+                    copy.Write(buffer, 0, read);
+                }
+                document = copy.ToArray();
+            }
+            string revision;
+            using (SHA256 sha = SHA256.Create()) revision = BitConverter.ToString(sha.ComputeHash(document)).Replace("-", "").Substring(0, 12).ToLowerInvariant();
+            string previous = null;
+            seen.AddOrUpdate(url, revision, (key, old) => { previous = old; return revision; });
+            return new Change { Changed = previous != revision, Revision = revision };
+        }
+        public static Uri Endpoint(string descriptor)
+        {
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(descriptor))
+            {
+                if (stream == null) throw new IOException("The catalogue service is not configured in this launcher build.");
+                using (StreamReader reader = new StreamReader(stream))
+                {
+                    Dictionary<string, object> values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
+                    object endpoint;
+                    if (values == null || !values.TryGetValue("endpoint", out endpoint)) throw new IOException("The catalogue service is not configured in this launcher build.");
+                    return Secure(Convert.ToString(endpoint), "Invalid catalogue service configuration.");
+                }
+            }
+        }
+        private static Uri Secure(string value, string message)
+        {
+            Uri address;
+            if (!Uri.TryCreate(value, UriKind.Absolute, out address) || address.Scheme != Uri.UriSchemeHttps || address.UserInfo != "" || address.Query != "" || address.Fragment != "") throw new IOException(message);
+            return address;
         }
     }
 }

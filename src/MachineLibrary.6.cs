@@ -132,7 +132,88 @@ internal sealed partial class MachineLibrary : Form {
     }
     async Task UpdateGameLatest() {
         if(account.SignedIn&&accountOwnsGame==true)
-            gameUpdate=await Task.Run(()=>RequestJson<CloudUpdate>("v1/machine/update",new {productId="product_brirorel",channel=config.channel}));
+            // Every caller (Update all's "DC Aftermath" task, "Install Updates", the latest-game action)
+            // means the game should end on the latest release: the feed's head is checked, and a
+            // release newer than the install, or a first install, is installed at once.
+            {gameUpdate=await CheckLatestRelease();if(gameUpdate!=null&&(gameUpdate.updateAvailable||gameUpdate.installed==null)){selectedRelease=null;await InstallGame(false,false);}}
+    }
+    /// <summary>
+    /// Result of the last check of the game's latest release. ok is false when that check failed;
+    /// source is the update info it was taken from.
+    /// </summary>
+    sealed class LatestRelease { public bool ok; public string release; public string notes; public PendingRelease[] history; public UpdateInfo source; }
+    LatestRelease latestReleaseCheck;
+    /// <summary>
+    /// The newest game release the last check found, or null before any check. A check elsewhere
+    /// (CheckGameUpdates) that set a new gameUpdate since is taken over here, so the value follows
+    /// whichever check ran last. It stays after an install clears gameUpdate.
+    /// </summary>
+    LatestRelease latestRelease {
+        get {
+            if(gameUpdate!=null&&(latestReleaseCheck==null||latestReleaseCheck.source!=gameUpdate))
+                latestReleaseCheck=new LatestRelease{ok=true,release=gameUpdate.available,notes=gameUpdate.notes,history=gameUpdate.history,source=gameUpdate};
+            return latestReleaseCheck;
+        }
+        set { latestReleaseCheck=value; }
+    }
+    /// <summary>
+    /// Reads the game's latest release from the configured release feed (the signed channel head of
+    /// config.feedBaseUrl for config.channel, as every other game check does) and records it in
+    /// latestRelease. A failed check is recorded as not ok, shown in the notice, and gives null.
+    /// </summary>
+    async Task<UpdateInfo> CheckLatestRelease() {
+        try {
+            var info=await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None,null)){updater.GameAccessToken=account.Token;return updater.CheckUpdates(false);}});
+            latestRelease=new LatestRelease{ok=true,release=info.available,notes=info.notes,history=info.history,source=info};
+            return info;
+        } catch(Exception e) {
+            latestRelease=new LatestRelease{ok=false};
+            if(!IsDisposed) notice.Text="Update check unavailable: "+e.Message;
+            return null;
+        }
+    }
+    /// <summary>
+    /// Patch notes of the latest release found by the last check: every pending release with its
+    /// notes when the check listed them, else the latest release's own notes.
+    /// </summary>
+    void ShowPatchNotes() {
+        var latest=latestRelease;
+        bool known=latest!=null&&latest.release!=null;
+        Clear("Patch Notes",!known?"Check for updates to load the notes of the latest release.":latest.ok?"Latest release · "+DisplayUpdateVersion(latest.release):"The last update check failed. Check again for current notes.");
+        if(known) {
+            var releases=latest.history!=null&&latest.history.Length>0?latest.history:new[]{new PendingRelease{release=latest.release,notes=latest.notes}};
+            foreach(var release in releases) {
+                body.Controls.Add(Label(release.release,900,38,18,Accent));
+                body.Controls.Add(new TextBox{Text=release.notes??"",Width=900,Height=150,Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=PanelColor,ForeColor=Color.White,Font=new Font("Segoe UI",12),BorderStyle=BorderStyle.None});
+            }
+        }
+        Row().Controls.Add(Button("Back to Updates",ManageUpdates,190,true));
+        Fit();
+    }
+    /// <summary>
+    /// A release name as the updates table shows it: its build token ("v446" from
+    /// "brirorel-v446-win64", the same rule GameVersion uses for local builds), else the whole name.
+    /// </summary>
+    static string DisplayUpdateVersion(string release) {
+        if(String.IsNullOrEmpty(release)) return "Unknown";
+        var build=Regex.Match(release,@"(?:^|-)(v[0-9]+)(?:-|$)");
+        return build.Success?build.Groups[1].Value:release;
+    }
+    /// <summary>
+    /// Fills a catalogue mod's library state: the version of the library project with its id
+    /// (installed, null when none) and status "update" when the catalogue's version is newer, else
+    /// "installed" ("available" when the library does not hold it).
+    /// </summary>
+    void ReadModState(CloudMod mod) {
+        string version=null;
+        foreach(var path in projects.Where(File.Exists)) {
+            var project=MachineProjects.ReadForDisplay(path);
+            if(project.package==null) continue;
+            var package=MachineMods.ReadMetadata(Path.GetDirectoryName(path));
+            if(package.id==mod.id){version=package.version;break;}
+        }
+        mod.installed=version;
+        mod.status=version==null?"available":ModAction(version,mod.version)=="Update"?"update":"installed";
     }
     FlowLayoutPanel Row(int height=58) {
         var r=new FlowLayoutPanel{Width=Math.Max(620,body.ClientSize.Width-28),Height=height,WrapContents=true};body.Controls.Add(r);return r;
@@ -212,7 +293,7 @@ internal sealed partial class MachineLibrary : Form {
                 // Fingerprints the pointer's text before the release script runs, with 0 when it
                 // is absent. It is only compared within this process.
                 int before=File.Exists(pointer)?File.ReadAllText(pointer).GetHashCode():0;
-                folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot));
+                folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot,selected,Runtime(),id=>workspace!=null||account.HasGame(id)));
                 if(MachineInstallation.BuildRelease(libraryRoot)){
                     notice.Text="Relinking your editor build…";
                     await Task.Run(()=>MachineInstallation.TryRunPublic(Path.Combine(workspace,"scripts","release-windows.ps1"),"-Platform","windows-x64","-NoTags"));
@@ -221,7 +302,7 @@ internal sealed partial class MachineLibrary : Form {
                     // again for it.
                     if(File.Exists(pointer)&&File.ReadAllText(pointer).GetHashCode()!=before){
                         MachineMods.Sync(workspace,libraryRoot);
-                        folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot));
+                        folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot,selected,Runtime(),id=>workspace!=null||account.HasGame(id)));
                     }
                     // Re-resolved because relinking may have changed which build the pointer
                     // names.
@@ -261,6 +342,32 @@ internal sealed partial class MachineLibrary : Form {
             try{MachineMods.Capture(folder);}catch(Exception e){File.WriteAllText(Path.Combine(folder,"editor-save-error.txt"),e.Message);}
         });
     }
+    /// <summary>
+    /// True once Launch has hidden this window for a workspace editor session (the launcher stays
+    /// alive, minimised and out of the taskbar, while the editor build runs).
+    /// </summary>
+    internal bool DevEditMode { get; set; }
+    /// <summary>
+    /// Waits in the background until the started game is up (its first input-idle, at most 30 s) or
+    /// has already ended, and writes the outcome to logPath. The launcher may close meanwhile, so
+    /// nothing here touches the window.
+    /// </summary>
+    static void WaitForStart(Process game,string logPath) {
+        if(game==null) return;
+        var started=DateTime.Now;
+        Task.Run(delegate {
+            string outcome;
+            try {
+                bool idle=false;
+                // A process without a window (or one that already ended) cannot report input-idle.
+                try { idle=game.WaitForInputIdle(30000); } catch(InvalidOperationException) {}
+                outcome=game.HasExited?"BRIROREL exited during start with code "+game.ExitCode+".":
+                    idle?"BRIROREL started (process "+game.Id+").":"BRIROREL was still starting after 30 s (process "+game.Id+").";
+            } catch(Exception e) { outcome="Launch state unavailable: "+e.Message; }
+            try { File.WriteAllText(logPath,started.ToString("yyyy-MM-dd HH:mm:ss")+" "+outcome+Environment.NewLine); }
+            catch(IOException) {} catch(UnauthorizedAccessException) {}
+        });
+    }
     string GameVersion(){
         try{
             string r=Runtime(); if(r==null)return "Not installed";
@@ -271,7 +378,7 @@ internal sealed partial class MachineLibrary : Form {
                 var local=Regex.Match(build,@"(?:^|-)(v[0-9]+)(?:-|$)");
                 return (local.Success?local.Groups[1].Value:build)+" (local)";
             }
-            using(var updater=new Updater(config,installFolder,CancellationToken.None))return updater.Describe();
+            using(var updater=new Updater(config,installFolder,CancellationToken.None,null))return updater.Describe();
         }
         catch(Exception){return "Version unavailable";}
     }
@@ -297,7 +404,7 @@ internal sealed partial class MachineLibrary : Form {
     async Task StartupUpdate() {
         // Only replaces the idle text, so an existing message is not hidden.
         if(notice.Text=="Ready") notice.Text="Checking for updates…";
-        try { await CheckGameUpdates(); notice.Text=gameUpdate.available!=null?gameUpdate.available+" is available.":gameUpdate.installed+" is installed."; }
+        try { await CheckGameUpdates(false,false); notice.Text=gameUpdate.available!=null?gameUpdate.available+" is available.":gameUpdate.installed+" is installed."; }
         catch(Exception e) { notice.Text="Update check unavailable: "+e.Message; }
         await RefreshProjectsAsync(); if(page=="Mods") ShowPage("Mods");
     }
@@ -307,18 +414,19 @@ internal sealed partial class MachineLibrary : Form {
         // page is shown again afterwards.
         string page=this.page; ReloadProjects();
         try {
-            await Task.Run(()=>CheckGameUpdates(false,true));
-            foreach(var utility in utilities) utility.RefreshState(Path.Combine(installFolder,"current.json"));
+            await CheckGameUpdates(false,true);
+            foreach(var utility in utilities){utility.readInstallation=false;ReadUtilityInstallation(utility);}
             ShowPage(page);
             var updates=new List<object[]>();
-            if(HasGameUpdate) updates.Add(new object[]{Label("Full game",360,30,13,Muted),Label(DisplayUpdateVersion(gameUpdate.available??gameUpdate.installed),260,30,13,Accent),Button("New Update",delegate{Guard(delegate{InstallGame();});},170,true)});
+            if(HasGameUpdate) updates.Add(new object[]{Label("Full game",360,30,13,Muted),Label(DisplayUpdateVersion(gameUpdate.available??gameUpdate.installed),260,30,13,Accent),Button("New Update",delegate{Guard(delegate{InstallGame(false,false);});},170,true)});
             else if(gameUpdate!=null&&gameUpdate.installed!=null) updates.Add(new object[]{Label("Full game",360,30,13,Muted),Label(DisplayUpdateVersion(gameUpdate.installed),260,30,13,Accent),Label("Installed",170,30,13,Muted)});
             foreach(var mod in projects.Where(p=>File.Exists(p)).Select(AvailableModUpdate).Where(m=>m!=null)) {
-                if(mod.status=="update") updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.version,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{MachineMods.SetInstallingVersion(libraryRoot+"\\"+mod.id,"installing");RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
+                ReadModState(mod);
+                if(mod.status=="update") updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.version,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{InstallCloudMod(mod.id,false);RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
                 else if(mod.installed!=null) updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.installed,260,30,13,Accent),Label(String.Equals(mod.status,"archived",StringComparison.OrdinalIgnoreCase)?(String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"):(MachineUpdater.ModIsInstalledVersion(mod)?"New version pushed":String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"),170,30,13,Muted)});
             }
-            if(platformUpdate!=null) updates.Add(new object[]{Label("Mod Machine",360,30,13,Muted),Label(platformUpdate.available,260,30,13,Accent),Button("Re-Pull",delegate{Guard(()=>RunPlatformUpdate(false));},170,true)});
-            foreach(var utility in utilities) if(utility.HasUpdate) updates.Add(new object[]{Label(utility.Utility.name,360,30,13,Muted),Label(utility.LatestVersion,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{utility.MarkInstalling();RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
+            if(platformUpdate!=null) updates.Add(new object[]{Label("Mod Machine",360,30,13,Muted),Label(platformUpdate.version,260,30,13,Accent),Button("Re-Pull",delegate{Guard(()=>InstallGame(true,false));},170,true)});
+            foreach(var utility in utilities) if(utility.HasUpdate) updates.Add(new object[]{Label(utility.name,360,30,13,Muted),Label(utility.update.available,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{UtilityAction(utility,"install",false);RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
             updates.Add(new object[]{Label("Patch Notes",360,30,13,Muted),Label(DateTime.Now.ToString("h:mm tt"),260,30,13,Muted),Button(latestRelease==null?"View":"New Update",()=>ShowPatchNotes(),170,latestRelease!=null)});
             body.Controls.Clear();
             body.Controls.Add(Label("Updates",900,36,21,Ink));
@@ -370,12 +478,12 @@ internal sealed partial class MachineLibrary : Form {
             try{SetGameFolder(dialog.SelectedPath);}
             catch(Exception e){notice.Text=e.Message;MessageBox.Show(this,e.Message,"Could Not Change Install Folder",MessageBoxButtons.OK,MessageBoxIcon.Warning);return;}
             ShowPage(page,false);
-            await Task.Run(()=>CheckGameUpdates());
+            await CheckGameUpdates(false);
             // null here means there was no identity to check with, so no install is offered.
             if(gameUpdate==null)return;
             ShowPage(page,false);
             var result=MessageBox.Show(this,"The game was not installed in the previous folder. Install the current game release in this folder now? Progress is saved if you cancel.","Install Game Here?",MessageBoxButtons.YesNo,MessageBoxIcon.Question);
-            if(result==DialogResult.Yes)InstallGame();
+            if(result==DialogResult.Yes)await InstallGame(false,false);
         }
     }
     Panel CreateDownloadLanes(DownloadLaneState state) {
@@ -444,7 +552,7 @@ internal sealed partial class MachineLibrary : Form {
         CancelTransfer(); transferring=true;downloadActive=true;ShowPage("Updates");RefreshDownloadCard();
         try {
             var scope=await Task.Run(()=>{
-                transferCancel=new CancellationTokenSource();MachineInstallation.BuildWithProgress(project,transferCancel.Token,VerifyObserver,message=>notice.Text=message);SaveOptionalSettings();RefreshTransfer();return MachineMods.Scan(project);
+                transferCancellation=new CancellationTokenSource();MachineInstallation.BuildWithProgress(project,transferCancellation.Token,VerifyObserver,message=>notice.Text=message);SaveOptionalSettings();RefreshTransfer();return MachineMods.Scan(project);
             });
             if(!scope.Ok) throw new IOException("Fix the mod scope before reinstalling.");
             var Item=Path.Combine(project,"Packaging","Package.json");string name;using(var r=File.OpenText(Item))name=(string)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.ReadToEnd())["name"];
@@ -452,7 +560,7 @@ internal sealed partial class MachineLibrary : Form {
             selected=project;notice.Text=name+" reinstalled.";ClearTransferProgress();ShowPage("Mods",!disposeBeforeCommit);
         } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Reinstall cancelled.";ShowPage(page);}
         catch(Exception e){ ClearTransferProgress();notice.Text=e.Message;MessageBox.Show(this,e.Message,"Could not Reinstall",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
-        finally{transferring=false;downloadActive=false;transferCancel=null;RefreshDownloadBanner();}
+        finally{transferring=false;downloadActive=false;transferCancellation=null;RefreshDownloadBanner();}
     }
     async Task UninstallMod(string project) {
         if(transferring)return; if(!ConfirmMachineWork("Uninstall Mod","Remove this mod from your library? Installed files and registry entries will be removed. Saves are kept.",project))return;
@@ -465,18 +573,93 @@ internal sealed partial class MachineLibrary : Form {
         ReloadProjects();
         ShowPage("Updates");
         try{
-            var scope=await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None))return updater.UninstallMod(external+folder);});
-            if(external!=""){MachineMods.ForgetThumbnail(project);Directory.Delete(project,true);}
+            var scope=await Task.Run(()=>{var package=MachineMods.Read(project);if(external=="")MachineMods.Uninstall(MachineProjects.ImportedLibrary,project);return new{packageId=package.id};});
+            if(external!=""){ForgetArtwork(project);Directory.Delete(project,true);}
             ReloadProjects(); await RefreshProjectsAsync();
             // Catalog entries match by product id: "mod/<packageId>", or "engine/core" when the
             // package has no id.
             var target=scope.packageId==null?"engine/core":"mod/"+scope.packageId;
             // The uninstalled page is shown only once the manifest no longer lists the target.
-            if(!File.Exists(MachineInstallation.Manifest)||!File.ReadAllText(MachineInstallation.Manifest).Contains(target))
-                foreach(var mod in discoverCatalog?.mods??new CloudMod[0])if(mod.productId==target){ShowUninstalledMod(new ModPackage{id=mod.id,name=mod.name});break;}
+            if(!Directory.Exists(project))
+                foreach(var mod in discoverCatalog?.mods??new CloudMod[0])if("mod/"+mod.id==target){ShowUninstalledMod(new ModPackage{id=mod.id,name=mod.name});break;}
             notice.Text=name+" uninstalled. Drag the folder in to install again.";
         }catch(Exception e){notice.Text=e.Message;MessageBox.Show(this,"Uninstall failed. The installed mod was left active.\n\n"+e.Message,"Uninstall Mod",MessageBoxButtons.OK,MessageBoxIcon.Warning);}
         finally { transferring=false; ReleaseMachineBusy(); RefreshUpdateStrip(); }
+    }
+    /// <summary>
+    /// Asks before a reinstall or uninstall. No is the default, since both replace or remove files.
+    /// </summary>
+    bool ConfirmMachineWork(string title,string text,string project=null) {
+        return MessageBox.Show(this,text+(project==null?"":"\n\n"+project),title,MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)==DialogResult.Yes;
+    }
+    /// <summary>
+    /// Lets go of the selected project before its files are rebuilt: its cached artwork is dropped
+    /// and it is no longer selected, so nothing renders or starts from it meanwhile.
+    /// </summary>
+    void ReleaseActiveProject() {
+        if(selected==null) return;
+        ForgetArtwork(File.Exists(selected)?Path.GetDirectoryName(selected):selected);
+        selected=null;
+    }
+    /// <summary>
+    /// Drops the cached artwork read from under a project folder. The images are not disposed:
+    /// controls of the page still showing may paint them until the next render.
+    /// </summary>
+    void ForgetArtwork(string folder) {
+        if(String.IsNullOrEmpty(folder)) return;
+        string prefix=Path.GetFullPath(folder).TrimEnd('\\','/')+Path.DirectorySeparatorChar;
+        foreach(var key in projectArtworkCache.Keys.Where(k=>Path.GetFullPath(k.Split('|')[0]).StartsWith(prefix,StringComparison.OrdinalIgnoreCase)).ToArray())
+            projectArtworkCache.Remove(key);
+    }
+    /// <summary>
+    /// Stops a transfer still running, through its cancellation source.
+    /// </summary>
+    void CancelTransfer() {
+        if(transferCancellation!=null&&!transferCancellation.IsCancellationRequested) transferCancellation.Cancel();
+    }
+    /// <summary>
+    /// True while a reinstall drives the download card.
+    /// </summary>
+    bool downloadActive;
+    /// <summary>
+    /// Brings the download card (banner, lanes, bars) up to date with the transfer state.
+    /// </summary>
+    void RefreshDownloadCard() { RefreshTransfer(); }
+    /// <summary>
+    /// Resets the transfer progress shown on the download card once a job has ended.
+    /// </summary>
+    void ClearTransferProgress() {
+        transferPercent=downloadPercent=unpackPercent=verifyPercent=0; transferStatus=""; transferSpeed="";
+        downloadLanes=new DownloadLaneState();
+        RefreshDownloadBanner(); RefreshDownloadLanes(downloadLanePanel,downloadLanes);
+    }
+    /// <summary>
+    /// Saves the library settings when it can. Optional: a failed save does not stop the job that
+    /// asked for it, and the previous settings file stays in place.
+    /// </summary>
+    void SaveOptionalSettings() {
+        try { SaveLibrarySettings(); } catch(IOException) {} catch(UnauthorizedAccessException) {}
+    }
+    /// <summary>
+    /// Takes verification progress (0-100) for the download card's verify bar.
+    /// </summary>
+    void VerifyObserver(int percent) { verifyPercent=Math.Max(0,Math.Min(100,percent)); }
+    /// <summary>
+    /// Long jobs that hold the window busy, each with its own notice.
+    /// </summary>
+    enum CutTransition { UninstallMod }
+    CutTransition? machineBusy;
+    /// <summary>
+    /// Marks the window busy for a long job: wait cursor and the job's notice, until
+    /// ReleaseMachineBusy.
+    /// </summary>
+    void EnterMachineBusy(CutTransition transition) {
+        machineBusy=transition; UseWaitCursor=true;
+        if(transition==CutTransition.UninstallMod) notice.Text="Uninstalling mod…";
+    }
+    void ReleaseMachineBusy() {
+        if(machineBusy==null) return;
+        machineBusy=null; UseWaitCursor=false;
     }
     void ShowUninstalledMod(ModPackage package) {
         selected=null; ReloadProjects(); ShowPage("Discover",true);
@@ -528,6 +711,19 @@ internal sealed partial class MachineLibrary : Form {
         // The detail view survives only a Library re-render without rediscovery.
         if(target!="Library"||rediscover) titleDetails=false;
         UpdatePage(()=>RenderPage(target,rediscover));
+    }
+}
+/// <summary>
+/// Version rules for the updates table.
+/// </summary>
+static class MachineUpdater {
+    /// <summary>
+    /// True when the library holds the mod at a valid installed version and the catalogue has since
+    /// pushed a newer one. Both versions compare numerically, so 1.10 is newer than 1.9.
+    /// </summary>
+    public static bool ModIsInstalledVersion(CloudMod mod) {
+        Version installed, available;
+        return mod!=null&&Version.TryParse(mod.installed,out installed)&&Version.TryParse(mod.version,out available)&&available>installed;
     }
 }
 }

@@ -31,7 +31,7 @@ sealed partial class MachineLibrary:Form {
     if(account.SignedIn&&MachineProjects.ReadForDisplay(selected).ownerUserId==account.UserId)modActions.Controls.Add(Button("Publish",delegate{Publishing(packageFolder);},170,true));
     // The selected path is copied into a local, so Rename and Delete act on the project shown when
     // the page was drawn, even if the selection changes later.
-    string renamePath=selected;modActions.Controls.Add(Button("Rename mod",delegate{Rename(renamePath);},150,false));var remove=Button("Delete mod",delegate{DeleteLocal(renamePath);},150,false);remove.BackColor=Color.FromArgb(155,48,62);remove.Enabled=!transferring&&!launching&&!creatingStudioMod;Row(58).Controls.Add(remove);}
+    string renamePath=selected;modActions.Controls.Add(Button("Rename mod",delegate{RenameMod(renamePath);},150,false));var remove=Button("Delete mod",delegate{DeleteSelectedMod(renamePath);},150,false);remove.BackColor=Color.FromArgb(155,48,62);remove.Enabled=!transferring&&!launching&&!creatingStudioMod;Row(58).Controls.Add(remove);}
    actions.Controls.Add(Label("Requires "+package.requires.id+" "+(package.requires.id=="brirorel"?MachineMods.BuildRange(package.requires.minimumBuild,package.requires.maximumBuild):package.requires.version),420,40,11,Muted));}
   // Title details shows only the hero and its actions. The filters and card rows are left out.
   if(titleDetails){Row(58).Controls.Add(Button("Back to Library",delegate{ShowPage("Library",true);},180,false));return;}

@@ -86,22 +86,22 @@ namespace BRIROREL.Distribution
             // Redraws only when the visible page shows download or update items.
             if (page == "Downloads" || page == "App updates") ShowPage(page, true);
         }
-        private CloudMods sh()
+        private CloudMods FetchDiscoverCatalog()
         {
             // This check runs with CancellationToken.None and cannot be cancelled.
             using (var updater = new Updater(config, installFolder, CancellationToken.None, null,null)) return updater.CheckMods();
         }
-        private void sj(Tuple<string, int> p)
+        private void ReportGameTransfer(Tuple<string, int> p)
         {
             transferStatus = p.Item1;
             transferPercent = p.Item2;
             RefreshTransfer();
         }
-        private void sk()
+        private void RefreshGameDownloadLanes()
         {
             RefreshDownloadLanes(downloadLanePanel, downloadLanes);
         }
-        private void sl(Tuple<string, int> p)
+        private void ReportGamePhase(Tuple<string, int> p)
         {
             downloadPhase = p.Item1;
             // An unknown phase name updates only downloadPhase and leaves every percent unchanged.
@@ -110,15 +110,15 @@ namespace BRIROREL.Distribution
             else if (p.Item1 == "unpack") unpackPercent = p.Item2;
             RefreshTransfer();
         }
-        private static bool sm(UtilityEntry u)
+        private static bool IsUtilityRunning(UtilityEntry u)
         {
             return u.busy;
         }
-        private static bool sn(string x)
+        private static bool IsModProject(string x)
         {
             return MachineProjects.Read(x).package != null;
         }
-        private void so()
+        private void RefreshModDownloadLanes()
         {
             downloadPhase = "download";
             // Only lane 0 feeds the overall percent, and a zero total shows 0. For example, 50 of
@@ -136,7 +136,7 @@ namespace BRIROREL.Distribution
             var serializer = new JavaScriptSerializer();
             try
             {
-                var body = await Task.Run(nc);
+                var body = await Task.Run(VerifyStudio);
                 var old = serializer.Deserialize<Dictionary<string, object>>(body);
                 // A service that does not require access, or belongs to another account, is
                 // rejected rather than reused or stopped, because it would share the port without
@@ -157,7 +157,7 @@ namespace BRIROREL.Distribution
             }
             var root = Environment.GetEnvironmentVariable("MODMACHINE_STUDIO_ROOT");
             // The environment variable overrides the installed Studio location.
-            if (string.IsNullOrWhiteSpace(root)) root = await Task.Run(nd);
+            if (string.IsNullOrWhiteSpace(root)) root = await Task.Run(DownloadStudioPackage);
             root = Path.GetFullPath(root);
             var node = Path.Combine(root, "runtime", "node.exe");
             if (!File.Exists(node) || !File.Exists(Path.Combine(root, "server.mjs"))) throw new IOException("Studio agent components are not installed. Install the Studio-enabled launcher package.");
@@ -178,7 +178,7 @@ namespace BRIROREL.Distribution
             // The bundled runtime folders come before the existing PATH, so their executables are
             // found first.
             info.EnvironmentVariables["PATH"] = Path.Combine(root, "runtime") + ";" + Path.Combine(root, "runtime", "codex", "codex-path") + ";" + Environment.GetEnvironmentVariable("PATH");
-            var engine = utilities.Find(ne);
+            var engine = utilities.Find(EditorEntry);
             using (var updater = new Updater(UtilityConfig(engine), UtilityFolder(engine), updateCancellation.Token, null, null))
             {
                 var engineRuntime = updater.InstalledStandaloneEngineRuntime();
@@ -192,7 +192,7 @@ namespace BRIROREL.Distribution
                 await Task.Delay(200);
                 try
                 {
-                    var body = await Task.Run(nf);
+                    var body = await Task.Run(ValidateStudioEndpoint);
                     var ready = serializer.Deserialize<Dictionary<string, object>>(body);
                     if (!ready.ContainsKey("accessRequired") || !object.Equals(ready["accessRequired"], true) || !ready.ContainsKey("ownerId") || Convert.ToString(ready["ownerId"]) != owner) throw new IOException("Studio started with an unexpected account or access mode.");
                     return;
@@ -201,7 +201,7 @@ namespace BRIROREL.Distribution
             }
             throw new IOException("Studio did not start. Your saved mods and conversations have been preserved.");
         }
-        private void sp(Tuple<string, int> p)
+        private void ReportModTransfer(Tuple<string, int> p)
         {
             transferStatus = p.Item1;
             transferPercent = p.Item2;
@@ -214,7 +214,7 @@ namespace BRIROREL.Distribution
         {
             return account.Rpc("mm_report_launcher_install", new
             {
-                p_version = BRIROREL.UpdateKit.Updater.LauncherVersion.ToString(3)
+                p_version = Updater.LauncherVersion.ToString(3)
             });
         }
         private void ss()
@@ -284,7 +284,7 @@ namespace BRIROREL.Distribution
             var generation = studioSessionGeneration;
             if (!account.SignedIn || account.UserId != owner || account.Email != email) throw new IOException("Sign in again to use Studio.");
             var s = new JavaScriptSerializer();
-            var body = await Task.Run(nh);
+            var body = await Task.Run(RefreshStudioAccess);
             var details = s.Deserialize<Dictionary<string, object>>(body);
             var session = Convert.ToString(details["session"]);
             // When the account or generation changed during the request, the session just issued

@@ -86,6 +86,9 @@ namespace BRIROREL.Distribution
         async Task AttachStudioBrowser(Control message, string owner, string email, string windowsDescription)
         {
             string workspaceUrl = studioEndpoint + "/?embedded=1";
+            // A location handed over by Navigate (such as a started job's page) opens instead of
+            // the workspace start page, once.
+            if (studioLocation != null) { workspaceUrl = studioLocation + (studioLocation.IndexOf('?') < 0 ? "?" : "&") + "embedded=1"; studioLocation = null; }
             MachineProject selectedProject = selected == null ? null : MachineProjects.ReadForDisplay(selected);
             // modFolder is added only for a selected mod the user created and owns.
             if (selectedProject != null && selectedProject.userCreated && selectedProject.ownerUserId == owner)
@@ -151,6 +154,7 @@ namespace BRIROREL.Distribution
             CoreWebView2Cookie cookie = core.CookieManager.CreateCookie("mm_studio", studioSession, "127.0.0.1", "/");
             cookie.IsHttpOnly = true; cookie.SameSite = CoreWebView2CookieSameSiteKind.Strict;
             core.CookieManager.AddOrUpdateCookie(cookie);
+            HiddenWebView2Client = browser;
             message.Text = windowsDescription + " · Studio connected · sign-in checked";
             message.Visible = false; message.Height = 0; Fit();
             core.Navigate(workspaceUrl);
@@ -178,6 +182,7 @@ namespace BRIROREL.Distribution
                     CoreWebView2Cookie renewed = core.CookieManager.CreateCookie("mm_studio", studioSession, "127.0.0.1", "/");
                     renewed.IsHttpOnly = true; renewed.SameSite = CoreWebView2CookieSameSiteKind.Strict;
                     core.CookieManager.AddOrUpdateCookie(renewed);
+                    HiddenWebView2Client = browser;
                     // The page is reloaded only when the session value changed or the last
                     // navigation failed or returned HTTP 400 or higher.
                     if (previousSession != studioSession || reloadNeeded)
@@ -201,5 +206,15 @@ namespace BRIROREL.Distribution
             };
             timer.Start();
         }
+
+        /// <summary>
+        /// The "Studio settings" page: publisher name, template and new-mod creation.
+        /// </summary>
+        void SettingsPage() { StudioSetup(); }
+
+        /// <summary>
+        /// Keeps the Studio browser on the local Studio origin (see StudioNavigationStarting).
+        /// </summary>
+        void BrowserNavigation(object sender, CoreWebView2NavigationStartingEventArgs args) { StudioNavigationStarting(sender, args); }
     }
 }

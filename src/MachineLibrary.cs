@@ -291,6 +291,7 @@ namespace BRIROREL.Distribution {
 				activeId = active == null ? null : (string)active["id"]; activeVersion = active == null ? null : (string)active["studioVersion"]; activeStatus = active == null ? null : (string)active["status"];
 				creatingStudioMod = true; Button cancelEstablishment = null;
 				if (!IsDisposed) {
+					if (studioCreationPanel.Parent == null) content.Controls.Add(studioCreationPanel);
 					studioCreationPanel.Controls.Clear();
 					Label establishing = Label("Establishing publisher agent (this can take several minutes)...", 640, 28, 12, Muted); establishing.Location = new Point(0, 16); studioCreationPanel.Controls.Add(establishing);
 					cancelEstablishment = Button("Cancel", delegate { cancelEstablishment.Enabled = false; StudioRequest("/__studio/session/end", null, studioSession); studioSession = null; head = 4180; Navigate("Agent/Admin", true); }, 150, false); cancelEstablishment.Location = new Point(0, 54); studioCreationPanel.Controls.Add(cancelEstablishment); studioCreationPanel.Visible = true; studioCreationPanel.BringToFront(); notice.Text = "Establishing Studio…";
@@ -326,7 +327,7 @@ namespace BRIROREL.Distribution {
 				// When the hash, token or email drifted during the session and the service reports
 				// a newer version than this launcher, control passes to the launcher update.
 				if ((string)access["downloadSha256"] != (string)response["downloadSha256"] || account.AccessToken != (string)access["accessToken"] || account.Email != (string)access["email"] || account.Email != owner) { string finalVersion = (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(StudioRequest("/__studio/launcher-access", account.AccessToken, studioSession))["version"]; if (String.CompareOrdinal(finalVersion, launcherVersion) > 0) { await EndStudioSession(); BeginUpdate(); return; } }
-			} finally { creatingStudioMod = false; }
+			} finally { creatingStudioMod = false; if (!IsDisposed) { root.Visible = true; studioCreationPanel.Visible = false; } }
 		}
 		/// <summary>
 		/// Returns null when Mod this! is allowed, otherwise the message to show. The publisher
@@ -423,5 +424,114 @@ namespace BRIROREL.Distribution {
 		/// Without publisher permission this goes to setup instead of the agent.
 		/// </summary>
 		private void Studio() { if (!PublisherEnabled) StudioSetup(); else OpenStudioAgent(); }
+		/// <summary>
+		/// Files of the local Studio agent. The start script and the pid file of the service it
+		/// starts sit in the Studio data folder that EnsureStudioService creates. agentRoot holds the
+		/// agent's per-account state; the built-in project is the scratch project the agent keeps
+		/// there for the publisher account while a Studio view is open. Display profiles are mod
+		/// folders kept apart from the library.
+		/// </summary>
+		private static readonly string studioData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Studio");
+		private static readonly string studioPidPath = Path.Combine(studioData, "studio-service.pid");
+		private static readonly string studioScript = Path.Combine(studioData, "start-studio.ps1");
+		private static readonly string agentRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Agent");
+		private static readonly string builtinStudioProject = Path.Combine(agentRoot, "Accounts", "publisher", "studio-project.json");
+		private static readonly string displayProfileRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "DisplayProfiles") + Path.DirectorySeparatorChar;
+		private static readonly Font Small = new Font("Segoe UI", 11F);
+		/// <summary>
+		/// The Studio browser that carries the current session cookie. It is cleared whenever that
+		/// session ends or is renewed, and set again once the browser holds the new one.
+		/// </summary>
+		private Microsoft.Web.WebView2.WinForms.WebView2 HiddenWebView2Client;
+		/// <summary>
+		/// Shown at the top of the page while a Studio agent is being established; Navigate closes
+		/// it.
+		/// </summary>
+		private readonly Panel studioCreationPanel = new Panel { Dock = DockStyle.Top, Height = 104, Visible = false, BackColor = Ink };
+		/// <summary>
+		/// Pixels kept above the Studio view when Navigate moves an attached browser. A value taller
+		/// than the page leaves the view at its 1 px minimum, out of sight.
+		/// </summary>
+		private int head;
+		/// <summary>
+		/// The Studio location (absolute, on studioEndpoint) that the next attached browser opens
+		/// instead of the workspace start page.
+		/// </summary>
+		private string studioLocation;
+		/// <summary>
+		/// The page view. A Studio start hides it while the new mod is verified, so no stale page
+		/// shows, and Navigate shows it again as the Studio view.
+		/// </summary>
+		private Control root { get { return body; } }
+		private string launcherVersion { get { return Updater.LauncherVersion.ToString(3); } }
+		private StudioModCheck download { get { return new StudioModCheck(this); } }
+		/// <summary>
+		/// Opens a Studio location, such as the runningPath of a started job, in the Studio view.
+		/// A relative location is resolved against studioEndpoint, and any other origin is refused,
+		/// as StudioNavigationStarting refuses it in the browser. An attached browser moves there
+		/// at once; otherwise the next AttachStudioBrowser opens it, and with replace the current
+		/// page gives way to the Studio view first.
+		/// </summary>
+		private void Navigate(string location, bool replace) {
+			Uri target;
+			if (!Uri.TryCreate(new Uri(studioEndpoint + "/"), location, out target) || target.GetLeftPart(UriPartial.Authority) != studioEndpoint) throw new IOException("Studio returned a location outside the local Studio service.");
+			studioLocation = target.AbsoluteUri; studioCreationPanel.Visible = false;
+			Microsoft.Web.WebView2.WinForms.WebView2 client = HiddenWebView2Client;
+			if (client != null && !client.IsDisposed && client.CoreWebView2 != null) { client.Margin = new Padding(0, Math.Max(0, head), 0, 0); client.CoreWebView2.Navigate(studioLocation + (studioLocation.IndexOf('?') < 0 ? "?" : "&") + "embedded=1"); studioLocation = null; }
+			else if (replace) Clear("Studio", "Your mod, your conversation, your engine preview.");
+			root.Visible = true; Fit();
+		}
+		/// <summary>
+		/// Hands over to the launcher's own update, the platform-only install, which downloads the
+		/// new launcher and restarts into it.
+		/// </summary>
+		private async void BeginUpdate() { await InstallGame(true); }
+		private void UpdateAccountPanel() { RefreshProfile(); }
+		/// <summary>
+		/// The mods turned on for playtesting, kept as a JSON array of folders beside the library
+		/// settings. Display mods are the playtest mods that are display profiles.
+		/// </summary>
+		private string PlaytestModsPath { get { return Path.Combine(Path.GetDirectoryName(libraryRoot), "playtest-mods.json"); } }
+		private List<string> PlaytestMods() { return File.Exists(PlaytestModsPath) ? new List<string>(new JavaScriptSerializer().Deserialize<string[]>(File.ReadAllText(PlaytestModsPath)) ?? new string[0]) : new List<string>(); }
+		private void SetPlaytestMods(string[] folders) { AtomicWrite(PlaytestModsPath, new JavaScriptSerializer().Serialize(folders)); }
+		private List<string> ActiveDisplayMods() { return PlaytestMods().Where(folder => folder.StartsWith(displayProfileRoot, StringComparison.OrdinalIgnoreCase)).ToList(); }
+		/// <summary>
+		/// Forgets what the launcher kept for launching and showing a deleted project: its entries
+		/// in the playtest list and its cached artwork. Images stay undisposed, because a page may
+		/// still show them.
+		/// </summary>
+		private void RemoveLaunchRecords(string path) {
+			string folder = Path.GetDirectoryName(Path.GetFullPath(path)) + Path.DirectorySeparatorChar;
+			List<string> playtest = PlaytestMods();
+			if (playtest.RemoveAll(f => (Path.GetFullPath(f).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(folder, StringComparison.OrdinalIgnoreCase)) > 0) SetPlaytestMods(playtest.ToArray());
+			foreach (string key in projectArtworkCache.Keys.Where(k => k.StartsWith(folder, StringComparison.OrdinalIgnoreCase)).ToList()) projectArtworkCache.Remove(key);
+		}
+		/// <summary>
+		/// Checks a mod that the Studio service created in the library before the view opens it:
+		/// the mod is exported the way a submission is (MachineStudio.Snapshot, which writes
+		/// entries in a fixed order with fixed timestamps) and the archive's size and SHA-256 must
+		/// equal what Studio reported. A mod not yet listed is looked up again after the library
+		/// list is reloaded, which repairs a list read before Studio wrote the mod.
+		/// </summary>
+		private sealed class StudioModCheck {
+			private readonly MachineLibrary library;
+			public StudioModCheck(MachineLibrary library) { this.library = library; }
+			public async Task<bool> ValidateAndRepair(string modId, string sha256, long size) {
+				string folder = Find(modId);
+				if (folder == null) { library.ReloadProjects(); folder = Find(modId); }
+				if (folder == null) return false;
+				return await Task.Run(delegate {
+					string archive = MachineStudio.Snapshot(folder);
+					try { byte[] bytes = File.ReadAllBytes(archive); return bytes.LongLength == size && string.Equals(Updater.Hash(bytes), sha256, StringComparison.OrdinalIgnoreCase); }
+					finally { string stage = Path.GetDirectoryName(archive); MachineMods.Inside(Path.GetTempPath(), Path.GetFileName(stage)); Directory.Delete(stage, true); }
+				});
+			}
+			private string Find(string modId) {
+				foreach (string project in library.projects) {
+					try { if (MachineProjects.ReadForDisplay(project).package != null && MachineMods.ReadMetadata(Path.GetDirectoryName(project)).id == modId) return Path.GetDirectoryName(project); } catch (IOException) { }
+				}
+				return null;
+			}
+		}
 	}
 }

@@ -182,6 +182,73 @@ namespace BRIROREL.Distribution {
         public static void Capture(string folder) {
             Read(folder);
         }
+        /// <summary>
+        /// Prepares a library project for a start, as Play does for the selected mod: a packaged
+        /// project gets its mount against the build folder of executable, with the library's other
+        /// mods as possible parents, and its folder comes back. A plain project, or none, has
+        /// nothing to mount and gives null.
+        /// </summary>
+        public static string PrepareForStart(string library, string project, string executable, Func<string, bool> owns) {
+            if (project == null || executable == null || MachineProjects.Read(project).package == null) return null;
+            var folder = Path.GetDirectoryName(Path.GetFullPath(project));
+            // Staging folders (".install-…", ".import-…") are not mods yet.
+            var installed = Directory.GetDirectories(library).Where(d => !Path.GetFileName(d).StartsWith(".") && File.Exists(Path.Combine(d, "mod-package.json")) && !string.Equals(Path.GetFullPath(d), folder, StringComparison.OrdinalIgnoreCase));
+            return Prepare(folder, Path.GetDirectoryName(executable), installed, owns);
+        }
+
+        /// <summary>
+        /// Puts back what Prepare set up in a prepared mod folder after other tools ran over it: the
+        /// overlay folders are created again, and the mount must still name an existing runtime and
+        /// existing layers. A null folder (nothing was prepared) is left alone.
+        /// </summary>
+        public static void Restore(string folder) {
+            if (folder == null) return;
+            Directory.CreateDirectory(Inside(folder, "overrides/definitions"));
+            Directory.CreateDirectory(Inside(folder, "overrides/assets"));
+            var mountPath = Inside(folder, ".mod-machine-mount.json");
+            Need(File.Exists(mountPath), "The mod lost its start preparation. Start it again.");
+            var mount = Json().Deserialize<Mount>(File.ReadAllText(mountPath));
+            Need(mount != null && Directory.Exists(mount.runtime ?? "") && (mount.layers ?? new string[0]).All(Directory.Exists), "The mod's runtime or a parent layer is gone. Start it again.");
+        }
+
+        /// <summary>
+        /// Keeps the mounts of the library's prepared mods in step with the build they start from.
+        /// With a workspace each mount is re-pointed at the workspace's current playtest build
+        /// (build/playtest-current.txt, same pointer rule as the library's Runtime). Without one, a
+        /// mount whose runtime folder no longer exists is removed, so no mod mounts onto a removed
+        /// build; the next Prepare writes it again.
+        /// </summary>
+        public static void Sync(string workspace, string library) {
+            if (!Directory.Exists(library)) return;
+            string runtime = null;
+            if (workspace != null) {
+                string pointer = File.ReadAllText(Path.Combine(workspace, "build", "playtest-current.txt")).Trim();
+                Need(pointer.Length > 0 && pointer.Length <= 80 && pointer.All(c => char.IsLetterOrDigit(c) || c == '-'), "Invalid local build pointer.");
+                runtime = Path.GetFullPath(Path.Combine(workspace, "build", "playtests", pointer));
+            }
+            foreach (var folder in Directory.GetDirectories(library)) {
+                var mountPath = Path.Combine(folder, ".mod-machine-mount.json");
+                if (!File.Exists(mountPath)) continue;
+                var mount = Json().Deserialize<Mount>(File.ReadAllText(mountPath));
+                if (runtime != null && mount != null) { mount.runtime = runtime; File.WriteAllText(mountPath, Json().Serialize(mount)); }
+                else if (mount == null || !Directory.Exists(mount.runtime ?? "")) File.Delete(mountPath);
+            }
+        }
+
+        /// <summary>
+        /// Checks a mod project's package the way a full Read does, without throwing: Ok, or not Ok
+        /// with the reason. project is the mod folder or its project.json.
+        /// </summary>
+        public static ModScan Scan(string project) {
+            string folder = File.Exists(project) ? Path.GetDirectoryName(project) : project;
+            try { Read(folder); return new ModScan { Ok = true }; }
+            catch (IOException e) { return new ModScan { Ok = false, Message = e.Message }; }
+        }
+        public sealed class ModScan { public bool Ok; public string Message; }
+        /// <summary>
+        /// The .mod-machine-mount.json document Prepare writes, in the same field order.
+        /// </summary>
+        private sealed class Mount { public int schemaVersion; public string runtime, id, name, version, map; public string[] layers; }
         public static string CopyForEdit(string folder, string runtime, IEnumerable<string> installed, Func<string, bool> owns, string relative) {
             var chain = Resolve(folder, installed, GameBuild(runtime), owns);
             Need(relative.StartsWith("definitions/") || relative.StartsWith("assets/"), "Choose definitions/... or assets/... to copy for editing.");

@@ -8,8 +8,9 @@ using System.Web.Script.Serialization;
 namespace BRIROREL.Distribution {
 /// <summary>
 /// Lowercase fields match the JSON keys read and written by JavaScriptSerializer.
+/// The [ScriptIgnore] fields are display state filled in by the library; project.json never holds them.
 /// </summary>
-public sealed class MachineProject { public int schema = 1; public string name, kind, map, template = "brirorel-combined-arms", dependency = "brirorel", package, publisher, ownerUserId; public bool userCreated; }
+public sealed class MachineProject { public int schema = 1; public string name, kind, map, template = "brirorel-combined-arms", dependency = "brirorel", package, publisher, ownerUserId; public bool userCreated; [ScriptIgnore] public string path, title, status, banner; [ScriptIgnore] public bool needsAccess; }
 public static class MachineProjects {
  public static readonly string[] Maps = {"desert-shield", "demo-01", "demo-02"};
  public static string SharedLibraries => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "local-libraries.json");
@@ -41,6 +42,33 @@ public static class MachineProjects {
   return paths.Values.OrderBy(p => names[p], StringComparer.CurrentCultureIgnoreCase).ToList();
  }
  public static bool IsOwnedBy(MachineProject project, string userId) { return project != null && project.userCreated && !string.IsNullOrWhiteSpace(userId) && string.Equals(project.ownerUserId, userId, StringComparison.OrdinalIgnoreCase); }
+ /// <summary>
+ /// The library installed and imported mods go to outside a development workspace: the primary
+ /// library of an installed launcher (%LOCALAPPDATA%\ModMachine\projects).
+ /// </summary>
+ public static string ImportedLibrary => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "projects");
+ /// <summary>
+ /// Makes a project that was just (re)installed show in the library: a project folder (or its
+ /// project.json) outside the primary library registers its own library folder in the shared index,
+ /// which Discover reads. A project inside the primary library needs nothing.
+ /// </summary>
+ public static void AddRecent(string library, string project, string name) {
+  string folder = File.Exists(project) ? Path.GetDirectoryName(Path.GetFullPath(project)) : Path.GetFullPath(project);
+  if (!File.Exists(Path.Combine(folder, "project.json"))) throw new IOException(name + " has no project.json in " + folder + ".");
+  string parent = Path.GetDirectoryName(folder);
+  if (!string.Equals(parent.TrimEnd('\\', '/'), Path.GetFullPath(library).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase)) RegisterLibrary(SharedLibraries, parent);
+ }
+ /// <summary>
+ /// The name to show for a project: the "name" of the package document when it exists and names
+ /// one, else the name in the project's project.json (project is the folder or that file).
+ /// </summary>
+ public static string Name(string project, string packageJson) {
+  if (File.Exists(packageJson)) {
+   var data = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(packageJson)); object name;
+   if (data != null && data.TryGetValue("name", out name) && name is string && !string.IsNullOrWhiteSpace((string)name)) return (string)name;
+  }
+  return ReadForDisplay(File.Exists(project) ? project : Path.Combine(project, "project.json")).name;
+ }
  sealed class DisplayEntry { public string stamp; public MachineProject project; }
  /// <summary>
  /// The display cache holds at most 4096 paths and evicts the oldest first.
@@ -69,5 +97,25 @@ public static class MachineProjects {
   // Writes to .tmp and then moves it, so project.json only ever appears complete.
   MachineProject project = new MachineProject { name=name, kind=kind, map=map }; File.WriteAllText(document + ".tmp", new JavaScriptSerializer().Serialize(project)); File.Move(document + ".tmp", document); Directory.CreateDirectory(Path.Combine(dir, "userdata")); return document;
  }
+ /// <summary>
+ /// The project documents of the library that belongs to a launcher in appDirectory: the primary
+ /// library (the workspace's userdata\mod-machine\projects when a development workspace encloses
+ /// the launcher, else %LOCALAPPDATA%\ModMachine\projects) plus the registered shared libraries.
+ /// Invalid projects and an unreadable index are skipped, as Discover does.
+ /// </summary>
+ public static IEnumerable<string> Roots(string appDirectory) {
+  string primary = null;
+  for (DirectoryInfo d = new DirectoryInfo(appDirectory); d != null; d = d.Parent)
+   if (File.Exists(Path.Combine(d.FullName, "CMakeLists.txt")) && Directory.Exists(Path.Combine(d.FullName, "mods"))) { primary = Path.Combine(d.FullName, "userdata", "mod-machine", "projects"); break; }
+  if (primary == null) primary = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "projects");
+  return Discover(primary, SharedLibraries, delegate { });
+ }
+ /// <summary>
+ /// Keeps only the packaged (mod) projects. Documents that cannot be read are left out.
+ /// </summary>
+ public static IEnumerable<string> ModsOnly(IEnumerable<string> paths) {
+  foreach (string path in paths.ToArray()) { MachineProject project; try { project = ReadForDisplay(path); } catch (Exception) { continue; } if (project.package != null) yield return path; }
+ }
+ public static bool Exists(string path) { return !string.IsNullOrWhiteSpace(path) && File.Exists(path); }
 }
 }

@@ -52,6 +52,18 @@ namespace BRIROREL.Distribution
             }
         }
 
+        /// <summary>
+        /// Queues an update event (the product's name and what happened) for the signed-in email
+        /// and sends the queue off the calling thread. Nothing is queued while signed out,
+        /// because queued items are sent only for the email they were made for.
+        /// </summary>
+        public static void Update(MachineAccount account, string name, string status)
+        {
+            if (!account.SignedIn) return;
+            string email = account.Email;
+            Task.Run(() => Report(account, email, "mm_report_update", new { p_name = name, p_status = status }));
+        }
+
         public static double[] Summarize(string directory, DateTime started, DateTime ended)
         {
             double frames = 0, weighted = 0;

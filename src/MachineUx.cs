@@ -66,6 +66,16 @@ sealed class MachineLogo : Control {
 sealed class MachineBanner : Control {
  public Image Artwork; public bool FitArtwork, Shade;
  public MachineBanner() {DoubleBuffered = true;}
+ /// <summary>
+ /// Shows the artwork in an image file, such as a project's branding\discover-main.png. The file is
+ /// copied into a Bitmap so it is not held open, and the copy belongs to whoever disposes Image.
+ /// With no file there is nothing to paint, so the banner stays hidden.
+ /// </summary>
+ public MachineBanner(string file) : this() { if (!string.IsNullOrEmpty(file) && File.Exists(file)) using (Image live = Image.FromFile(file)) Artwork = new Bitmap(live); Visible = Artwork != null; }
+ /// <summary>
+ /// The painted artwork. Setting it shows the banner, and clearing it hides the banner.
+ /// </summary>
+ public Image Image { get { return Artwork; } set { Artwork = value; Visible = value != null; Invalidate(); } }
  protected override void OnPaint(PaintEventArgs e) {
   if (Width <= 0 || Height <= 0) return;
   // Cover scaling uses the larger ratio so the image fills the control and the overflow is cropped
@@ -163,6 +173,57 @@ public static class MachineInstallation {
   }
   File.WriteAllText(marker, Marker);
   return target;
+ }
+ /// <summary>
+ /// Quotes one process argument by the same rule as the updater's own starts.
+ /// </summary>
+ public static string Quote(string value) { return Updater.Quote(value); }
+ /// <summary>
+ /// True when a mod of the library carries native gameplay (a declared native-gameplay-v1 layer
+ /// with its DLLs under overrides/definitions/Gameplay/Native): such a library needs the editor
+ /// build relinked before it starts. Folders without a readable package are skipped.
+ /// </summary>
+ public static bool BuildRelease(string library) {
+  if (!Directory.Exists(library)) return false;
+  foreach (string folder in Directory.GetDirectories(library)) {
+   if (!File.Exists(Path.Combine(folder, "mod-package.json"))) continue;
+   ModPackage package;
+   try { package = MachineMods.ReadMetadata(folder); } catch (IOException) { continue; }
+   if ((package.extensions ?? new ModExtension[0]).Any(e => e.api == "native-gameplay-v1") &&
+       Directory.Exists(Path.Combine(folder, "overrides", "definitions", "Gameplay", "Native")) &&
+       Directory.GetFiles(Path.Combine(folder, "overrides", "definitions", "Gameplay", "Native"), "*.dll").Length > 0) return true;
+  }
+  return false;
+ }
+ /// <summary>
+ /// Runs a PowerShell script with its arguments and waits for it. Plain words and switches
+ /// ("-Platform", "windows-x64") pass as they are so PowerShell binds them as parameters; anything
+ /// else is quoted. Returns whether it finished with exit code 0; a machine without PowerShell gives
+ /// false instead of an error.
+ /// </summary>
+ public static bool TryRunPublic(string script, params string[] arguments) {
+  var start = new System.Diagnostics.ProcessStartInfo("powershell.exe", "-NoLogo -NoProfile -ExecutionPolicy Bypass -File " + Quote(script) + (arguments.Length == 0 ? "" : " " + string.Join(" ", arguments.Select(a => a.Length > 0 && a.All(c => char.IsLetterOrDigit(c) || c == '-') ? a : Quote(a))))) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(script)) };
+  try { using (var process = System.Diagnostics.Process.Start(start)) { process.WaitForExit(); return process.ExitCode == 0; } }
+  catch (System.ComponentModel.Win32Exception) { return false; }
+ }
+ /// <summary>
+ /// Reads back every file of a mod project (the folder, or the folder of its project.json) except
+ /// its userdata, reporting the share done to verified (0-100), then validates the package as a full
+ /// read does. Cancelling stops between files.
+ /// </summary>
+ public static void BuildWithProgress(string project, System.Threading.CancellationToken cancel, Action<int> verified, Action<string> status) {
+  string folder = File.Exists(project) ? Path.GetDirectoryName(project) : project;
+  string userdata = Path.Combine(Path.GetFullPath(folder), "userdata") + Path.DirectorySeparatorChar;
+  string[] files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => !Path.GetFullPath(f).StartsWith(userdata, StringComparison.OrdinalIgnoreCase)).ToArray();
+  status("Checking " + files.Length + " files…");
+  var buffer = new byte[65536];
+  for (int i = 0; i < files.Length; i++) {
+   cancel.ThrowIfCancellationRequested();
+   using (var input = File.OpenRead(files[i])) while (input.Read(buffer, 0, buffer.Length) > 0) cancel.ThrowIfCancellationRequested();
+   verified((int)(100L * (i + 1) / files.Length));
+  }
+  MachineMods.Read(folder);
+  verified(100); status("Checked " + files.Length + " files.");
  }
 }
 sealed class MachineSetup : Form {

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -198,6 +199,8 @@ namespace BRIROREL.Distribution {
                     }
                     if (refreshed == null) throw new IOException("Incomplete sign-in response.");
                     refreshed.login_expires_at = loginExpiresAt;
+                    // The access flags belong to the sign-in, not to the token, so they carry over.
+                    refreshed.admin = session.admin; refreshed.publisher = session.publisher; refreshed.publisher_email = session.publisher_email;
                     Save(refreshed);
                 }
                 return session.access_token;
@@ -224,5 +227,207 @@ namespace BRIROREL.Distribution {
             // Local state is cleared even when Token() or the logout call throws.
             try { if (SignedIn) Call("/auth/v1/logout?scope=local", new { }, Token()); } finally { session = null; if (File.Exists(path)) File.Delete(path); }
         } }
+        /// <summary>
+        /// The game every ownership check in the launcher asks about.
+        /// </summary>
+        public const string GameKey = "brirorel";
+        /// <summary>
+        /// The folder given to the constructor, which holds the session file: Mod Machine's
+        /// working directory.
+        /// </summary>
+        public string ProjectDirectory { get { return Path.GetDirectoryName(path); } }
+        /// <summary>
+        /// The stored access token of a signed-in session, without a refresh, or null when signed
+        /// out. Callers compare it to notice a sign-in or token change; Token() is the refreshing
+        /// form.
+        /// </summary>
+        public string AccessToken { get { var s = session; return s != null && s.user != null && !string.IsNullOrEmpty(s.refresh_token) && s.login_expires_at > Now ? s.access_token : null; } }
+        /// <summary>
+        /// Access flags from the last RefreshAccess. They belong to the session, so Save() stores
+        /// them with it and a new sign-in starts without them.
+        /// </summary>
+        public bool IsAdministrator { get { var s = session; return s != null && s.admin; } }
+        public bool PublisherReady { get { var s = session; return s != null && s.publisher; } }
+        /// <summary>
+        /// The email the publisher flag was checked for; callers compare it with Email.
+        /// </summary>
+        public string PublisherAccessEmail { get { var s = session; return s == null ? null : s.publisher_email; } }
+        /// <summary>
+        /// Studio's Windows check for this PC (registry, read once). Null while the PC meets
+        /// Studio's minimum, which is the normal agent flow; otherwise the agent is asked to
+        /// enable Windows, and Title describes the detected version.
+        /// </summary>
+        internal StudioWindowsCompatibility Windows { get { var c = Compatibility(); return c.MeetsMinimum ? null : c; } }
+        public string Title { get { return Compatibility().Description; } }
+        private StudioWindowsCompatibility windows;
+        private StudioWindowsCompatibility Compatibility() { return windows ?? (windows = StudioWindowsCompatibility.Read()); }
+        /// <summary>
+        /// Reads the administrator and publisher flags for the signed-in email and keeps them on
+        /// the session. A failed call leaves the previous flags.
+        /// </summary>
+        public void RefreshAccess() {
+            lock (gate) {
+                if (!SignedIn) throw new IOException("Sign in to refresh your access.");
+                string email = Email;
+                bool admin = IsAdmin();
+                bool publisher = RpcAs(email, "mm_is_publisher", new { }).Trim() == "true";
+                if (!RecordAccess(email, admin, publisher)) throw new IOException("Account changed. Sign in again.");
+            }
+        }
+        /// <summary>
+        /// Keeps access flags checked for email on the session held now (Token() may have replaced
+        /// it with a refreshed one), only while that email is still signed in. Takes no lock, so
+        /// the UI thread can record the results of its own checks.
+        /// </summary>
+        internal bool RecordAccess(string email, bool admin, bool publisher) {
+            var s = session;
+            if (s == null || s.user == null || !string.Equals(s.user.email, email, StringComparison.OrdinalIgnoreCase)) return false;
+            s.admin = admin; s.publisher = publisher; s.publisher_email = s.user.email;
+            return true;
+        }
+        /// <summary>
+        /// Writes the session held in memory, with its access flags, to the protected file. With
+        /// no session the file is removed, so the stored sign-in always matches this object.
+        /// </summary>
+        public void Save() { lock (gate) { var s = session; if (s != null) Save(s); else if (File.Exists(path)) File.Delete(path); } }
+        // Forms of the sign-in calls that return the message the Account page shows.
+        public string SignIn(string email, string password) { SignInPassword(email, password); return "Signed in."; }
+        /// <summary>
+        /// The account is not signed in afterwards; the code sent by email goes to VerifyEmail.
+        /// </summary>
+        public string Register(string firstName, string lastName, string email, string password) { CreateAccount(email, password, firstName, lastName); return "Check your email for the verification code for your new account."; }
+        public string VerifyEmail(string email, string code) { VerifyCode(email, code); return "Email verified. You are signed in."; }
+        /// <summary>
+        /// Same message whether or not the account exists.
+        /// </summary>
+        public string Start(string email) { SendPasswordSetupCode(email); return "If the account exists, check your email for the password setup code."; }
+        public string Setup(string email, string code, string password) { CompletePasswordSetup(email, code, password); return "Password saved. You are signed in."; }
+        public void Logout() { SignOut(); }
+        public void ReportHardware(object report) { Rpc("mm_report_hardware", report); }
+        /// <summary>
+        /// Ownership as the service decides it (mm_has_game). The account's game-access list is
+        /// read with it, so the Redeem page shows what grants access; a failure there leaves the
+        /// list unknown without failing the check.
+        /// </summary>
+        public bool CheckEntitlement(string game) {
+            bool owns = HasGame(game);
+            try { RefreshInventory(); } catch (IOException) { } catch (InvalidOperationException) { } catch (ArgumentException) { }
+            return owns;
+        }
+        /// <summary>
+        /// The account's game-access entries (type "bundle" or "product", product_key, name,
+        /// basic, expires_at) from the last RefreshInventory, or null when they were not read for
+        /// the account signed in now.
+        /// </summary>
+        public IEnumerable<Dictionary<string, object>> Inventory { get { var c = inventory; return c != null && c.Item1 == UserId ? c.Item2 : null; } }
+        private volatile Tuple<string, List<Dictionary<string, object>>> inventory;
+        public void RefreshInventory() {
+            lock (gate) {
+                inventory = null;
+                string user = UserId;
+                var items = new List<Dictionary<string, object>>();
+                var reply = json.DeserializeObject(Rpc("mm_my_inventory", new { })) as object[];
+                if (reply != null) foreach (var value in reply) { var entry = value as Dictionary<string, object>; if (entry != null) items.Add(entry); }
+                inventory = Tuple.Create(user, items);
+            }
+        }
+        /// <summary>
+        /// The publishing profile: company and publisher names, and the name of the uploaded
+        /// publisher picture ("" when none).
+        /// </summary>
+        public AccountProfile ReadProfile() {
+            var profile = json.Deserialize<Dictionary<string, object>>(Rpc("mm_get_publishing_profile", new { }));
+            object picture;
+            return new AccountProfile { company = Convert.ToString(profile["companyName"]), publisher = Convert.ToString(profile["publisherName"]), picture = profile.TryGetValue("pictureName", out picture) ? Convert.ToString(picture) : "" };
+        }
+        /// <summary>
+        /// Saves the company name, keeping the stored publisher name, and uploads the picture when
+        /// one is given. Null picture bytes keep the current picture.
+        /// </summary>
+        public void SaveProfile(string company, string pictureName, byte[] picture) {
+            lock (gate) {
+                // The request body must stay under the 1 MiB JSON limit once base64-encoded.
+                if (picture != null && picture.Length > 600 * 1024) throw new IOException("Profile picture must be 600 KB or smaller.");
+                var current = ReadProfile();
+                Rpc("mm_save_publishing_profile", new { p_company_name = (company ?? "").Trim(), p_publisher_name = current.publisher });
+                if (picture != null) Rpc("mm_save_publisher_picture", new { p_name = pictureName, p_picture = Convert.ToBase64String(picture) });
+            }
+        }
+        /// <summary>
+        /// The signed-in account's reports from the past 30 days (at most the last 20), reshaped
+        /// for the Reports page: kind, id, status, public_code (the filing date), text and
+        /// has_image. Rows without a readable filing date are left out.
+        /// </summary>
+        public string ListReports() {
+            var reply = json.Deserialize<Dictionary<string, object>>(RpcAs(Email, "mm_my_reports", new { offset = 0, limit = 20, archived = false }));
+            object rowsValue;
+            var rows = reply != null && reply.TryGetValue("rows", out rowsValue) ? rowsValue as System.Collections.IEnumerable : null;
+            var list = new List<Dictionary<string, object>>();
+            if (rows != null) foreach (var value in rows) {
+                var row = value as Dictionary<string, object>;
+                object created, image; DateTime filed;
+                if (row == null || !row.TryGetValue("created_at", out created) || !DateTime.TryParse(Convert.ToString(created), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out filed)) continue;
+                if (filed.ToUniversalTime() < DateTime.UtcNow.AddDays(-30)) continue;
+                list.Add(new Dictionary<string, object> { { "kind", row["kind"] }, { "id", row["id"] }, { "status", row["status"] }, { "public_code", Convert.ToString(created) }, { "text", row["body"] }, { "has_image", row.TryGetValue("has_screenshot", out image) && Convert.ToBoolean(image) } });
+            }
+            return json.Serialize(list);
+        }
+        /// <summary>
+        /// A report's image as bare base64, "" when it has none.
+        /// </summary>
+        public string ReportImage(string email, string id) { return json.Deserialize<string>(RpcAs(email, "mm_my_report_image", new { p_id = id })) ?? ""; }
+        /// <summary>
+        /// Sends a report from the launcher. An attached image (raw file bytes as base64) is
+        /// re-encoded the way in-game reports are (MachineTelemetry.ReportImage), which keeps the
+        /// request within the service's size limit. Returns JSON with the report id and
+        /// duplicate, true when the service already had a report with this client ID.
+        /// </summary>
+        public string SubmitReport(string email, string kind, string mod, string text, string image, string clientId) {
+            string screenshot = "";
+            if (!string.IsNullOrEmpty(image)) {
+                string temporary = Path.Combine(Path.GetTempPath(), "mod-machine-report-" + Guid.NewGuid().ToString("N"));
+                try { File.WriteAllBytes(temporary, Convert.FromBase64String(image)); screenshot = MachineTelemetry.ReportImage(temporary); }
+                finally { if (File.Exists(temporary)) File.Delete(temporary); }
+            }
+            // The game build is not known on this page, so none is sent.
+            string reply = RpcAs(email, "mm_submit_player_report", new { p_client_id = clientId, p_game = GameKey, p_mod = (mod ?? "").Trim(), p_kind = kind, p_body = (text ?? "").Trim(), p_build = (string)null, p_map = "launcher", p_context = new { source = "Mod Machine", launcherVersion = Updater.LauncherVersion.ToString(3) }, p_screenshot = screenshot });
+            var value = json.DeserializeObject(reply);
+            var result = value as Dictionary<string, object>;
+            if (result != null && result.ContainsKey("duplicate")) return reply;
+            // A bare report id, the reply in-game reports read, marks a newly stored report.
+            object id = result == null ? value : (result.ContainsKey("id") ? result["id"] : null);
+            return json.Serialize(new { id = Convert.ToString(id), duplicate = false });
+        }
+        /// <summary>
+        /// Administration: creates an activation code for the game. The service answers with
+        /// activation_code and id and refuses callers who are not administrators.
+        /// </summary>
+        public string CreateActivation(string maxUses, string days) {
+            int uses, lifetime;
+            if (!int.TryParse((maxUses ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out uses) || uses < 1 || uses > 10000) throw new IOException("Enter a maximum of 1 to 10000 redemptions.");
+            if (!int.TryParse((days ?? "").Trim(), NumberStyles.None, CultureInfo.InvariantCulture, out lifetime) || lifetime < 1 || lifetime > 365) throw new IOException("Enter an expiry of 1 to 365 days.");
+            return Rpc("mm_admin_create_activation", new { p_game = GameKey, p_max_uses = uses, p_days = lifetime });
+        }
+        /// <summary>
+        /// Administration: grants or revokes a player's access to a game.
+        /// </summary>
+        public string SetAccess(string userId, string game, bool remove) {
+            Guid user;
+            if (!Guid.TryParse((userId ?? "").Trim(), out user)) throw new IOException("Enter the player's account UUID.");
+            Rpc("mm_admin_set_access", new { p_user_id = user.ToString(), p_game = game, p_remove = remove });
+            return (remove ? "Access revoked for " : "Access granted to ") + user + ".";
+        }
+        /// <summary>
+        /// Administration: disables an activation code by its id, so it can no longer be redeemed.
+        /// </summary>
+        public string DisableActivation(string id) {
+            if (string.IsNullOrWhiteSpace(id)) throw new IOException("Enter the activation code ID.");
+            Rpc("mm_admin_disable_activation", new { p_id = id.Trim() });
+            return "Activation code " + id.Trim() + " disabled.";
+        }
     }
+    /// <summary>
+    /// The publishing profile as the Account page shows it.
+    /// </summary>
+    public sealed class AccountProfile { public string company, publisher, picture; }
 }

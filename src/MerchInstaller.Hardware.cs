@@ -36,4 +36,10 @@ namespace BRIROREL.Distribution {
             return new { p_cpu = string.IsNullOrEmpty(cpu) ? "Unknown" : cpu, p_cores = Environment.ProcessorCount, p_ram = ram, p_os = os, p_arch = architecture, p_gpus = gpus };
         }
     }
+    /// <summary>
+    /// The PC report the Account page shares: MachineHardware's collection.
+    /// </summary>
+    internal static class HardwareReport {
+        public static object Collect() { return MachineHardware.Collect(); }
+    }
 }

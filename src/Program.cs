@@ -148,6 +148,35 @@ namespace BRIROREL.Distribution {
             submitRow.Controls.Add(submit); submitRow.Controls.Add(Button("Cancel", () => ReportsPage(), 140, false));
             Fit();
         }
+        /// <summary>
+        /// AccountField with password masking.
+        /// </summary>
+        TextBox AccountField(string label, string value, int max, bool password) { var box = AccountField(label, value, max); box.UseSystemPasswordChar = password; return box; }
+        /// <summary>
+        /// Creates the account, then turns the signed-out page to email verification for that
+        /// address, where the emailed code signs the new account in.
+        /// </summary>
+        async Task<string> RegisterAccount(string firstName, string lastName, string email, string password) {
+            string result = await Task.Run(() => account.Register(firstName, lastName, email, password));
+            accountEmail = email.Trim(); authMode = "verify";
+            return result;
+        }
+        /// <summary>
+        /// The Publishing entry of the side navigation.
+        /// </summary>
+        Control publishTab { get { return navigation["Publishing"]; } }
+        /// <summary>
+        /// The divider colour, as the header's rule.
+        /// </summary>
+        static readonly Color BorderColor = Color.FromArgb(39, 49, 56);
+        /// <summary>
+        /// Appends a timestamped line to mod-machine.log in the working directory. A failed write
+        /// is ignored, so logging never breaks the page that logs.
+        /// </summary>
+        void Log(string message) {
+            try { File.AppendAllText(Path.Combine(Path.GetDirectoryName(libraryRoot), "mod-machine.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  " + message + Environment.NewLine); }
+            catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
         TextBox AccountField(string label, string value, int max = 256) {
             body.Controls.Add(Label(label, 900, 24, 11f, Muted));
             var box = new TextBox { Text = value, MaxLength = max, Width = 520, Height = 32, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, AccessibleName = label };
@@ -203,6 +232,8 @@ namespace BRIROREL.Distribution {
             // empty or one of the two routine sign-in prompts.
             if (!account.SignedIn || (!String.IsNullOrWhiteSpace(accountMessage) && accountMessage != "Sign in with your email and password." && accountMessage != "Signed in.")) body.Controls.Add(Label(accountMessage, 900, 48, 12f, Accent));
             if (!account.SignedIn) {
+                // authMode has no initial value; the signed-out page opens on sign-in.
+                if (authMode == null) authMode = "login";
                 var email = AccountField("Email", accountEmail);
                 if (authMode == "verify") {
                     // Only letters and digits are kept, in upper case, so "ab12-cd34 ef" becomes
@@ -223,7 +254,7 @@ namespace BRIROREL.Distribution {
                         accountBusy=true; accountMessage = authMode=="login" ? "Signing in…" : authMode=="create" ? "Creating your account…" : "Saving password…"; AccountPage();
                         // The setup path only upper-cases the code. It does not strip separators
                         // as the verify path does.
-                        string result; try { result = authMode=="login" ? await Task.Run(() => account.SignIn(email.Text, password.Text)) : authMode=="create" ? await Task.Run(() => account.Register(firstName.Text, lastName.Text, email.Text)) : await Task.Run(() => account.Setup(email.Text, code.Text.ToUpperInvariant(), password.Text)); } catch(Exception error) { result=error.Message; }
+                        string result; try { result = authMode=="login" ? await Task.Run(() => account.SignIn(email.Text, password.Text)) : authMode=="create" ? await RegisterAccount(firstName.Text, lastName.Text, email.Text, password.Text) : await Task.Run(() => account.Setup(email.Text, code.Text.ToUpperInvariant(), password.Text)); } catch(Exception error) { result=error.Message; }
                         accountBusy = false; accountMessage = result; AccountPage();
                     }, 240, true));
                     if (authMode=="setup") Row(58).Controls.Add(Button("Send verification code", async () => { accountBusy=true; accountMessage="Sending verification email…"; AccountPage(); string result; try { result=await Task.Run(() => account.Start(email.Text)); } catch(Exception error) { result=error.Message; } accountBusy=false; accountMessage=result; AccountPage(); }, 220, false));
@@ -244,7 +275,7 @@ namespace BRIROREL.Distribution {
                     notice.Text="Refreshing Studio access…";
                     // After a refresh, the administrator flag and the Studio tab follow the new
                     // access. The Publishing page is redrawn only if it is the one showing.
-                    try { await Task.Run(() => account.RefreshAccess()); accountAdmin=account.IsAdministrator; account.Save(); publishTab.Visible=PublisherEnabled; if (PublisherEnabled && page=="Publishing") Publishing(null); notice.Text="Studio access refreshed."; } catch(Exception error) { notice.Text=error.Message; }
+                    try { await Task.Run(() => account.RefreshAccess()); accountAdmin=account.IsAdministrator; accountPublisher=account.PublisherReady; publisherAccessEmail=account.PublisherAccessEmail; account.Save(); publishTab.Visible=PublisherEnabled; if (PublisherEnabled && page=="Publishing") Publishing(null); notice.Text="Studio access refreshed."; } catch(Exception error) { notice.Text=error.Message; }
                     AccountPage();
                 }, 160, false));
                 if (showPublishingProfile) PublishingProfileFields();
@@ -282,7 +313,7 @@ namespace BRIROREL.Distribution {
                     var days = AccountField("Code expires after days (1–365)", "30", 3);
                     Row(58).Controls.Add(Button("Create activation code", async () => {
                         accountBusy=true; accountMessage="Creating code…"; AccountPage();
-                        string message; try { var result=await Task.Run(() => account.CreateActivation(uses.Text)); var js=new JavaScriptSerializer().DeserializeObject(result) as Dictionary<string,object>; message="Released "+Convert.ToString(js["activation_code"])+" (one use); this is your last chance to copy it. ID: "+Convert.ToString(js["id"])+"."; } catch(Exception error) { message=error.Message; }
+                        string message; try { var result=await Task.Run(() => account.CreateActivation(uses.Text, days.Text)); var js=new JavaScriptSerializer().DeserializeObject(result) as Dictionary<string,object>; message="Released "+Convert.ToString(js["activation_code"])+" (one use); this is your last chance to copy it. ID: "+Convert.ToString(js["id"])+"."; } catch(Exception error) { message=error.Message; }
                         accountBusy=false; accountMessage=message; AccountPage();
                     }, 220, true));
                     // The new code appears only in accountMessage, so it is repeated in a
@@ -358,7 +389,7 @@ namespace BRIROREL.Distribution {
             // With no installed tools, no update check runs and nothing is re-rendered.
             if (snapshot.Length == 0) { notice.Text = "No Mod Machine tools found. Install & Launch downloads them on first use."; return; }
             await Task.Run(() => {
-                foreach (var entry in snapshot) entry.CheckForUpdates();
+                foreach (var entry in snapshot) CheckUtilityRelease(entry);
             });
             if (IsDisposed || generation != utilityGeneration) return;
             RenderUtilities();
@@ -377,7 +408,7 @@ namespace BRIROREL.Distribution {
         static void OpenHostFolder(Updater u) { u.OpenServer(); }
         static void OpenServerFolder(Updater u) { u.OpenServer(); }
         static bool MmeCandidate(UtilityEntry entry) { return entry.id == "mme"; }
-        static bool StandaloneCandidate(UtilityEntry entry) { return entry.id == "buggyracer-server"; }
+        static bool StandaloneCandidate(UtilityEntry entry) { return entry.id == "brirorel-server"; }
 
         /// <summary>
         /// Releasing mouse capture and sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (2) makes
@@ -432,5 +463,37 @@ namespace BRIROREL.Distribution {
         /// downloadPhase but leaves every percentage unchanged.
         /// </summary>
         void ShowTransfer3(Tuple<string,int> p) { downloadPhase=p.Item1; if(p.Item1=="verify")verifyPercent=p.Item2; else if(p.Item1=="download") downloadPercent=p.Item2; else if(p.Item1=="unpack") unpackPercent=p.Item2; RefreshTransfer(); }
+    }
+    /// <summary>
+    /// Text that may carry HTML (a service's error page, markup in a message) made plain for a
+    /// Label: scripts, styles and tags dropped, entities decoded, whitespace runs collapsed.
+    /// </summary>
+    internal static class StudioHtml {
+        public static string PlainText(string text) {
+            if (string.IsNullOrEmpty(text)) return "";
+            string plain = System.Text.RegularExpressions.Regex.Replace(text, "<(script|style)\\b[^>]*>.*?</\\1\\s*>", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
+            plain = System.Text.RegularExpressions.Regex.Replace(plain, "<[^>]*>", " ");
+            plain = System.Net.WebUtility.HtmlDecode(plain);
+            return System.Text.RegularExpressions.Regex.Replace(plain, "\\s+", " ").Trim();
+        }
+    }
+    /// <summary>
+    /// The Studio agent components (runtime\node.exe and server.mjs) come with the Studio-enabled
+    /// launcher package under %LOCALAPPDATA%\ModMachine\StudioComponents\&lt;version&gt;. Ensure finds
+    /// the installed set: the component version this launcher expects first, else the newest
+    /// complete one. No download source for them exists, so a missing set is an error.
+    /// </summary>
+    internal static class StudioPackage {
+        public const string ComponentVersion = "1.5.65";
+        public static string Ensure(Action<string> progress) {
+            progress("Checking Studio components…");
+            string components = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "StudioComponents");
+            DirectoryInfo[] sets = Directory.Exists(components) ? new DirectoryInfo(components).GetDirectories() : new DirectoryInfo[0];
+            DirectoryInfo found = sets.Where(Complete).OrderByDescending(set => set.Name == ComponentVersion).ThenByDescending(set => set.LastWriteTimeUtc).FirstOrDefault();
+            if (found == null) throw new IOException("Studio agent components are not installed. Install the Studio-enabled launcher package.");
+            progress("Studio components " + found.Name + " ready.");
+            return found.FullName;
+        }
+        static bool Complete(DirectoryInfo set) { return File.Exists(Path.Combine(set.FullName, "runtime", "node.exe")) && File.Exists(Path.Combine(set.FullName, "server.mjs")); }
     }
 }

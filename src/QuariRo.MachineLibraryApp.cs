@@ -73,6 +73,57 @@ namespace BRIROREL.Distribution
             // raises Resize, which sizes the update banner.
             hero.Width = Math.Max(620, body.ClientSize.Width - 4);
         }
+        /// <summary>
+        /// The hero's actions. Without confirmed access (outside a workspace) the main button
+        /// redeems a code when access is known to be missing and re-checks ownership when it is
+        /// unknown. Otherwise the title becomes the selection and: repair restores it, update
+        /// installs what is pending for it (launcher first, then the mod, then the game), and the
+        /// main button installs the game when no runtime is present or plays the title.
+        /// </summary>
+        async void StartGame(bool update, string path, bool repair = false)
+        {
+            selected = path;
+            if (repair) { await Repair(path); return; }
+            if (workspace == null && accountOwnsGame != true)
+            {
+                if (accountOwnsGame == false) ShowPage("Redeem code", true);
+                else await RefreshOwnership(true);
+                return;
+            }
+            if (update) { UpdateSelected(); return; }
+            if (Runtime() == null) { selectedRelease = null; await InstallGame(false, false); return; }
+            Play();
+        }
+        /// <summary>
+        /// "Files" opens the project folder in Explorer. The base game has no project folder, so its
+        /// "Manage" button opens update management.
+        /// </summary>
+        void OpenProjectFolder(string path)
+        {
+            if (path == null) { ManageUpdates(); return; }
+            System.Diagnostics.Process.Start("explorer.exe", Updater.Quote(Path.GetDirectoryName(path)));
+        }
+        /// <summary>
+        /// Uninstalls the base game (null) or the installed mod; both ask for confirmation first.
+        /// </summary>
+        async void RemoveSelected(string path)
+        {
+            if (path == null) await UninstallGame();
+            else await Uninstall(path);
+        }
+        /// <summary>
+        /// Marks the shown page as loading: its controls stop taking clicks until the next render
+        /// replaces them.
+        /// </summary>
+        void BeginPageLoading()
+        {
+            foreach (Control control in body.Controls) control.Enabled = false;
+            notice.Text = "Loading " + page + "…";
+        }
+        /// <summary>
+        /// A white label; the size defaults to body text.
+        /// </summary>
+        static Label Label(string text, int width, int height, float size = 12) { return Label(text, width, height, size, Color.White); }
         Button Choice(string[] values)
         {
             // Tag holds the current choice, and the menu ticks the entry that matches it. values
@@ -254,7 +305,7 @@ namespace BRIROREL.Distribution
                 BeginPageLoading();
                 // Clearing these flags lets the update check and the catalog fetch run again after
                 // a manual refresh.
-                if (!loadingDiscover) { checkingUpdates = false; gameUpdateChecked = false; discoverCheckedAt = DateTime.MinValue; await BrowseCloudMods(); }
+                if (!loadingDiscover) { checkingUpdates = false; libraryUpdateChecked = false; discoverCheckedAt = DateTime.MinValue; await BrowseCloudMods(); }
                 ShowDiscover(); }, 120); refresh.Enabled=!loadingDiscover; actions.Controls.Add(refresh);
             body.Controls.Add(Label("Games", 900, 38, 18));
             var gameCards = Row(288); gameCards.Tag = "discover-cards"; gameCards.Name = "discover-games";

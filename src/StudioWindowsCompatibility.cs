@@ -56,4 +56,31 @@ namespace BRIROREL.Distribution
             return result;
         }
     }
+
+    /// <summary>
+    /// The administrator's switch for Studio on this PC: the policy value DisableStudio under
+    /// SOFTWARE\Policies\ModMachine, machine-wide or for the current user. A value of 1 in either
+    /// turns Studio off; a missing or unreadable policy leaves it on.
+    /// </summary>
+    internal static class StudioAccess
+    {
+        internal static bool Check()
+        {
+            foreach (RegistryHive hive in new[] { RegistryHive.LocalMachine, RegistryHive.CurrentUser })
+            {
+                try
+                {
+                    using (RegistryKey root = RegistryKey.OpenBaseKey(hive, RegistryView.Registry64))
+                    using (RegistryKey key = root.OpenSubKey(@"SOFTWARE\Policies\ModMachine"))
+                    {
+                        if (key != null && Convert.ToString(key.GetValue("DisableStudio")) == "1") return false;
+                    }
+                }
+                catch (SecurityException) { }
+                catch (UnauthorizedAccessException) { }
+                catch (System.IO.IOException) { }
+            }
+            return true;
+        }
+    }
 }

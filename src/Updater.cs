@@ -1458,6 +1458,15 @@ LauncherRelease ValidateLauncher(byte[] envelope) {
          "Updater release notes are too long.");
     return release;
 }
+/// <summary>
+/// Release notes of one release listed in the channel head, read from its signed manifest the same
+/// way CheckUpdates reads the history.
+/// </summary>
+public string ReleaseNotes(ReleaseRef release) {
+    var manifest=Validate(Fetch("manifests/" + release.manifestSha256 + ".json", MaxDocument), release.manifestSha256);
+    Need(manifest.sequence==release.sequence && manifest.release==release.release,"Release history mismatch.");
+    return manifest.releaseNotes??"No release notes were provided for this build.";
+}
 public LauncherRelease CheckLauncher() {
     var head = ValidateLauncher(Fetch("channels/launcher-" + config.channel + ".json", MaxDocument));
     // Returns a listing only when it is newer than the running assembly.
