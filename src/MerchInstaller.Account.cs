@@ -57,7 +57,9 @@ namespace BRIROREL.Distribution {
             DateTime cooldown = refreshRoute ? refreshRetryAt : (rpcRoute ? rpcRetryAt : DateTime.MinValue);
             // Fails before any network traffic while a cooldown is active.
             if (DateTime.UtcNow < cooldown) throw new RateLimitException(cooldown);
-            string baseUrl = Project;
+            // MODMACHINE_ACCOUNT_URL points Mod Machine at another account service (the stand-in in
+            // stubs/account); unset, the shipped Project is used.
+            string baseUrl = Environment.GetEnvironmentVariable("MODMACHINE_ACCOUNT_URL"); if (string.IsNullOrWhiteSpace(baseUrl)) baseUrl = Project; else baseUrl = baseUrl.Trim().TrimEnd('/');
             var request = (HttpWebRequest)WebRequest.Create(baseUrl + route);
             request.Method = method;
             request.ContentType = "application/json";
