@@ -60,28 +60,6 @@ namespace BRIROREL.Distribution
       string n="My Mod of "+source; foreach(char c in Path.GetInvalidFileNameChars()) n=n.Replace(c,'-'); n=n.TrimEnd(' ','.'); if(n.Length>48)n=n.Substring(0,48); return n.TrimEnd(' ','.');
     }
     /// <summary>
-    /// The creation templates in the order the Studio page lists them, each with the id of the
-    /// parent it builds on ("brirorel" is the base game), as Create resolves them.
-    /// </summary>
-    public static readonly IList<KeyValuePair<string,string>> Definitions = new List<KeyValuePair<string,string>>
-    {
-      new KeyValuePair<string,string>("BRIROREL","brirorel"),
-      new KeyValuePair<string,string>("Tanks","brirorel-mod-example"),
-      new KeyValuePair<string,string>("Buggy Racer","buggyracer"),
-      new KeyValuePair<string,string>("blank","brirorel"),
-    }.AsReadOnly();
-    /// <summary>
-    /// Creates a template mod in root and returns its folder. The parents a template can build on
-    /// are the packaged mods listed in root and in sourceRoot's Mods folder; staging folders,
-    /// whose names start with a dot, are skipped.
-    /// </summary>
-    public static string CreateMod(string root, string sourceRoot, string template, string name, string publisher, string ownerUserId)
-    {
-      IEnumerable<string> parents=new[]{root,Path.Combine(sourceRoot,"Mods")}.Where(Directory.Exists).SelectMany(Directory.GetDirectories)
-        .Where(folder=>!Path.GetFileName(folder).StartsWith(".")&&File.Exists(Path.Combine(folder,"project.json"))&&MachineProjects.ReadForDisplay(Path.Combine(folder,"project.json")).package!=null).ToList();
-      return Path.GetDirectoryName(Create(root,name,publisher,template,parents,ownerUserId));
-    }
-    /// <summary>
     /// A folder name made from a display title: characters Windows refuses in file names become
     /// '-', leading dots and trailing dots or spaces go, at most 48 characters remain, and a
     /// reserved device name gets a '-mod' suffix.

@@ -117,6 +117,10 @@ namespace BRIROREL.Distribution
                     var library=new MachineLibrary(config,null,"Account"); library.ConnectGame(pid,Path.GetFullPath(args[2]),args[3]);
                     System.Windows.Forms.Application.Run(library); return 0;
                 }
+                // The launcher copy in a game folder (its ".brirorel-install" marker beside it, as
+                // Updater.InstallLauncher writes it) is the updater: its "Update BRIROREL" shortcut's
+                // --update opens the Downloads window for that folder.
+                if(args.Length==1 && args[0]=="--update" && File.Exists(Path.Combine(Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath),".brirorel-install"))) { System.Windows.Forms.Application.Run(new Launcher(config)); return 0; }
                 bool installedPlay=args.Length==2 && args[0]=="--install-dir";
                 // Accepted forms are no arguments, --play, --update, or --install-dir with a path.
                 // Anything else is rejected.

@@ -79,7 +79,7 @@ namespace BRIROREL.Distribution
                         // Open returns before the update check, so opening never refreshes
                         // entry.update.
                         if (action == "open") { entry.open(u); return; }
-                        if (action == "install")
+                        if (action == "install" || forceVerification)
                         {
                             if (entry.id == "mme") u.InstallStandaloneEngine(); else u.Update();
                             entry.installed = entry.id == "mme" ? u.DescribeStandaloneEngine() : u.Describe();

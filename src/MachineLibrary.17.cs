@@ -107,7 +107,7 @@ namespace BRIROREL.Distribution
           // The version and email are read before any file is removed, so the report names what
           // was uninstalled.
           string removedVersion = await GameVersionAsync(); string email = account.Email;
-          transferring = true; uninstalling = true; transferCancellation = new CancellationTokenSource(); transferPercent = 0; transferSpeed = ""; transferStatus = "Uninstalling DC Aftermath…"; ShowPage("Downloads", true);
+          transferring = true; uninstalling = true; transferCancellation = new CancellationTokenSource(); transferPercent = 0; transferSpeed = ""; transferStatus = "Uninstalling DC Aftermath…"; SetDownloadItem("GAME", "DC Aftermath", removedVersion); ShowPage("Downloads", true);
           // Progress is created on the UI thread, so ApplyTransfer runs there, not on the worker.
           IProgress<Tuple<string, int>> progress = new Progress<Tuple<string, int>>(value => ApplyTransfer(value.Item1, value.Item2, ""));
           try
@@ -126,9 +126,9 @@ namespace BRIROREL.Distribution
 
       /// <summary>
       /// Launcher half of CheckGameUpdates, run on a worker thread. The signed launcher listing is
-      /// recorded in platformUpdate and platformStatus. When it names a build newer than this one,
-      /// the build is downloaded and verified into the updater cache and its replacement process is
-      /// started; true then tells the caller to exit so the replacement can take over.
+      /// recorded in platformUpdate and platformStatus, and nothing is applied here (false): the App
+      /// updates page offers the listed build, and only its Update &amp; restart (or InstallGame)
+      /// downloads it and starts the replacement, so a check never takes over the screen.
       /// </summary>
       private bool ApplyLauncherPackage(string directory)
       {
@@ -139,10 +139,7 @@ namespace BRIROREL.Distribution
               catch (Exception error) { platformUpdate = null; platformStatus = "Could not check Mod Machine updates: " + error.Message; throw; }
               platformUpdate = listed;
               platformStatus = listed == null ? "Mod Machine is up to date" : "Available: " + listed.version;
-              if (listed == null) return false;
-              string staged = updater.DownloadLauncher(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "updater"));
-              updater.StartLauncherReplacement(staged, Application.ExecutablePath, directory);
-              return true;
+              return false;
           }
       }
 

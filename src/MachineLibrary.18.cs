@@ -34,7 +34,7 @@ namespace BRIROREL.Distribution
 			transferring = true; bool completed = false;
 			try { await Task.Run(() => MachineMods.Uninstall(libraryRoot, folder)); completed = true; }
 			catch (Exception ex) { notice.Text = "Could not uninstall mod: " + ex.Message; }
-			finally { transferring = false; if (completed) ShowUninstalledMod(package); else ShowPage("Library", true); }
+			finally { transferring = false; if (completed) ShowUninstalledMod(package); else { string reason = notice.Text; ShowPage("Library", true); notice.Text = reason; } }
 		}
 
 		async Task InstallGame(bool platformOnly, bool repair = false)
@@ -63,7 +63,7 @@ namespace BRIROREL.Distribution
 			// treated as a detail line.
 			var progress = new Progress<Tuple<string, int>>(state => { if (state.Item1.Contains("%")) { downloadsDetail = false; transferStatus = state.Item1; transferPercent = state.Item2; } else { downloadsDetail = true; transferStatus = state.Item1; downloadPercent = state.Item2; } RefreshTransfer(); });
 			var speed = new Progress<string>(value => { transferSpeed = value; RefreshTransfer(); });
-			var laneProgress = ObserveDownloadLanes(downloadLanes, () => Invalidate());
+			var laneProgress = ObserveDownloadLanes(downloadLanes, RefreshGameDownloadLanes);
 			var phases = new Progress<Tuple<string, int>>(ReportGamePhase);
 			var identity = new Progress<bool>(rj);
 			bool restart = false;

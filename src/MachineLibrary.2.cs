@@ -47,7 +47,7 @@ namespace BRIROREL.Distribution
                 if (n.Length == 0) { MessageBox.Show("Choose a publisher name.", "Studio", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 // The name is saved to the profile file and the page is rebuilt so the saved name
                 // shows.
-                publisherName = n; File.WriteAllText(PublisherProfilePath(), n); Open("Studio");
+                SavePublisher(publisher);
             }, 210, false));
             body.Controls.Add(Label("TEMPLATE", 900, 26, 11, Muted));
             var template = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 480, BackColor = PanelColor, ForeColor = Color.White, FlatStyle = FlatStyle.Flat, Font = new Font("Segoe UI", 14) };
@@ -62,7 +62,7 @@ namespace BRIROREL.Distribution
             // Only names still equal to a template default are replaced, so a typed name survives
             // a template switch. This assumes MachineStudio.Definitions lists templates in the
             // same order as the combo box items.
-            template.SelectedIndexChanged += delegate { if (name.Text == "Vehicle Mod" || name.Text == "New Mod" || name.Text == MachineStudio.DefaultName("BRIROREL") || name.Text == MachineStudio.DefaultName("Tanks") || name.Text == MachineStudio.DefaultName("Buggy Racer")) name.Text = MachineStudio.DefaultName(MachineStudio.Definitions[template.SelectedIndex].Key); };
+            template.SelectedIndexChanged += delegate { var typed = name.Text; TemplateChanged(template, name, preview); if (!(typed == "Vehicle Mod" || typed == "New Mod" || typed == MachineStudio.DefaultName("BRIROREL") || typed == MachineStudio.DefaultName("Tanks") || typed == MachineStudio.DefaultName("Buggy Racer"))) name.Text = typed; };
             body.Controls.Add(Label("Only your changes live in the new folder. BRIROREL provides the base game.\nTanks and Buggy Racer require their parent mod to be installed.", 900, 65, 12, Muted));
             Row(58).Controls.Add(Button("Create new mod", delegate
             {
@@ -70,9 +70,7 @@ namespace BRIROREL.Distribution
                 if (nm.Length == 0) { MessageBox.Show("Give your mod a name.", "Studio", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 try
                 {
-                    var folder = MachineStudio.CreateMod(StudioRoot(), Launcher.Source(), template.Text == "Vehicle Mod" ? "Buggy Racer" : template.Text, nm, publisherName, account.UserId);
-                    File.WriteAllText(Path.Combine(folder, "mod-info.txt"), "Publisher: " + publisherName + Environment.NewLine + "DisplayName: " + nm + Environment.NewLine + "Template: " + (template.Text == "Vehicle Mod" ? "Buggy Racer" : template.Text) + Environment.NewLine + "PublishedGameModId: default" + Environment.NewLine + "Version: 1.0.0" + Environment.NewLine);
-                    OpenStudioAgent();
+                    CreateStudioMod(publisher, name, template);
                 }
                 catch (Exception ex) { MessageBox.Show(ex.Message, "Studio", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
             }, 230, true));
@@ -97,8 +95,8 @@ namespace BRIROREL.Distribution
                 var root = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await Http.DownloadStringTaskAsync(new Uri(endpoint.AbsoluteUri.TrimEnd('/') + "/api/mods?limit=24" + (string.IsNullOrEmpty(cursor) ? "" : "&cursor=" + Uri.EscapeDataString(cursor)))));
                 // The page may have been closed or left during the await. Stop before touching
                 // body, which may now belong to another page.
-                if (IsDisposed || page != "Publishing") return;
-                var mods = root["mods"] as object[];
+                if (IsDisposed || page != "Publishing" || emptyLabel.Parent != body) return;
+                var mods = (root["mods"] as System.Collections.ArrayList)?.ToArray();
                 // With no uploads the empty-state label added before the request stays as the page
                 // content.
                 if (mods == null || mods.Length == 0) return;
@@ -329,20 +327,6 @@ namespace BRIROREL.Distribution
         /// </summary>
         System.Threading.Tasks.Task SyncAccess() { return RefreshAccountAccess(true); }
         /// <summary>
-        /// The publisher name file of the signed-in account, in its folder under
-        /// %LOCALAPPDATA%\ModMachine\Publisher beside its submission receipts.
-        /// </summary>
-        string PublisherProfilePath()
-        {
-            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Publisher", account.UserId);
-            Directory.CreateDirectory(folder);
-            return Path.Combine(folder, "publisher-name.txt");
-        }
-        /// <summary>
-        /// Studio creates its mods in the library, where they are listed under User Created.
-        /// </summary>
-        string StudioRoot() { return libraryRoot; }
-        /// <summary>
         /// The colour of a publishing status: accepted in the accent colour, work in progress in
         /// orange, changes requested in the warning colour, anything else muted.
         /// </summary>
@@ -356,11 +340,14 @@ namespace BRIROREL.Distribution
         }
         /// <summary>
         /// A named action button that docks to the right edge of the card it is added to, so
-        /// several actions line up side by side.
+        /// several actions line up side by side; added to the page itself (the paging "More") it
+        /// flows in the page like its other rows.
         /// </summary>
         Button Button(string text, string name, Action action)
         {
-            var button = Button(text, action, 180, false); button.Name = name; button.Dock = DockStyle.Right; return button;
+            var button = Button(text, action, 180, false); button.Name = name;
+            button.ParentChanged += delegate { button.Dock = button.Parent is FlowLayoutPanel ? DockStyle.None : DockStyle.Right; };
+            return button;
         }
         /// <summary>
         /// A card action: danger draws it in the red of the other destructive buttons, dockRight
@@ -458,18 +445,29 @@ namespace BRIROREL.Distribution
         }
 
         /// <summary>
-        /// Plain downloads for the publishing pages. Each call uses its own WebClient, because one
-        /// WebClient cannot run two requests at once.
+        /// Downloads for the publishing pages, made as the signed-in account (its bearer token, read
+        /// off the UI thread): the service lists and serves a publisher's own uploads. Each call uses
+        /// its own WebClient, because one WebClient cannot run two requests at once.
         /// </summary>
-        static class Http
+        PublishingHttp Http { get { return new PublishingHttp(account); } }
+        sealed class PublishingHttp
         {
-            public static async System.Threading.Tasks.Task<string> DownloadStringTaskAsync(Uri address)
+            readonly MachineAccount account;
+            public PublishingHttp(MachineAccount account) { this.account = account; }
+            async System.Threading.Tasks.Task<WebClient> Client()
             {
-                using (var client = new WebClient { Encoding = System.Text.Encoding.UTF8 }) return await client.DownloadStringTaskAsync(address);
+                string token = await System.Threading.Tasks.Task.Run(() => account.Token());
+                var client = new WebClient { Encoding = System.Text.Encoding.UTF8 };
+                client.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
+                return client;
             }
-            public static async System.Threading.Tasks.Task DownloadFileTaskAsync(string address, string file)
+            public async System.Threading.Tasks.Task<string> DownloadStringTaskAsync(Uri address)
             {
-                using (var client = new WebClient()) await client.DownloadFileTaskAsync(new Uri(address), file);
+                using (var client = await Client()) return await client.DownloadStringTaskAsync(address);
+            }
+            public async System.Threading.Tasks.Task DownloadFileTaskAsync(string address, string file)
+            {
+                using (var client = await Client()) await client.DownloadFileTaskAsync(new Uri(address), file);
             }
         }
     }

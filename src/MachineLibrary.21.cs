@@ -16,6 +16,12 @@ namespace BRIROREL.Distribution
 {
     sealed partial class MachineLibrary : Form
     {
+	/// <summary>
+	/// The Bug Reports page of the side bar, and every reload of it: the reports board with its
+	/// new-report, edit, archive and delete actions (LoadReports). Program.cs's shorter list,
+	/// RecentReportsPage, stays without a caller.
+	/// </summary>
+	void ReportsPage() { LoadReports(); }
 	async void LoadReports()
 	{
 		Clear(reportsArchived ? "Archived reports" : "Bug Reports", reportsArchived ? "Your archived reports - restore one to return it to your list" : "Bugs and feature requests - updates stay in Mod Machine");
@@ -102,6 +108,8 @@ namespace BRIROREL.Distribution
                 Label meta = Label(Convert.ToString(d["mod_id"]) + "  /  Reported in " + Convert.ToString(d["build"]), 290, 38, 10f, Muted);
 				meta.Location = new Drawing.Point(16, 64);
 				card.Controls.Add(meta);
+				// The filing date, when the service gives one, ends the line under the headline.
+				object filed; DateTime filedAt; if (d.TryGetValue("created_at", out filed) && DateTime.TryParse(Convert.ToString(filed), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out filedAt)) meta.Text += "  /  " + filedAt.ToLocalTime().ToString("g");
                 bool hasImage = d.ContainsKey("has_screenshot") && Convert.ToBoolean(d["has_screenshot"]);
                 PictureBox picture = null;
                 if (hasImage)
@@ -135,6 +143,9 @@ namespace BRIROREL.Distribution
             for (int c = 0; c < 3; c++)
                 if (lanes[c].Controls.Count == 2)
                     lanes[c].Controls.Add(Label("No reports", 300, 45, 11f, Muted));
+            // The board is as tall as its fullest lane, so every card shows and the page scrolls
+            // to it; layoutBoard then gives each lane that height.
+            int tallest = 100; foreach (var l in lanes) { int stacked = l.Padding.Vertical; foreach (Control cc in l.Controls) stacked += cc.Height + cc.Margin.Vertical; tallest = Math.Max(tallest, stacked); } board.Height = tallest;
             layoutBoard();
 			var nav = Row(58);
 			// Clamped so stepping back never yields a negative offset.

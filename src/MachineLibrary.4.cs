@@ -121,7 +121,7 @@ namespace BRIROREL.Distribution
 			checkingUpdates = true;
 			try
 			{
-				LauncherRelease launcher = await Task.Run(() => new Launcher(config, workspace).CheckForPlatformUpdate(updateCancellation.Token));
+				LauncherRelease launcher = (await CheckLauncherUpdate())?.launcher;
 				// A matching version clears platformUpdate. A non-null value only means the
 				// versions differ.
 				platformUpdate = launcher == null || launcher.version == Machine.AppVersion ? null : launcher;
@@ -766,7 +766,7 @@ namespace BRIROREL.Distribution
 					controls.Controls.Add(checkButton);
 					if (entry.Installed)
 					{
-						Button verifyButton = Button("Verify / repair", delegate { UtilityAction(entry, "verify", false); }, 150, false);
+						Button verifyButton = Button("Verify / repair", delegate { UtilityAction(entry, "verify", true); }, 150, false);
 						verifyButton.Enabled = !entry.busy && !transferring;
 						controls.Controls.Add(verifyButton);
 					}

@@ -223,6 +223,10 @@ namespace BRIROREL.Distribution
             Shown += async delegate { if (startupMaintenance) return; if (studioEndpoint.StartsWith("http://127.0.0.1:")) notice.Text = "Receiving release and catalogue updates…"; await System.Threading.Tasks.Task.Delay(1000);
                 try { await EnsureGameUpdater(); } catch { } };
             Activated += async delegate { try { if (await EnsureGameUpdater()) ShowPage(page, false); } catch { } };
+            // The session's first ownership and publisher check: until it answers, a restored
+            // sign-in shows the limited Library and a disabled Studio entry. Startup maintenance
+            // runs its own check when it ends.
+            Shown += delegate { if (!startupMaintenance) RefreshOwnershipInBackground(); };
         }
         static Image LoadImage(string name)
         {
@@ -387,19 +391,20 @@ namespace BRIROREL.Distribution
             seen.AddOrUpdate(url, revision, (key, old) => { previous = old; return revision; });
             return new Change { Changed = previous != revision, Revision = revision };
         }
+        /// <summary>
+        /// The https address of the service a descriptor names, from the launcher's embedded
+        /// installer-config.json (as Program.Main reads it): "publish.json", the publishing
+        /// service, is its studioApiUrl.
+        /// </summary>
         public static Uri Endpoint(string descriptor)
         {
-            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(descriptor))
-            {
-                if (stream == null) throw new IOException("The catalogue service is not configured in this launcher build.");
-                using (StreamReader reader = new StreamReader(stream))
-                {
-                    Dictionary<string, object> values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
-                    object endpoint;
-                    if (values == null || !values.TryGetValue("endpoint", out endpoint)) throw new IOException("The catalogue service is not configured in this launcher build.");
-                    return Secure(Convert.ToString(endpoint), "Invalid catalogue service configuration.");
-                }
-            }
+            if (descriptor != "publish.json") throw new IOException("The catalogue service is not configured in this launcher build.");
+            Config config;
+            using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("installer-config.json"))
+            using (StreamReader reader = new StreamReader(stream))
+                config = new JavaScriptSerializer().Deserialize<Config>(reader.ReadToEnd());
+            if (string.IsNullOrWhiteSpace(config.studioApiUrl)) throw new IOException("The publishing service is not configured in this launcher build.");
+            return Secure(config.studioApiUrl, "Invalid publishing service configuration.");
         }
         private static Uri Secure(string value, string message)
         {

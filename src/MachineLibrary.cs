@@ -31,8 +31,8 @@ namespace BRIROREL.Distribution {
 		private string downloadItemKind;
 		private string downloadItemVersion;
 		private string downloadItemId;
-		private string downloadPhase;
-		private string downloadOutcome;
+		private string downloadPhase = "";
+		private string downloadOutcome = "";
 		private string downloadRequiredFor;
 		private CloudMod pendingDownloadMod;
 		private bool showConnectionDetails;
@@ -135,7 +135,7 @@ namespace BRIROREL.Distribution {
 		private int projectGeneration;
 		private bool loadingProjects;
 		private DateTime projectsCheckedAt;
-		private DownloadLaneState downloadLanes;
+		private DownloadLaneState downloadLanes = new DownloadLaneState();
 		private Panel downloadLanePanel;
 		private int pageUpdateDepth;
 		private bool titleDetails;
@@ -327,6 +327,8 @@ namespace BRIROREL.Distribution {
 				// When the hash, token or email drifted during the session and the service reports
 				// a newer version than this launcher, control passes to the launcher update.
 				if ((string)access["downloadSha256"] != (string)response["downloadSha256"] || account.AccessToken != (string)access["accessToken"] || account.Email != (string)access["email"] || account.Email != owner) { string finalVersion = (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(StudioRequest("/__studio/launcher-access", account.AccessToken, studioSession))["version"]; if (String.CompareOrdinal(finalVersion, launcherVersion) > 0) { await EndStudioSession(); BeginUpdate(); return; } }
+			// A failure is shown as LoadStudio shows one, so it never escapes this async void.
+			} catch (Exception failure) { if (!IsDisposed) notice.Text = "Studio could not open. " + (failure is WebException ? "Sign in again and check Studio access." : failure.Message);
 			} finally { creatingStudioMod = false; if (!IsDisposed) { root.Visible = true; studioCreationPanel.Visible = false; } }
 		}
 		/// <summary>
@@ -422,8 +424,10 @@ namespace BRIROREL.Distribution {
 		}
 		/// <summary>
 		/// Without publisher permission this goes to setup instead of the agent.
+		/// So does a Windows build below the agent's minimum (the check LoadStudio makes), where the
+		/// agent cannot run; the setup page still offers "Open Studio workspace".
 		/// </summary>
-		private void Studio() { if (!PublisherEnabled) StudioSetup(); else OpenStudioAgent(); }
+		private void Studio() { if (!PublisherEnabled || !StudioWindowsCompatibility.Read().MeetsMinimum) StudioSetup(); else OpenStudioAgent(); }
 		/// <summary>
 		/// Files of the local Studio agent. The start script and the pid file of the service it
 		/// starts sit in the Studio data folder that EnsureStudioService creates. agentRoot holds the
@@ -440,9 +444,11 @@ namespace BRIROREL.Distribution {
 		private static readonly Font Small = new Font("Segoe UI", 11F);
 		/// <summary>
 		/// The Studio browser that carries the current session cookie. It is cleared whenever that
-		/// session ends or is renewed, and set again once the browser holds the new one.
+		/// session ends or is renewed, and set again once the browser holds the new one. Held as a
+		/// Control: Mono lays out every field type when the class loads, and the staged updater
+		/// (--replace-updater) runs alone, without the WebView2 assemblies beside it.
 		/// </summary>
-		private Microsoft.Web.WebView2.WinForms.WebView2 HiddenWebView2Client;
+		private Control HiddenWebView2Client;
 		/// <summary>
 		/// Shown at the top of the page while a Studio agent is being established; Navigate closes
 		/// it.
@@ -476,7 +482,7 @@ namespace BRIROREL.Distribution {
 			Uri target;
 			if (!Uri.TryCreate(new Uri(studioEndpoint + "/"), location, out target) || target.GetLeftPart(UriPartial.Authority) != studioEndpoint) throw new IOException("Studio returned a location outside the local Studio service.");
 			studioLocation = target.AbsoluteUri; studioCreationPanel.Visible = false;
-			Microsoft.Web.WebView2.WinForms.WebView2 client = HiddenWebView2Client;
+			Microsoft.Web.WebView2.WinForms.WebView2 client = HiddenWebView2Client as Microsoft.Web.WebView2.WinForms.WebView2;
 			if (client != null && !client.IsDisposed && client.CoreWebView2 != null) { client.Margin = new Padding(0, Math.Max(0, head), 0, 0); client.CoreWebView2.Navigate(studioLocation + (studioLocation.IndexOf('?') < 0 ? "?" : "&") + "embedded=1"); studioLocation = null; }
 			else if (replace) Clear("Studio", "Your mod, your conversation, your engine preview.");
 			root.Visible = true; Fit();

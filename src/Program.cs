@@ -19,7 +19,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace BRIROREL.Distribution {
     sealed partial class MachineLibrary : Form {
-        async void ReportsPage() {
+        async void RecentReportsPage() {
             Clear("Your reports", "");
             body.Controls.Add(Label("Loading your reports…", 900, 80, 12f, Muted));
             // Each load bumps reportsGeneration, and every later step compares against it. A

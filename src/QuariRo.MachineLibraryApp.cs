@@ -68,6 +68,16 @@ namespace BRIROREL.Distribution
             // banner is narrower than the label.
             if (hasUpdate) { updateBanner = new Panel { BackColor = Color.FromArgb(16, 22, 27) }; Label message = Label("Update available · " + (availableUpdate != null ? availableUpdate.version : gameUpdate.available) + " · Update for current multiplayer servers", 700, 30, 11F, Muted); updateBanner.Controls.Add(message); updateBanner.Resize += delegate{message.Left = Math.Max(0, (updateBanner.ClientSize.Width - message.Width) / 2);}; hero.Controls.Add(updateBanner); }
             hero.Resize += delegate {if (updateBanner != null) updateBanner.Width = Math.Max(260,hero.ClientSize.Width-24);};
+            // Text and actions fill a 420 px column on the left, wrapping the buttons into rows; the
+            // artwork takes the rest of the hero, and the update banner runs along its foot.
+            EventHandler layout = delegate {
+                int width = hero.ClientSize.Width, height = hero.ClientSize.Height, x = 24, y = 200;
+                bannerArt.SetBounds(460, 0, Math.Max(1, width - 460), height);
+                badge.Location = new Point(24, 24); title.Location = new Point(24, 52); info.Location = new Point(24, 128);
+                foreach (Button action in actions) { if (x > 24 && x + action.Width > 444) { x = 24; y += 48; } action.Location = new Point(x, y); x += action.Width + 10; }
+                if (updateBanner != null) updateBanner.SetBounds(12, height - 52, Math.Max(260, width - 24), 40);
+            };
+            hero.Resize += layout; layout(hero, EventArgs.Empty);
             body.Controls.Add(hero);
             // Width is set after the hero is added so it follows the body width. Changing it
             // raises Resize, which sizes the update banner.
@@ -202,7 +212,7 @@ namespace BRIROREL.Distribution
             {
                 return StoreCard(title, subtitle, cloud == null ? banner : CloudArtwork(cloud, true), delegate { OpenDiscoverProduct(cloud); }, unowned, cloud != null);
             }
-            var c = Card(title, subtitle, details ?? delegate { ShowTitleDetails(null); }, false, unowned, artwork);
+            var c = Card(title, subtitle, details ?? delegate { ShowTitleDetails(null); }, false, unowned, artwork, false, null, null, false);
             // Cloud mod buttons stay disabled for unowned accounts. Local entries stay usable.
             c.Height = 274; var b = Button(action, click, 246, !unowned); b.Location = new Point(12, 224); b.Enabled = !transferring && (cloud == null || !unowned); c.Controls.Add(b);
             AddModThis(c, null, cloud); CompactLibraryCard(c);

@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 # Stand-in for the Supabase-style account service that MachineAccount (src/MerchInstaller.Account.cs)
 # calls at MachineAccount.Project: GoTrue routes /auth/v1/* and PostgREST RPCs /rest/v1/rpc/<name>.
+# GET /auth/v1/user (the token's user) also serves the publishing stand-in's token check.
 # Plain HTTP on 127.0.0.1; point the program at it with MODMACHINE_ACCOUNT_URL=http://127.0.0.1:PORT.
 # Real users (salted PBKDF2 password hashes), email codes written to this log instead of mailed,
 # expiring access tokens, rotating refresh tokens, and every RPC the program calls, with the answer
@@ -13,6 +14,8 @@
 #   POST /__test/expiry {seconds}                                      lifetime of new access tokens
 #   POST /__test/ratelimit {route, count?, retry_after?}               next `count` requests whose route
 #        matches ("rpc", "refresh", or a substring of path?query) answer 429 with Retry-After
+#   POST /__test/answer {rpc, body}                                    the next call of that RPC answers
+#        200 with body as it is (a malformed reply for the pages' checks)
 # Standard library only. Usage: account_server.py [--port 8455] [--expiry SECONDS] [--admin EMAIL]...
 #        [--publisher EMAIL]... [--state FILE]
 import argparse, base64, binascii, hashlib, hmac, json, os, secrets, string, threading, time, uuid
@@ -25,6 +28,7 @@ lock = threading.RLock()
 S = {"users": {}, "codes": {}, "last_code": {}, "sessions": {}, "refresh": {}, "access": {}, "grants": {},
      "admin_grants": [], "activations": {}, "reports": [], "career": {}, "events": [], "expiry": 3600}
 rate_rules = []
+next_answers = {}
 args = None
 
 
@@ -188,6 +192,12 @@ def update_user(body, headers):
         if len(str(body["password"])) < 6: raise auth_error(422, "weak_password", "Password should be at least 6 characters.")
         user["hash"] = hash_password(str(body["password"]))
         log("password set for %s" % user["email"])
+    return 200, user_json(user)
+
+
+def get_user(body, headers):
+    try: user, _ = bearer_user(headers)
+    except Fail: raise auth_error(401, "bad_jwt", "invalid JWT: unable to parse or verify signature")
     return 200, user_json(user)
 
 
@@ -373,6 +383,9 @@ def test_route(path, query, body):
     if path == "/__test/expiry":
         S["expiry"] = max(1, int(body.get("seconds") or 3600))
         return 200, {"seconds": S["expiry"]}
+    if path == "/__test/answer":
+        next_answers[str(body.get("rpc"))] = body.get("body")
+        return 200, {"rpc": body.get("rpc")}
     if path == "/__test/ratelimit":
         rate_rules.append({"route": str(body.get("route") or "rpc"), "count": int(body.get("count") or 1), "retry_after": str(body.get("retry_after", "2"))})
         return 200, {"rules": rate_rules}
@@ -390,7 +403,7 @@ def rate_limited(target):
 
 
 AUTH = {("POST", "/auth/v1/signup"): signup, ("POST", "/auth/v1/otp"): otp, ("POST", "/auth/v1/verify"): verify,
-        ("PUT", "/auth/v1/user"): update_user, ("POST", "/auth/v1/logout"): logout}
+        ("GET", "/auth/v1/user"): get_user, ("PUT", "/auth/v1/user"): update_user, ("POST", "/auth/v1/logout"): logout}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -432,7 +445,7 @@ class Handler(BaseHTTPRequestHandler):
                         name = path[len("/rest/v1/rpc/"):]
                         if name not in RPCS: raise pg_error(404, "PGRST202", "Could not find the function public.%s in the schema cache" % name)
                         user, _ = bearer_user(self.headers)
-                        status, payload = RPCS[name](user, body)
+                        status, payload = (200, next_answers.pop(name)) if name in next_answers else RPCS[name](user, body)
                     else: raise Fail(404, {"code": 404, "error_code": "not_found", "msg": "no route " + method + " " + path})
                 if method != "GET": save_state()
             self.answer(status, payload)

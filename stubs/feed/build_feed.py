@@ -22,6 +22,14 @@ stubs/content/releases.json, write <out>/feed (game, mod catalogue, launcher lis
   <out>/expired        head signed with an expiry in the past
   <out>/rollback       head and history end at an older release than the main feed
   <out>/bad-chunk      signed without packs; one served chunk does not match its hash
+and the utility feeds one release behind, so that a utility installed from them has an update on the
+main feed: <out>/engine-previous, <out>/server-previous.
+The main feed's mod catalogue lists the first version of each mod of stubs/content/mods/catalog.json;
+  <out>/mods-update    the game feed with a catalogue of each mod's last version (updates show)
+  <out>/mods-bad       the game feed with a catalogue changed after signing (cannot be read)
+Opt-in (--launcher-update VERSION, launcher_update): a separate served root <out>/../launcher-update
+whose feed lists this program rebuilt at a higher AssemblyVersion, with two listings to refuse; the
+default feed keeps the listing at this build's version, so game installs are not held back.
 Other issues can import this module and call build_product, mods_catalog and launcher_listing.
 """
 import argparse
@@ -43,6 +51,8 @@ KEY = os.path.join(HERE, "feed-test-key.pem")
 DEFAULT_CONTENT = os.path.join(STUBS, ".build", "content")
 DEFAULT_OUT = os.path.join(STUBS, ".build", "feed")
 RELEASES = os.path.join(STUBS, "content", "releases.json")
+MODS = os.path.join(STUBS, "content", "mods")  # catalog.json and the mod folders it names
+DEFAULT_UPDATE_OUT = os.path.join(STUBS, ".build", "launcher-update")
 MAX_CHUNK = 4 * 1024 * 1024
 CHUNK = 1024 * 1024          # the stand-in uses 1 MiB chunks, so small releases still have several
 PACK_LIMIT = 4 * 1024 * 1024  # chunks are grouped into packs of at most this many download bytes
@@ -204,6 +214,41 @@ def mods_catalog(root, channel, mods, expires=None, unpublished_games=None, key=
     return catalog
 
 
+def mod_package(folder, overlay, archive):
+    """A .mmmod.zip as MachineMods.Export writes it: mod-package.json, overrides/**, README.md, AGENTS.md
+    and .agents/skills/** of the folder (overlay copied over it), '/' paths sorted ordinally, times fixed
+    at 2000-01-01; project.json and userdata stay out."""
+    with tempfile.TemporaryDirectory() as temp:
+        shutil.copytree(folder, temp, dirs_exist_ok=True)
+        if overlay:
+            shutil.copytree(overlay, temp, dirs_exist_ok=True)
+        paths = [p for p in release_files(temp) if p in ("mod-package.json", "README.md", "AGENTS.md")
+                 or p.startswith("overrides/") or p.startswith(".agents/skills/")]
+        with zipfile.ZipFile(archive, "w", zipfile.ZIP_DEFLATED) as z:
+            for path in sorted(paths):
+                info = zipfile.ZipInfo(path, (2000, 1, 1, 0, 0, 0))
+                info.compress_type = zipfile.ZIP_DEFLATED
+                z.writestr(info, open(os.path.join(temp, path), "rb").read())
+        return json.load(open(os.path.join(temp, "mod-package.json")))
+
+
+def catalog_mods(spec, temp, which):
+    """The mods_catalog entries of stubs/content/mods/catalog.json at one version of each mod
+    (which: 0 the first, -1 the last), their packages zipped into temp."""
+    entries = []
+    for mod in spec["mods"]:
+        version = mod["versions"][which]
+        archive = os.path.join(temp, "%s-%s.mmmod.zip" % (mod["id"], version["version"]))
+        overlay = version.get("overlay") and os.path.join(MODS, version["overlay"])
+        package = mod_package(os.path.join(MODS, version["folder"]), overlay, archive)
+        assert (package["id"], package["version"]) == (mod["id"], version["version"]), archive
+        entry = {k: v for k, v in mod.items() if k != "versions"}
+        entry.update({"version": version["version"], "package": archive,
+                      "description": version.get("description", mod.get("description"))})
+        entries.append(entry)
+    return entries
+
+
 def launcher_listing(root, channel, executable, version, notes=None, expires=None, key=KEY):
     """channels/launcher-<channel>.json (Updater.CheckLauncher / DownloadLauncher) and
     downloads/BRIROREL-Setup.exe. version has four parts and must equal the executable's
@@ -215,6 +260,72 @@ def launcher_listing(root, channel, executable, version, notes=None, expires=Non
                "sha256": sha256(data), "size": len(data), "expiresUtc": expires or utc(365), "notes": notes}
     write(os.path.join(root, "channels", "launcher-" + channel + ".json"), envelope(listing, key))
     return listing
+
+
+def build_launcher(version, folder):
+    """Builds src/ModMachine.csproj (this program) with AssemblyVersion and FileVersion set to version into
+    folder and returns the path of its ModMachine.exe. The build is kept, with a stamp of src/ and the
+    version, and reused while both are unchanged. No build server outlives it (a caller reading this
+    script's output would wait for it)."""
+    source = os.path.join(os.path.dirname(STUBS), "src")
+    digest = hashlib.sha256(version.encode())
+    for base, dirs, files in os.walk(source):
+        dirs[:] = sorted(d for d in dirs if d not in ("bin", "obj"))
+        for name in sorted(files):
+            digest.update(os.path.relpath(os.path.join(base, name), source).encode())
+            digest.update(open(os.path.join(base, name), "rb").read())
+    executable = os.path.join(folder, "bin", "ModMachine.exe")
+    stamp = os.path.join(folder, ".source")
+    if os.path.isfile(executable) and os.path.isfile(stamp) and open(stamp).read() == digest.hexdigest():
+        return executable
+    result = subprocess.run(["dotnet", "build", os.path.join(source, "ModMachine.csproj"), "-c", "Release",
+                             "--no-restore", "-nologo", "-nodeReuse:false", "-p:UseSharedCompilation=false",
+                             "-p:AssemblyVersion=" + version, "-p:FileVersion=" + version,
+                             "-p:OutputPath=" + os.path.join(folder, "bin") + "/",
+                             "-p:IntermediateOutputPath=" + os.path.join(folder, "obj") + "/"],
+                            stdout=subprocess.PIPE, stderr=subprocess.STDOUT)
+    if result.returncode != 0 or not os.path.isfile(executable):
+        sys.exit("building ModMachine " + version + " failed:\n" + result.stdout.decode(errors="replace")[-4000:])
+    with open(stamp, "w") as f:
+        f.write(digest.hexdigest())
+    return executable
+
+
+def launcher_update(version, out=DEFAULT_UPDATE_OUT, feed=DEFAULT_OUT, notes=None, days=365):
+    """Opt-in variant: a served root like the default one (feed, engine, server, linked from the built
+    default feed) whose feed lists a build of this program at version (above this build's
+    AssemblyVersion, so the program offers to update itself), plus two listings it must refuse:
+      <out>/launcher-bad-hash     the served file is not the one whose sha256 the listing signs
+      <out>/launcher-bad-version  the listing signs the right file under a version it does not carry
+    Each of the three is a whole game feed. Serve it with serve.py --root <out>: on port 8443 in a
+    private network namespace, where the program's own config finds it, or on another port for tests."""
+    assert len(version.split(".")) == 4, "launcher versions have four parts"
+    if not os.path.isfile(os.path.join(feed, ".expires")):
+        sys.exit("no default feed at " + feed + ": run stubs/feed/start.sh first")
+    executable = build_launcher(version, os.path.join(os.path.dirname(out), "launcher-" + version))
+    notes = notes or "Mod Machine " + version + " (stand-in listing): this program rebuilt with a higher version."
+    expires = utc(days)
+    staging = out + ".new"
+    if os.path.isdir(staging):
+        shutil.rmtree(staging)
+    for name in ("feed", "engine", "server"):
+        shutil.copytree(os.path.join(feed, name), os.path.join(staging, name), copy_function=os.link)
+    for name in ("launcher-bad-hash", "launcher-bad-version"):
+        shutil.copytree(os.path.join(feed, "feed"), os.path.join(staging, name), copy_function=os.link)
+    channel = json.load(open(RELEASES))["launcher"]["channel"]
+    launcher_listing(os.path.join(staging, "feed"), channel, executable, version, notes, expires)
+    bad_hash = os.path.join(staging, "launcher-bad-hash")
+    launcher_listing(bad_hash, channel, executable, version, notes, expires)
+    served = bytearray(open(executable, "rb").read())
+    served[len(served) // 2] ^= 0xFF  # same size, one byte changed
+    write(os.path.join(bad_hash, "downloads", "BRIROREL-Setup.exe"), bytes(served))
+    parts = version.split(".")
+    parts[-1] = str(int(parts[-1]) + 1)
+    launcher_listing(os.path.join(staging, "launcher-bad-version"), channel, executable, ".".join(parts), notes, expires)
+    if os.path.isdir(out):
+        shutil.rmtree(out)
+    os.rename(staging, out)
+    return out
 
 
 def product_releases(spec, section, content, engines=None):
@@ -240,10 +351,16 @@ def build_all(content=DEFAULT_CONTENT, out=DEFAULT_OUT, days=365):
     game_items = product_releases(spec, "game", content, engines)
     game_root = os.path.join(staging, game["feed"])
     refs = build_product(game_root, game["product"], game["channel"], game_items, expires)
-    build_product(os.path.join(staging, server["feed"]), server["product"], server["channel"],
-                  product_releases(spec, "server", content, engines), expires)
-    # The mod catalogue starts empty; the mods issue adds its packages through mods_catalog.
-    mods_catalog(game_root, game["channel"], [], expires)
+    servers = build_product(os.path.join(staging, server["feed"]), server["product"], server["channel"],
+                            product_releases(spec, "server", content, engines), expires)
+    for section, section_refs in ((engine, engines), (server, servers)):
+        previous = os.path.join(staging, section["feed"] + "-previous")
+        shutil.copytree(os.path.join(staging, section["feed"]), previous, copy_function=os.link)
+        write_head(previous, section["product"], section["channel"], list(section_refs.values())[:-1], expires)
+    # The mod catalogue: the first version of each mod of stubs/content/mods/catalog.json.
+    mods_spec = json.load(open(os.path.join(MODS, "catalog.json")))
+    packages = tempfile.mkdtemp()
+    mods_catalog(game_root, game["channel"], catalog_mods(mods_spec, packages, 0), expires)
     launcher = spec["launcher"]
     launcher_listing(game_root, launcher["channel"], os.path.join(content, "launcher", "BRIROREL-Setup.exe"),
                      launcher["version"], launcher.get("notes"), expires)
@@ -271,6 +388,19 @@ def build_all(content=DEFAULT_CONTENT, out=DEFAULT_OUT, days=365):
     damaged[len(damaged) // 2] ^= 0xFF
     write(victim, bytes(damaged))
 
+    # Mod catalogue variants: mods-update lists the last version of each mod (an installed first
+    # version shows New Update); mods-bad has a catalogue changed after signing (cannot be read).
+    for name in ("mods-update", "mods-bad"):
+        shutil.copytree(game_root, os.path.join(staging, name), copy_function=os.link)
+    mods_catalog(os.path.join(staging, "mods-update"), game["channel"], catalog_mods(mods_spec, packages, -1), expires)
+    shutil.rmtree(packages)
+    catalog_path = os.path.join(staging, "mods-bad", "channels", "mods-" + game["channel"] + ".json")
+    signed = json.load(open(catalog_path))
+    catalog = json.loads(base64.b64decode(signed["payload"]))
+    catalog["mods"][0]["name"] = "Changed after signing"
+    signed["payload"] = base64.b64encode(json.dumps(catalog, separators=(",", ":")).encode()).decode()
+    write(catalog_path, json.dumps(signed).encode())
+
     with open(os.path.join(staging, ".expires"), "w") as f:
         f.write(expires + "\n")
     # Swap in the new feed; a server keeps serving files of the old one until the rename.
@@ -291,7 +421,15 @@ def main():
     parser.add_argument("--content", default=DEFAULT_CONTENT, help="output of stubs/content/build.py")
     parser.add_argument("--out", default=DEFAULT_OUT, help="folder served by stubs/feed/serve.py")
     parser.add_argument("--days", type=int, default=365, help="days until the heads expire")
+    parser.add_argument("--launcher-update", metavar="VERSION",
+                        help="instead: write the opt-in launcher update root (launcher_update) from the default "
+                             "feed at --out, listing this program built at VERSION (e.g. 1.0.1.0)")
+    parser.add_argument("--update-out", default=DEFAULT_UPDATE_OUT, help="folder of the launcher update root")
     args = parser.parse_args()
+    if args.launcher_update:
+        print("launcher update feed built: " + launcher_update(args.launcher_update, os.path.abspath(args.update_out),
+                                                               os.path.abspath(args.out), days=args.days))
+        return
     print("feed built: " + build_all(os.path.abspath(args.content), os.path.abspath(args.out), args.days))
 
 

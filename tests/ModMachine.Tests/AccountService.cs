@@ -64,6 +64,8 @@ namespace ModMachine.Tests
         public void Expiry(int seconds) { Call("POST", "/__test/expiry", new { seconds }); }
         /// <summary>The next count requests whose route matches ("rpc", "refresh" or a path part) get 429.</summary>
         public void RateLimit(string route, int count, string retryAfter) { Call("POST", "/__test/ratelimit", new { route, count, retry_after = retryAfter }); }
+        /// <summary>The next call of this RPC answers 200 with body as it is (a malformed reply).</summary>
+        public void Answer(string rpc, object body) { Call("POST", "/__test/answer", new { rpc, body }); }
 
         Dictionary<string, object> Call(string method, string path, object body)
         {

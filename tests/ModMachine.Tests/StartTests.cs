@@ -54,4 +54,54 @@ namespace ModMachine.Tests
             });
         }
     }
+
+    [Collection("Account service")]
+    public class SignedInStartTests
+    {
+        readonly AccountService service;
+        public SignedInStartTests(AccountService service) { this.service = service; }
+
+        [Fact]
+        public void SignedInAsAPublisherEverySideBarPageRendersItself()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "mm-start-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            string email = "start-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
+            var account = new MachineAccount(Path.Combine(data, "ModMachine"));
+            account.Register("Page", "Tester", email, "correct horse battery 1");
+            account.VerifyEmail(email, service.Code(email));
+            service.Role(email, false, true);
+            StartTests.OnWindowThread(delegate
+            {
+                using (MachineLibrary window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library"))
+                {
+                    window.Show(); Application.DoEvents();
+                    var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                    var navigation = (System.Collections.Generic.Dictionary<string, Button>)typeof(MachineLibrary).GetField("navigation", flags).GetValue(window);
+                    foreach (string key in navigation.Keys.ToArray())
+                    {
+                        typeof(MachineLibrary).GetMethod("ShowPage", flags).Invoke(window, new object[] { key, true });
+                        Application.DoEvents();
+                        Assert.Equal(key, (string)typeof(MachineLibrary).GetField("page", flags).GetValue(window));
+                    }
+                    // Reached from those pages: an owner's title details, whose hero sets its text,
+                    // actions and artwork side by side, and Discover's product page.
+                    Func<string, object[], object> call = (name, args) => typeof(MachineLibrary).GetMethod(name, flags).Invoke(window, args);
+                    Action<Func<bool>> pump = until => { while (!until()) { Application.DoEvents(); Thread.Sleep(10); } };
+                    pump(() => !(bool)typeof(MachineLibrary).GetField("refreshingAccess", flags).GetValue(window));
+                    service.Grant(email, "brirorel");
+                    var access = (System.Threading.Tasks.Task)call("RefreshOwnership", new object[] { true });
+                    pump(() => access.IsCompleted);
+                    Assert.True((bool?)typeof(MachineLibrary).GetField("accountOwnsGame", flags).GetValue(window) == true);
+                    call("ShowTitleDetails", new object[] { null }); Application.DoEvents();
+                    var hero = ((FlowLayoutPanel)typeof(MachineLibrary).GetField("body", flags).GetValue(window)).Controls.Find("title-banner", false).Single();
+                    var parts = hero.Controls.Cast<Control>().Where(part => part.Visible).ToArray();
+                    Assert.DoesNotContain(parts, a => parts.Any(b => a != b && a.Bounds.IntersectsWith(b.Bounds)));
+                    call("OpenDiscoverProduct", new object[] { null }); Application.DoEvents();
+                    Assert.Equal("Discover", (string)typeof(MachineLibrary).GetField("page", flags).GetValue(window));
+                    Assert.Equal("brirorel", (string)typeof(MachineLibrary).GetField("discoverProductId", flags).GetValue(window));
+                }
+            });
+        }
+    }
 }

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
@@ -44,6 +49,136 @@ namespace ModMachine.Tests
             Assert.Throws<IOException>(() => MachineMods.Inside(root, "../outside"));
             Assert.Throws<IOException>(() => MachineMods.Inside(root, "mods/./x"));
             Assert.Equal(Path.Combine(root, "mods", "x"), MachineMods.Inside(root, "mods/x"));
+        }
+    }
+
+    /// <summary>
+    /// The Studio setup page of the main window, signed in against the account service stand-in:
+    /// its controls run the window's own handlers (SavePublisher, TemplateChanged, CreateStudioMod).
+    /// </summary>
+    [Collection("Account service")]
+    public class StudioPageTests
+    {
+        const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        readonly AccountService service;
+        public StudioPageTests(AccountService service) { this.service = service; }
+
+        /// <summary>A new signed-in account with its settings under a private XDG_DATA_HOME; returns the library folder.</summary>
+        string SignIn(bool publisher, out string email)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "mm-studio-page-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            email = "studio-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
+            var account = new MachineAccount(Path.Combine(data, "ModMachine"));
+            account.Register("Studio", "Tester", email, "correct horse battery 1");
+            account.VerifyEmail(email, service.Code(email));
+            service.Role(email, false, publisher);
+            return Path.Combine(data, "ModMachine", "projects");
+        }
+
+        static T Field<T>(MachineLibrary window, string name) { return (T)typeof(MachineLibrary).GetField(name, Flags).GetValue(window); }
+        static IEnumerable<Control> All(Control parent) { foreach (Control child in parent.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
+        static Button Find(MachineLibrary window, string text) { return All(window).OfType<Button>().FirstOrDefault(b => b.Text == text && !b.IsDisposed); }
+        static void ShowPage(MachineLibrary window, string page) { typeof(MachineLibrary).GetMethod("ShowPage", Flags).Invoke(window, new object[] { page, true }); Application.DoEvents(); }
+        /// <summary>
+        /// The main window on its own thread. As ReportTests does: Mono's WinForms context posts
+        /// awaits to a control of the first window thread of the process; it is made again on this one.
+        /// </summary>
+        static void OnWindow(Action<MachineLibrary> body)
+        {
+            StartTests.OnWindowThread(delegate
+            {
+                FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+                if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
+                using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library"))
+                {
+                    window.Show(); Application.DoEvents();
+                    // The access check the window starts when it is shown ends first.
+                    Await(() => !Field<bool>(window, "refreshingAccess"), () => "The start's access check did not end.");
+                    body(window);
+                }
+            });
+        }
+        /// <summary>Runs the window's messages until done (the handlers are async).</summary>
+        static void Await(Func<bool> done, Func<string> state)
+        {
+            for (var waited = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
+            {
+                Application.DoEvents();
+                if (waited.Elapsed.TotalSeconds > 20) throw new TimeoutException(state());
+            }
+        }
+        static void AwaitNotice(MachineLibrary window, Func<string, bool> expected)
+        {
+            Label notice = Field<Label>(window, "notice");
+            Await(() => expected(notice.Text), () => "Notice still reads: " + notice.Text);
+        }
+
+        [Fact]
+        public void APublisherCreatesATemplateModFromTheStudioPageAndATakenNameIsRefused()
+        {
+            string email, library = SignIn(true, out email);
+            // An installed Tanks, the parent the Tanks template builds on.
+            string tanks = Path.Combine(library, "brirorel-mod-example"); Directory.CreateDirectory(tanks);
+            File.WriteAllText(Path.Combine(tanks, "mod-package.json"), "{\"schemaVersion\":2,\"id\":\"brirorel-mod-example\",\"name\":\"Tanks\",\"version\":\"1.2.0\",\"map\":\"demo-02\",\"requires\":{\"id\":\"brirorel\",\"minimumBuild\":431}}");
+            File.WriteAllText(Path.Combine(tanks, "project.json"), "{\"schema\":1,\"name\":\"Tanks\",\"kind\":\"Mod\",\"map\":\"demo-02\",\"template\":\"brirorel-combined-arms\",\"dependency\":\"brirorel\",\"package\":\"mod-package.json\"}");
+            OnWindow(window =>
+            {
+                ShowPage(window, "Studio");
+                TextBox publisher = All(window).OfType<TextBox>().Single(t => t.MaxLength == 64), name = All(window).OfType<TextBox>().Single(t => t.MaxLength == 48);
+                ComboBox template = All(window).OfType<ComboBox>().Single();
+                publisher.Text = "Test Publisher";
+                Find(window, "Save Studio info").PerformClick();
+                Assert.Equal("Test Publisher", Field<string>(window, "publisherName"));
+
+                template.SelectedItem = "Tanks";
+                Assert.Equal("My Mod of Tanks", name.Text);
+                Assert.Same(Field<System.Drawing.Image>(window, "tanksCover"), All(window).OfType<PictureBox>().Single().Image);
+                Find(window, "Create new mod").PerformClick();
+                AwaitNotice(window, text => text.StartsWith("Created "));
+
+                string project = Path.Combine(library, "My Mod of Tanks", "project.json");
+                MachineProject read = MachineProjects.Read(project);
+                Assert.True(read.userCreated);
+                Assert.Equal("Test Publisher", read.publisher);
+                ModPackage package = MachineMods.Read(Path.GetDirectoryName(project));
+                Assert.Equal("brirorel-mod-example", package.requires.id);
+                Assert.Equal("1.2.0", package.requires.version);
+                Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(project), ".agents", "skills", "mod-machine-authoring", "SKILL.md")));
+                // Listed in the Library, where user-created mods are shown.
+                Assert.Equal("Library", Field<string>(window, "page"));
+                Assert.Contains(project, Field<List<string>>(window, "projects"));
+
+                ShowPage(window, "Studio");
+                All(window).OfType<TextBox>().Single(t => t.MaxLength == 48).Text = "my mod of tanks";
+                Find(window, "Create new mod").PerformClick();
+                AwaitNotice(window, text => text.Contains("already exists"));
+                Assert.Equal(2, Directory.GetDirectories(library).Length);
+            });
+        }
+
+        [Fact]
+        public void WithoutPublisherAccessOrWithAnEmptyNameNoModIsCreated()
+        {
+            string email, library = SignIn(false, out email);
+            OnWindow(window =>
+            {
+                ShowPage(window, "Studio");
+                Assert.NotNull(Find(window, "Check publisher access"));
+                Assert.Null(Find(window, "Create new mod"));
+                var template = new ComboBox(); template.Items.AddRange(new object[] { "BRIROREL", "Tanks", "Buggy Racer", "blank" }); template.SelectedItem = "blank";
+                MethodInfo create = typeof(MachineLibrary).GetMethod("CreateStudioMod", Flags);
+                // The handler asks the account service itself, whatever the page showed.
+                create.Invoke(window, new object[] { new TextBox { Text = "Test Publisher" }, new TextBox { Text = "Sky Mod" }, template });
+                AwaitNotice(window, text => text == "An administrator must enable publisher access first.");
+                // Access granted meanwhile is read again when asked for; then the page offers creation.
+                service.Role(email, false, true);
+                Find(window, "Check publisher access").PerformClick();
+                Await(() => Find(window, "Create new mod") != null, () => "No publisher access: " + Field<Label>(window, "notice").Text);
+                create.Invoke(window, new object[] { new TextBox { Text = "Test Publisher" }, new TextBox { Text = "" }, template });
+                AwaitNotice(window, text => text.StartsWith("Enter a mod name"));
+                Assert.False(Directory.Exists(library) && Directory.GetDirectories(library).Length > 0);
+            });
         }
     }
 }

@@ -1,0 +1,182 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using BRIROREL.Distribution;
+using Xunit;
+
+namespace ModMachine.Tests
+{
+    /// <summary>
+    /// The opt-in launcher update feed (build_feed.py --launcher-update): this program rebuilt at 1.0.1.0
+    /// and listed in its feed, plus the launcher-bad-hash and launcher-bad-version listings, served on a
+    /// free port of its own so the shared feed keeps the listing at this build's version.
+    /// </summary>
+    public sealed class LauncherUpdateFeed : IDisposable
+    {
+        public const string Version = "1.0.1.0";
+        public readonly string Repository = new FeedService().Repository;
+        readonly Process server;
+        readonly int port;
+
+        public LauncherUpdateFeed()
+        {
+            string root = Path.Combine(Repository, "stubs", ".build", "launcher-update"), cert = Path.Combine(Repository, "stubs", ".build", "cert");
+            Run("python3", "stubs/feed/build_feed.py --launcher-update " + Version + " --update-out " + root);
+            var free = new TcpListener(IPAddress.Loopback, 0); free.Start(); port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+            server = Process.Start(new ProcessStartInfo("python3", "stubs/feed/serve.py --root " + root + " --port " + port + " --cert " + cert + "/localhost.crt --key " + cert + "/localhost.key")
+                { WorkingDirectory = Repository, UseShellExecute = false, RedirectStandardOutput = true });
+            server.BeginOutputReadLine();
+            for (int i = 0; i < 100; i++) { try { new WebClient().DownloadData(Url("feed") + "/channels/stable.json"); return; } catch (WebException) { Thread.Sleep(100); } }
+            throw new InvalidOperationException("the launcher update feed did not start");
+        }
+
+        public string Url(string feed) { return "https://localhost:" + port + "/" + feed; }
+
+        public string Run(string program, string arguments)
+        {
+            var start = new ProcessStartInfo(program, arguments) { WorkingDirectory = Repository, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync(); string output = process.StandardOutput.ReadToEnd();
+                if (!process.WaitForExit(600000) || process.ExitCode != 0) throw new InvalidOperationException(program + " " + arguments + " failed:\n" + output + error.Result);
+                return output;
+            }
+        }
+
+        public void Dispose() { try { server.Kill(); } catch (InvalidOperationException) { } server.Dispose(); }
+    }
+
+    /// <summary>
+    /// The launcher updating itself (MachineLibrary.3.cs App updates, .17.cs CheckGameUpdates, Updater's
+    /// CheckLauncher, DownloadLauncher and ReplaceLauncher) and the Downloads window of Launcher.cs.
+    /// </summary>
+    [Collection("Feed")]
+    public class AppUpdateTests : IClassFixture<LauncherUpdateFeed>, IDisposable
+    {
+        const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        readonly LauncherUpdateFeed update;
+        readonly FeedService feed;
+        readonly string root = Path.Combine(Path.GetTempPath(), "mm-app-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+
+        public AppUpdateTests(FeedService feed, LauncherUpdateFeed update) { this.feed = feed; this.update = update; Directory.CreateDirectory(root); }
+        public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
+
+        Updater Updater(string variant) { return new Updater(feed.Config(Path.Combine(root, "engines")).With(update.Url(variant)), Path.Combine(root, "game"), CancellationToken.None, null); }
+
+        [Fact]
+        public void TheAppUpdatesPageShowsTheNewerModMachineWithItsNotesAndOffersUpdateAndRestart()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+            StartTests.OnWindowThread(delegate
+            {
+                using (var window = new MachineLibrary(feed.Config(Path.Combine(root, "engines")).With(update.Url("feed")), null, "Library"))
+                {
+                    window.Show(); Application.DoEvents();
+                    // As StartupMaintenance: the page shows before sign-in while the launcher is checked.
+                    typeof(MachineLibrary).GetField("startupMaintenance", Flags).SetValue(window, true);
+                    typeof(MachineLibrary).GetMethod("ShowPage", Flags).Invoke(window, new object[] { "App updates", true });
+                    var check = (Task)typeof(MachineLibrary).GetMethod("CheckGameUpdates", Flags, null, new[] { typeof(bool), typeof(bool) }, null).Invoke(window, new object[] { true, false });
+                    for (var until = DateTime.UtcNow.AddSeconds(60); !check.IsCompleted && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
+                    Application.DoEvents();
+                    var listed = (LauncherRelease)typeof(MachineLibrary).GetField("platformUpdate", Flags).GetValue(window);
+                    Assert.Equal(LauncherUpdateFeed.Version, listed.version);
+                    var texts = Descendants((Control)typeof(MachineLibrary).GetField("body", Flags).GetValue(window)).Select(c => c.Text).ToArray();
+                    Assert.Contains(listed.notes, texts);
+                    Assert.Contains("Update ready", texts);
+                    Assert.True(Descendants(window).OfType<Button>().Single(b => b.Text == "Update & restart").Enabled);
+                    Assert.Equal("Updates · New", ((System.Collections.Generic.Dictionary<string, Button>)typeof(MachineLibrary).GetField("navigation", Flags).GetValue(window))["Downloads"].Text);
+                    // A check records the listing and takes nothing over: this process still runs, nothing was staged.
+                    Assert.False(Directory.Exists(Path.Combine(root, "data", "ModMachine", "updater")));
+                }
+            });
+        }
+
+        static Control[] Descendants(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c))).ToArray(); }
+
+        [Fact]
+        public void TheDownloadIsStagedOnlyWhenItsHashAndVersionMatchTheSignedListing()
+        {
+            string cache = Path.Combine(root, "updater");
+            using (var updater = Updater("launcher-bad-hash"))
+                Assert.Equal("Updater download integrity check failed. Your existing updater is unchanged.", Assert.Throws<IOException>(() => updater.DownloadLauncher(cache)).Message);
+            using (var updater = Updater("launcher-bad-version"))
+                Assert.Equal("Updater executable version does not match its signed listing.", Assert.Throws<IOException>(() => updater.DownloadLauncher(cache)).Message);
+            using (var updater = Updater("feed"))
+            {
+                string staged = updater.DownloadLauncher(cache);
+                Assert.Equal(new Version(LauncherUpdateFeed.Version), AssemblyName.GetAssemblyName(staged).Version);
+                Assert.Equal(updater.CheckLauncher().sha256, Path.GetFileName(Path.GetDirectoryName(staged)));
+                Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(staged), "release.json")));
+            }
+        }
+
+        [Fact]
+        public void TheReplacementWaitsForTheOldProcessThenSwapsTheExecutableAndRestartsIt()
+        {
+            string target = Path.Combine(root, "app", "ModMachine.exe"), restarted = null;
+            Directory.CreateDirectory(Path.GetDirectoryName(target));
+            File.Copy(typeof(Updater).Assembly.Location, target);
+            string oldHash = BRIROREL.Distribution.Updater.Hash(File.ReadAllBytes(target));
+            using (var updater = Updater("feed"))
+            {
+                string staged = updater.DownloadLauncher(Path.Combine(root, "updater"));
+                var parent = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false });
+                // What `ModMachine.exe --replace-updater PID TICKS TARGET DIR SHA` does in the staged copy.
+                updater.ReplaceLauncher(staged, target, oldHash, parent.Id, parent.StartTime.ToUniversalTime().Ticks, path => restarted = path);
+                Assert.True(parent.HasExited);
+                Assert.Equal(target, restarted);
+                Assert.Equal(new Version(LauncherUpdateFeed.Version), AssemblyName.GetAssemblyName(target).Version);
+                Assert.Equal(oldHash, BRIROREL.Distribution.Updater.Hash(File.ReadAllBytes(target + ".previous")));
+                // The executable in place is no longer the one the request named.
+                Assert.Equal("The installed updater changed or is already newer. No replacement was made.",
+                    Assert.Throws<IOException>(() => updater.ReplaceLauncher(staged, target, oldHash, parent.Id, 0, path => { })).Message);
+            }
+        }
+
+        /// <summary>
+        /// Launcher.cs opens as `--update` starts it from an install folder: its executable beside the
+        /// .brirorel-install marker (elsewhere its constructor reads Environment.SystemDirectory, which is
+        /// empty under Mono). So the window runs in a small program compiled into such a folder, named
+        /// ModMachine.Tests for the program's internals; it prints the window's texts after each Check.
+        /// </summary>
+        [Fact]
+        public void TheDownloadsWindowChecksTheFeedAndPutsANewerUpdaterFirst()
+        {
+            string folder = Path.Combine(root, "install"), bin = Path.GetDirectoryName(typeof(Updater).Assembly.Location);
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(bin, "ModMachine.exe"), Path.Combine(folder, "ModMachine.exe"));
+            File.WriteAllText(Path.Combine(folder, ".brirorel-install"), BRIROREL.Distribution.Updater.Marker);
+            File.WriteAllText(Path.Combine(folder, "window.cs"), @"using System; using System.IO; using System.Net; using System.Threading; using System.Windows.Forms; using System.Web.Script.Serialization; using BRIROREL.Distribution;
+static class Window {
+    static T Field<T>(Launcher w, string name) { return (T)typeof(Launcher).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(w); }
+    static void Show(Launcher w, string before) {
+        for (var until = DateTime.UtcNow.AddSeconds(60); (Field<bool>(w, ""busy"") || Field<Label>(w, ""status"").Text == before) && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
+        Console.WriteLine(w.InstallDirectory + ""|"" + Field<Button>(w, ""install"").Text + ""|"" + Field<Label>(w, ""status"").Text + ""|"" + Field<TextBox>(w, ""notes"").Text.Replace(""\r\n"", "" ""));
+    }
+    // The check Shown runs against the shipped config's feed, then Check updates against the feed given.
+    [STAThread] static void Main(string[] args) {
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        Config config; using (var reader = new StreamReader(typeof(Launcher).Assembly.GetManifestResourceStream(""installer-config.json""))) config = new JavaScriptSerializer().Deserialize<Config>(reader.ReadToEnd());
+        var window = new Launcher(config, null, true); string status = Field<Label>(window, ""status"").Text; window.Show(); Show(window, status);
+        config.feedBaseUrl = args[0]; status = Field<Label>(window, ""status"").Text; Field<Button>(window, ""check"").PerformClick(); Show(window, status);
+    } }");
+            update.Run("mcs", "-out:" + folder + "/ModMachine.Tests.exe -r:" + folder + "/ModMachine.exe -r:System.Windows.Forms -r:System.Web.Extensions -r:System.Drawing " + folder + "/window.cs");
+            string[] lines = update.Run("mono", folder + "/ModMachine.Tests.exe " + update.Url("feed")).Trim().Split('\n');
+            Assert.StartsWith(folder + "|Install|Ready to install brirorel-v447.|BRIROREL v447 (stand-in)", lines[0]);
+            Assert.StartsWith(folder + "|Update updater|A newer updater is available. Update updater, then continue with game updates.|Updater " + LauncherUpdateFeed.Version, lines[1]);
+        }
+    }
+
+    static class ConfigVariant
+    {
+        /// <summary>The config with its release feed at feedBaseUrl.</summary>
+        public static Config With(this Config config, string feedBaseUrl) { config.feedBaseUrl = feedBaseUrl; return config; }
+    }
+}
