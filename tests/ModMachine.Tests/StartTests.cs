@@ -92,7 +92,7 @@ namespace ModMachine.Tests
                     service.Grant(email, "brirorel");
                     var access = (System.Threading.Tasks.Task)call("RefreshOwnership", new object[] { true });
                     pump(() => access.IsCompleted);
-                    Assert.True((bool?)typeof(MachineLibrary).GetField("accountOwnsGame", flags).GetValue(window) == true);
+                    Assert.True((bool?)typeof(MachineLibrary).GetField("accountOwnsGame", flags).GetValue(window) == true, "Ownership: " + typeof(MachineLibrary).GetField("accountMessage", flags).GetValue(window) + "\n" + service.Log);
                     call("ShowTitleDetails", new object[] { null }); Application.DoEvents();
                     var hero = ((FlowLayoutPanel)typeof(MachineLibrary).GetField("body", flags).GetValue(window)).Controls.Find("title-banner", false).Single();
                     var parts = hero.Controls.Cast<Control>().Where(part => part.Visible).ToArray();

@@ -24,12 +24,10 @@ namespace ModMachine.Tests
         // Utilities other than the engine live beside the executable when there is no workspace.
         static readonly string ServerFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Utilities", "brirorel-server");
         readonly string root = Path.Combine(Path.GetTempPath(), "mm-utility-" + Guid.NewGuid().ToString("N").Substring(0, 8));
-        readonly AccountService service;
         readonly Config config;
 
         public UtilityTests(AccountService service)
         {
-            this.service = service;
             config = Feed.Value.Config(Path.Combine(root, "engines"));
             if (Directory.Exists(ServerFolder)) Directory.Delete(ServerFolder, true);
             string data = Path.Combine(root, "data"), email = "utility-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
@@ -54,7 +52,7 @@ namespace ModMachine.Tests
                     window.Show(); Application.DoEvents();
                     Show(window, page);
                     var utilities = ((IEnumerable)Field(window, "utilities")).Cast<object>().ToArray();
-                    try { Pump(() => !utilities.Any(u => (bool)Field(u, "busy"))); } catch (Exception) { throw new Exception(string.Join(" | ", utilities.Select(u => Field(u, "id") + ":" + Field(u, "status") + ":" + Field(u, "busy")))); }   // the page's automatic check
+                    Pump(() => !utilities.Any(u => (bool)Field(u, "busy")));   // the page's first check of its utility
                     body(window, utilities.Single(u => (string)Field(u, "id") == "mme"), utilities.Single(u => (string)Field(u, "id") == "brirorel-server"));
                 }
             });
@@ -90,6 +88,7 @@ namespace ModMachine.Tests
                 Assert.Contains("Install utility", Texts(window));
                 // Another page leaves the manage view: the Utilities page shows the server's hero and card.
                 Show(window, "Utilities");
+                Pump(() => !(bool)Field(server, "busy"));   // its first check
                 Control cards = All(window).Single(c => c.Name == "utility-cards");
                 Assert.True(cards.Visible);
                 Assert.Equal(new[] { "utility-card-brirorel-server" }, cards.Controls.Cast<Control>().Select(c => c.Name));
