@@ -21,7 +21,8 @@ namespace ModMachine.Tests
     public sealed class LauncherUpdateFeed : IDisposable
     {
         public const string Version = "1.0.1.0";
-        public readonly string Repository = new FeedService().Repository;
+        public readonly FeedService Feed = new FeedService();
+        public string Repository { get { return Feed.Repository; } }
         readonly Process server;
         readonly int port;
 
@@ -55,9 +56,10 @@ namespace ModMachine.Tests
 
     /// <summary>
     /// The launcher updating itself (MachineLibrary.3.cs App updates, .17.cs CheckGameUpdates, Updater's
-    /// CheckLauncher, DownloadLauncher and ReplaceLauncher) and the Downloads window of Launcher.cs.
+    /// CheckLauncher, DownloadLauncher and ReplaceLauncher) and the Downloads window of Launcher.cs. In the
+    /// account collection, as the other main-window tests that set XDG_DATA_HOME, so they take turns.
     /// </summary>
-    [Collection("Feed")]
+    [Collection("Account service")]
     public class AppUpdateTests : IClassFixture<LauncherUpdateFeed>, IDisposable
     {
         const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -65,7 +67,7 @@ namespace ModMachine.Tests
         readonly FeedService feed;
         readonly string root = Path.Combine(Path.GetTempPath(), "mm-app-" + Guid.NewGuid().ToString("N").Substring(0, 8));
 
-        public AppUpdateTests(FeedService feed, LauncherUpdateFeed update) { this.feed = feed; this.update = update; Directory.CreateDirectory(root); }
+        public AppUpdateTests(LauncherUpdateFeed update) { feed = update.Feed; this.update = update; Directory.CreateDirectory(root); }
         public void Dispose() { try { Directory.Delete(root, true); } catch (IOException) { } }
 
         Updater Updater(string variant) { return new Updater(feed.Config(Path.Combine(root, "engines")).With(update.Url(variant)), Path.Combine(root, "game"), CancellationToken.None, null); }

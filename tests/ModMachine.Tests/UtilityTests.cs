@@ -52,7 +52,7 @@ namespace ModMachine.Tests
                     window.Show(); Application.DoEvents();
                     Show(window, page);
                     var utilities = ((IEnumerable)Field(window, "utilities")).Cast<object>().ToArray();
-                    Pump(() => !utilities.Any(u => (bool)Field(u, "busy")));   // the page's first check of its utility
+                    Pump(() => !utilities.Any(u => (bool)Field(u, "busy")), () => string.Join(" | ", utilities.Select(u => Field(u, "id") + ": " + Field(u, "status"))));   // the page's first check of its utility
                     body(window, utilities.Single(u => (string)Field(u, "id") == "mme"), utilities.Single(u => (string)Field(u, "id") == "brirorel-server"));
                 }
             });
@@ -64,7 +64,7 @@ namespace ModMachine.Tests
             return field != null ? field.GetValue(owner) : owner.GetType().GetProperty(name, BindingFlags.Public | Flags).GetValue(owner);
         }
         static void Show(MachineLibrary window, string page) { typeof(MachineLibrary).GetMethod("ShowPage", Flags).Invoke(window, new object[] { page, true }); Application.DoEvents(); }
-        static void Pump(Func<bool> done) { for (int i = 0; i < 6000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); } Assert.True(done(), "timed out"); Application.DoEvents(); }
+        static void Pump(Func<bool> done, Func<string> state = null) { for (int i = 0; i < 6000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); } Assert.True(done(), "timed out " + (state == null ? "" : state())); Application.DoEvents(); }
         static void Await(Task task) { Pump(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
         static Task Action(MachineLibrary window, object entry, string action, bool force = false) { return (Task)typeof(MachineLibrary).GetMethod("UtilityAction", Flags).Invoke(window, new object[] { entry, action, force }); }
         static Task Start(MachineLibrary window, object entry, string action) { return (Task)typeof(MachineLibrary).GetMethod("StartUtilityAction", Flags).Invoke(window, new object[] { entry, action }); }
