@@ -2,6 +2,8 @@ using System; using System.Diagnostics; using System.Collections.Generic; using 
 namespace BRIROREL.Distribution {
 sealed partial class MachineLibrary:Form {
  void RenderPage(string target,bool rediscover){
+  // Page names some callers use for the pages the side bar knows under other keys.
+  if(target=="Updates")target="Downloads";else if(target=="Shop")target="Discover";else if(target=="Mods"||target=="My Mods"||target=="Home")target="Library";
   // Drop a selection whose project file has gone, so the hero and the card highlights never read a
   // missing project.
   if(selected!=null&&!File.Exists(selected))selected=null;

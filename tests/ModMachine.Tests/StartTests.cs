@@ -23,10 +23,20 @@ namespace ModMachine.Tests
         internal static void OnWindowThread(Action body)
         {
             Exception failure = null;
-            Thread thread = new Thread(() => { try { body(); } catch (Exception error) { failure = error; } });
+            Thread thread = new Thread(() => { try { ResumeAwaitsHere(); body(); } catch (Exception error) { failure = error; } });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start(); thread.Join();
             if (failure != null) throw new Exception("Window thread failed", failure);
+        }
+
+        // Mono's WindowsFormsSynchronizationContext posts every await's continuation to one static
+        // control, made on the first window thread of the process; once that thread has ended, the
+        // pages' awaits would never resume. It is made again on each window thread, so awaits resume
+        // there as they do in the program (one UI thread).
+        static void ResumeAwaitsHere()
+        {
+            FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
+            if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
         }
 
         static T Field<T>(object owner, string name) { return (T)typeof(MachineLibrary).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
