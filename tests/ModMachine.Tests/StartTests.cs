@@ -81,6 +81,7 @@ namespace ModMachine.Tests
             account.Register("Page", "Tester", email, "correct horse battery 1");
             account.VerifyEmail(email, service.Code(email));
             service.Role(email, false, true);
+            service.Grant(email, "brirorel");
             StartTests.OnWindowThread(delegate
             {
                 using (MachineLibrary window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library"))
@@ -99,7 +100,6 @@ namespace ModMachine.Tests
                     Func<string, object[], object> call = (name, args) => typeof(MachineLibrary).GetMethod(name, flags).Invoke(window, args);
                     Action<Func<bool>> pump = until => { while (!until()) { Application.DoEvents(); Thread.Sleep(10); } };
                     pump(() => !(bool)typeof(MachineLibrary).GetField("refreshingAccess", flags).GetValue(window));
-                    service.Grant(email, "brirorel");
                     var access = (System.Threading.Tasks.Task)call("RefreshOwnership", new object[] { true });
                     pump(() => access.IsCompleted);
                     Assert.True((bool?)typeof(MachineLibrary).GetField("accountOwnsGame", flags).GetValue(window) == true, "Ownership: " + typeof(MachineLibrary).GetField("accountMessage", flags).GetValue(window) + "\n" + service.Log);
