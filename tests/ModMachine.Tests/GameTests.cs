@@ -54,10 +54,6 @@ namespace ModMachine.Tests
         {
             StartTests.OnWindowThread(delegate
             {
-                // As ReportTests does: Mono's WinForms context posts awaits to a control made on the
-                // first window thread of the process; it is made again on this one.
-                FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-                if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
                 using (var window = new MachineLibrary(config, null, "Library"))
                 {
                     window.Show(); Application.DoEvents();

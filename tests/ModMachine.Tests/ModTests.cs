@@ -63,10 +63,6 @@ namespace ModMachine.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             StartTests.OnWindowThread(delegate
             {
-                // As ReportTests does: Mono's WinForms context posts awaits to a control of the first
-                // window thread; it is made again on this one.
-                FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-                if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
                 using (var window = new MachineLibrary(Config(feedVariant), null, "Library")) { window.Show(); Application.DoEvents(); Run(window, "BrowseCloudMods");
                     Until(window, () => !Field<bool>(window, "checkingUpdates") && Field<bool?>(window, "accountOwnsGame") == true, "the update and ownership checks"); body(window); }
             });

@@ -126,10 +126,6 @@ namespace ModMachine.Tests
         {
             StartTests.OnWindowThread(delegate
             {
-                // As ReportTests does: Mono's WinForms context posts awaits to a control of the first
-                // window thread; it is made again on this one.
-                FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-                if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
                 using (var window = new MachineLibrary(StartTests.ShippedConfig(), game, "Library"))
                 using (var answer = new Timer { Interval = 100 })
                 {

@@ -62,12 +62,6 @@ namespace ModMachine.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             StartTests.OnWindowThread(delegate
             {
-                // Mono's WindowsFormsSynchronizationContext posts every await's continuation to one
-                // static control, made on the first window thread of the process; when an earlier
-                // test made it, that thread has ended. It is made again on this window thread, so
-                // the pages' awaits resume here as they do in the program (one UI thread).
-                FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-                if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
                 using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library")) { window.Show(); Application.DoEvents(); body(window); }
             });
         }

@@ -88,8 +88,6 @@ namespace ModMachine.Tests
         {
             StartTests.OnWindowThread(delegate
             {
-                FieldInfo invoke = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.NonPublic | BindingFlags.Static);
-                if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
                 using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library"))
                 {
                     window.Show(); Application.DoEvents();
