@@ -65,6 +65,8 @@ namespace BRIROREL.Distribution
                 MachineStudio.InstallNativeSdk(selected, Path.GetDirectoryName(Runtime())!);
                 publisherName = publisher;
                 SaveLibrarySettings();
+                // The creation is done: the Library below is drawn with its buttons enabled again.
+                creatingStudioMod = false;
                 ReloadProjects();
                 filter = "All";
                 ShowPage("Library", true);

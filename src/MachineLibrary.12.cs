@@ -49,7 +49,8 @@ public async Task PublishStudioMod(string folder) {
   Action checkAccount=delegate{if(account.Email!=email||account.UserId!=owner)throw new IOException("The signed-in account changed. Submission stopped for safety.");};
   Button check=Button("Refresh status",delegate{
  if(busy||transferring||!IsLocalCreatedMod(Path.Combine(folder,"project.json")))return;
- if(File.Exists(receiptPath)){var value=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(receiptPath));state.Text=PublisherStatus(Convert.ToString(value["status"]))+" · v"+Convert.ToString(value["version"]);}
+ // The service is asked for the listed release and this version's submission (PublishSession.RefreshStatus).
+ new PublishSession{state=state,checkAccount=checkAccount,target=new PublishTarget{endpoint=endpoint,owner=owner,email=email,package=package,json=json,lastVersion=lastVersion,library=this,folder=folder}}.RefreshStatus();
   },165,false);check.Location=new Point(25,456);dialog.Controls.Add(check);
 Button take=null;
 take=Button("Take down",async delegate{
@@ -82,9 +83,11 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
  if(Process.GetProcessesByName("BRIROREL").Length>0)throw new IOException("Close the game/editor before submitting.");
  string releasePublisher=publisherInput.Text.Trim();if(releasePublisher.Length==0||releasePublisher.Any(char.IsControl))throw new IOException("Enter a publisher name.");
  var profile=json.Deserialize<Dictionary<string,object>>(await Task.Run(()=>old.Text));checkAccount();string company=Convert.ToString(profile["companyName"]);if(string.IsNullOrWhiteSpace(company))throw new IOException("Add a company name in Profile before publishing.");
+ // The typed publisher name is saved to the publishing profile, beside its company name.
+ await Task.Run(()=>account.RpcAs(email,"mm_save_publishing_profile",new{p_company_name=company,p_publisher_name=releasePublisher}));checkAccount();
  string releaseVersion=version.Text,releaseDescription=description.Text;
  state.Text="Preparing release snapshot…";
- archive=await Task.Run(()=>MachinePackage.CreateModArchive(folder));
+ archive=await Task.Run(()=>MachinePackage.CreateModArchive(folder,releaseVersion,releaseDescription,releasePublisher));
  // The limit is 32 × 1024 × 1024 = 33,554,432 bytes, checked against the compressed archive.
  byte[] bytes=await Task.Run(()=>File.ReadAllBytes(archive));if(bytes.Length>32*1024*1024)throw new IOException("Submissions support up to 32 MiB compressed.");
  // Cancelling here returns from inside the try, so the finally still clears both flags and deletes
@@ -97,8 +100,7 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
  state.Text="Uploading release…";
  string text=await Task.Run(()=>SignedPost.Send(endpoint,token,new Dictionary<string,string>{{"modId",package.id},{"version",releaseVersion},{"displayName",package.name},{"publisher",releasePublisher},{"companyName",company},{"description",releaseDescription},{"runtimeVersion",CompatibilityContract.Runtime}},"package","mod-package.zip",bytes,"manifest","mod-package.json","application/json",manifest));
  String response=text;
- // The raw response becomes the receipt, so Refresh status later reads its "status" and "version"
- // fields.
+ // The raw response becomes the receipt, whose "version" the next dialog asks the service about.
  checkAccount();var result=json.Deserialize<Dictionary<string,object>>(response);Directory.CreateDirectory(receiptFolder);File.WriteAllText(receiptPath,response);lastVersion=Convert.ToString(result["version"]);
  state.Text=PublisherStatus(Convert.ToString(result["status"]))+" · v"+lastVersion+"\nReceipt saved. You can keep editing your local mod.";
  } catch(Exception ex){state.Text="Submission failed: "+ex.Message;}
@@ -151,8 +153,9 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
   /// <summary>
   /// Stages a snapshot of the mod (mod-package.json, README and overrides) in its own %TEMP%
   /// folder and returns the archive made there; the staged mod-package.json sits beside it.
+  /// It carries the release's version, description and publisher typed in the publish dialog.
   /// </summary>
-  public string CreateModArchive(string folder){return MachineStudio.Snapshot(folder);}
+  public string CreateModArchive(string folder,string version,string description,string publisher){return MachineStudio.Snapshot(folder,version,description,publisher);}
  }
  /// <summary>
  /// The runtime a submission is checked against: the BRIROREL build installed on this PC.

@@ -45,8 +45,7 @@ namespace BRIROREL.Distribution
             {
                 var n = publisher.Text.Trim();
                 if (n.Length == 0) { MessageBox.Show("Choose a publisher name.", "Studio", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
-                // The name is saved to the profile file and the page is rebuilt so the saved name
-                // shows.
+                // The name is saved to the library settings (SavePublisher).
                 SavePublisher(publisher);
             }, 210, false));
             body.Controls.Add(Label("TEMPLATE", 900, 26, 11, Muted));
@@ -60,8 +59,7 @@ namespace BRIROREL.Distribution
             var name = new TextBox { Text = MachineStudio.DefaultName("BRIROREL"), MaxLength = 48, Width = 480, BackColor = PanelColor, ForeColor = Color.White, BorderStyle = BorderStyle.FixedSingle, Font = new Font("Segoe UI", 14) };
             Row(50).Controls.Add(name);
             // Only names still equal to a template default are replaced, so a typed name survives
-            // a template switch. This assumes MachineStudio.Definitions lists templates in the
-            // same order as the combo box items.
+            // a template switch.
             template.SelectedIndexChanged += delegate { var typed = name.Text; TemplateChanged(template, name, preview); if (!(typed == "Vehicle Mod" || typed == "New Mod" || typed == MachineStudio.DefaultName("BRIROREL") || typed == MachineStudio.DefaultName("Tanks") || typed == MachineStudio.DefaultName("Buggy Racer"))) name.Text = typed; };
             body.Controls.Add(Label("Only your changes live in the new folder. BRIROREL provides the base game.\nTanks and Buggy Racer require their parent mod to be installed.", 900, 65, 12, Muted));
             Row(58).Controls.Add(Button("Create new mod", delegate

@@ -583,10 +583,10 @@ namespace BRIROREL.Distribution
 			}
 		}
 
-		private void SelectUtility(UtilityEntry entry)
+		private void SelectUtility(UtilityEntry entry, bool manage = false)
 		{
 			selectedUtility = entry.id;
-			utilityManage = false;
+			utilityManage = manage;
 			ShowPage(entry.id == "mme" ? "Engine" : "Utilities", true);
 		}
 
@@ -605,7 +605,7 @@ namespace BRIROREL.Distribution
 			UtilityEntry item = entry;
 			// The card shows "Working…" while busy, the installed version once installed, and
 			// otherwise an install prompt.
-			Control card = Card(item.name, item.category.ToUpperInvariant() + " · " + (item.busy ? "Working…" : item.Installed ? item.installed : "Available to install"), delegate { SelectUtility(item); }, item == CurrentUtility, false, item.artwork ?? cover, item.HasUpdate, delegate { utilityManage = true; SelectUtility(item); }, null, false);
+			Control card = Card(item.name, item.category.ToUpperInvariant() + " · " + (item.busy ? "Working…" : item.Installed ? item.installed : "Available to install"), delegate { SelectUtility(item); }, item == CurrentUtility, false, item.artwork ?? cover, item.HasUpdate, delegate { SelectUtility(item, true); }, null, false);
 			card.Name = "utility-card-" + item.id;
 			card.Height = 274;
 			// The primary button spans the full row unless an update button takes the right half.
@@ -623,7 +623,7 @@ namespace BRIROREL.Distribution
 					card.Controls.Remove(oldUpdate);
 					oldUpdate.Dispose();
 				}
-				Button update = Button("New Update", delegate { utilityManage = true; SelectUtility(item); }, 124, false);
+				Button update = Button("New Update", delegate { SelectUtility(item, true); }, 124, false);
 				update.SetBounds(134, 224, 124, 38);
 				update.Enabled = !item.busy && !transferring;
 				card.Controls.Add(update);

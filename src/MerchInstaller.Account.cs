@@ -114,6 +114,9 @@ namespace BRIROREL.Distribution {
                 string message =
                     (int)statusNumber == 429 ? "Too many requests. Please wait before retrying." :
                     ((int)statusNumber == 400 && route.Contains("grant_type=password")) ? "Unable to sign in. Check your email and password, or verify your new account." :
+                    // The service answers a wrong or expired email code with 403 otp_expired: the
+                    // email-code message, not the permissions one.
+                    code == "otp_expired" ? "Sign in again; your session or email code has expired." :
                     (int)statusNumber == 403 ? "Access denied. Check your account permissions." :
                     (int)statusNumber == 401 ? "Sign in again; your session or email code has expired." :
                     "Account service request failed (" + (int)statusNumber + "). Check your connection and try again.";

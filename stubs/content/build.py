@@ -81,7 +81,7 @@ def build(out):
     os.makedirs(programs, exist_ok=True)
     web = ["System.Web.Extensions.dll"]
     # Programs that are the same in every release are compiled once, so an update reuses them.
-    compile_cs(os.path.join(programs, "BRIROREL.exe"), ["StandIn.cs", "BRIROREL.cs"], references=web)
+    compile_cs(os.path.join(programs, "BRIROREL.exe"), ["StandIn.cs", "BRIROREL.cs"], references=web + ["System.Drawing.dll"])
     compile_cs(os.path.join(programs, "MME.exe"), ["StandIn.cs", "MME.cs"], references=web)
     compile_cs(os.path.join(programs, "DC2Server.exe"), ["StandIn.cs", "DC2Server.cs"])
     compile_cs(os.path.join(programs, "ModMachineServer.exe"), ["StandIn.cs", "ModMachineServer.cs"])

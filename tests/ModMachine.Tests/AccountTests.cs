@@ -4,8 +4,10 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Web.Script.Serialization;
+using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
@@ -55,6 +57,8 @@ namespace ModMachine.Tests
             var account = new MachineAccount(folder);
             account.Register("Ada", "Lovelace", email, Password);
             Assert.False(account.SignedIn);
+            // The service answers a wrong code 403 otp_expired: the code's message, not "Access denied".
+            Assert.Equal("Sign in again; your session or email code has expired.", Assert.Throws<IOException>(() => account.VerifyEmail(email, "WRONGCODE1")).Message);
             Assert.Equal("Email verified. You are signed in.", account.VerifyEmail(email, service.Code(email)));
             Assert.True(account.SignedIn);
             Assert.Equal(email, account.Email);
@@ -197,6 +201,42 @@ namespace ModMachine.Tests
             var reply = json.Deserialize<Dictionary<string, object>>(account.Rpc("mm_redeem", new { p_code = code }));
             Assert.DoesNotContain("added", (string)reply["message"]);
             Assert.False(account.CheckEntitlement(MachineAccount.GameKey));
+        }
+
+        [Fact]
+        public void AnAdministratorGrantsAndRevokesAPlayersGameFromTheAccountPage()
+        {
+            string playerEmail, playerFolder; var player = Player(out playerEmail, out playerFolder);
+            string data = Folder(), email = NewEmail();
+            var admin = new MachineAccount(Path.Combine(data, "ModMachine"));
+            admin.Register("Grace", "Admin", email, Password);
+            admin.VerifyEmail(email, service.Code(email));
+            service.Role(email, true, false);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            StartTests.OnWindowThread(delegate
+            {
+                using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library"))
+                {
+                    var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                    Func<string, object> field = name => typeof(MachineLibrary).GetField(name, flags).GetValue(window);
+                    Func<IEnumerable<Control>> page = () => ((Control)field("body")).Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(c.Controls.Cast<Control>()));
+                    Action<string> press = text => page().OfType<Button>().First(b => b.Text == text).PerformClick();
+                    Action<Func<bool>> until = done => { for (var waited = System.Diagnostics.Stopwatch.StartNew(); !done(); Thread.Sleep(20)) { Assert.True(waited.Elapsed.TotalSeconds < 30, "Account page: " + field("accountMessage")); Application.DoEvents(); } };
+                    window.Show(); Application.DoEvents();
+                    typeof(MachineLibrary).GetMethod("ShowPage", flags).Invoke(window, new object[] { "Account", true });
+                    press("Refresh access");
+                    until(() => (bool)field("accountAdmin") && page().OfType<Button>().Any(b => b.Text == "Administration"));
+                    press("Administration");
+                    foreach (bool revoke in new[] { false, true })
+                    {
+                        page().OfType<TextBox>().First(b => b.AccessibleName == "Player account UUID (from Supabase Users)").Text = player.UserId;
+                        press(revoke ? "Revoke access" : "Grant access");
+                        until(() => !(bool)field("accountBusy"));
+                        Assert.Equal((revoke ? "Access revoked for " : "Access granted to ") + player.UserId + ".", field("accountMessage"));
+                        Assert.Equal(!revoke, player.HasGame(MachineAccount.GameKey));
+                    }
+                }
+            });
         }
 
         [Fact]

@@ -28,13 +28,16 @@ namespace ModMachine.Tests
         readonly string data = Path.Combine(Path.GetTempPath(), "mm-mods-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         readonly string library, game;
         readonly MachineAccount account;
+        readonly AccountService service;
+        readonly string email;
 
         public ModTests(AccountService service)
         {
+            this.service = service;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             library = Path.Combine(data, "ModMachine", "projects");
             game = Path.Combine(data, "game");
-            string email = "mods-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
+            email = "mods-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             account = new MachineAccount(Path.Combine(data, "ModMachine"));
             account.Register("Mod", "Player", email, "correct horse battery 1");
             account.VerifyEmail(email, service.Code(email));
@@ -64,7 +67,8 @@ namespace ModMachine.Tests
             StartTests.OnWindowThread(delegate
             {
                 using (var window = new MachineLibrary(Config(feedVariant), null, "Library")) { window.Show(); Application.DoEvents(); Run(window, "BrowseCloudMods");
-                    Until(window, () => !Field<bool>(window, "checkingUpdates") && Field<bool?>(window, "accountOwnsGame") == true, "the update and ownership checks"); body(window); }
+                    Until(window, () => !Field<bool>(window, "checkingUpdates") && Field<bool?>(window, "accountOwnsGame") == true
+                        && Field<DateTime>(window, "accessRefreshedAt") != DateTime.MinValue && !Field<bool>(window, "refreshingAccess"), "the update and access checks and their redraw"); body(window); }
             });
         }
 
@@ -93,14 +97,17 @@ namespace ModMachine.Tests
             Control found = Field<Control>(window, "body").Controls.Cast<Control>().FirstOrDefault(c => c.Name == row || (string)c.Tag == row);
             return found == null || !found.Visible ? new string[0] : found.Controls.Cast<Control>().Select(card => card.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault()).ToArray();
         }
-        static void AnswerNextDialog(string button)
+        /// <summary>Answers the next dialog that has this button: fills its text boxes (a file dialog's name box) in order, null leaving one as it is, then clicks the button.</summary>
+        static void AnswerNextDialog(string button, params string[] texts)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += delegate
             {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is MachineLibrary) && f.Visible);
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is MachineLibrary) && f.Visible && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == button));
                 if (dialog == null) return;
                 timer.Stop(); timer.Dispose();
+                Control[] boxes = All(dialog).Where(c => c is TextBox || c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown).ToArray();
+                for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i];
                 All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
             };
             timer.Start();
@@ -256,6 +263,92 @@ namespace ModMachine.Tests
             using (var zip = ZipFile.Open(unsafeArchive, ZipArchiveMode.Create)) using (var writer = new StreamWriter(zip.CreateEntry("../escape.json").Open())) writer.Write("{}");
             Assert.Equal("Unsafe package path.", Assert.Throws<IOException>(() => MachineMods.InstallArchive(unsafeArchive, library, Runtime(), new[] { planes }, key => true)).Message);
             Assert.Equal(new[] { "brirorel-planes" }, Directory.GetDirectories(library).Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void RepairingFromAChosenPackageWhenTheCatalogueIsUnreadableShowsWhyItFailed()
+        {
+            Install("brirorel-planes");
+            string bad = Path.Combine(data, "bad.mmmod.zip");
+            using (var zip = ZipFile.Open(bad, ZipArchiveMode.Create)) using (var writer = new StreamWriter(zip.CreateEntry("mod-package.json").Open())) writer.Write("{\"hello\":1}");
+            OnWindow("mods-bad", window =>
+            {
+                AnswerNextDialog("Yes"); AnswerNextDialog("Open", bad); Run(window, "Repair", Project("brirorel-planes"));
+                Assert.Equal("Repair failed: Invalid mod identity/version.", Field<Label>(window, "notice").Text);
+            });
+        }
+
+        [Fact]
+        public void AddLocalProjectImportsAPackageAModFolderAndAProjectIntoTheLibrary()
+        {
+            string mods = Path.Combine(feed.Value.Repository, "stubs", "content", "mods"), sandbox = Path.Combine(data, "sandbox", "project.json"), notMod = Path.Combine(data, "not-a-mod", "mod-package.json");
+            Directory.CreateDirectory(Path.Combine(data, "sandbox", "userdata")); File.WriteAllText(Path.Combine(data, "sandbox", "userdata", "notes.txt"), "notes");
+            File.WriteAllText(sandbox, "{\"schema\":1,\"name\":\"Desert Sandbox\",\"kind\":\"Mode\",\"map\":\"desert-shield\",\"template\":\"brirorel-combined-arms\",\"dependency\":\"brirorel\"}");
+            Directory.CreateDirectory(Path.GetDirectoryName(notMod)); File.WriteAllText(notMod, "{\"hello\":1}");
+            OnWindow(null, window =>
+            {
+                Run(window, "ShowPage", "Library", true);
+                Action<string> import = file => { AnswerNextDialog("Open", file); Find(Page(window), "+ Add local project").PerformClick(); };
+                import(Path.Combine(mods, "brirorel-planes", "mod-package.json"));
+                Until(window, () => Field<string>(window, "selected") == Project("brirorel-planes"), "the mod folder's import");
+                string archive = Path.Combine(data, "planes-aces.mmmod.zip");
+                File.Copy(Path.Combine(feed.Value.Repository, "stubs", ".build", "feed", "feed", "packs", Field<CloudMods>(window, "discoverCatalog").mods.Single(m => m.id == "planes-aces").sha256 + ".bin"), archive);
+                import(archive);
+                Until(window, () => Field<string>(window, "selected") == Project("planes-aces"), "the package's import");
+                import(sandbox);
+                Until(window, () => Cards(window, "cards").Contains("Desert Sandbox"), "the project's import");
+                Assert.Equal(new[] { "DC Aftermath", "Desert Sandbox", "Planes" }, Cards(window, "cards"));
+                Assert.Equal(new[] { "Planes: Aces" }, Cards(window, "community-cards"));
+                Assert.Equal("notes", File.ReadAllText(Path.Combine(Path.GetDirectoryName(Field<string>(window, "selected")), "userdata", "notes.txt")));
+                import(notMod);
+                Until(window, () => Field<Label>(window, "notice").Text.StartsWith("Mod installation failed"), "the refusal");
+                Assert.Equal("Mod installation failed: Invalid mod identity/version.", Field<Label>(window, "notice").Text);
+            });
+        }
+
+        [Fact]
+        public void ModThisMakesANewModFromTheGameOrAnInstalledModUnderUserCreated()
+        {
+            Install("brirorel-planes");
+            OnWindow(null, window =>
+            {
+                Run(window, "ModThis", null, null);
+                Assert.Equal("An administrator must enable publisher access before you can mod this title.", Field<Label>(window, "notice").Text);
+                service.Role(email, false, true); Run(window, "RefreshAccountAccess", true); Run(window, "ShowPage", "Library", true);
+                Func<string, Control> card = title => Field<Control>(window, "body").Controls.Cast<Control>().First(c => c.Name != "user-created-cards" && (string)c.Tag == "cards").Controls.Cast<Control>().Single(c => c.Controls.OfType<Label>().First().Text == title);
+                AnswerNextDialog("Mod this!", "Sky Racers", "H8 Studio"); Find(All(card("Planes")), "Mod this!").PerformClick();
+                Until(window, () => !Field<bool>(window, "creatingStudioMod"), "Mod this! of Planes");
+                Assert.Equal("Created Sky Racers in User Created.", Field<Label>(window, "notice").Text);
+                AnswerNextDialog("Mod this!"); Find(All(card("DC Aftermath")), "Mod this!").PerformClick();
+                Until(window, () => !Field<bool>(window, "creatingStudioMod"), "Mod this! of the game");
+                Assert.Equal(new[] { "My Mod of DC Aftermath", "Sky Racers" }, Cards(window, "user-created-cards"));
+                Assert.True(Find(Page(window), "Delete mod").Enabled);
+            });
+            ModPackage sky = MachineMods.Read(Path.Combine(library, "Sky Racers")), own = MachineMods.Read(Path.Combine(library, "My Mod of DC Aftermath"));
+            Assert.Equal(new[] { "brirorel-planes", "1.0.0", "H8 Studio", "brirorel", "H8 Studio" }, new[] { sky.requires.id, sky.requires.version, sky.publisher, own.requires.id, own.publisher });
+            Assert.Equal(account.UserId, MachineProjects.Read(Path.Combine(library, "Sky Racers", "project.json")).ownerUserId);
+        }
+
+        [Fact]
+        public void TheUsersOwnModIsRenamedAndDeletedButNotWhileAnotherModNeedsIt()
+        {
+            string parent = MachineStudio.Create(library, "Sky Racers", "H8 Studio", "BRIROREL", new string[0], account.UserId);
+            string child = MachineStudio.CreateFrom(library, "Sky Racers Night", "H8 Studio", parent, new[] { Path.GetDirectoryName(parent) }, account.UserId);
+            string id = MachineMods.Read(Path.GetDirectoryName(child)).id;
+            OnWindow(null, window =>
+            {
+                Action<string> delete = project => { Run(window, "ShowTitleDetails", project); AnswerNextDialog("Yes"); Find(Page(window), "Delete mod").PerformClick(); Until(window, () => !Field<bool>(window, "transferring"), "the delete"); };
+                delete(parent);
+                Assert.Equal("Could not finish deleting the mod: Delete dependent mod first: Sky Racers Night", Field<Label>(window, "notice").Text);
+                Run(window, "ShowTitleDetails", child); AnswerNextDialog("Rename mod", "Jet Racers"); Find(Page(window), "Rename mod").PerformClick();
+                Assert.Equal("Renamed to Jet Racers.", Field<Label>(window, "notice").Text);
+                string renamed = Path.Combine(library, "Jet Racers");
+                Assert.Equal(new[] { "Jet Racers", "Jet Racers", id }, new[] { MachineProjects.Read(Path.Combine(renamed, "project.json")).name, MachineMods.Read(renamed).name, MachineMods.Read(renamed).id });
+                delete(Path.Combine(renamed, "project.json"));
+                Assert.Equal("Deleted Jet Racers permanently.", Field<Label>(window, "notice").Text);
+                Assert.Equal(new[] { "Sky Racers" }, Cards(window, "user-created-cards"));
+            });
+            Assert.Equal(new[] { "Sky Racers" }, Directory.GetDirectories(library).Select(Path.GetFileName));
         }
     }
 }

@@ -196,16 +196,29 @@ namespace ModMachine.Tests
         public void PublishingAModUploadsItsSnapshotSavesTheReceiptAndTakeDownWithdrawsIt()
         {
             SignIn();
-            string folder = Mod(account.UserId), id = MachineMods.Read(folder).id;
+            string folder = Mod(account.UserId), id = MachineMods.Read(folder).id, receiptPath = Path.Combine(data, "ModMachine", "Publisher", account.UserId, id + ".json");
+            // The release version and publisher name typed in the dialog; Refresh status asks the service, whose reviewer accepts meanwhile.
+            Func<Form, bool> type = d => { d.Controls.OfType<TextBox>().Single(t => t.MaxLength == 28).Text = "1.2.0"; d.Controls.OfType<TextBox>().Single(t => t.MaxLength == 64).Text = "Pat Renamed"; return true; };
             InWindow(window => Assert.Equal("Public release removed. This package remains private to the creator.", Publish(window, folder,
-                ProfileLoaded, Press("Publish to everyone / Update"), Shows("Pending review · v1.0.0\nReceipt saved. You can keep editing your local mod."),
-                Press("Refresh status"), Shows("Pending review · v1.0.0"),
+                ProfileLoaded, type, Press("Publish to everyone / Update"), Shows("Pending review · v1.2.0\nReceipt saved. You can keep editing your local mod."),
+                Press("Refresh status"), Shows("Not publicly listed.\nPending review · v1.2.0\n"),
+                d => { Review(Convert.ToString(Json(File.ReadAllText(receiptPath))["id"]), "accepted"); return true; },
+                Press("Refresh status"), Shows("Published to everyone · v1.2.0\nPublished to everyone · v1.2.0\n"),
                 Press("Take down"), Shows("Public release removed. This package remains private to the creator."))));
-            Assert.StartsWith("Sky Mod · v1.0.0\nCommunity mod by Pat Studios\n", boxes[0]);
+            Assert.StartsWith("Sky Mod · v1.2.0\nCommunity mod by Pat Renamed\n", boxes[0]);
             Assert.Equal("Take down the approved release from Discover? Local game data and mod files will be kept.", boxes[1]);
-            var receipt = Json(File.ReadAllText(Path.Combine(data, "ModMachine", "Publisher", account.UserId, id + ".json")));
-            Assert.Equal(new object[] { id, "1.0.0", "withdrawn" }, new[] { receipt["modId"], receipt["version"], receipt["status"] });
-            Assert.Equal("withdrawn", Status(id, "1.0.0"));
+            var receipt = Json(File.ReadAllText(receiptPath));
+            Assert.Equal(new object[] { id, "1.2.0", "withdrawn" }, new[] { receipt["modId"], receipt["version"], receipt["status"] });
+            Assert.Equal("withdrawn", Status(id, "1.2.0"));
+            // The name is saved to the publishing profile, and the uploaded snapshot carries the typed release.
+            Assert.Equal("Pat Renamed", Json(account.Rpc("mm_get_publishing_profile", new { }))["publisherName"]);
+            using (var client = new WebClient())
+            {
+                client.Headers[HttpRequestHeader.Authorization] = "Bearer " + account.Token();
+                var upload = (Dictionary<string, object>)((System.Collections.ArrayList)Json(client.DownloadString(new Uri(Endpoint, "/api/mods")))["mods"])[0];
+                var manifest = Json(Convert.ToString(upload["manifest"]));
+                Assert.Equal(new object[] { "1.2.0", "Pat Renamed" }, new[] { manifest["version"], manifest["publisher"] });
+            }
         }
 
         [Fact]

@@ -60,6 +60,7 @@ namespace ModMachine.Tests
     public class StudioPageTests
     {
         const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Instance;
+        static readonly Lazy<FeedService> feed = new Lazy<FeedService>(() => new FeedService());
         readonly AccountService service;
         public StudioPageTests(AccountService service) { this.service = service; }
 
@@ -76,6 +77,14 @@ namespace ModMachine.Tests
             return Path.Combine(data, "ModMachine", "projects");
         }
 
+        /// <summary>Grants the game and installs it from the feed stand-in beside library, as the window's game folder.</summary>
+        void InstallGame(string email, string library)
+        {
+            service.Grant(email, "brirorel");
+            string data = Path.GetDirectoryName(library), game = Path.Combine(data, "game");
+            using (var updater = new Updater(feed.Value.Config(""), game, CancellationToken.None, null) { GameAccessToken = new MachineAccount(data).Token }) updater.Update();
+            File.WriteAllText(Path.Combine(data, "library-settings.json"), "{\"gameFolderOverride\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(game) + "}");
+        }
         static T Field<T>(MachineLibrary window, string name) { return (T)typeof(MachineLibrary).GetField(name, Flags).GetValue(window); }
         static IEnumerable<Control> All(Control parent) { foreach (Control child in parent.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
         static Button Find(MachineLibrary window, string text) { return All(window).OfType<Button>().FirstOrDefault(b => b.Text == text && !b.IsDisposed); }
@@ -116,6 +125,7 @@ namespace ModMachine.Tests
         public void APublisherCreatesATemplateModFromTheStudioPageAndATakenNameIsRefused()
         {
             string email, library = SignIn(true, out email);
+            InstallGame(email, library);
             // An installed Tanks, the parent the Tanks template builds on.
             string tanks = Path.Combine(library, "brirorel-mod-example"); Directory.CreateDirectory(tanks);
             File.WriteAllText(Path.Combine(tanks, "mod-package.json"), "{\"schemaVersion\":2,\"id\":\"brirorel-mod-example\",\"name\":\"Tanks\",\"version\":\"1.2.0\",\"map\":\"demo-02\",\"requires\":{\"id\":\"brirorel\",\"minimumBuild\":431}}");
@@ -146,6 +156,11 @@ namespace ModMachine.Tests
                 // Listed in the Library, where user-created mods are shown.
                 Assert.Equal("Library", Field<string>(window, "page"));
                 Assert.Contains(project, Field<List<string>>(window, "projects"));
+                // And it plays: the game of the feed stand-in starts with the mod mounted over its parent.
+                string log = Path.Combine(Path.GetDirectoryName((string)typeof(MachineLibrary).GetMethod("Runtime", Flags).Invoke(window, null)), "BRIROREL.run.log");
+                typeof(MachineLibrary).GetMethod("Play", Flags, null, new[] { typeof(string) }, null).Invoke(window, new object[] { project });
+                Await(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"), () => "The game did not run: " + Field<Label>(window, "notice").Text);
+                Assert.Contains("mount " + package.id + " 1.0.0 map demo-02 layers " + tanks + " | " + Path.GetDirectoryName(project), File.ReadAllText(log));
 
                 ShowPage(window, "Studio");
                 All(window).OfType<TextBox>().Single(t => t.MaxLength == 48).Text = "my mod of tanks";

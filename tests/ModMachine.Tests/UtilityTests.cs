@@ -72,7 +72,7 @@ namespace ModMachine.Tests
         static string[] Texts(MachineLibrary window) { return All(window).Select(c => c.Text).ToArray(); }
         static void Click(MachineLibrary window, string text) { Control button = All(window).SingleOrDefault(c => c is Button && c.Text == text && c.Visible); Assert.True(button != null, text + " not in: " + string.Join(", ", All(window).OfType<Button>().Select(c => c.Text + (c.Visible ? "" : "(hidden)")))); ((Button)button).PerformClick(); Application.DoEvents(); }
         /// <summary>A utility card's click (SelectUtility; its page checks it once), then the hero's Manage button.</summary>
-        static void Manage(MachineLibrary window, object entry) { typeof(MachineLibrary).GetMethod("SelectUtility", Flags).Invoke(window, new[] { entry }); Pump(() => !(bool)Field(entry, "busy")); Click(window, "Manage"); }
+        static void Manage(MachineLibrary window, object entry) { typeof(MachineLibrary).GetMethod("SelectUtility", Flags).Invoke(window, new[] { entry, false }); Pump(() => !(bool)Field(entry, "busy")); Click(window, "Manage"); }
         static string Release(string folder) { return Directory.GetDirectories(Path.Combine(folder, "releases")).Single(); }
 
         [Fact]
@@ -144,6 +144,11 @@ namespace ModMachine.Tests
                 Pump(() => !(bool)Field(engine, "busy"));
                 Await(Action(window, server, "check"));
                 Assert.True((bool)Field(server, "HasUpdate"));
+                // The card's New Update opens the server's manage view.
+                Show(window, "Utilities");
+                ((Button)All(All(window).Single(c => c.Name == "utility-card-brirorel-server")).Single(c => c.Text == "New Update")).PerformClick();
+                Application.DoEvents();
+                Assert.Contains("Manage BRIROREL Server", Texts(window));
                 Await(Start(window, server, "install"));
                 Assert.Equal("mme-v2", Field(engine, "installed"));
                 Assert.Equal("brirorel-server-v447", Field(server, "installed"));
