@@ -159,6 +159,8 @@ namespace BRIROREL.Distribution
                         {
                             accountPublisher = publisher;
                             publisherAccessEmail = email;
+                            // Kept on the session too, where the Studio agent reads it.
+                            account.RecordAccess(email, account.IsAdministrator, publisher);
                         }
                     }
                     catch { accountPublisher = false; }
