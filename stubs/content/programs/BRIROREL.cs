@@ -45,12 +45,14 @@ static class Game
     static void RunAsBrirorel(string[] args)
     {
         if (!File.Exists("/proc/self/comm") || File.ReadAllText("/proc/self/comm").Trim() == "BRIROREL") return;
-        string runtime = Path.Combine(Path.GetTempPath(), "brirorel-standin-" + Environment.UserName, "BRIROREL");
+        // One copy per user and runtime build (told apart by its size).
+        string mono = System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName;
+        string runtime = Path.Combine(Path.GetTempPath(), "brirorel-standin-" + Environment.UserName + "-" + new FileInfo(mono).Length, "BRIROREL");
         if (!File.Exists(runtime))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(runtime));
             string staged = runtime + "." + System.Diagnostics.Process.GetCurrentProcess().Id;
-            File.Copy("/proc/self/exe", staged, true);
+            File.Copy(mono, staged, true);
             try { File.Move(staged, runtime); } catch (IOException) { File.Delete(staged); }
         }
         var argv = new List<string> { "BRIROREL", Path.GetFullPath(Assembly.GetEntryAssembly().Location) };
