@@ -24,7 +24,7 @@ namespace ModMachine.Tests
         public GameLinkTests(AccountService service) { this.service = service; Environment.SetEnvironmentVariable("XDG_DATA_HOME", data); }
         public void Dispose() { if (game != null && !game.HasExited) game.Kill(); try { Directory.Delete(data, true); } catch (IOException) { } }
 
-        /// <summary>Runs Program.Main on a window thread; until stop says so, every form it opens stays.</summary>
+        /// <summary>Runs Program.Main on a window thread; until stop says so (at most 90 s), every form it opens stays.</summary>
         static int Main(Func<bool> stop, params string[] args)
         {
             int code = -1;
