@@ -10,6 +10,8 @@ using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     /// <summary>
@@ -64,15 +66,7 @@ namespace ModMachine.Tests
             });
         }
 
-        static object Field(object owner, string name)
-        {
-            FieldInfo field = owner.GetType().GetField(name, BindingFlags.Public | Flags);
-            return field != null ? field.GetValue(owner) : owner.GetType().GetProperty(name, BindingFlags.Public | Flags).GetValue(owner);
-        }
         static object Call(MachineLibrary window, string name, params object[] args) { return typeof(MachineLibrary).GetMethods(Flags).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(window, args); }
-        static void Pump(Func<bool> done) { for (int i = 0; i < 6000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); } Assert.True(done(), "timed out"); Application.DoEvents(); }
-        static void Await(object task) { Pump(() => ((Task)task).IsCompleted); ((Task)task).GetAwaiter().GetResult(); }
-        static Control[] All(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
         static void Install(MachineLibrary window) { Await(Call(window, "InstallGame", false, false)); }
         /// <summary>
         /// The window's Activated handler: the game folder gets its launcher copy (its desktop

@@ -12,6 +12,8 @@ using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     /// <summary>
@@ -72,7 +74,6 @@ namespace ModMachine.Tests
             });
         }
 
-        static T Field<T>(MachineLibrary window, string name) { return (T)typeof(MachineLibrary).GetField(name, Flags).GetValue(window); }
         /// <summary>Calls a window method; a Task it returns is run to its end on the window thread.</summary>
         static void Run(MachineLibrary window, string method, params object[] arguments)
         {
@@ -88,7 +89,6 @@ namespace ModMachine.Tests
                 Application.DoEvents();
             }
         }
-        static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
         static IEnumerable<Control> Page(MachineLibrary window) { return All(Field<Control>(window, "body")); }
         static Button Find(IEnumerable<Control> controls, string text) { return controls.OfType<Button>().FirstOrDefault(b => b.Text == text); }
         /// <summary>The titles of the cards in the body row with this name or tag.</summary>

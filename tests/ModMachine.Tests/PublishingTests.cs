@@ -15,6 +15,8 @@ using BRIROREL.Distribution;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     /// <summary>
@@ -160,8 +162,6 @@ namespace ModMachine.Tests
             }
         }
 
-        static T Field<T>(MachineLibrary window, string name) { return (T)typeof(MachineLibrary).GetField(name, Flags).GetValue(window); }
-        static IEnumerable<Control> All(Control parent) { foreach (Control child in parent.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
 
         // ---- the publish dialog: PublishStudioMod(folder) runs its modal dialog; the steps run in turn
         // from a timer inside it (each until it returns true), then the dialog is closed.

@@ -12,6 +12,8 @@ using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     /// <summary>
@@ -66,9 +68,7 @@ namespace ModMachine.Tests
             });
         }
 
-        static T Field<T>(MachineLibrary window, string name) { return (T)typeof(MachineLibrary).GetField(name, Flags).GetValue(window); }
         static void Call(MachineLibrary window, string method, params object[] arguments) { typeof(MachineLibrary).GetMethod(method, Flags).Invoke(window, arguments); }
-        static IEnumerable<Control> All(Control root) { foreach (Control child in root.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
         static IEnumerable<Control> Page(MachineLibrary window) { return All(Field<Control>(window, "body")); }
         static Button Find(MachineLibrary window, string text) { return Page(window).OfType<Button>().FirstOrDefault(b => b.Text == text); }
         static bool Shows(MachineLibrary window, string text) { return Page(window).OfType<Label>().Any(l => l.Text == text); }

@@ -8,6 +8,8 @@ using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     // The main window as Program.Main starts it, under Xvfb, with its settings in a private folder.
@@ -39,7 +41,6 @@ namespace ModMachine.Tests
             if (invoke != null) { var control = new Control(); control.CreateControl(); invoke.SetValue(null, control); }
         }
 
-        static T Field<T>(object owner, string name) { return (T)typeof(MachineLibrary).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner); }
 
         [Fact]
         public void TheMainWindowOpensOnTheLibraryAndEverySideBarPageRendersSignedOut()

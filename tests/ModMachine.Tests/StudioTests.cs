@@ -9,6 +9,8 @@ using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     public class StudioTests : IDisposable
@@ -85,8 +87,6 @@ namespace ModMachine.Tests
             using (var updater = new Updater(feed.Value.Config(""), game, CancellationToken.None, null) { GameAccessToken = new MachineAccount(data).Token }) updater.Update();
             File.WriteAllText(Path.Combine(data, "library-settings.json"), "{\"gameFolderOverride\":" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(game) + "}");
         }
-        static T Field<T>(MachineLibrary window, string name) { return (T)typeof(MachineLibrary).GetField(name, Flags).GetValue(window); }
-        static IEnumerable<Control> All(Control parent) { foreach (Control child in parent.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; } }
         static Button Find(MachineLibrary window, string text) { return All(window).OfType<Button>().FirstOrDefault(b => b.Text == text && !b.IsDisposed); }
         static void ShowPage(MachineLibrary window, string page) { typeof(MachineLibrary).GetMethod("ShowPage", Flags).Invoke(window, new object[] { page, true }); Application.DoEvents(); }
         /// <summary>

@@ -9,6 +9,8 @@ using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
 
+using static ModMachine.Tests.Ui;
+
 namespace ModMachine.Tests
 {
     /// <summary>
@@ -58,17 +60,9 @@ namespace ModMachine.Tests
             });
         }
 
-        static object Field(object owner, string name)
-        {
-            FieldInfo field = owner.GetType().GetField(name, BindingFlags.Public | Flags);
-            return field != null ? field.GetValue(owner) : owner.GetType().GetProperty(name, BindingFlags.Public | Flags).GetValue(owner);
-        }
         static void Show(MachineLibrary window, string page) { typeof(MachineLibrary).GetMethod("ShowPage", Flags).Invoke(window, new object[] { page, true }); Application.DoEvents(); }
-        static void Pump(Func<bool> done, Func<string> state = null) { for (int i = 0; i < 6000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); } Assert.True(done(), "timed out " + (state == null ? "" : state())); Application.DoEvents(); }
-        static void Await(Task task) { Pump(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
         static Task Action(MachineLibrary window, object entry, string action, bool force = false) { return (Task)typeof(MachineLibrary).GetMethod("UtilityAction", Flags).Invoke(window, new object[] { entry, action, force }); }
         static Task Start(MachineLibrary window, object entry, string action) { return (Task)typeof(MachineLibrary).GetMethod("StartUtilityAction", Flags).Invoke(window, new object[] { entry, action }); }
-        static Control[] All(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
         static string[] Texts(MachineLibrary window) { return All(window).Select(c => c.Text).ToArray(); }
         static void Click(MachineLibrary window, string text) { Control button = All(window).SingleOrDefault(c => c is Button && c.Text == text && c.Visible); Assert.True(button != null, text + " not in: " + string.Join(", ", All(window).OfType<Button>().Select(c => c.Text + (c.Visible ? "" : "(hidden)")))); ((Button)button).PerformClick(); Application.DoEvents(); }
         /// <summary>A utility card's click (SelectUtility; its page checks it once), then the hero's Manage button.</summary>

@@ -36,9 +36,8 @@ static class Game
         try { engine = StandIn.Engine(Environment.GetEnvironmentVariable("MOD_MACHINE_ENGINE_RUNTIME")); }
         catch (Exception e) { engine = "engine error " + e.Message; }
         StandIn.Log("BRIROREL", args, "mod " + StandIn.Value(args, "--mod"), "map " + StandIn.Value(args, "--map"), module, engine, Mount(Environment.GetEnvironmentVariable("MOD_MACHINE_RUNTIME_ROOT")));
-        int seconds;
-        if (int.TryParse(Environment.GetEnvironmentVariable("BRIROREL_STANDIN_RUN_SECONDS"), out seconds) && seconds > 0)
-            Play(Environment.GetEnvironmentVariable("MOD_MACHINE_PROJECT_USERDATA") ?? Path.Combine(folder, "..", "..", "userdata"), StandIn.Value(args, "--mod") ?? "brirorel", Math.Min(seconds, 3600));
+        if (StandIn.RunSeconds() > 0)
+            Play(Environment.GetEnvironmentVariable("MOD_MACHINE_PROJECT_USERDATA") ?? Path.Combine(folder, "..", "..", "userdata"), StandIn.Value(args, "--mod") ?? "brirorel", StandIn.RunSeconds());
         return 0;
     }
 

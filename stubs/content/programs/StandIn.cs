@@ -34,9 +34,13 @@ static class StandIn
     // running game), otherwise it ends at once.
     public static void Linger()
     {
+        Thread.Sleep(RunSeconds() * 1000);
+    }
+
+    public static int RunSeconds()
+    {
         int seconds;
-        if (int.TryParse(Environment.GetEnvironmentVariable("BRIROREL_STANDIN_RUN_SECONDS"), out seconds) && seconds > 0)
-            Thread.Sleep(Math.Min(seconds, 3600) * 1000);
+        return int.TryParse(Environment.GetEnvironmentVariable("BRIROREL_STANDIN_RUN_SECONDS"), out seconds) && seconds > 0 ? Math.Min(seconds, 3600) : 0;
     }
 
     public static string Value(string[] args, string name)

@@ -1,0 +1,31 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ModMachine.Tests
+{
+    /// <summary>
+    /// Reading and driving a window of the program the way the window tests do: its private
+    /// fields, every control under a control, and the window's messages run until a condition holds.
+    /// </summary>
+    internal static class Ui
+    {
+        const BindingFlags Members = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+        /// <summary>A field's value, or else a property's, of owner (public or not).</summary>
+        internal static object Field(object owner, string name)
+        {
+            FieldInfo field = owner.GetType().GetField(name, Members);
+            return field != null ? field.GetValue(owner) : owner.GetType().GetProperty(name, Members).GetValue(owner);
+        }
+        internal static T Field<T>(object owner, string name) { return (T)Field(owner, name); }
+        internal static Control[] All(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
+        /// <summary>Runs the window's messages until done, for at most a minute.</summary>
+        internal static void Pump(Func<bool> done, Func<string> state = null) { for (int i = 0; i < 6000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); } Assert.True(done(), "timed out " + (state == null ? "" : state())); Application.DoEvents(); }
+        internal static void Await(object task) { Pump(() => ((Task)task).IsCompleted); ((Task)task).GetAwaiter().GetResult(); }
+    }
+}
