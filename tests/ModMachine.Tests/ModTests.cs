@@ -97,21 +97,6 @@ namespace ModMachine.Tests
             Control found = Field<Control>(window, "body").Controls.Cast<Control>().FirstOrDefault(c => c.Name == row || (string)c.Tag == row);
             return found == null || !found.Visible ? new string[0] : found.Controls.Cast<Control>().Select(card => card.Controls.OfType<Label>().Select(l => l.Text).FirstOrDefault()).ToArray();
         }
-        /// <summary>Answers the next dialog that has this button: fills its text boxes (a file dialog's name box) in order, null leaving one as it is, then clicks the button.</summary>
-        static void AnswerNextDialog(string button, params string[] texts)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
-            timer.Tick += delegate
-            {
-                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is MachineLibrary) && f.Visible && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == button));
-                if (dialog == null) return;
-                timer.Stop(); timer.Dispose();
-                Control[] boxes = All(dialog).Where(c => c is TextBox || c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown).ToArray();
-                for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i];
-                All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
-            };
-            timer.Start();
-        }
 
         [Fact]
         public void DiscoverListsTheCatalogueModsAndAProductPageOpensAndGoesBack()

@@ -135,9 +135,7 @@ namespace ModMachine.Tests
                 ShowPage(window, "Studio");
                 // The workspace (the window's own access check lets it through) asks for the request,
                 // then meets the Windows-only Studio service, absent here, with the code's message.
-                var answer = new System.Windows.Forms.Timer { Interval = 200 };
-                answer.Tick += delegate { foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f != window).ToArray()) { answer.Stop(); All(dialog).OfType<Button>().Single(b => b.Text == "Enable Windows" || b.Text == "Create with agent").PerformClick(); } };
-                answer.Start();
+                AnswerNextDialog(Field<MachineAccount>(window, "account").Windows == null ? "Create with agent" : "Enable Windows");
                 Find(window, "Open Studio workspace").PerformClick();
                 AwaitNotice(window, text => text.StartsWith("Studio could not open."));
                 TextBox publisher = All(window).OfType<TextBox>().Single(t => t.MaxLength == 64), name = All(window).OfType<TextBox>().Single(t => t.MaxLength == 48);

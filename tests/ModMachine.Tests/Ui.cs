@@ -26,6 +26,21 @@ namespace ModMachine.Tests
         internal static Control[] All(Control parent) { return parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c))).ToArray(); }
         /// <summary>Runs the window's messages until done, for at most a minute.</summary>
         internal static void Pump(Func<bool> done, Func<string> state = null) { for (int i = 0; i < 6000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(10); } Assert.True(done(), "timed out " + (state == null ? "" : state())); Application.DoEvents(); }
+        /// <summary>Answers the next dialog that has this button: fills its text boxes (a file dialog's name box) in order, null leaving one as it is, then clicks the button.</summary>
+        internal static void AnswerNextDialog(string button, params string[] texts)
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += delegate
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !(f is BRIROREL.Distribution.MachineLibrary) && f.Visible && All(f).OfType<Button>().Any(b => b.Text.Replace("&", "") == button));
+                if (dialog == null) return;
+                timer.Stop(); timer.Dispose();
+                Control[] boxes = All(dialog).Where(c => c is TextBox || c is ComboBox && ((ComboBox)c).DropDownStyle == ComboBoxStyle.DropDown).ToArray();
+                for (int i = 0; i < texts.Length; i++) if (texts[i] != null) boxes[i].Text = texts[i];
+                All(dialog).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
+            };
+            timer.Start();
+        }
         internal static void Await(object task) { Pump(() => ((Task)task).IsCompleted); ((Task)task).GetAwaiter().GetResult(); }
     }
 }
