@@ -158,7 +158,7 @@ namespace ModMachine.Tests
                 Task install = Start(window, engine, "install");
                 Click(window, "Cancel");
                 Await(install);
-                Assert.Equal("paused", Field(engine, "outcome"));
+                Assert.True("paused" == (string)Field(engine, "outcome"), (string)Field(engine, "status"));
                 Assert.Equal("Not installed", Field(engine, "installed"));
                 Assert.Contains("Paused. Downloaded data is kept for retry.", Texts(window));
 
