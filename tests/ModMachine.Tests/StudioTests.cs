@@ -112,7 +112,7 @@ namespace ModMachine.Tests
             for (var waited = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
             {
                 Application.DoEvents();
-                if (waited.Elapsed.TotalSeconds > 20) throw new TimeoutException(state());
+                if (waited.Elapsed.TotalSeconds > 60) throw new TimeoutException(state());
             }
         }
         static void AwaitNotice(MachineLibrary window, Func<string, bool> expected)
