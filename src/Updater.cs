@@ -768,8 +768,8 @@ namespace BRIROREL.Distribution {
                 if(lane!=null) lane.Report(0,Math.Max(0,response.ContentLength),true);
                 using(var stream=response.GetResponseStream()) using(var output=new MemoryStream()) {
                     var buffer=new byte[65536]; int count;
-                    // A cancellation aborts the request, and a read then in progress throws a
-                    // WebException: it surfaces as OperationCanceledException like the others.
+                    // A cancellation aborts the request, and a read then in progress throws (under
+                    // Mono a WebException): it surfaces as OperationCanceledException like the others.
                     while((count=ReadUnlessCancelled(stream,buffer))>0) {
                         cancel.ThrowIfCancellationRequested();
                         Need(output.Length+count<=maximumBytes,"Release download is too large.");
@@ -783,7 +783,7 @@ namespace BRIROREL.Distribution {
         }
         int ReadUnlessCancelled(Stream stream,byte[] buffer) {
             try { return stream.Read(buffer,0,buffer.Length); }
-            catch(WebException) when(cancel.IsCancellationRequested) { throw new OperationCanceledException(cancel); }
+            catch(Exception) when(cancel.IsCancellationRequested) { throw new OperationCanceledException(cancel); }
         }
         /// <summary>
         /// Checks size, then SHA-256. The memo is consulted only when caching is allowed,
