@@ -198,7 +198,7 @@ namespace ModMachine.Tests
                 Until(window, () => !Field<bool>(window, "launching"), "the start");
             });
             string log = Path.Combine(Runtime(), "BRIROREL.run.log");
-            for (var waited = Stopwatch.StartNew(); !File.Exists(log) && waited.Elapsed.TotalSeconds < 30; Thread.Sleep(100)) { }
+            Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"));   // the whole run written
             string text = File.ReadAllText(log);
             Assert.Contains("arg --mod=planes-aces", text);
             Assert.Contains("env MOD_MACHINE_RUNTIME_ROOT=" + Path.Combine(library, "planes-aces"), text);
