@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -83,11 +82,7 @@ namespace ModMachine.Tests
         }
         static void Until(MachineLibrary window, Func<bool> done, string what)
         {
-            for (var waited = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
-            {
-                if (waited.Elapsed.TotalSeconds > 60) throw new TimeoutException(what + "; notice: " + Field<Label>(window, "notice").Text + "; status: " + Field<string>(window, "transferStatus"));
-                Application.DoEvents();
-            }
+            Pump(done, () => what + "; notice: " + Field<Label>(window, "notice").Text + "; status: " + Field<string>(window, "transferStatus"));
         }
         static IEnumerable<Control> Page(MachineLibrary window) { return All(Field<Control>(window, "body")); }
         static Button Find(IEnumerable<Control> controls, string text) { return controls.OfType<Button>().FirstOrDefault(b => b.Text == text); }

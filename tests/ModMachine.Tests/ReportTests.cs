@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
@@ -77,11 +75,7 @@ namespace ModMachine.Tests
 
         static void Until(Func<bool> done, string what)
         {
-            for (var waited = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
-            {
-                if (waited.Elapsed.TotalSeconds > 30) throw new TimeoutException("Waited for " + what + "; the page shows: " + string.Join(" | ", Application.OpenForms.OfType<MachineLibrary>().SelectMany(w => Page(w)).Select(c => c.GetType().Name + ":" + c.Text)));
-                Application.DoEvents();
-            }
+            Pump(done, () => "waiting for " + what + "; the page shows: " + string.Join(" | ", Application.OpenForms.OfType<MachineLibrary>().SelectMany(w => Page(w)).Select(c => c.GetType().Name + ":" + c.Text)));
         }
 
         /// <summary>The reports list has loaded again (a newer load than before, its buttons drawn).</summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -109,11 +108,7 @@ namespace ModMachine.Tests
         /// <summary>Runs the window's messages until done (the handlers are async).</summary>
         static void Await(Func<bool> done, Func<string> state)
         {
-            for (var waited = Stopwatch.StartNew(); !done(); Thread.Sleep(20))
-            {
-                Application.DoEvents();
-                if (waited.Elapsed.TotalSeconds > 60) throw new TimeoutException(state());
-            }
+            Pump(done, state);
         }
         static void AwaitNotice(MachineLibrary window, Func<string, bool> expected)
         {
