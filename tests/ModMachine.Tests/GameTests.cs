@@ -67,7 +67,8 @@ namespace ModMachine.Tests
         }
 
         static object Call(MachineLibrary window, string name, params object[] args) { return typeof(MachineLibrary).GetMethods(Flags).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(window, args); }
-        static void Install(MachineLibrary window) { Await(Call(window, "InstallGame", false, false)); }
+        /// <summary>Installs the game, then lets the update check that the redrawn page starts end (it holds the game folder).</summary>
+        static void Install(MachineLibrary window) { Await(Call(window, "InstallGame", false, false)); Pump(() => !(bool)Field(window, "checkingUpdates")); }
         /// <summary>
         /// The window's Activated handler: the game folder gets its launcher copy (its desktop
         /// shortcuts need COM, which Mono lacks; the handler ignores that), so it is not written
