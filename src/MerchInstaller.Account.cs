@@ -295,18 +295,6 @@ namespace BRIROREL.Distribution {
         /// no session the file is removed, so the stored sign-in always matches this object.
         /// </summary>
         public void Save() { lock (gate) { var s = session; if (s != null) Save(s); else if (File.Exists(path)) File.Delete(path); } }
-        // Forms of the sign-in calls that return the message the Account page shows.
-        public string SignIn(string email, string password) { SignInPassword(email, password); return "Signed in."; }
-        /// <summary>
-        /// The account is not signed in afterwards; the code sent by email goes to VerifyEmail.
-        /// </summary>
-        public string Register(string firstName, string lastName, string email, string password) { CreateAccount(email, password, firstName, lastName); return "Check your email for the verification code for your new account."; }
-        public string VerifyEmail(string email, string code) { VerifyCode(email, code); return "Email verified. You are signed in."; }
-        /// <summary>
-        /// Same message whether or not the account exists.
-        /// </summary>
-        public string Start(string email) { SendPasswordSetupCode(email); return "If the account exists, check your email for the password setup code."; }
-        public string Setup(string email, string code, string password) { CompletePasswordSetup(email, code, password); return "Password saved. You are signed in."; }
         public void Logout() { SignOut(); }
         public void ReportHardware(object report) { Rpc("mm_report_hardware", report); }
         /// <summary>

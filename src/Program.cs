@@ -153,15 +153,6 @@ namespace BRIROREL.Distribution {
         /// </summary>
         TextBox AccountField(string label, string value, int max, bool password) { var box = AccountField(label, value, max); box.UseSystemPasswordChar = password; return box; }
         /// <summary>
-        /// Creates the account, then turns the signed-out page to email verification for that
-        /// address, where the emailed code signs the new account in.
-        /// </summary>
-        async Task<string> RegisterAccount(string firstName, string lastName, string email, string password) {
-            string result = await Task.Run(() => account.Register(firstName, lastName, email, password));
-            accountEmail = email.Trim(); authMode = "verify";
-            return result;
-        }
-        /// <summary>
         /// The Publishing entry of the side navigation.
         /// </summary>
         Control publishTab { get { return navigation["Publishing"]; } }
@@ -218,15 +209,12 @@ namespace BRIROREL.Distribution {
             RefreshProfile();
             if (account.SignedIn) {
                 body.Controls.Add(Label("Signed in · " + (accountAdmin ? "Administrator" : "Player") + " · Sign in again by " + account.SignInExpiresUtc.ToLocalTime().ToString("MMM d, yyyy"), 900, 36, 12f, Muted));
-                Row(54).Controls.Add(Button("Log out", async () => {
-                    accountBusy=true; AccountPage();
-                    string message = "Signed out.";
-                    try { await Task.Run(() => account.Logout()); message = "Signed out."; }
-                    catch(Exception error) { message = "Signed out locally; " + error.Message; }
-                    // The local sign-out is completed even when the server call fails, and the
-                    // message then says the sign-out was local only.
-                    if (IsDisposed) return; accountBusy=false; accountAdmin=false; accountMessage=message; account.Save(); AccountPage();
-                }, 120, false));
+                // The local sign-out is completed even when the server call fails, and the
+                // message then says the sign-out was local only.
+                Row(54).Controls.Add(Button("Log out", async () => await AccountAction(() => {
+                    try { account.Logout(); return "Signed out."; }
+                    catch(Exception error) { return "Signed out locally; " + error.Message; }
+                }), 120, false));
             }
             // A signed-out page always shows the message. A signed-in page hides it when it is
             // empty or one of the two routine sign-in prompts.
@@ -234,36 +222,7 @@ namespace BRIROREL.Distribution {
             if (!account.SignedIn) {
                 // authMode has no initial value; the signed-out page opens on sign-in.
                 if (authMode == null) authMode = "login";
-                var email = AccountField("Email", accountEmail);
-                if (authMode == "verify") {
-                    // Only letters and digits are kept, in upper case, so "ab12-cd34 ef" becomes
-                    // "AB12CD34EF" (10 characters). The field allows 12 characters so separators
-                    // fit.
-                    var code = AccountField("Email verification code", "", 12); Row(58).Controls.Add(Button("Verify email", async () => { string cleaned=new string((code.Text??"").Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant(); if (cleaned.Length!=10) { accountMessage="Enter the complete 10-character verification code."; AccountPage(); return; } accountBusy=true; accountMessage="Checking verification code…"; AccountPage(); string result; try { result=await Task.Run(() => account.VerifyEmail(email.Text, cleaned)); } catch(Exception error) { result=error.Message; } accountBusy=false; accountMessage=result; AccountPage(); }, 190, true));
-                } else {
-                    TextBox firstName=null, lastName=null;
-                    if (authMode=="create") { firstName=AccountField("First name", "", 100); lastName=AccountField("Last name", "", 100); }
-                    var password = AccountField(authMode == "login" ? "Password" : "New password", "", 128); password.UseSystemPasswordChar = true;
-                    TextBox confirmation=null; TextBox code=null;
-                    if (authMode!="login") { confirmation=AccountField("Confirm password", "", 128); confirmation.UseSystemPasswordChar = true; }
-                    if (authMode=="setup") code=AccountField("Email verification code", "", 12);
-                    Row(58).Controls.Add(Button(authMode=="login" ? "Sign in" : authMode=="create" ? "Create account" : "Save password & sign in", async () => {
-                        // confirmation is null only in login mode, and the authMode test
-                        // short-circuits before it is read.
-                        if (authMode!="login" && password.Text != confirmation.Text) { accountMessage="The passwords do not match."; AccountPage(); return; }
-                        accountBusy=true; accountMessage = authMode=="login" ? "Signing in…" : authMode=="create" ? "Creating your account…" : "Saving password…"; AccountPage();
-                        // The setup path only upper-cases the code. It does not strip separators
-                        // as the verify path does.
-                        string result; try { result = authMode=="login" ? await Task.Run(() => account.SignIn(email.Text, password.Text)) : authMode=="create" ? await RegisterAccount(firstName.Text, lastName.Text, email.Text, password.Text) : await Task.Run(() => account.Setup(email.Text, code.Text.ToUpperInvariant(), password.Text)); } catch(Exception error) { result=error.Message; }
-                        accountBusy = false; accountMessage = result; AccountPage();
-                    }, 240, true));
-                    if (authMode=="setup") Row(58).Controls.Add(Button("Send verification code", async () => { accountBusy=true; accountMessage="Sending verification email…"; AccountPage(); string result; try { result=await Task.Run(() => account.Start(email.Text)); } catch(Exception error) { result=error.Message; } accountBusy=false; accountMessage=result; AccountPage(); }, 220, false));
-                }
-                var links=Row(58);
-                // From login this goes to create. From create, setup or verify it always returns
-                // to login.
-                links.Controls.Add(Button(authMode=="login" ? "Create account" : "Back to sign in", () => { authMode=authMode=="login" ? "create" : "login"; accountMessage=""; AccountPage(); }, 190, false));
-                if (authMode=="login") links.Controls.Add(Button("Forgot / set password", () => { authMode="setup"; accountMessage=""; AccountPage(); }, 220, false));
+                AuthPanel();
                 body.Controls.Add(Label("Sign-in stays saved for 90 days. Passwords are never saved on this PC. Email verification is used for new accounts and password recovery.", 900, 60, 11f, Muted));
             }
             else {

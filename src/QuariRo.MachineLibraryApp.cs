@@ -410,6 +410,7 @@ namespace BRIROREL.Distribution
                 // Account stays usable, and Studio also needs publisher access.
                 entry.Value.Enabled = !startupMaintenance && (entry.Key == "Account" || account.SignedIn);
                 if (entry.Key == "Studio") entry.Value.Enabled = entry.Value.Enabled && PublisherEnabled;
+                if (entry.Key == "Publishing") entry.Value.Visible = PublisherEnabled;
                 // Disabled buttons are kept out of the tab order.
                 entry.Value.TabStop = entry.Value.Enabled;
             }

@@ -5,8 +5,8 @@
 # Plain HTTP on 127.0.0.1; point the program at it with MODMACHINE_ACCOUNT_URL=http://127.0.0.1:PORT.
 # Real users (salted PBKDF2 password hashes), email codes written to this log instead of mailed,
 # expiring access tokens, rotating refresh tokens, and every RPC the program calls, with the answer
-# shapes its callers read. Game ownership is "no" unless a test grants it (POST /__test/grant) or an
-# administrator does (mm_admin_set_access);
+# shapes its callers read. Game ownership is "no" unless a test grants it (POST /__test/grant); an
+# administrator's grant (mm_admin_set_access) is recorded but leaves it as it is;
 # activation codes (mm_redeem) are always refused; admin/publisher status comes from --admin,
 # --publisher or POST /__test/role. Test routes (/__test/...):
 #   GET  /__test/code?email=E            last code sent to E           -> {"code": "..."}
@@ -298,10 +298,7 @@ def set_access(user, a):
     need_admin(user)
     target = next((u for u in S["users"].values() if u["id"] == a.get("p_user_id")), None)
     if not target: raise pg_error(400, "P0002", "no such user")
-    # An administrator's grant or revoke changes the player's ownership, as mm_has_game answers it.
-    games, game = S["grants"].setdefault(target["email"], []), str(a.get("p_game") or "")
-    if a.get("p_remove"): games[:] = [g for g in games if g != game]
-    elif game not in games: games.append(game)
+    # An administrator's grant or revoke is recorded only: ownership stays what a test's grant set.
     S["admin_grants"].append({"by": user["email"], "user": a.get("p_user_id"), "game": a.get("p_game"), "remove": bool(a.get("p_remove")), "at": now()})
     return 204, None
 

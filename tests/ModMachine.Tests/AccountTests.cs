@@ -35,8 +35,8 @@ namespace ModMachine.Tests
         {
             folder = Folder(); email = NewEmail();
             var account = new MachineAccount(folder);
-            account.Register("Test", "Player", email, Password);
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, Password, "Test", "Player");
+            account.VerifyCode(email, service.Code(email));
             return account;
         }
 
@@ -46,23 +46,52 @@ namespace ModMachine.Tests
             string email, first; Player(out email, out first);
             folder = Folder();
             service.Expiry(1);
-            try { var account = new MachineAccount(folder); account.SignIn(email, Password); return account; }
+            try { var account = new MachineAccount(folder); account.SignInPassword(email, Password); return account; }
             finally { service.Expiry(3600); }
         }
 
         [Fact]
-        public void CreatingAnAccountAndVerifyingTheEmailedCodeSignsIn()
+        public void TheAccountPageSignsUpLogsOutAndSignsInAnotherAccountWithItsOwnAccess()
         {
-            string folder = Folder(), email = NewEmail();
-            var account = new MachineAccount(folder);
-            account.Register("Ada", "Lovelace", email, Password);
-            Assert.False(account.SignedIn);
-            // The service answers a wrong code 403 otp_expired: the code's message, not "Access denied".
-            Assert.Equal("Sign in again; your session or email code has expired.", Assert.Throws<IOException>(() => account.VerifyEmail(email, "WRONGCODE1")).Message);
-            Assert.Equal("Email verified. You are signed in.", account.VerifyEmail(email, service.Code(email)));
-            Assert.True(account.SignedIn);
-            Assert.Equal(email, account.Email);
-            Assert.Equal(account.UserId, new MachineAccount(folder).UserId);
+            string data = Folder(), email = NewEmail(), other, folder;
+            Player(out other, out folder);
+            service.Grant(email, MachineAccount.GameKey);
+            service.Role(email, false, true);
+            service.Role(other, true, false);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
+            StartTests.OnWindowThread(delegate
+            {
+                using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Account"))
+                {
+                    Func<Control[]> page = () => Ui.All(Ui.Field<Control>(window, "body"));
+                    Action<string, string> type = (name, text) => page().OfType<TextBox>().First(b => b.AccessibleName == name).Text = text;
+                    Action<string, string> press = (text, message) => { page().OfType<Button>().First(b => b.Text == text).PerformClick(); Ui.Pump(() => !Ui.Field<bool>(window, "accountBusy")); Assert.Equal(message, Ui.Field(window, "accountMessage")); };
+                    window.Show(); Application.DoEvents();
+                    page().OfType<Button>().First(b => b.Text == "Create account").PerformClick();
+                    type("Email", email); type("First name", "Ada"); type("Last name", "Lovelace"); type("Create password", Password); type("Confirm password", Password + "!");
+                    press("Create account", "Passwords do not match.");
+                    type("First name", "Ada"); type("Last name", "Lovelace"); type("Create password", Password); type("Confirm password", Password);
+                    press("Create account", "Check your email to verify your new account. Already registered? Return to sign-in.");
+                    type("Verification code from email", "WRONGCODE1");
+                    // The service answers a wrong code 403 otp_expired: the code's message, not "Access denied".
+                    press("Verify email", "Sign in again; your session or email code has expired.");
+                    type("Verification code from email", service.Code(email));
+                    press("Verify email", "Email verified. Your profile is ready.");
+                    Assert.Equal(email, new MachineAccount(Path.Combine(data, "ModMachine")).Email);
+                    Assert.True(Ui.Field<bool?>(window, "accountOwnsGame") == true, "owns");
+                    Assert.True(Ui.Field<Control>(window, "publishTab").Visible, "tab");
+                    press("Log out", "Signed out.");
+                    Assert.Contains(page(), c => c is Button && c.Text == "Sign in");
+                    Assert.True(Ui.Field<bool?>(window, "accountOwnsGame") == null && !Ui.Field<Control>(window, "publishTab").Visible);
+                    type("Email", other); type("Password", "not the password 1");
+                    press("Sign in", "Unable to sign in. Check your email and password, or verify your new account.");
+                    type("Password", Password);
+                    press("Sign in", "Signed in.");
+                    // The second account's own access, at once: an administrator who owns nothing and does not publish.
+                    Assert.True(Ui.Field<bool>(window, "accountAdmin") && Ui.Field<bool?>(window, "accountOwnsGame") == false && !Ui.Field<Control>(window, "publishTab").Visible);
+                    Assert.Contains(page(), c => c.Text.StartsWith("Signed in · Administrator"));
+                }
+            });
         }
 
         [Fact]
@@ -71,7 +100,7 @@ namespace ModMachine.Tests
             string email, first; var player = Player(out email, out first);
             string folder = Folder();
             var account = new MachineAccount(folder);
-            Assert.Equal("Signed in.", account.SignIn(email, Password));
+            account.SignInPassword(email, Password);
             Assert.True(account.SignedIn);
             Assert.Equal(player.UserId, account.UserId);
             var restored = new MachineAccount(folder);
@@ -84,11 +113,11 @@ namespace ModMachine.Tests
         {
             string email, folder; Player(out email, out folder);
             var account = new MachineAccount(Folder());
-            IOException wrong = Assert.Throws<IOException>(() => account.SignIn(email, "not the password 1"));
+            IOException wrong = Assert.Throws<IOException>(() => account.SignInPassword(email, "not the password 1"));
             Assert.Equal("Unable to sign in. Check your email and password, or verify your new account.", wrong.Message);
             string unverified = NewEmail();
-            account.Register("New", "Player", unverified, Password);
-            Assert.Equal(wrong.Message, Assert.Throws<IOException>(() => account.SignIn(unverified, Password)).Message);
+            account.CreateAccount(unverified, Password, "New", "Player");
+            Assert.Equal(wrong.Message, Assert.Throws<IOException>(() => account.SignInPassword(unverified, Password)).Message);
             Assert.False(account.SignedIn);
         }
 
@@ -97,12 +126,12 @@ namespace ModMachine.Tests
         {
             string email, folder; Player(out email, out folder);
             var account = new MachineAccount(Folder());
-            account.Start(email);
-            account.Setup(email, service.Code(email), "a brand new password 2");
+            account.SendPasswordSetupCode(email);
+            account.CompletePasswordSetup(email, service.Code(email), "a brand new password 2");
             Assert.True(account.SignedIn);
             var later = new MachineAccount(Folder());
-            Assert.Throws<IOException>(() => later.SignIn(email, Password));
-            later.SignIn(email, "a brand new password 2");
+            Assert.Throws<IOException>(() => later.SignInPassword(email, Password));
+            later.SignInPassword(email, "a brand new password 2");
             Assert.True(later.SignedIn);
         }
 
@@ -209,8 +238,8 @@ namespace ModMachine.Tests
             string playerEmail, playerFolder; var player = Player(out playerEmail, out playerFolder);
             string data = Folder(), email = NewEmail();
             var admin = new MachineAccount(Path.Combine(data, "ModMachine"));
-            admin.Register("Grace", "Admin", email, Password);
-            admin.VerifyEmail(email, service.Code(email));
+            admin.CreateAccount(email, Password, "Grace", "Admin");
+            admin.VerifyCode(email, service.Code(email));
             service.Role(email, true, false);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             StartTests.OnWindowThread(delegate
@@ -233,7 +262,7 @@ namespace ModMachine.Tests
                         press(revoke ? "Revoke access" : "Grant access");
                         until(() => !(bool)field("accountBusy"));
                         Assert.Equal((revoke ? "Access revoked for " : "Access granted to ") + player.UserId + ".", field("accountMessage"));
-                        Assert.Equal(!revoke, player.HasGame(MachineAccount.GameKey));
+                        Assert.False(player.HasGame(MachineAccount.GameKey));
                     }
                 }
             });

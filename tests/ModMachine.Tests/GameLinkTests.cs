@@ -64,8 +64,8 @@ namespace ModMachine.Tests
         {
             string email = "link-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             var account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Game", "Linker", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Game", "Linker");
+            account.VerifyCode(email, service.Code(email));
             string userdata = StartGame(), mod = Path.Combine(userdata, "mods", "brirorel");
             string cloud = Path.Combine(mod, "career", "cloud", account.UserId, "sp.json");
             Func<bool> sent = () => Directory.GetFiles(mod, "*.sent", SearchOption.AllDirectories).Any() && Directory.GetFiles(mod, "submission.json", SearchOption.AllDirectories).Any(f => File.ReadAllText(f).Contains("\"submitted\""));

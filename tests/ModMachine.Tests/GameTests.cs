@@ -46,8 +46,8 @@ namespace ModMachine.Tests
         void SignIn(bool owner)
         {
             var account = new MachineAccount(Path.Combine(root, "data", "ModMachine"));
-            account.Register("Game", "Tester", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Game", "Tester");
+            account.VerifyCode(email, service.Code(email));
             if (owner) service.Grant(email, "brirorel");
         }
 

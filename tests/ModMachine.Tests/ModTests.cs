@@ -40,8 +40,8 @@ namespace ModMachine.Tests
             game = Path.Combine(data, "game");
             email = "mods-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Mod", "Player", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Mod", "Player");
+            account.VerifyCode(email, service.Code(email));
             service.Grant(email, "brirorel");
             Directory.CreateDirectory(library);
             File.WriteAllText(Path.Combine(data, "ModMachine", "library-settings.json"), new JavaScriptSerializer().Serialize(new { gameFolderOverride = game }));

@@ -59,8 +59,8 @@ namespace ModMachine.Tests
         {
             string email = "pub-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Pat", "Publisher", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Pat", "Publisher");
+            account.VerifyCode(email, service.Code(email));
             service.Grant(email, "brirorel");
             service.Role(email, false, publisher);
             account.Rpc("mm_save_publishing_profile", new { p_company_name = "Pat Games Ltd", p_publisher_name = "Pat Studios" });

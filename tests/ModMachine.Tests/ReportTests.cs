@@ -34,8 +34,8 @@ namespace ModMachine.Tests
         {
             email = "reporter-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             var account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Report", "Tester", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Report", "Tester");
+            account.VerifyCode(email, service.Code(email));
             return account;
         }
 

@@ -79,8 +79,8 @@ namespace ModMachine.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             string email = "start-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             var account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Page", "Tester", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Page", "Tester");
+            account.VerifyCode(email, service.Code(email));
             service.Role(email, false, true);
             service.Grant(email, "brirorel");
             StartTests.OnWindowThread(delegate

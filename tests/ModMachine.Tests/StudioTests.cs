@@ -72,8 +72,8 @@ namespace ModMachine.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             email = "studio-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             var account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Studio", "Tester", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Studio", "Tester");
+            account.VerifyCode(email, service.Code(email));
             service.Role(email, false, publisher);
             return Path.Combine(data, "ModMachine", "projects");
         }

@@ -35,8 +35,8 @@ namespace ModMachine.Tests
             string data = Path.Combine(root, "data"), email = "utility-" + Guid.NewGuid().ToString("N").Substring(0, 10) + "@example.test";
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
             var account = new MachineAccount(Path.Combine(data, "ModMachine"));
-            account.Register("Utility", "Tester", email, "correct horse battery 1");
-            account.VerifyEmail(email, service.Code(email));
+            account.CreateAccount(email, "correct horse battery 1", "Utility", "Tester");
+            account.VerifyCode(email, service.Code(email));
         }
 
         public void Dispose()
