@@ -87,8 +87,9 @@ namespace BRIROREL.Distribution
           {
               dialog.Text = "Change game install folder"; dialog.ClientSize = new Size(640, 190); dialog.StartPosition = FormStartPosition.CenterParent; dialog.FormBorderStyle = FormBorderStyle.FixedDialog; dialog.MaximizeBox = false; dialog.MinimizeBox = false; dialog.BackColor = Ink; dialog.ForeColor = Color.White;
               label.Text = "Choose a new game folder. Existing files and saves stay in their original folder.\nThe release will be checked again before installing."; label.Bounds = new Rectangle(16, 14, 608, 42);
-              // Default path on the system drive, e.g. C:\Games\ModMachine\Games\DC Aftermath.
-              path.Text = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory), "Games", "ModMachine", "Games", "DC Aftermath"); path.Bounds = new Rectangle(16, 65, 500, 26); browse.Text = "Browse…"; browse.Bounds = new Rectangle(524, 63, 100, 28);
+              // Default path on the system drive, e.g. C:\Games\ModMachine\Games\DC Aftermath (under
+              // Mono on Linux, whose system directory is empty, the root /).
+              path.Text = Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar), "Games", "ModMachine", "Games", "DC Aftermath"); path.Bounds = new Rectangle(16, 65, 500, 26); browse.Text = "Browse…"; browse.Bounds = new Rectangle(524, 63, 100, 28);
               browse.Click += (s, e) => { using (var dialogBrowser = new FolderBrowserDialog { Description = "Choose the game folder", SelectedPath = path.Text }) { if (dialogBrowser.ShowDialog(dialog) == DialogResult.OK) path.Text = dialogBrowser.SelectedPath; } };
               ok.Text = "Use folder & retry"; ok.Bounds = new Rectangle(340, 126, 170, 36); ok.DialogResult = DialogResult.OK; cancel.Text = "Cancel"; cancel.Bounds = new Rectangle(520, 126, 104, 36); cancel.DialogResult = DialogResult.Cancel;
               dialog.Controls.AddRange(new Control[] { label, path, browse, ok, cancel }); dialog.AcceptButton = ok; dialog.CancelButton = cancel;

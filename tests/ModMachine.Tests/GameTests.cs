@@ -151,6 +151,45 @@ namespace ModMachine.Tests
         }
 
         [Fact]
+        public void ChangeInstallFolderOffersADefaultRefusesAFileAndInstallsInTheTypedFolder()
+        {
+            SignIn(true);
+            string moved = Path.Combine(root, "moved"), file = Path.Combine(root, "file.txt");
+            File.WriteAllText(file, "");
+            Window(window =>
+            {
+                typeof(MachineLibrary).GetField("showDownloadManagement", Flags).SetValue(window, true);
+                string suggested = null;
+                Action<string> change = folder =>
+                {
+                    Call(window, "ReviewTitleUpdate", new object[] { null });
+                    Pump(() => !(bool)Field(window, "checkingUpdates"));
+                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
+                    timer.Tick += delegate
+                    {
+                        Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Change game install folder" && f.Visible);
+                        if (dialog == null) return;
+                        timer.Dispose();
+                        TextBox path = dialog.Controls.OfType<TextBox>().Single(); suggested = path.Text; path.Text = folder;
+                        dialog.Controls.OfType<Button>().Single(b => b.Text == "Use folder & retry").PerformClick();
+                    };
+                    timer.Start();
+                    All(window).OfType<Button>().Single(b => b.Text == "Change install folder").PerformClick();
+                    Pump(() => suggested != null && !(bool)Field(window, "checkingUpdates"));
+                };
+                change(file);
+                Assert.Equal("/Games/ModMachine/Games/DC Aftermath", suggested);
+                Assert.Equal("Choose a folder, not a file.", Field(window, "updateStatus"));
+                Assert.Equal(game, Field(window, "installFolder"));
+                change(moved);
+                Assert.Equal(moved, Field(window, "installFolder"));
+                Assert.Equal("Available: brirorel-v447", Field(window, "updateStatus"));
+                Install(window);
+                Assert.True(File.Exists(Path.Combine(moved, "current.json")));
+            });
+        }
+
+        [Fact]
         public void RepairRestoresADamagedFile()
         {
             SignIn(true);
