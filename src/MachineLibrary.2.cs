@@ -140,7 +140,7 @@ namespace BRIROREL.Distribution
                             // earlier copy is moved aside first. On any failure the partial folder
                             // is deleted, the earlier copy is moved back and the error is rethrown
                             // to the outer handler.
-                            try { ZipFile.ExtractToDirectory(file, destination); AtomicWrite(Path.Combine(storage, "Manifests", id + ".json"), Convert.ToString(item["manifest"])); File.Delete(file); Directory.Delete(temp, true); if (Directory.Exists(backup)) Directory.Delete(backup, true); selectedModId = "mod:" + id; CommitState(); RefreshInstall(); Notify("Downloaded to My Mods."); if (IsAncestorOrSelf(button)) Open("My Mods"); else if (button != null) { button.Text = "Downloaded"; button.Enabled = false; } }
+                            try { ZipFile.ExtractToDirectory(file, destination); AddDownloadedMod(destination, title); AtomicWrite(Path.Combine(storage, "Manifests", id + ".json"), Convert.ToString(item["manifest"])); File.Delete(file); Directory.Delete(temp, true); if (Directory.Exists(backup)) Directory.Delete(backup, true); selectedModId = "mod:" + id; CommitState(); RefreshInstall(); Notify("Downloaded to My Mods."); if (IsAncestorOrSelf(button)) Open("My Mods"); else if (button != null) { button.Text = "Downloaded"; button.Enabled = false; } }
                             catch { if (Directory.Exists(destination)) Directory.Delete(destination, true); if (Directory.Exists(backup)) Directory.Move(backup, destination); throw; }
                         }
                         catch (Exception ex) { MessageBox.Show(ex.Message, "Mod Machine", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
@@ -369,8 +369,8 @@ namespace BRIROREL.Distribution
             if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
         }
         /// <summary>
-        /// A mod to select, as "mod:" plus its id (the key MachineProjects.Discover gives packaged
-        /// projects), once the library list holds it.
+        /// A downloaded upload to select, as "mod:" plus its folder under Launcher.Source()'s Mods,
+        /// once the library list holds it.
         /// </summary>
         string selectedModId;
         void CommitState() { SaveLibrarySettings(); }
@@ -381,11 +381,20 @@ namespace BRIROREL.Distribution
         {
             ReloadProjects();
             if (selectedModId == null) return;
+            string folder = Path.GetFullPath(Path.Combine(Launcher.Source(), "Mods", selectedModId.Substring("mod:".Length)));
             foreach (var project in projects)
-            {
-                try { if (MachineProjects.ReadForDisplay(project).package != null && "mod:" + MachineMods.ReadMetadata(Path.GetDirectoryName(project)).id == selectedModId) { selected = project; selectedModId = null; break; } }
-                catch (IOException) { }
-            }
+                if (string.Equals(Path.GetDirectoryName(Path.GetFullPath(project)), folder, StringComparison.OrdinalIgnoreCase)) { selected = project; selectedModId = null; break; }
+        }
+        /// <summary>
+        /// Makes a downloaded upload a project the Library reads: the signed-in publisher's own
+        /// mod (the Publishing list holds only their uploads), its Mods folder registered as a
+        /// local library. Being user-created outside the primary library, it is the copy listed.
+        /// </summary>
+        void AddDownloadedMod(string folder, string title)
+        {
+            ModPackage package = MachineMods.Read(folder);
+            File.WriteAllText(Path.Combine(folder, "project.json"), new JavaScriptSerializer().Serialize(new MachineProject { name = package.name, kind = "Mod", map = package.map, package = "mod-package.json", publisher = package.publisher, userCreated = true, ownerUserId = account.UserId }));
+            MachineProjects.AddRecent(libraryRoot, folder, title);
         }
         void Notify(string text) { notice.Text = text; }
         /// <summary>

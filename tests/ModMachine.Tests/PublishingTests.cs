@@ -279,19 +279,38 @@ namespace ModMachine.Tests
         }
 
         [Fact]
-        public void DownloadingAnUploadPutsItInMyModsWithItsManifest()
+        public void DownloadedUploadsAreListedSelectedAndPlayAndTheNextDownloadOfATitleReplacesIt()
         {
             SignIn();
-            string folder = Mod(account.UserId), mods = Path.Combine(data, "ModMachine", "Mods", "Sky Mod");
-            Upload(folder, "1.0.0");
+            string sky = Mod(account.UserId), sea = Mod(account.UserId, 462, "Sea Mod"), mods = Path.Combine(data, "ModMachine", "Mods");
+            Upload(sky, "1.0.0"); Upload(sea, "1.0.0");
             InWindow(window =>
             {
-                Control body = Page(window, "Sky Mod  ·  1.0.0");
-                All(body).OfType<Button>().Single(b => b.Text == "Download").PerformClick();
-                Until(() => File.Exists(Path.Combine(data, "ModMachine", "Manifests", "Sky Mod.json")));
+                Func<string> selected = () => Field<string>(window, "selected");
+                Action<string, string> download = (row, title) =>
+                {
+                    Control body = Page(window, row);
+                    All(body).OfType<Button>().Single(b => b.Text == "Download" && b.Parent.Controls.Cast<Control>().Any(c => c.Text == row)).PerformClick();
+                    Until(() => Field<string>(window, "page") == "Library" && selected() == Path.Combine(mods, title, "project.json"), window);
+                };
+                string log = Path.Combine(Path.GetDirectoryName((string)typeof(MachineLibrary).GetMethod("Runtime", Flags).Invoke(window, null)), "BRIROREL.run.log");
+                foreach (string title in new[] { "Sky Mod", "Sea Mod" })
+                {
+                    download(title + "  ·  1.0.0", title);
+                    File.Delete(log);
+                    typeof(MachineLibrary).GetMethod("Play", Flags, null, new[] { typeof(string) }, null).Invoke(window, new object[] { selected() });
+                    Until(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"), window);
+                    Assert.Contains("mount " + MachineMods.Read(title == "Sky Mod" ? sky : sea).id + " 1.0.0 map blank-plane layers " + Path.Combine(mods, title), File.ReadAllText(log));
+                }
+                Assert.Equal(2, Field<List<string>>(window, "projects").Count(p => p.StartsWith(mods)));
+                File.WriteAllText(Path.Combine(sky, "README.md"), "The second upload.");
+                Upload(sky, "1.1.0");
+                download("Sky Mod  ·  1.1.0", "Sky Mod");
             });
-            Assert.Equal(MachineMods.Read(folder).id, MachineMods.Read(mods).id);
-            Assert.True(File.Exists(Path.Combine(mods, "overrides", "assets", "branding", "discover-main.png")));
+            Assert.Equal("The second upload.", File.ReadAllText(Path.Combine(mods, "Sky Mod", "README.md")));
+            Assert.Equal(new[] { "Sea Mod", "Sky Mod" }, Directory.GetDirectories(mods).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(MachineMods.Read(sky).id, MachineMods.Read(Path.Combine(mods, "Sky Mod")).id);
+            Assert.True(File.Exists(Path.Combine(data, "ModMachine", "Manifests", "Sky Mod.json")));
             Assert.Empty(boxes);
         }
     }
