@@ -289,6 +289,8 @@ namespace ModMachine.Tests
                 Func<string> selected = () => Field<string>(window, "selected");
                 Action<string, string> download = (row, title) =>
                 {
+                    // A game check ending meanwhile would draw the page again, and the download would then stay there.
+                    Until(() => !Field<bool>(window, "checkingUpdates"));
                     Control body = Page(window, row);
                     All(body).OfType<Button>().Single(b => b.Text == "Download" && b.Parent.Controls.Cast<Control>().Any(c => c.Text == row)).PerformClick();
                     Until(() => Field<string>(window, "page") == "Library" && selected() == Path.Combine(mods, title, "project.json"), window);
