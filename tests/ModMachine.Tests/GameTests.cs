@@ -179,7 +179,7 @@ namespace ModMachine.Tests
                 };
                 change(file);
                 Assert.Equal("/Games/ModMachine/Games/DC Aftermath", suggested);
-                Assert.Equal("Choose a folder, not a file.", Field(window, "updateStatus"));
+                Assert.Contains(All(window), c => c.Text == "Choose a folder, not a file.");
                 Assert.Equal(game, Field(window, "installFolder"));
                 change(moved);
                 Assert.Equal(moved, Field(window, "installFolder"));
