@@ -1539,8 +1539,12 @@ internal void ReplaceLauncher(string source,string target,string expectedOldHash
     try {
         using(var parent=Process.GetProcessById(parentId)) {
             var start=parent.StartTime;
-            Need(start.ToUniversalTime().Ticks==parentStart, "The updater process changed. Please retry.");
-            Need(parent.WaitForExit(30000), "The old updater is still open. Close it and retry.");
+            // Mono on Linux reads a start time against a boot time that moves by milliseconds
+            // from one process to the next, so there it matches within a second; and its
+            // WaitForExit gives up at once on a process it did not start, so there the exit is polled.
+            bool unix=Environment.OSVersion.Platform==PlatformID.Unix;
+            Need(Math.Abs(start.ToUniversalTime().Ticks-parentStart)<=(unix?TimeSpan.TicksPerSecond:0), "The updater process changed. Please retry.");
+            Need(unix?SpinWait.SpinUntil(()=>parent.HasExited,30000):parent.WaitForExit(30000), "The old updater is still open. Close it and retry.");
         }
     } catch(ArgumentException) {}
     NoLinks(source); NoLinks(target);

@@ -129,9 +129,16 @@ namespace ModMachine.Tests
             using (var updater = Updater("feed"))
             {
                 string staged = updater.DownloadLauncher(Path.Combine(root, "updater"));
-                var parent = Process.Start(new ProcessStartInfo("sleep", "1") { UseShellExecute = false });
+                // The old launcher: not a child of the process that replaces it, and it reads its own
+                // start time in its process, as StartLauncherReplacement does.
+                int pid;
+                using (var shell = Process.Start(new ProcessStartInfo("bash", "-c \"sleep 2 >/dev/null 2>&1 & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })) pid = int.Parse(shell.StandardOutput.ReadLine());
+                var parent = Process.GetProcessById(pid);
+                File.WriteAllText(Path.Combine(root, "start.cs"), "class S { static void Main(string[] a) { System.Console.Write(System.Diagnostics.Process.GetProcessById(int.Parse(a[0])).StartTime.ToUniversalTime().Ticks); } }");
+                update.Run("mcs", "-out:" + root + "/start.exe " + root + "/start.cs");
+                long started = long.Parse(update.Run("mono", root + "/start.exe " + parent.Id));
                 // What `ModMachine.exe --replace-updater PID TICKS TARGET DIR SHA` does in the staged copy.
-                updater.ReplaceLauncher(staged, target, oldHash, parent.Id, parent.StartTime.ToUniversalTime().Ticks, path => restarted = path);
+                updater.ReplaceLauncher(staged, target, oldHash, parent.Id, started, path => restarted = path);
                 Assert.True(parent.HasExited);
                 Assert.Equal(target, restarted);
                 Assert.Equal(new Version(LauncherUpdateFeed.Version), AssemblyName.GetAssemblyName(target).Version);
