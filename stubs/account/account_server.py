@@ -296,9 +296,8 @@ def create_activation(user, a):
 
 def set_access(user, a):
     need_admin(user)
-    target = next((u for u in S["users"].values() if u["id"] == a.get("p_user_id")), None)
-    if not target: raise pg_error(400, "P0002", "no such user")
-    # An administrator's grant or revoke is recorded only: ownership stays what a test's grant set.
+    if not any(u["id"] == a.get("p_user_id") for u in S["users"].values()): raise pg_error(400, "P0002", "no such user")
+    # Recorded only: ownership answers come from the tests' own grants (/__test/grant).
     S["admin_grants"].append({"by": user["email"], "user": a.get("p_user_id"), "game": a.get("p_game"), "remove": bool(a.get("p_remove")), "at": now()})
     return 204, None
 

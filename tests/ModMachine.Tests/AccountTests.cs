@@ -50,6 +50,18 @@ namespace ModMachine.Tests
             finally { service.Expiry(3600); }
         }
 
+        // The Account page of a window: its controls, a field typed in, a button clicked, and a button
+        // whose account action is awaited for the message it leaves.
+        static Control[] Page(MachineLibrary window) { return Ui.All(Ui.Field<Control>(window, "body")); }
+        static void Type(MachineLibrary window, string field, string text) { Page(window).OfType<TextBox>().First(b => b.AccessibleName == field).Text = text; }
+        static void Click(MachineLibrary window, string button) { Page(window).OfType<Button>().First(b => b.Text == button).PerformClick(); }
+        static void Press(MachineLibrary window, string button, string message)
+        {
+            Click(window, button);
+            Ui.Pump(() => !Ui.Field<bool>(window, "accountBusy"), () => "Account page: " + Ui.Field(window, "accountMessage"));
+            Assert.Equal(message, Ui.Field(window, "accountMessage"));
+        }
+
         [Fact]
         public void TheAccountPageSignsUpLogsOutAndSignsInAnotherAccountWithItsOwnAccess()
         {
@@ -63,33 +75,30 @@ namespace ModMachine.Tests
             {
                 using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Account"))
                 {
-                    Func<Control[]> page = () => Ui.All(Ui.Field<Control>(window, "body"));
-                    Action<string, string> type = (name, text) => page().OfType<TextBox>().First(b => b.AccessibleName == name).Text = text;
-                    Action<string, string> press = (text, message) => { page().OfType<Button>().First(b => b.Text == text).PerformClick(); Ui.Pump(() => !Ui.Field<bool>(window, "accountBusy")); Assert.Equal(message, Ui.Field(window, "accountMessage")); };
                     window.Show(); Application.DoEvents();
-                    page().OfType<Button>().First(b => b.Text == "Create account").PerformClick();
-                    type("Email", email); type("First name", "Ada"); type("Last name", "Lovelace"); type("Create password", Password); type("Confirm password", Password + "!");
-                    press("Create account", "Passwords do not match.");
-                    type("First name", "Ada"); type("Last name", "Lovelace"); type("Create password", Password); type("Confirm password", Password);
-                    press("Create account", "Check your email to verify your new account. Already registered? Return to sign-in.");
-                    type("Verification code from email", "WRONGCODE1");
+                    Click(window, "Create account");
+                    Type(window, "Email", email); Type(window, "First name", "Ada"); Type(window, "Last name", "Lovelace"); Type(window, "Create password", Password); Type(window, "Confirm password", Password + "!");
+                    Press(window, "Create account", "Passwords do not match.");
+                    Type(window, "First name", "Ada"); Type(window, "Last name", "Lovelace"); Type(window, "Create password", Password); Type(window, "Confirm password", Password);
+                    Press(window, "Create account", "Check your email to verify your new account. Already registered? Return to sign-in.");
+                    Type(window, "Verification code from email", "WRONGCODE1");
                     // The service answers a wrong code 403 otp_expired: the code's message, not "Access denied".
-                    press("Verify email", "Sign in again; your session or email code has expired.");
-                    type("Verification code from email", service.Code(email));
-                    press("Verify email", "Email verified. Your profile is ready.");
+                    Press(window, "Verify email", "Sign in again; your session or email code has expired.");
+                    Type(window, "Verification code from email", service.Code(email));
+                    Press(window, "Verify email", "Email verified. Your profile is ready.");
                     Assert.Equal(email, new MachineAccount(Path.Combine(data, "ModMachine")).Email);
                     Assert.True(Ui.Field<bool?>(window, "accountOwnsGame") == true, "owns");
                     Assert.True(Ui.Field<Control>(window, "publishTab").Visible, "tab");
-                    press("Log out", "Signed out.");
-                    Assert.Contains(page(), c => c is Button && c.Text == "Sign in");
+                    Press(window, "Log out", "Signed out.");
+                    Assert.Contains(Page(window), c => c is Button && c.Text == "Sign in");
                     Assert.True(Ui.Field<bool?>(window, "accountOwnsGame") == null && !Ui.Field<Control>(window, "publishTab").Visible);
-                    type("Email", other); type("Password", "not the password 1");
-                    press("Sign in", "Unable to sign in. Check your email and password, or verify your new account.");
-                    type("Password", Password);
-                    press("Sign in", "Signed in.");
+                    Type(window, "Email", other); Type(window, "Password", "not the password 1");
+                    Press(window, "Sign in", "Unable to sign in. Check your email and password, or verify your new account.");
+                    Type(window, "Password", Password);
+                    Press(window, "Sign in", "Signed in.");
                     // The second account's own access, at once: an administrator who owns nothing and does not publish.
                     Assert.True(Ui.Field<bool>(window, "accountAdmin") && Ui.Field<bool?>(window, "accountOwnsGame") == false && !Ui.Field<Control>(window, "publishTab").Visible);
-                    Assert.Contains(page(), c => c.Text.StartsWith("Signed in · Administrator"));
+                    Assert.Contains(Page(window), c => c.Text.StartsWith("Signed in · Administrator"));
                 }
             });
         }
@@ -246,22 +255,15 @@ namespace ModMachine.Tests
             {
                 using (var window = new MachineLibrary(StartTests.ShippedConfig(), null, "Library"))
                 {
-                    var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-                    Func<string, object> field = name => typeof(MachineLibrary).GetField(name, flags).GetValue(window);
-                    Func<IEnumerable<Control>> page = () => ((Control)field("body")).Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(c.Controls.Cast<Control>()));
-                    Action<string> press = text => page().OfType<Button>().First(b => b.Text == text).PerformClick();
-                    Action<Func<bool>> until = done => { for (var waited = System.Diagnostics.Stopwatch.StartNew(); !done(); Thread.Sleep(20)) { Assert.True(waited.Elapsed.TotalSeconds < 30, "Account page: " + field("accountMessage")); Application.DoEvents(); } };
                     window.Show(); Application.DoEvents();
-                    typeof(MachineLibrary).GetMethod("ShowPage", flags).Invoke(window, new object[] { "Account", true });
-                    press("Refresh access");
-                    until(() => (bool)field("accountAdmin") && page().OfType<Button>().Any(b => b.Text == "Administration"));
-                    press("Administration");
+                    typeof(MachineLibrary).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(window, new object[] { "Account", true });
+                    Click(window, "Refresh access");
+                    Ui.Pump(() => Ui.Field<bool>(window, "accountAdmin") && Page(window).Any(c => c is Button && c.Text == "Administration"));
+                    Click(window, "Administration");
                     foreach (bool revoke in new[] { false, true })
                     {
-                        page().OfType<TextBox>().First(b => b.AccessibleName == "Player account UUID (from Supabase Users)").Text = player.UserId;
-                        press(revoke ? "Revoke access" : "Grant access");
-                        until(() => !(bool)field("accountBusy"));
-                        Assert.Equal((revoke ? "Access revoked for " : "Access granted to ") + player.UserId + ".", field("accountMessage"));
+                        Type(window, "Player account UUID (from Supabase Users)", player.UserId);
+                        Press(window, revoke ? "Revoke access" : "Grant access", (revoke ? "Access revoked for " : "Access granted to ") + player.UserId + ".");
                         Assert.False(player.HasGame(MachineAccount.GameKey));
                     }
                 }

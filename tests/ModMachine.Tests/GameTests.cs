@@ -159,26 +159,17 @@ namespace ModMachine.Tests
             Window(window =>
             {
                 typeof(MachineLibrary).GetField("showDownloadManagement", Flags).SetValue(window, true);
-                string suggested = null;
-                Action<string> change = folder =>
+                // Answers the dialog with folder; returns the path it suggested.
+                Func<string, string> change = folder =>
                 {
                     Call(window, "ReviewTitleUpdate", new object[] { null });
                     Pump(() => !(bool)Field(window, "checkingUpdates"));
-                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                    timer.Tick += delegate
-                    {
-                        Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Change game install folder" && f.Visible);
-                        if (dialog == null) return;
-                        timer.Dispose();
-                        TextBox path = dialog.Controls.OfType<TextBox>().Single(); suggested = path.Text; path.Text = folder;
-                        dialog.Controls.OfType<Button>().Single(b => b.Text == "Use folder & retry").PerformClick();
-                    };
-                    timer.Start();
+                    var shown = AnswerNextDialog("Use folder & retry", folder);
                     All(window).OfType<Button>().Single(b => b.Text == "Change install folder").PerformClick();
-                    Pump(() => suggested != null && !(bool)Field(window, "checkingUpdates"));
+                    Pump(() => shown.Count > 0 && !(bool)Field(window, "checkingUpdates"));
+                    return shown[0];
                 };
-                change(file);
-                Assert.Equal("/Games/ModMachine/Games/DC Aftermath", suggested);
+                Assert.Equal("/Games/ModMachine/Games/DC Aftermath", change(file));
                 Assert.Contains(All(window), c => c.Text == "Choose a folder, not a file.");
                 Assert.Equal(game, Field(window, "installFolder"));
                 change(moved);

@@ -187,14 +187,8 @@ namespace ModMachine.Tests
         public void PlayingAModStartsTheGameWithTheModIdAndThePreparedMount()
         {
             Install("brirorel-planes", "planes-aces");
-            OnWindow(null, window =>
-            {
-                typeof(MachineLibrary).GetMethod("Play", Flags, null, new[] { typeof(string) }, null).Invoke(window, new object[] { Project("planes-aces") });
-                Until(window, () => !Field<bool>(window, "launching"), "the start");
-            });
-            string log = Path.Combine(Runtime(), "BRIROREL.run.log");
-            Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"));   // the whole run written
-            string text = File.ReadAllText(log);
+            string text = null;
+            OnWindow(null, window => text = PlayRun(window, Project("planes-aces")));
             Assert.Contains("arg --mod=planes-aces", text);
             Assert.Contains("env MOD_MACHINE_RUNTIME_ROOT=" + Path.Combine(library, "planes-aces"), text);
             Assert.Contains("mount planes-aces 1.0.0 map desert-shield layers " + Path.Combine(library, "brirorel-planes") + " | " + Path.Combine(library, "planes-aces"), text);

@@ -295,14 +295,10 @@ namespace ModMachine.Tests
                     All(body).OfType<Button>().Single(b => b.Text == "Download" && b.Parent.Controls.Cast<Control>().Any(c => c.Text == row)).PerformClick();
                     Until(() => Field<string>(window, "page") == "Library" && selected() == Path.Combine(mods, title, "project.json"), window);
                 };
-                string log = Path.Combine(Path.GetDirectoryName((string)typeof(MachineLibrary).GetMethod("Runtime", Flags).Invoke(window, null)), "BRIROREL.run.log");
                 foreach (string title in new[] { "Sky Mod", "Sea Mod" })
                 {
                     download(title + "  ·  1.0.0", title);
-                    File.Delete(log);
-                    typeof(MachineLibrary).GetMethod("Play", Flags, null, new[] { typeof(string) }, null).Invoke(window, new object[] { selected() });
-                    Until(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"), window);
-                    Assert.Contains("mount " + MachineMods.Read(title == "Sky Mod" ? sky : sea).id + " 1.0.0 map blank-plane layers " + Path.Combine(mods, title), File.ReadAllText(log));
+                    Assert.Contains("mount " + MachineMods.Read(title == "Sky Mod" ? sky : sea).id + " 1.0.0 map blank-plane layers " + Path.Combine(mods, title), PlayRun(window, selected()));
                 }
                 Assert.Equal(2, Field<List<string>>(window, "projects").Count(p => p.StartsWith(mods)));
                 File.WriteAllText(Path.Combine(sky, "README.md"), "The second upload.");

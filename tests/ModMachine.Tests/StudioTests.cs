@@ -157,10 +157,7 @@ namespace ModMachine.Tests
                 Assert.Equal("Library", Field<string>(window, "page"));
                 Assert.Contains(project, Field<List<string>>(window, "projects"));
                 // And it plays: the game of the feed stand-in starts with the mod mounted over its parent.
-                string log = Path.Combine(Path.GetDirectoryName((string)typeof(MachineLibrary).GetMethod("Runtime", Flags).Invoke(window, null)), "BRIROREL.run.log");
-                typeof(MachineLibrary).GetMethod("Play", Flags, null, new[] { typeof(string) }, null).Invoke(window, new object[] { project });
-                Await(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"), () => "The game did not run: " + Field<Label>(window, "notice").Text);
-                Assert.Contains("mount " + package.id + " 1.0.0 map demo-02 layers " + tanks + " | " + Path.GetDirectoryName(project), File.ReadAllText(log));
+                Assert.Contains("mount " + package.id + " 1.0.0 map demo-02 layers " + tanks + " | " + Path.GetDirectoryName(project), PlayRun(window, project));
 
                 ShowPage(window, "Studio");
                 All(window).OfType<TextBox>().Single(t => t.MaxLength == 48).Text = "my mod of tanks";
