@@ -137,6 +137,9 @@ namespace BRIROREL.Distribution
 
         private async void CreateStudioMod(TextBox publisher, TextBox name, ComboBox template)
         {
+            // As in ModThis, the flag is set before the first await, so a second click returns here.
+            if (transferring || launching || creatingStudioMod) return;
+            creatingStudioMod = true;
             try
             {
                 var owner = account.UserId;
@@ -150,11 +153,13 @@ namespace BRIROREL.Distribution
                     projects.Where(f => MachineProjects.Read(f).package != null).Select(Path.GetDirectoryName), owner);
                 MachineStudio.InstallNativeSdk(selected, Path.GetDirectoryName(Runtime())!);
                 SaveLibrarySettings();
+                creatingStudioMod = false;
                 ReloadProjects();
                 ShowPage("Library", true);
                 notice.Text = "Created " + Path.GetDirectoryName(selected) + " — open the folder to hand it to your agent.";
             }
             catch (Exception failure) { notice.Text = failure.Message; }
+            finally { creatingStudioMod = false; }
         }
 
         private async void ReturnFromPlay()

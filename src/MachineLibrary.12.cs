@@ -67,8 +67,9 @@ string response=await Task.Run(()=>{
  request.Headers["Authorization"]="Bearer "+token;using(var o=request.GetRequestStream())o.Write(raw,0,raw.Length);
  using(var r=new StreamReader(((HttpWebResponse)request.GetResponse()).GetResponseStream(),System.Text.Encoding.UTF8))return r.ReadToEnd();});
  checkAccount();var result=jsonClient.Deserialize<Dictionary<string,object>>(response);var status=Convert.ToString(result["status"]);
- // Only "status" is overwritten, so the receipt keeps the version that was last submitted.
- Directory.CreateDirectory(receiptFolder);var receipt=jsonClient.Deserialize<Dictionary<string,object>>(File.ReadAllText(receiptPath));receipt["status"]=status;File.WriteAllText(receiptPath,jsonClient.Serialize(receipt));
+ // Only "status" is overwritten, so the receipt keeps the version that was last submitted; a mod
+ // with no receipt has none to update.
+ Directory.CreateDirectory(receiptFolder);if(File.Exists(receiptPath)){var receipt=jsonClient.Deserialize<Dictionary<string,object>>(File.ReadAllText(receiptPath));receipt["status"]=status;File.WriteAllText(receiptPath,jsonClient.Serialize(receipt));}
  state.Text="Public release removed. This package remains private to the creator.";
 } catch(Exception ex){state.Text="Unable to take down: "+ex.Message;} finally{take.Enabled=busy=transferring=false;} },165,false);
 take.Location=new Point(205,456);dialog.Controls.Add(take);

@@ -39,7 +39,8 @@ namespace BRIROREL.Distribution {
         }
 
         private void RenderDetailHeader(Panel hero, string path) {
-            hero.Controls.Clear();
+            // The previous header's controls are disposed; its art takes its layout off hero.
+            while (hero.Controls.Count > 0) hero.Controls[0].Dispose();
             MachineProject p = null;
             // Paths are compared case-insensitively, as Windows paths are; no match leaves p null
             // and the header shows the generic title.
@@ -101,8 +102,8 @@ namespace BRIROREL.Distribution {
                 // 1000 px hero gives 550 × 315.
                 int width = Math.Max(300, Math.Min(620, (int)(hero.Width * .55))), height = (int)Math.Round(width * 706.0 / 1232.0);
                 art.SetBounds(0, 0, width, height);
-                int textLeft = width + CardsPerPage, textWidth = hero.Width - textLeft - 20;
-                badge.SetBounds(textLeft, CardsPerPage, textWidth, 42); badge.ForeColor = Muted;
+                int textLeft = width + 24, textWidth = hero.Width - textLeft - 20;
+                badge.SetBounds(textLeft, 24, textWidth, 42); badge.ForeColor = Muted;
                 title.SetBounds(textLeft, 72, textWidth, 44);
                 info.Text = p == null ? "Combined-arms sandbox" : "Mod for DC Aftermath · Requires the base game";
                 info.SetBounds(textLeft, 126, textWidth, 60);
@@ -124,6 +125,7 @@ namespace BRIROREL.Distribution {
                 if (hero.Height != total) hero.Height = total;
             };
             hero.Resize += layout;
+            art.Disposed += delegate { hero.Resize -= layout; };
             // This runs once now, because Resize may not fire if the size never changes.
             layout(hero, EventArgs.Empty);
         }
@@ -145,7 +147,6 @@ namespace BRIROREL.Distribution {
             string action = Runtime() == null ? "Install game" : installed ? "Play" : "Install mod";
             List<Button> actions = new List<Button>();
             actions.Add(PrimaryButton(action, async delegate {
-                if (accountOwnsGame != true) return;
                 if (action == "Install game") { selected = null; ManageUpdates(); return; }
                 if (action == "Play") {
                     // The files are checked again at click time. If they are gone, the list is

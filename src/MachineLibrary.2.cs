@@ -135,13 +135,13 @@ namespace BRIROREL.Distribution
                             // The backup name has a UTC timestamp to the second, such as
                             // "MyMod.backup-20240101120000", so it does not collide with the live
                             // folder.
-                            if (Directory.Exists(destination)) Directory.Move(destination, backup);
+                            if (Directory.Exists(destination)) Directory.Move(destination, backup); bool installed = false;
                             // ExtractToDirectory throws if the target folder exists, so any
-                            // earlier copy is moved aside first. On any failure the partial folder
-                            // is deleted, the earlier copy is moved back and the error is rethrown
-                            // to the outer handler.
-                            try { ZipFile.ExtractToDirectory(file, destination); AddDownloadedMod(destination, title); AtomicWrite(Path.Combine(storage, "Manifests", id + ".json"), Convert.ToString(item["manifest"])); File.Delete(file); Directory.Delete(temp, true); if (Directory.Exists(backup)) Directory.Delete(backup, true); selectedModId = "mod:" + id; CommitState(); RefreshInstall(); Notify("Downloaded to My Mods."); if (IsAncestorOrSelf(button)) Open("My Mods"); else if (button != null) { button.Text = "Downloaded"; button.Enabled = false; } }
-                            catch { if (Directory.Exists(destination)) Directory.Delete(destination, true); if (Directory.Exists(backup)) Directory.Move(backup, destination); throw; }
+                            // earlier copy is moved aside first. On a failure before the backup is
+                            // deleted the partial folder is deleted and the earlier copy is moved
+                            // back; either way the error is rethrown to the outer handler.
+                            try { ZipFile.ExtractToDirectory(file, destination); AddDownloadedMod(destination, title); AtomicWrite(Path.Combine(storage, "Manifests", id + ".json"), Convert.ToString(item["manifest"])); File.Delete(file); Directory.Delete(temp, true); if (Directory.Exists(backup)) Directory.Delete(backup, true); installed = true; selectedModId = "mod:" + id; CommitState(); RefreshInstall(); Notify("Downloaded to My Mods."); if (IsAncestorOrSelf(button)) Open("My Mods"); else if (button != null) { button.Text = "Downloaded"; button.Enabled = false; } }
+                            catch { if (!installed) { if (Directory.Exists(destination)) Directory.Delete(destination, true); if (Directory.Exists(backup)) Directory.Move(backup, destination); } throw; }
                         }
                         catch (Exception ex) { MessageBox.Show(ex.Message, "Mod Machine", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
                         finally { if (button != null && !button.IsDisposed) button.Enabled = true; }
@@ -160,7 +160,8 @@ namespace BRIROREL.Distribution
                 // Each More button loads the next page of 24 from the cursor the server returned.
                 if (!string.IsNullOrEmpty(Convert.ToString(root["nextCursor"]))) body.Controls.Add(Button("More", "page-" + cursor, delegate { Publishing(Convert.ToString(root["nextCursor"])); }));
             }
-            catch { if (!IsDisposed) MachineUi.AnnounceForAccessibility(emptyLabel.Text, this); }
+            // A failed request says so in place of the empty-state text, unless the page was left.
+            catch (Exception error) { if (!IsDisposed && !emptyLabel.IsDisposed) { emptyLabel.Text = "Could not load your uploads: " + error.Message; if (emptyLabel.Parent != body) body.Controls.Add(emptyLabel); MachineUi.AnnounceForAccessibility(emptyLabel.Text, this); } }
             if (!IsDisposed) Fit();
         }
 

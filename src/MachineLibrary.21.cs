@@ -181,7 +181,7 @@ namespace BRIROREL.Distribution
 			picture.Image = DecodeReportImage(encoded);
 			picture.Click += delegate { PreviewReportImage(picture.Image); };
 		}
-		catch (Exception) { if (!picture.IsDisposed) { picture.Hide(); Button retry = Button("Retry image", delegate { picture.Show(); LoadReportImage(picture, id, email, generation); }, 150, false); if (picture.Parent != null) picture.Parent.Controls.Add(retry); } }
+		catch (Exception) { if (!picture.IsDisposed) { picture.Hide(); Button retry = null; retry = Button("Retry image", delegate { retry.Dispose(); picture.Show(); LoadReportImage(picture, id, email, generation); }, 150, false); if (picture.Parent != null) picture.Parent.Controls.Add(retry); } }
 		}
 	
 		void SubmitReport()

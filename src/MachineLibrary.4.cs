@@ -119,6 +119,7 @@ namespace BRIROREL.Distribution
 				return;
 			}
 			checkingUpdates = true;
+			string failure = null;
 			try
 			{
 				LauncherRelease launcher = (await CheckLauncherUpdate())?.launcher;
@@ -130,15 +131,16 @@ namespace BRIROREL.Distribution
 			{
 				return;
 			}
-			catch
+			catch (Exception error)
 			{
 				platformUpdate = null;
+				failure = error.Message;
 			}
 			finally
 			{
 				checkingUpdates = false;
 			}
-			Event("Updates", platformUpdate == null ? "The first available update has been checked." : "The first available update was checked. Launcher " + platformUpdate.version + " is available.");
+			Event("Updates", failure != null ? "The update check failed: " + failure : platformUpdate == null ? "The first available update has been checked." : "The first available update was checked. Launcher " + platformUpdate.version + " is available.");
 			ShowPage(page, true);
 		}
 

@@ -78,9 +78,10 @@ namespace BRIROREL.Distribution
             string key=art+"|"+File.GetLastWriteTimeUtc(art).Ticks;Image cached;
             if(projectArtworkCache.TryGetValue(key,out cached))return cached;
             if(new FileInfo(art).Length>8*1024*1024)return null;
-            // The Bitmap copy lets the using block release the file, which FromFile holds open.
-            using(Image live=Image.FromFile(art)){if(live.RawFormat.Guid!=System.Drawing.Imaging.ImageFormat.Png.Guid||live.Width!=(discover?1232:462)||live.Height!=(discover?706:174))return null;
-                Image image=new Bitmap(live);projectArtworkCache.Add(key,image);return image;}
+            // The Bitmap copy lets the using block release the file, which FromFile holds open. A
+            // file that is not an image at all is refused like any other non-PNG.
+            try{using(Image live=Image.FromFile(art)){if(live.RawFormat.Guid!=System.Drawing.Imaging.ImageFormat.Png.Guid||live.Width!=(discover?1232:462)||live.Height!=(discover?706:174))return null;
+                Image image=new Bitmap(live);projectArtworkCache.Add(key,image);return image;}}catch(OutOfMemoryException){return null;}
         }
         /// <summary>
         /// Signed in with a null answer means a check is running, or ownership could not be found.

@@ -428,6 +428,7 @@ internal sealed partial class MachineLibrary : Form {
             if(platformUpdate!=null) updates.Add(new object[]{Label("Mod Machine",360,30,13,Muted),Label(platformUpdate.version,260,30,13,Accent),Button("Re-Pull",delegate{Guard(()=>InstallGame(true,false));},170,true)});
             foreach(var utility in utilities) if(utility.HasUpdate) updates.Add(new object[]{Label(utility.name,360,30,13,Muted),Label(utility.update.available,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{UtilityAction(utility,"install",false);RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
             updates.Add(new object[]{Label("Patch Notes",360,30,13,Muted),Label(DateTime.Now.ToString("h:mm tt"),260,30,13,Muted),Button(latestRelease==null?"View":"New Update",()=>ShowPatchNotes(),170,latestRelease!=null)});
+            foreach(Control c in body.Controls.Cast<Control>().ToArray()) c.Dispose();
             body.Controls.Clear();
             body.Controls.Add(Label("Updates",900,36,21,Color.White));
             body.Controls.Add(Label(updates.Count==0?"Everything is current.":updates.Count==1&&updates[0][2] is Button?((Label)updates[0][1]).Text:"Live updates are available.",900,28,10,Muted));
@@ -552,7 +553,7 @@ internal sealed partial class MachineLibrary : Form {
         CancelTransfer(); transferring=true;downloadActive=true;ShowPage("Updates");RefreshDownloadCard();
         try {
             var scope=await Task.Run(()=>{
-                transferCancellation=new CancellationTokenSource();MachineInstallation.BuildWithProgress(project,transferCancellation.Token,VerifyObserver,message=>notice.Text=message);SaveOptionalSettings();RefreshTransfer();return MachineMods.Scan(project);
+                transferCancellation=new CancellationTokenSource();MachineInstallation.BuildWithProgress(project,transferCancellation.Token,VerifyObserver,message=>BeginInvoke((Action)(()=>notice.Text=message)));SaveOptionalSettings();BeginInvoke((Action)RefreshTransfer);return MachineMods.Scan(project);
             });
             if(!scope.Ok) throw new IOException("Fix the mod scope before reinstalling.");
             var Item=Path.Combine(project,"Packaging","Package.json");string name;using(var r=File.OpenText(Item))name=(string)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.ReadToEnd())["name"];

@@ -214,15 +214,15 @@ namespace BRIROREL.Distribution {
 			}
 		}
 		/// <summary>
-		/// Clears any obsolete listener first, starts the script only when the recorded pid is not
-		/// alive, then polls health up to 70 times with a 1 s pause after each connection failure.
+		/// Only when the recorded pid is not alive does it clear any obsolete listener and start the
+		/// script, then it polls health up to 70 times with a 1 s pause after each connection failure.
 		/// </summary>
 		private async Task EnsureStudioService(string owner) {
-			StopObsoleteStudio(owner); Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Studio"));
+			Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Studio"));
 			// An unreadable or missing pid file, bad content, or a pid that no longer exists all
 			// leave existing null, which starts a new service.
 			Process existing = null; try { existing = Process.GetProcessById(int.Parse(File.ReadAllText(studioPidPath))); } catch { }
-			if (existing == null || existing.HasExited) { Process.Start("powershell.exe", "-NoLogo -NoProfile -ExecutionPolicy Bypass -File \"" + studioScript + "\""); }
+			if (existing == null || existing.HasExited) { StopObsoleteStudio(owner); Process.Start("powershell.exe", "-NoLogo -NoProfile -ExecutionPolicy Bypass -File \"" + studioScript + "\""); }
 			for (int i = 0; i < 70; i++) {
 				// Only WebException is retried. A reply without a non-null launcherAccess ends the
 				// wait with an exception instead of another attempt.
@@ -278,7 +278,7 @@ namespace BRIROREL.Distribution {
 			// prefix when uploads are chosen. For example, checked with 120 gives "manual,120",
 			// and unchecked with Unlimited gives "0".
 			Button create = Button(account.Windows == null ? "Create with agent" : "Enable Windows", delegate { if (string.IsNullOrWhiteSpace(request.Text)) { MessageBox.Show(dialog, "Enter a mod request (1–500 characters)."); return; } instructions = request.Text.Trim(); string automatic = timeout == null || unlimited.Checked ? "0" : ((int)timeout.Value).ToString(CultureInfo.InvariantCulture); saveMode = upload.Checked ? "manual," + automatic : automatic; dialog.DialogResult = DialogResult.OK; }, 168, true); create.Bounds = new Rectangle(318, uploadY + 50, 106, 44); dialog.Controls.Add(create); dialog.AcceptButton = create; dialog.CancelButton = cancel;
-			if (dialog.ShowDialog(this) != DialogResult.OK) return;
+			bool accepted = dialog.ShowDialog(this) == DialogResult.OK; dialog.Dispose(); if (!accepted) return;
 			string version, activeId, activeVersion, activeStatus, owner, email;
 			try {
 				await RenewStudioSession(account.Email, account.Email);
@@ -301,16 +301,16 @@ namespace BRIROREL.Distribution {
 				// renewal timer stops.
 				if (await Task.WhenAny(service, Task.Delay(300000)) != service) { await EndStudioSession(); throw new TimeoutException("Studio is still opening. Adapter is building or restoring now and will open automatically when ready."); }
 				await service; notice.Text = "Creating or reopening a Studio Mod…"; notice.Refresh(); await Task.Run(delegate { StudioRequest("/__studio/account", owner); });
-				if (!string.IsNullOrEmpty(saveMode)) StudioRequest("/__studio/app-version-save", null + Uri.EscapeDataString(saveMode) + "&session=" + studioSession);
+				if (!string.IsNullOrEmpty(saveMode)) StudioRequest("/__studio/app-version-save?saveMode=" + Uri.EscapeDataString(saveMode) + "&session=" + studioSession);
+				// Versions compare ordinally as strings. An unfinished job owned by an older
+				// version is left for the newer launcher instead of being replaced.
+				if (activeVersion != null && version != null && String.CompareOrdinal(version, activeVersion) > 0 && activeStatus != "completed" && activeStatus != "failed") { await EndStudioSession(); throw new IOException("Older local Studio reported a newer launcher. Install the newer launcher to recover its paused work."); }
 				// A job left from an earlier turn is cancelled and waited on for up to 55 s. If it
 				// is still running, the method stops instead of starting a second job.
 				if (activeId != null) StudioRequest("/__studio/job-cancel?id=" + activeId);
 				string activeOutcome = activeId == null ? "" : (string)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(StudioRequest("/__studio/job-wait?id=" + activeId + "&timeout=55000"))["status"];
 				if (activeId != null && activeOutcome == "running") throw new IOException("Studio could not stop the previous local turn.");
-				// Versions compare ordinally as strings. An unfinished job owned by an older
-				// version is left for the newer launcher instead of being replaced.
-				if (activeVersion != null && version != null && String.CompareOrdinal(version, activeVersion) > 0 && activeStatus != "completed" && activeStatus != "failed") { await EndStudioSession(); throw new IOException("Older local Studio reported a newer launcher. Install the newer launcher to recover its paused work."); }
-				Dictionary<string, object> response = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(StudioRequest("/__studio/start?enableWindows=1&instructions=" + Uri.EscapeDataString(instructions) + "&access=" + Uri.EscapeDataString((string)access["accessToken"]), null, studioSession));
+				Dictionary<string, object> response = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(StudioRequest("/__studio/start?enableWindows=" + (account.Windows == null ? "0" : "1") + "&instructions=" + Uri.EscapeDataString(instructions) + "&access=" + Uri.EscapeDataString((string)access["accessToken"]), null, studioSession));
 				if (root != null) { root.Visible = false; Application.DoEvents(); }
 				string endpoint = (string)response["runningPath"]; string modId = (string)response["modId"];
 				// The created package is verified against the reported hash and size before the

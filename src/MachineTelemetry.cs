@@ -40,12 +40,17 @@ namespace BRIROREL.Distribution
                 try
                 {
                     if (!account.SignedIn || !Directory.Exists(folder)) return;
+                    // A file that cannot be read or sent stays queued and the others are still sent.
                     foreach (string path in Directory.GetFiles(folder, "*.json").OrderBy(File.GetCreationTimeUtc).Take(100))
                     {
-                        Pending pending = new JavaScriptSerializer().Deserialize<Pending>(File.ReadAllText(path));
-                        if (pending.email != account.Email) continue;
-                        account.Rpc(pending.method, pending.payload);
-                        File.Delete(path);
+                        try
+                        {
+                            Pending pending = new JavaScriptSerializer().Deserialize<Pending>(File.ReadAllText(path));
+                            if (pending.email != account.Email) continue;
+                            account.Rpc(pending.method, pending.payload);
+                            File.Delete(path);
+                        }
+                        catch { }
                     }
                 }
                 catch { }

@@ -348,7 +348,7 @@ namespace BRIROREL.Distribution {
         }
         /// <summary>
         /// The signed-in account's reports from the past 30 days (at most the last 20), reshaped
-        /// for the Reports page: kind, id, status, public_code (the filing date), text and
+        /// for the Reports page: kind, id, status, created_at (the filing date), text and
         /// has_image. Rows without a readable filing date are left out.
         /// </summary>
         public string ListReports() {
@@ -361,7 +361,7 @@ namespace BRIROREL.Distribution {
                 object created, image; DateTime filed;
                 if (row == null || !row.TryGetValue("created_at", out created) || !DateTime.TryParse(Convert.ToString(created), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out filed)) continue;
                 if (filed.ToUniversalTime() < DateTime.UtcNow.AddDays(-30)) continue;
-                list.Add(new Dictionary<string, object> { { "kind", row["kind"] }, { "id", row["id"] }, { "status", row["status"] }, { "public_code", Convert.ToString(created) }, { "text", row["body"] }, { "has_image", row.TryGetValue("has_screenshot", out image) && Convert.ToBoolean(image) } });
+                list.Add(new Dictionary<string, object> { { "kind", row["kind"] }, { "id", row["id"] }, { "status", row["status"] }, { "created_at", Convert.ToString(created) }, { "text", row["body"] }, { "has_image", row.TryGetValue("has_screenshot", out image) && Convert.ToBoolean(image) } });
             }
             return json.Serialize(list);
         }

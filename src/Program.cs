@@ -45,13 +45,13 @@ namespace BRIROREL.Distribution {
             var rows = jss.DeserializeObject(json) as object[];
             // A null or non-array payload is treated the same as an empty list.
             if (rows == null || rows.Length == 0) { body.Controls.Add(Label("You have not reported anything yet.", 900, 48, 12f, Muted)); Fit(); return; }
-            // Each row must deserialize to a JSON object holding kind, id, status, public_code,
+            // Each row must deserialize to a JSON object holding kind, id, status, created_at,
             // text and has_image. A missing key throws here.
             foreach (System.Collections.Generic.Dictionary<string, object> item in rows) {
                 string kind = Convert.ToString(item["kind"]), id = Convert.ToString(item["id"]);
                 // RoundtripKind keeps a trailing Z or an offset, so ToLocalTime converts from the
                 // right zone before the "g" short date and time format is applied.
-                body.Controls.Add(Label(kind + " · " + Convert.ToString(item["status"]) + " · " + DateTime.Parse(Convert.ToString(item["public_code"]), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("g"), 900, 32, 13f, Accent));
+                body.Controls.Add(Label(kind + " · " + Convert.ToString(item["status"]) + " · " + DateTime.Parse(Convert.ToString(item["created_at"]), null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("g"), 900, 32, 13f, Accent));
                 body.Controls.Add(Label(Convert.ToString(item["text"]), 900, 60, 11f, System.Drawing.Color.White));
                 var divider = new Panel { Width = 900, Height = 1, Margin = new System.Windows.Forms.Padding(0, 8, 0, 8), BackColor = BorderColor };
                 body.Controls.Add(divider);
@@ -59,11 +59,11 @@ namespace BRIROREL.Distribution {
                     var picture = new PictureBox { Width = 420, Height = 236, MaximumSize = new System.Drawing.Size(640, 360), SizeMode = PictureBoxSizeMode.Zoom, BackColor = PanelColor, Cursor = Cursors.Hand };
                     // A click fetches and decodes the full image again instead of reusing the
                     // thumbnail. A failed fetch is ignored, and BeginInvoke moves the preview back
-                    // to the UI thread.
+                    // to the UI thread, which disposes the decoded copy once the viewer closes.
                     EventHandler open = (s, a) => Task.Run(() => account.ReportImage(email, id)).ContinueWith(task => {
                         if (task.IsFaulted) return;
                         var image = DecodeReportImage(task.Result);
-                        BeginInvoke(new System.Action(() => PreviewReportImage(image)));
+                        BeginInvoke(new System.Action(() => { using (image) PreviewReportImage(image); }));
                     });
                     picture.Click += open;
                     body.Controls.Add(picture);

@@ -353,7 +353,7 @@ namespace BRIROREL.Distribution
                 var message = Label(modName + " requires DC Aftermath v" + release.sequence + ".\n" +
                     (installed == 0 ? "BRIROREL is not installed." : "Your installed game is v" + installed + ".") +
                     "\n\nContinue to install " + release.release + ", then install the mod? Your saves will be preserved.", 510, 155);
-                message.Location = new Point(CardsPerPage, 20); dialog.Controls.Add(message);
+                message.Location = new Point(24, 20); dialog.Controls.Add(message);
                 var ok = Button("Continue", delegate { dialog.DialogResult = DialogResult.OK; dialog.Close(); }, 150, true);
                 ok.Location = new Point(220, 180);
                 var cancel = Button("Cancel", delegate { dialog.DialogResult = DialogResult.Cancel; dialog.Close(); }, 150);

@@ -41,11 +41,13 @@ namespace BRIROREL.Distribution
             string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "WebView2", "1.0.3537.50");
             Directory.CreateDirectory(root);
             string loader = Path.Combine(root, "WebView2Loader.dll");
-            // An existing file is reused unchanged and is not rewritten on later runs.
+            // An existing file is reused unchanged and is not rewritten on later runs. The copy is
+            // written beside it and moved in place once whole, so an interrupted copy is not reused.
             if (!File.Exists(loader))
             {
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("WebView2Loader.dll"))
-                using (FileStream output = File.Create(loader)) { stream.CopyTo(output); }
+                using (FileStream output = File.Create(loader + ".partial")) { stream.CopyTo(output); }
+                File.Move(loader + ".partial", loader);
             }
             // Loading by full path puts the loader in the process before WebView2 asks for it by
             // name.

@@ -290,7 +290,7 @@ def create_activation(user, a):
     need_admin(user)
     aid, code = str(uuid.uuid4()), "-".join(secrets.token_hex(2).upper() for _ in range(4))
     S["activations"][aid] = {"code": code, "game": a.get("p_game"), "max_uses": a.get("p_max_uses"), "expires": now() + 86400 * int(a.get("p_days") or 30), "disabled": False}
-    log("activation code %s created by %s (id %s)" % (code, user["email"], aid))
+    log("activation code %s created by %s (id %s, expires in %s days)" % (code, user["email"], aid, a.get("p_days")))
     return 200, {"activation_code": code, "id": aid}
 
 

@@ -266,6 +266,13 @@ namespace ModMachine.Tests
                         Press(window, revoke ? "Revoke access" : "Grant access", (revoke ? "Access revoked for " : "Access granted to ") + player.UserId + ".");
                         Assert.False(player.HasGame(MachineAccount.GameKey));
                     }
+                    // An activation code expires after the days typed on the page.
+                    Type(window, "Code expires after days (1–365)", "7");
+                    Click(window, "Create activation code");
+                    Ui.Pump(() => !Ui.Field<bool>(window, "accountBusy"), () => "Account page: " + Ui.Field(window, "accountMessage"));
+                    Assert.StartsWith("Released ", (string)Ui.Field(window, "accountMessage"));
+                    Ui.Pump(() => service.Log.Contains("created by " + email), () => service.Log);
+                    Assert.Matches("created by " + email + @" \(id [-0-9a-f]+, expires in 7 days\)", service.Log);
                 }
             });
         }

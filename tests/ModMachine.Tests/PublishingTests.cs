@@ -219,6 +219,10 @@ namespace ModMachine.Tests
                 var manifest = Json(Convert.ToString(upload["manifest"]));
                 Assert.Equal(new object[] { "1.2.0", "Pat Renamed" }, new[] { manifest["version"], manifest["publisher"] });
             }
+            // A release sent without this dialog has no receipt here; its take-down succeeds all the same.
+            File.Delete(receiptPath); Upload(folder, "1.3.0");
+            InWindow(window => Publish(window, folder, Press("Take down"), Shows("Public release removed. This package remains private to the creator.")));
+            Assert.Equal("withdrawn", Status(id, "1.3.0"));
         }
 
         [Fact]
@@ -274,6 +278,11 @@ namespace ModMachine.Tests
                 All(body).OfType<Button>().Single(b => b.Text == "More").PerformClick();
                 Until(() => All(body).Any(c => c.Text == "Sky Mod  ·  1.0.1"));
                 Assert.Equal(1, All(body).Count(c => c.Text.StartsWith("Sky Mod  ·  ")));
+                // A list the service refuses says so, not that nothing was published.
+                service.Role(account.Email, false, false);
+                typeof(MachineLibrary).GetMethod("ShowPage", Flags).Invoke(window, new object[] { "Publishing", true });
+                Until(() => All(body).Any(c => c.Text == "Could not load your uploads: The remote server returned an error: (403) Forbidden."), window);
+                service.Role(account.Email, false, true);
             });
             Assert.Equal("withdrawn", Status(Convert.ToString(uploads[24]["modId"]), "1.0.25"));
         }

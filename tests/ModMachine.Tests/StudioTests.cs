@@ -159,11 +159,19 @@ namespace ModMachine.Tests
                 // And it plays: the game of the feed stand-in starts with the mod mounted over its parent.
                 Assert.Contains("mount " + package.id + " 1.0.0 map demo-02 layers " + tanks + " | " + Path.GetDirectoryName(project), PlayRun(window, project));
 
+                // A second click while the first creation runs starts no second one.
+                ShowPage(window, "Studio");
+                All(window).OfType<TextBox>().Single(t => t.MaxLength == 48).Text = "Twin Mod";
+                Find(window, "Create new mod").PerformClick(); Find(window, "Create new mod").PerformClick();
+                AwaitNotice(window, text => text.StartsWith("Created "));
+                for (var end = DateTime.Now.AddSeconds(3); DateTime.Now < end; Thread.Sleep(10)) Application.DoEvents();
+                Assert.StartsWith("Created ", Field<Label>(window, "notice").Text);
+
                 ShowPage(window, "Studio");
                 All(window).OfType<TextBox>().Single(t => t.MaxLength == 48).Text = "my mod of tanks";
                 Find(window, "Create new mod").PerformClick();
                 AwaitNotice(window, text => text.Contains("already exists"));
-                Assert.Equal(2, Directory.GetDirectories(library).Length);
+                Assert.Equal(3, Directory.GetDirectories(library).Length);
             });
         }
 
