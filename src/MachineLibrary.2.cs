@@ -135,7 +135,8 @@ namespace BRIROREL.Distribution
                             // The backup name has a UTC timestamp to the second, such as
                             // "MyMod.backup-20240101120000", so it does not collide with the live
                             // folder.
-                            if (Directory.Exists(destination)) Directory.Move(destination, backup); bool installed = false;
+                            if (Directory.Exists(destination)) Directory.Move(destination, backup);
+                            bool installed = false;
                             // ExtractToDirectory throws if the target folder exists, so any
                             // earlier copy is moved aside first. On a failure before the backup is
                             // deleted the partial folder is deleted and the earlier copy is moved

@@ -428,10 +428,7 @@ internal sealed partial class MachineLibrary : Form {
             if(platformUpdate!=null) updates.Add(new object[]{Label("Mod Machine",360,30,13,Muted),Label(platformUpdate.version,260,30,13,Accent),Button("Re-Pull",delegate{Guard(()=>InstallGame(true,false));},170,true)});
             foreach(var utility in utilities) if(utility.HasUpdate) updates.Add(new object[]{Label(utility.name,360,30,13,Muted),Label(utility.update.available,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{UtilityAction(utility,"install",false);RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
             updates.Add(new object[]{Label("Patch Notes",360,30,13,Muted),Label(DateTime.Now.ToString("h:mm tt"),260,30,13,Muted),Button(latestRelease==null?"View":"New Update",()=>ShowPatchNotes(),170,latestRelease!=null)});
-            foreach(Control c in body.Controls.Cast<Control>().ToArray()) c.Dispose();
-            body.Controls.Clear();
-            body.Controls.Add(Label("Updates",900,36,21,Color.White));
-            body.Controls.Add(Label(updates.Count==0?"Everything is current.":updates.Count==1&&updates[0][2] is Button?((Label)updates[0][1]).Text:"Live updates are available.",900,28,10,Muted));
+            Clear("Updates",updates.Count==0?"Everything is current.":updates.Count==1&&updates[0][2] is Button?((Label)updates[0][1]).Text:"Live updates are available.");
             var table=new FlowLayoutPanel{Width=900,Height=34,Margin=new Padding(0,16,0,0)};
             foreach(var heading in new[]{"Item","Version","Status"}) table.Controls.Add(new Label{Text=heading,Width=heading=="Item"?360:heading=="Version"?260:170,Height=30,Font=new Font("Segoe UI",8,FontStyle.Bold,GraphicsUnit.Pixel),ForeColor=Muted});
             body.Controls.Add(table);
