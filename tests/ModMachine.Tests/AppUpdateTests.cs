@@ -55,7 +55,7 @@ namespace ModMachine.Tests
     }
 
     /// <summary>
-    /// The launcher updating itself (MachineLibrary.3.cs App updates, .17.cs CheckGameUpdates, Updater's
+    /// The launcher updating itself (MachineLibrary.DownloadsPage.cs App updates, .GameUpdates.cs CheckGameUpdates, Updater's
     /// CheckLauncher, DownloadLauncher and ReplaceLauncher) and the Downloads window of Launcher.cs. In the
     /// account collection, as the other main-window tests that set XDG_DATA_HOME, so they take turns.
     /// </summary>

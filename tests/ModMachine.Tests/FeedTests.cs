@@ -11,7 +11,7 @@ namespace ModMachine.Tests
 {
     /// <summary>
     /// The game's install, update and repair through Updater as MachineLibrary uses it (InstallGame in
-    /// MachineLibrary.18.cs, CheckGameUpdates in .17.cs), against the release feed stand-in.
+    /// MachineLibrary.GameInstall.cs, CheckGameUpdates in .GameUpdates.cs), against the release feed stand-in.
     /// </summary>
     [Collection("Feed")]
     public class FeedTests : IDisposable

@@ -15,9 +15,9 @@ using static ModMachine.Tests.Ui;
 namespace ModMachine.Tests
 {
     /// <summary>
-    /// The game's jobs as the main window runs them (CheckGameUpdates in MachineLibrary.17.cs,
-    /// InstallGame and Repair in .18.cs, UninstallGame in .17.cs, Play in .16.cs, the Downloads
-    /// page's release picker in .3.cs), signed in at the account stand-in, against the feed stand-in.
+    /// The game's jobs as the main window runs them (CheckGameUpdates in MachineLibrary.GameUpdates.cs,
+    /// InstallGame and Repair in .GameInstall.cs, UninstallGame in .GameUpdates.cs, Play in .Play.cs, the Downloads
+    /// page's release picker in .DownloadsPage.cs), signed in at the account stand-in, against the feed stand-in.
     /// </summary>
     [Collection("Account service")]
     public class GameTests : IDisposable

@@ -22,7 +22,7 @@ namespace ModMachine.Tests
     /// <summary>
     /// The publishing jobs of the main window, signed in as a publisher, against the publishing service
     /// stand-in (stubs/publishing, started here for the account stand-in of the collection): the publish
-    /// dialog (PublishStudioMod, MachineLibrary.12.cs) and the Publishing page (MachineLibrary.2.cs).
+    /// dialog (PublishStudioMod, MachineLibrary.PublishingTools.cs) and the Publishing page (MachineLibrary.PublishingPage.cs).
     /// Message boxes are answered OK and their texts kept in boxes.
     /// </summary>
     [Collection("Account service")]

@@ -14,8 +14,8 @@ using static ModMachine.Tests.Ui;
 namespace ModMachine.Tests
 {
     /// <summary>
-    /// The Utilities and Engine pages (MachineLibrary.4.cs UtilitiesPage, 14.cs StartUtilityAction,
-    /// 15.cs UtilityAction) with the engine "mme" and the server utility, signed in, against the feed
+    /// The Utilities and Engine pages (MachineLibrary.Utilities.cs UtilitiesPage, .UtilityActions.cs StartUtilityAction,
+    /// .BackgroundRefresh.cs UtilityAction) with the engine "mme" and the server utility, signed in, against the feed
     /// stand-in; engine-previous and server-previous are its utility feeds one release behind.
     /// </summary>
     [Collection("Account service")]

@@ -18,7 +18,7 @@ namespace BRIROREL.Distribution
     {
 	/// <summary>
 	/// The Bug Reports page of the side bar, and every reload of it: the reports board with its
-	/// new-report, edit, archive and delete actions (LoadReports). Program.cs's shorter list,
+	/// new-report, edit, archive and delete actions (LoadReports). MachineLibrary.AccountPage.cs's shorter list,
 	/// RecentReportsPage, stays without a caller.
 	/// </summary>
 	void ReportsPage() { LoadReports(); }
