@@ -294,9 +294,9 @@ internal sealed partial class MachineLibrary : Form {
                 // is absent. It is only compared within this process.
                 int before=File.Exists(pointer)?File.ReadAllText(pointer).GetHashCode():0;
                 folder=await Task.Run(()=>MachineMods.PrepareForStart(libraryRoot,selected,Runtime(),id=>workspace!=null||account.HasGame(id)));
-                if(MachineInstallation.BuildRelease(libraryRoot)){
+                if(MachineInstallation.HasNativeGameplay(libraryRoot)){
                     notice.Text="Relinking your editor build…";
-                    await Task.Run(()=>MachineInstallation.TryRunPublic(Path.Combine(workspace,"scripts","release-windows.ps1"),"-Platform","windows-x64","-NoTags"));
+                    await Task.Run(()=>MachineInstallation.TryRunPowerShell(Path.Combine(workspace,"scripts","release-windows.ps1"),"-Platform","windows-x64","-NoTags"));
                     await Task.Run(()=>MachineMods.Restore(folder));
                     // The script moved the pointer to a new build, so mods are synced and prepared
                     // again for it.
@@ -550,11 +550,11 @@ internal sealed partial class MachineLibrary : Form {
         CancelTransfer(); transferring=true;downloadActive=true;ShowPage("Updates");RefreshDownloadCard();
         try {
             var scope=await Task.Run(()=>{
-                transferCancellation=new CancellationTokenSource();MachineInstallation.BuildWithProgress(project,transferCancellation.Token,VerifyObserver,message=>BeginInvoke((Action)(()=>notice.Text=message)));SaveOptionalSettings();BeginInvoke((Action)RefreshTransfer);return MachineMods.Scan(project);
+                transferCancellation=new CancellationTokenSource();MachineInstallation.VerifyWithProgress(project,transferCancellation.Token,VerifyObserver,message=>BeginInvoke((Action)(()=>notice.Text=message)));SaveOptionalSettings();BeginInvoke((Action)RefreshTransfer);return MachineMods.Scan(project);
             });
             if(!scope.Ok) throw new IOException("Fix the mod scope before reinstalling.");
             var Item=Path.Combine(project,"Packaging","Package.json");string name;using(var r=File.OpenText(Item))name=(string)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.ReadToEnd())["name"];
-            MachineProjects.AddRecent(libraryRoot,project,name);ReloadProjects();
+            MachineProjects.RegisterProjectLibrary(libraryRoot,project,name);ReloadProjects();
             selected=project;notice.Text=name+" reinstalled.";ClearTransferProgress();ShowPage("Mods",!disposeBeforeCommit);
         } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Reinstall cancelled.";ShowPage(page);}
         catch(Exception e){ ClearTransferProgress();notice.Text=e.Message;MessageBox.Show(this,e.Message,"Could not Reinstall",MessageBoxButtons.OK,MessageBoxIcon.Warning);}

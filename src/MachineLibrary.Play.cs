@@ -22,8 +22,8 @@ sealed partial class MachineLibrary:Form {
   loadingProjects=true;int generation=projectGeneration;
   try{
    var found=await Task.Run(()=>{var r=new List<string>();
-    foreach(var path in MachineProjects.Roots(Path.GetDirectoryName(Application.ExecutablePath)).Concat(MachineProjects.ModsOnly(projects))){
-     // Missing paths are dropped, and a path found both as a root and as a listed mod is kept
+    foreach(var path in MachineProjects.ProjectDocuments(Path.GetDirectoryName(Application.ExecutablePath)).Concat(MachineProjects.ModsOnly(projects))){
+     // Missing paths are dropped, and a path found both as a library project and as a listed mod is kept
      // once.
      if(MachineProjects.Exists(path)&&!r.Contains(path))r.Add(path);}
     // A fixed order means an unchanged disk compares equal below, so the page is not rebuilt.

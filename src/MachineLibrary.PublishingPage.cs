@@ -396,7 +396,7 @@ namespace BRIROREL.Distribution
         {
             ModPackage package = MachineMods.Read(folder);
             File.WriteAllText(Path.Combine(folder, "project.json"), new JavaScriptSerializer().Serialize(new MachineProject { name = package.name, kind = "Mod", map = package.map, package = "mod-package.json", publisher = package.publisher, userCreated = true, ownerUserId = account.UserId }));
-            MachineProjects.AddRecent(libraryRoot, folder, title);
+            MachineProjects.RegisterProjectLibrary(libraryRoot, folder, title);
         }
         void Notify(string text) { notice.Text = text; }
         /// <summary>

@@ -256,9 +256,9 @@ namespace BRIROREL.Distribution {
 			if (creatingStudioMod) return;
 			if (account.PublisherAccessEmail != account.Email || !account.PublisherReady) { notice.Text = "Waiting for Studio permission."; return; }
 			Directory.CreateDirectory(libraryRoot); Directory.CreateDirectory(agentRoot); Directory.CreateDirectory(Path.Combine(agentRoot, "Accounts", "publisher"));
-			Form dialog = new Form { Text = account.Windows == null ? "Create with agent" : "Enable Windows: " + account.Title, ClientSize = new Size(460, account.Windows == null ? 300 : 360), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Ink, ForeColor = Color.White };
-			Label name = Label(account.Windows == null ? "Describe your new mod" : "Enable Windows for " + account.Title + " Standalone", 400, account.Windows == null ? 28 : 54, 14, Color.White); name.Location = new Point(24, 16); dialog.Controls.Add(name);
-			TextBox request = new TextBox { Text = account.Windows == null ? "" : "Enable Windows for " + account.Title + " Standalone", MaxLength = 500, Bounds = new Rectangle(24, 52, 400, 92), Font = Small, Multiline = true };
+			Form dialog = new Form { Text = account.Windows == null ? "Create with agent" : "Enable Windows: " + account.WindowsDescription, ClientSize = new Size(460, account.Windows == null ? 300 : 360), StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, BackColor = Ink, ForeColor = Color.White };
+			Label name = Label(account.Windows == null ? "Describe your new mod" : "Enable Windows for " + account.WindowsDescription + " Standalone", 400, account.Windows == null ? 28 : 54, 14, Color.White); name.Location = new Point(24, 16); dialog.Controls.Add(name);
+			TextBox request = new TextBox { Text = account.Windows == null ? "" : "Enable Windows for " + account.WindowsDescription + " Standalone", MaxLength = 500, Bounds = new Rectangle(24, 52, 400, 92), Font = Small, Multiline = true };
 			dialog.Controls.Add(request);
 			NumericUpDown timeout = null; CheckBox unlimited = null;
 			if (account.Windows == null) {
@@ -320,7 +320,7 @@ namespace BRIROREL.Distribution {
 				string message = "Editing " + response["studioMod"] + ", version " + response["studioVersion"];
 				if (account.Windows != null) message += " — enabling Windows only";
 				notice.Text = message + ".";
-				await AttachStudioBrowser(notice, owner, email, account.Title);
+				await AttachStudioBrowser(notice, owner, email, account.WindowsDescription);
 				// Runs once the browser has detached. Failures to delete the project file are
 				// ignored.
 				StopObsoleteStudio(owner); try { File.Delete(builtinStudioProject); } catch { }

@@ -451,9 +451,9 @@ namespace BRIROREL.Distribution {
             Need(File.Exists(manifestPath) && new FileInfo(manifestPath).Length <= 64 * 1024, "Missing or oversized mod-package.json.");
             ModPackage p = Json().Deserialize<ModPackage>(File.ReadAllText(manifestPath));
             // "brirorel" is reserved for the base game as a parent id.
-            Version version; Need(p != null && p.schemaVersion == 2 && Id(p.id) && p.id != "brirorel" && !string.IsNullOrWhiteSpace(p.name) && p.name.Length <= 48 && Version.TryParse(p.version, out version), "Invalid mod identity/version.");
-            Need(p.requires != null && Id(p.requires.id) && p.requires.id != p.id, "A mod must declare its parent.");
-            Need(Id(p.map), "Invalid map id.");
+            Version version; Need(p != null && p.schemaVersion == 2 && ValidId(p.id) && p.id != "brirorel" && !string.IsNullOrWhiteSpace(p.name) && p.name.Length <= 48 && Version.TryParse(p.version, out version), "Invalid mod identity/version.");
+            Need(p.requires != null && ValidId(p.requires.id) && p.requires.id != p.id, "A mod must declare its parent.");
+            Need(ValidId(p.map), "Invalid map id.");
             // A brirorel parent is bounded by build range. A mod parent is pinned by exact version.
             if (p.requires.id == "brirorel") {
                 Need(ValidBuildRange(p.requires.minimumBuild, p.requires.maximumBuild), "Declare a minimum BRIROREL build; an optional maximum must not be below it.");
@@ -509,7 +509,7 @@ namespace BRIROREL.Distribution {
         /// Ids become folder names: lowercase, starting with a letter, at most 64 characters, and
         /// never a reserved Windows device name.
         /// </summary>
-        public static bool Id(string id) { return id != null && Regex.IsMatch(id, "^[a-z][a-z0-9-]{0,63}$") && new[] { "con", "prn", "aux", "nul" }.Contains(id) == false && !Regex.IsMatch(id, "^(com|lpt)[0-9]$"); }
+        public static bool ValidId(string id) { return id != null && Regex.IsMatch(id, "^[a-z][a-z0-9-]{0,63}$") && new[] { "con", "prn", "aux", "nul" }.Contains(id) == false && !Regex.IsMatch(id, "^(com|lpt)[0-9]$"); }
         public static string Inside(string root, string relative) {
             Need(!string.IsNullOrEmpty(relative) && !Path.IsPathRooted(relative), "Package paths must be relative.");
             var normalized = relative.Replace('\\', '/');

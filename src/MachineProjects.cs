@@ -52,7 +52,7 @@ public static class MachineProjects {
  /// project.json) outside the primary library registers its own library folder in the shared index,
  /// which Discover reads. A project inside the primary library needs nothing.
  /// </summary>
- public static void AddRecent(string library, string project, string name) {
+ public static void RegisterProjectLibrary(string library, string project, string name) {
   string folder = File.Exists(project) ? Path.GetDirectoryName(Path.GetFullPath(project)) : Path.GetFullPath(project);
   if (!File.Exists(Path.Combine(folder, "project.json"))) throw new IOException(name + " has no project.json in " + folder + ".");
   string parent = Path.GetDirectoryName(folder);
@@ -89,7 +89,7 @@ public static class MachineProjects {
  /// are allowed. Packaged projects must name mod-package.json, and their map must match the
  /// package's.
  /// </summary>
- static MachineProject ReadProject(string path, bool validateContent) { if (new FileInfo(path).Length > 16384) throw new IOException("Project document is too large."); MachineProject p = new JavaScriptSerializer().Deserialize<MachineProject>(File.ReadAllText(path)); if (p == null || p.schema != 1 || string.IsNullOrWhiteSpace(p.name) || p.name.Length > 64 || !new[] {"Game","Mod","Mode"}.Contains(p.kind) || (p.package == null ? !Maps.Contains(p.map) : !MachineMods.Id(p.map)) || p.template != "brirorel-combined-arms" || p.dependency != "brirorel") throw new IOException("Unsupported project template or invalid project document."); if (p.package != null) { if (p.package != "mod-package.json") throw new IOException("Invalid mod package path."); ModPackage package = validateContent ? MachineMods.Read(Path.GetDirectoryName(path)) : MachineMods.ReadMetadata(Path.GetDirectoryName(path)); if (p.map != package.map) throw new IOException("Project map does not match its mod package."); } return p; }
+ static MachineProject ReadProject(string path, bool validateContent) { if (new FileInfo(path).Length > 16384) throw new IOException("Project document is too large."); MachineProject p = new JavaScriptSerializer().Deserialize<MachineProject>(File.ReadAllText(path)); if (p == null || p.schema != 1 || string.IsNullOrWhiteSpace(p.name) || p.name.Length > 64 || !new[] {"Game","Mod","Mode"}.Contains(p.kind) || (p.package == null ? !Maps.Contains(p.map) : !MachineMods.ValidId(p.map)) || p.template != "brirorel-combined-arms" || p.dependency != "brirorel") throw new IOException("Unsupported project template or invalid project document."); if (p.package != null) { if (p.package != "mod-package.json") throw new IOException("Invalid mod package path."); ModPackage package = validateContent ? MachineMods.Read(Path.GetDirectoryName(path)) : MachineMods.ReadMetadata(Path.GetDirectoryName(path)); if (p.map != package.map) throw new IOException("Project map does not match its mod package."); } return p; }
  public static string Create(string root, string name, string kind, string map) {
   name = name.Trim(); if (name.Length == 0 || name.Length > 64 || name.Any(char.IsControl)) throw new ArgumentException("Use a project name between 1 and 64 characters."); if (!new[] { "Game", "Mod", "Mode" }.Contains(kind) || !Maps.Contains(map)) throw new ArgumentException("Choose a supported project type and map.");
   // A GUID folder name keeps project names out of paths and avoids collisions.
@@ -103,7 +103,7 @@ public static class MachineProjects {
  /// the launcher, else %LOCALAPPDATA%\ModMachine\projects) plus the registered shared libraries.
  /// Invalid projects and an unreadable index are skipped, as Discover does.
  /// </summary>
- public static IEnumerable<string> Roots(string appDirectory) {
+ public static IEnumerable<string> ProjectDocuments(string appDirectory) {
   string primary = null;
   for (DirectoryInfo d = new DirectoryInfo(appDirectory); d != null; d = d.Parent)
    if (File.Exists(Path.Combine(d.FullName, "CMakeLists.txt")) && Directory.Exists(Path.Combine(d.FullName, "mods"))) { primary = Path.Combine(d.FullName, "userdata", "mod-machine", "projects"); break; }

@@ -222,12 +222,12 @@ namespace BRIROREL.Distribution
                 try
                 {
                     if (!account.SignedIn || string.IsNullOrEmpty(account.UserId)) return;
-                    string email = account.Email, reader = account.UserId, key = reader + "/" + userdata + "/" + mod;
+                    string email = account.Email, userId = account.UserId, key = userId + "/" + userdata + "/" + mod;
                     DateTime last;
                     if (careerPoll.TryGetValue(key, out last) && (DateTime.UtcNow - last).TotalSeconds < 10) return;
                     careerPoll[key] = DateTime.UtcNow;
                     string root = Path.Combine(userdata, "mods", mod, "career");
-                    string cloud = Path.Combine(root, "cloud", reader);
+                    string cloud = Path.Combine(root, "cloud", userId);
                     JavaScriptSerializer serializer = new JavaScriptSerializer();
                     string queueFolder = Path.Combine(root, "queue");
                     if (Directory.Exists(queueFolder)) foreach (string path in Directory.GetFiles(queueFolder, "*.json").OrderBy(File.GetLastWriteTimeUtc).Reverse().Take(200))
@@ -235,13 +235,12 @@ namespace BRIROREL.Distribution
                         try
                         {
                             if (new FileInfo(path).Length > 16384) continue;
-                            string text = File.ReadAllText(path);
-                            Dictionary<string, object> pending = serializer.Deserialize<Dictionary<string, object>>(text);
-                            if (!pending.ContainsKey("owner") || !string.Equals(Convert.ToString(pending["owner"]), reader, StringComparison.OrdinalIgnoreCase)) continue;
+                            Dictionary<string, object> pending = serializer.Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+                            if (!pending.ContainsKey("owner") || !string.Equals(Convert.ToString(pending["owner"]), userId, StringComparison.OrdinalIgnoreCase)) continue;
                             string mode = Convert.ToString(pending["mode"]);
                             if (mode != "sp" && mode != "mp") continue;
-                            string acceptedValue = path + ".sent", earnedValue = Convert.ToString(pending["xp"], CultureInfo.InvariantCulture);
-                            if (File.Exists(acceptedValue) && File.ReadAllText(acceptedValue) == earnedValue) continue;
+                            string sentMarker = path + ".sent", earnedValue = Convert.ToString(pending["xp"], CultureInfo.InvariantCulture);
+                            if (File.Exists(sentMarker) && File.ReadAllText(sentMarker) == earnedValue) continue;
                             string reply = account.RpcAs(email, "mm_sync_career", new
                             {
                                 p_game = "brirorel",
@@ -253,7 +252,7 @@ namespace BRIROREL.Distribution
                                 p_actions = pending["actions"]
                             });
                             WriteCareer(Path.Combine(cloud, mode + ".json"), reply);
-                            File.WriteAllText(acceptedValue, earnedValue);
+                            File.WriteAllText(sentMarker, earnedValue);
                         }
                         catch { }
                     }
@@ -274,8 +273,7 @@ namespace BRIROREL.Distribution
                 string folder = Path.Combine(userdata, "mod-machine", "game-sessions");
                 Directory.CreateDirectory(folder);
                 string path = Path.Combine(folder, pid + (interactive ? "-interactive" : "") + ".json");
-                JavaScriptSerializer serializer = new JavaScriptSerializer();
-                File.WriteAllText(path + ".tmp", serializer.Serialize(new { email = account.SignedIn ? account.Email : "", userId = account.SignedIn ? account.UserId : "", signedIn = account.SignedIn, updated = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
+                File.WriteAllText(path + ".tmp", new JavaScriptSerializer().Serialize(new { email = account.SignedIn ? account.Email : "", userId = account.SignedIn ? account.UserId : "", signedIn = account.SignedIn, updated = DateTimeOffset.UtcNow.ToUnixTimeSeconds() }));
                 if (File.Exists(path)) File.Replace(path + ".tmp", path, null);
                 else File.Move(path + ".tmp", path);
             }

@@ -183,7 +183,7 @@ public static class MachineInstallation {
  /// with its DLLs under overrides/definitions/Gameplay/Native): such a library needs the editor
  /// build relinked before it starts. Folders without a readable package are skipped.
  /// </summary>
- public static bool BuildRelease(string library) {
+ public static bool HasNativeGameplay(string library) {
   if (!Directory.Exists(library)) return false;
   foreach (string folder in Directory.GetDirectories(library)) {
    if (!File.Exists(Path.Combine(folder, "mod-package.json"))) continue;
@@ -201,7 +201,7 @@ public static class MachineInstallation {
  /// else is quoted. Returns whether it finished with exit code 0; a machine without PowerShell gives
  /// false instead of an error.
  /// </summary>
- public static bool TryRunPublic(string script, params string[] arguments) {
+ public static bool TryRunPowerShell(string script, params string[] arguments) {
   var start = new System.Diagnostics.ProcessStartInfo("powershell.exe", "-NoLogo -NoProfile -ExecutionPolicy Bypass -File " + Quote(script) + (arguments.Length == 0 ? "" : " " + string.Join(" ", arguments.Select(a => a.Length > 0 && a.All(c => char.IsLetterOrDigit(c) || c == '-') ? a : Quote(a))))) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(script)) };
   try { using (var process = System.Diagnostics.Process.Start(start)) { process.WaitForExit(); return process.ExitCode == 0; } }
   catch (System.ComponentModel.Win32Exception) { return false; }
@@ -211,7 +211,7 @@ public static class MachineInstallation {
  /// its userdata, reporting the share done to verified (0-100), then validates the package as a full
  /// read does. Cancelling stops between files.
  /// </summary>
- public static void BuildWithProgress(string project, System.Threading.CancellationToken cancel, Action<int> verified, Action<string> status) {
+ public static void VerifyWithProgress(string project, System.Threading.CancellationToken cancel, Action<int> verified, Action<string> status) {
   string folder = File.Exists(project) ? Path.GetDirectoryName(project) : project;
   string userdata = Path.Combine(Path.GetFullPath(folder), "userdata") + Path.DirectorySeparatorChar;
   string[] files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Where(f => !Path.GetFullPath(f).StartsWith(userdata, StringComparison.OrdinalIgnoreCase)).ToArray();

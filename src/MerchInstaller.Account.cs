@@ -260,10 +260,10 @@ namespace BRIROREL.Distribution {
         /// <summary>
         /// Studio's Windows check for this PC (registry, read once). Null while the PC meets
         /// Studio's minimum, which is the normal agent flow; otherwise the agent is asked to
-        /// enable Windows, and Title describes the detected version.
+        /// enable Windows, and WindowsDescription describes the detected version.
         /// </summary>
         internal StudioWindowsCompatibility Windows { get { var c = Compatibility(); return c.MeetsMinimum ? null : c; } }
-        public string Title { get { return Compatibility().Description; } }
+        public string WindowsDescription { get { return Compatibility().Description; } }
         private StudioWindowsCompatibility windows;
         private StudioWindowsCompatibility Compatibility() { return windows ?? (windows = StudioWindowsCompatibility.Read()); }
         /// <summary>

@@ -1361,7 +1361,7 @@ namespace BRIROREL.Distribution {
         /// </summary>
         internal static void ValidateProjectLaunch(string map,string modId,string modRuntime) {
             if(modId==null) { Need(modRuntime==null,"Mod runtime requires a mod id."); Need(map==null || MachineProjects.Maps.Contains(map),"Unsupported project map."); return; }
-            Need(MachineMods.Id(modId) && !String.IsNullOrEmpty(modRuntime),"Invalid mod launch.");
+            Need(MachineMods.ValidId(modId) && !String.IsNullOrEmpty(modRuntime),"Invalid mod launch.");
             var installed=MachineMods.Read(modRuntime);
             Need(installed.id==modId && installed.map==map,"Selected map or mod does not match its installed package.");
         }
@@ -1423,7 +1423,7 @@ namespace BRIROREL.Distribution {
             Need(catalog.mods!=null && catalog.mods.Length<=100,"Invalid mod catalog.");
             var ids=new HashSet<string>(); Version ignored;
             foreach(var mod in catalog.mods) {
-                Need(mod!=null && MachineMods.Id(mod.id) && ids.Add(mod.id) && Version.TryParse(mod.version,out ignored) && HashName(mod.sha256) && mod.size>0 && mod.size<=MaxModPackage && MachineMods.ValidBuildRange(mod.minimumBuild,mod.maximumBuild) && !String.IsNullOrWhiteSpace(mod.name) && mod.name.Length<=48 && (mod.description??"").Length<=2000 && (mod.publisher??"").Length<=64 && (mod.publisherType==null || mod.publisherType=="official" || mod.publisherType=="community"),"Invalid mod release.");
+                Need(mod!=null && MachineMods.ValidId(mod.id) && ids.Add(mod.id) && Version.TryParse(mod.version,out ignored) && HashName(mod.sha256) && mod.size>0 && mod.size<=MaxModPackage && MachineMods.ValidBuildRange(mod.minimumBuild,mod.maximumBuild) && !String.IsNullOrWhiteSpace(mod.name) && mod.name.Length<=48 && (mod.description??"").Length<=2000 && (mod.publisher??"").Length<=64 && (mod.publisherType==null || mod.publisherType=="official" || mod.publisherType=="community"),"Invalid mod release.");
                 if(mod.publisherType==null && new[]{"blank","buggyracer","brirorel-planes","brirorel-mod-example"}.Contains(mod.id)) mod.publisherType="official";
             }
             return catalog;
