@@ -65,7 +65,7 @@ namespace BRIROREL.Distribution
 			var speed = new Progress<string>(value => { transferSpeed = value; RefreshTransfer(); });
 			var laneProgress = ObserveDownloadLanes(downloadLanes, RefreshGameDownloadLanes);
 			var phases = new Progress<Tuple<string, int>>(ReportGamePhase);
-			var identity = new Progress<bool>(rj);
+			var identity = new Progress<bool>(ShowInstallTarget);
 			bool restart = false;
 			try
 			{

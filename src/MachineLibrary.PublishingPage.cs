@@ -99,8 +99,7 @@ namespace BRIROREL.Distribution
                 // content.
                 if (mods == null || mods.Length == 0) return;
                 body.Controls.Remove(emptyLabel);
-                var statusLine = Label("Uploaded mods", 900, 36, 22, Color.White);
-                body.Controls.Add(statusLine);
+                body.Controls.Add(Label("Uploaded mods", 900, 36, 22, Color.White));
                 foreach (var value in mods)
                 {
                     var item = value as Dictionary<string, object>;
@@ -111,7 +110,7 @@ namespace BRIROREL.Distribution
                     // Trimming drops the separator when the title or version is empty: "Foo" with
                     // no version shows as "Foo".
                     card.Controls.Add(Label((title + "  ·  " + Convert.ToString(item["version"])).Trim(' ', '·'), 620, 32, 16, Color.White, new Point(16, 12)));
-                    card.Controls.Add(Label(PublisherStatus(Convert.ToString(item["status"])), 300, 24, 13, Status(Convert.ToString(item["status"])), new Point(16, 50)));
+                    card.Controls.Add(Label(PublisherStatus(Convert.ToString(item["status"])), 300, 24, 13, StatusColor(Convert.ToString(item["status"])), new Point(16, 50)));
                     // The variable is declared first so the handler can reach the button it
                     // belongs to and disable it during the download.
                     if (Convert.ToString(item["status"]) == "pending" || Convert.ToString(item["status"]) == "accepted") { Control download = null; download = Button("Download", "download-" + Convert.ToString(item["id"]), async delegate
@@ -330,7 +329,7 @@ namespace BRIROREL.Distribution
         /// The colour of a publishing status: accepted in the accent colour, work in progress in
         /// orange, changes requested in the warning colour, anything else muted.
         /// </summary>
-        static Color Status(string status)
+        static Color StatusColor(string status)
         {
             return status == "accepted" ? Accent : status == "pending" || status == "publishing" ? UpdateOrange : status == "rejected" ? Color.FromArgb(255, 185, 90) : Muted;
         }

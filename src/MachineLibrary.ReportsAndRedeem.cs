@@ -334,8 +334,8 @@ namespace BRIROREL.Distribution
 				}
 			}
 			if (!hasEntries) body.Controls.Add(Label("No active game access is attached to this Mod Machine account yet.", 900, 40, 11f, Muted));
-			// Messages containing "added" are shown in Noto; all others use Muted.
-			if (redeemMessage.Length > 0) body.Controls.Add(Label(redeemMessage, 900, 44, 11f, redeemMessage.IndexOf("added") >= 0 ? Noto : Muted));
+			// Messages containing "added" are shown in SuccessColor; all others use Muted.
+			if (redeemMessage.Length > 0) body.Controls.Add(Label(redeemMessage, 900, 44, 11f, redeemMessage.IndexOf("added") >= 0 ? SuccessColor : Muted));
 			Fit();
 		}
 
@@ -394,7 +394,7 @@ namespace BRIROREL.Distribution
 		/// <summary>
 		/// The colour of a success message (a code that added access): the accent green.
 		/// </summary>
-		static Color Noto { get { return Accent; } }
+		static Color SuccessColor { get { return Accent; } }
 
 		bool IsPublisher(string email)
 		{

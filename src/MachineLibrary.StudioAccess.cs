@@ -80,7 +80,7 @@ namespace BRIROREL.Distribution
             public readonly string[] status = new string[] { "Waiting", "Waiting", "Waiting", "Waiting" };
         }
 
-        private void rj(bool isApp)
+        private void ShowInstallTarget(bool isApp)
         {
             SetDownloadItem(isApp ? "APP" : "GAME", isApp ? "Mod Machine" : "DC Aftermath", isApp ? (platformUpdate == null ? "" : platformUpdate.version) : (gameUpdate == null ? "" : gameUpdate.available), null, null);
             // Redraws only when the visible page shows download or update items.
@@ -142,9 +142,9 @@ namespace BRIROREL.Distribution
                 // rejected rather than reused or stopped, because it would share the port without
                 // this owner's protection.
                 if (!old.ContainsKey("accessRequired") || !object.Equals(old["accessRequired"], true) || !old.ContainsKey("ownerId") || Convert.ToString(old["ownerId"]) != owner) throw new IOException("The Studio port is occupied by an unprotected workspace or another account. Close that service before opening Studio.");
-                // An outdated service of the same owner (component version other than 1.5.65, or
+                // An outdated service of the same owner (component version other than StudioPackage.ComponentVersion, or
                 // workspace UI version below 2) is stopped and a new one is started.
-                if (!old.ContainsKey("componentVersion") || Convert.ToString(old["componentVersion"]) != "1.5.65" || !old.ContainsKey("workspaceUiVersion") || Convert.ToInt32(old["workspaceUiVersion"]) < 2)
+                if (!old.ContainsKey("componentVersion") || Convert.ToString(old["componentVersion"]) != StudioPackage.ComponentVersion || !old.ContainsKey("workspaceUiVersion") || Convert.ToInt32(old["workspaceUiVersion"]) < 2)
                     await Task.Run(() => StopObsoleteStudio(owner));
                 else
                     return;
@@ -172,7 +172,7 @@ namespace BRIROREL.Distribution
             if (!String.IsNullOrEmpty(runtimePath)) info.EnvironmentVariables["STUDIO_GAME_RUNTIME"] = Path.GetDirectoryName(runtimePath);
             // Data is kept in a separate folder for each owner, so accounts on one PC do not share
             // Studio data.
-            info.EnvironmentVariables["STUDIO_DATA"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine", "Studio", owner);
+            info.EnvironmentVariables["STUDIO_DATA"] = Path.Combine(studioData, owner);
             info.EnvironmentVariables["STUDIO_CODEX_EXE"] = Path.Combine(root, "runtime", "codex", "bin", "codex.exe");
             info.EnvironmentVariables["CODEX_MANAGED_PACKAGE_ROOT"] = Path.Combine(root, "runtime", "codex");
             // The bundled runtime folders come before the existing PATH, so their executables are
@@ -210,34 +210,34 @@ namespace BRIROREL.Distribution
             if (p.Item1.IndexOf("unpacking mod", StringComparison.OrdinalIgnoreCase) >= 0) { downloadPhase = "unpack"; downloadPercent = 100; }
             RefreshTransfer();
         }
-        private string sr()
+        private string SendLauncherInstallReport()
         {
             return account.Rpc("mm_report_launcher_install", new
             {
                 p_version = Updater.LauncherVersion.ToString(3)
             });
         }
-        private void ss()
+        private void ShowNewReportPage()
         {
             NewReportPage();
         }
-        private void st()
+        private void ReloadReports()
         {
             ReportsPage();
         }
-        private void su()
+        private void PreviousReportsPage()
         {
             // Reports are paged 50 at a time. Going back never drops below offset 0, but going
             // forward has no upper bound.
             reportsOffset = Math.Max(0, reportsOffset - 50);
             ReportsPage();
         }
-        private void sv()
+        private void NextReportsPage()
         {
             reportsOffset += 50;
             ReportsPage();
         }
-        private bool sz()
+        private bool IsAccountAdmin()
         {
             return account.IsAdmin();
         }
@@ -272,7 +272,7 @@ namespace BRIROREL.Distribution
                 {
                 }
         }
-        private void tc()
+        private void TogglePublishingProfile()
         {
             showPublishingProfile = !showPublishingProfile;
             AccountPage();
@@ -292,27 +292,27 @@ namespace BRIROREL.Distribution
             if (generation != studioSessionGeneration || !account.SignedIn || account.UserId != owner || account.Email != email) { await Task.Run(() => StudioRequest("/api/access/revoke", null, session)); throw new IOException("Account changed. Reopen Studio.");} studioSession = session;
             studioOwner = owner;
         }
-        private void te()
+        private void ToggleProfileFolders()
         {
             showProfileFolders = !showProfileFolders;
             AccountPage();
         }
-        private void tf()
+        private void ToggleProfileSupport()
         {
             showProfileSupport = !showProfileSupport;
             AccountPage();
         }
-        private void th()
+        private void ToggleProfileAdmin()
         {
             showProfileAdmin = !showProfileAdmin;
             AccountPage();
         }
-        private string ti()
+        private string SignOutLocally()
         {
             account.SignOut();
             return "Logged out on this computer.";
         }
-        private string tj()
+        private string SharePcSpecifications()
         {
             account.Rpc("mm_report_hardware", MachineHardware.Collect());
             return "PC specifications shared with Mod Machine administrators.";

@@ -29,8 +29,7 @@ namespace BRIROREL.Distribution
             if (accountOwnsGame != true && projectArtwork != null)
             {
                 Image ownedArtwork = bannerArt.Artwork;
-                EventHandler disposeOwnedArtwork = delegate { ownedArtwork.Dispose(); };
-                bannerArt.Disposed += disposeOwnedArtwork;
+                bannerArt.Disposed += delegate { ownedArtwork.Dispose(); };
             }
             Label badge = Label((project == null ? "QuariRo Games · " + Ownership + " · " : ProjectPublisherLabel(path) + " · ") + displayedVersion + (HasGameUpdate && project == null ? " → " + gameUpdate.available : ""), 420, 25, 9F, Accent);
             hero.Controls.Add(badge);
@@ -189,8 +188,7 @@ namespace BRIROREL.Distribution
             if (accountOwnsGame != true)
             {
                 Image ownedArtwork = art.Image;
-                EventHandler disposeOwnedArtwork = delegate { ownedArtwork.Dispose(); };
-                art.Disposed += disposeOwnedArtwork;
+                art.Disposed += delegate { ownedArtwork.Dispose(); };
             }
             body.Controls.Add(art);
             body.Controls.Add(Label(mod.description ?? "", 900, 90, 14, Color.White));
