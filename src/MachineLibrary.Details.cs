@@ -53,8 +53,7 @@ namespace BRIROREL.Distribution {
                 Image ownedImage = art.Image;
                 art.Disposed += delegate(object s, EventArgs e) { ownedImage.Dispose(); };
             }
-            string badgeText = p == null ? "Available" : p.status + " · " + p.kind;
-            Label badge = new Label { Text = badgeText };
+            Label badge = new Label { Text = p == null ? "Available" : p.status + " · " + p.kind };
             Label title = new Label { Text = p == null ? Path.GetFileNameWithoutExtension(path) : p.title, Font = new Font(UiFontName, 27, FontStyle.Bold), AutoEllipsis = true };
             Label info = new Label { Text = p == null ? "Combined-arms sandbox" : "Mod for DC Aftermath · Requires the base game" };
             // accountOwnsGame has three states: null means sign-in is needed, false means no

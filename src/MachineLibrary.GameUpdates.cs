@@ -114,7 +114,7 @@ namespace BRIROREL.Distribution
           try
           {
               // CancellationToken.None means transferCancellation cannot stop the uninstall.
-              await Task.Run(() => { using (var updater = new Updater(config, installFolder, CancellationToken.None, (s, p) => ((IProgress<Tuple<string, int>>)progress).Report(Tuple.Create(s, p)))) updater.UninstallGame(); });
+              await Task.Run(() => { using (var updater = new Updater(config, installFolder, CancellationToken.None, (s, p) => progress.Report(Tuple.Create(s, p)))) updater.UninstallGame(); });
               transferStatus = "DC Aftermath uninstalled · saves and settings kept"; transferPercent = 100;
               // The report is only sent after UninstallGame returns without an error.
               await Task.Run(() => MachineTelemetry.Report(account, email, "mm_report_game_install", new { game = "brirorel", version = removedVersion, installed = false }));

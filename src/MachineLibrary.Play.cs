@@ -75,7 +75,7 @@ sealed partial class MachineLibrary:Form {
    }
    startInfo.Arguments=arguments;
    if(workspace==null){
-    string project=selected==null?null:MachineProjects.Read(selected).map;
+    string map=selected==null?null:MachineProjects.Read(selected).map;
     string projectData=selected==null?null:startInfo.EnvironmentVariables["MOD_MACHINE_PROJECT_USERDATA"];
     notice.Text="Verifying game launch…";var installed=await GameVersionAsync();
     await Task.Run(()=>{using(var updater=new Updater(config,installFolder,CancellationToken.None,null)){
@@ -84,7 +84,7 @@ sealed partial class MachineLibrary:Form {
       // checked again right before launch.
       if(!account.SignedIn||account.Email!=launchEmail)throw new IOException("Account changed. Sign in and try again.");
       var started=DateTime.UtcNow;
-      var process=updater.Play(project,projectData,modId,modRuntime,launchEmail);
+      var process=updater.Play(map,projectData,modId,modRuntime,launchEmail);
       WatchModEdits(process,modFolder);
       // Without a project, play data goes to the install's userdata and the session is reported as
       // "brirorel".

@@ -58,7 +58,7 @@ namespace BRIROREL.Distribution
 				checkAccount();
 				archive = await Task.Run(delegate { return target.library.account.RpcAs(target.email, "mm_get_publishing_profile", new { }); });
 				checkAccount();
-				company = Convert.ToString(await Task.Run(delegate { return target.library.account.RpcAs(target.email, "mm_save_publishing_profile", new { p_company_name = company, p_publisher_name = releasePublisher }); }));
+				company = await Task.Run(delegate { return target.library.account.RpcAs(target.email, "mm_save_publishing_profile", new { p_company_name = company, p_publisher_name = releasePublisher }); });
 				string snapshot = await Task.Run(() => MachineStudio.Snapshot(target.folder, releaseVersion, releaseDescription, releasePublisher));
 				// The limit of 4 keeps newlines inside the description: "a.zip\nQUJD\n1.2\nx\ny"
 				// gives lines[3] = "x\ny".
@@ -74,7 +74,7 @@ namespace BRIROREL.Distribution
 				File.WriteAllText(target.receiptPath, target.json.Serialize(new { modId = target.package.id, publisher = company, version = releaseVersion, userId = target.owner, sha256 = Updater.Hash(bytes), submittedAt = DateTime.UtcNow.ToString("o") }));
 				Distribution.LocalMods.SavePublisher(target.library.account.ProjectDirectory, archive, company);
 				// Later status checks ask about this version.
-				target.lastVersion = Convert.ToString(releaseVersion);
+				target.lastVersion = releaseVersion;
 				var data = target.json.Deserialize<Dictionary<string, object>>(result);
 				var submission = data["submission"] as Dictionary<string, object>;
 				state.Text = "Published successfully." + (submission == null ? "" : "\nSubmission: " + PublisherStatus(Convert.ToString(submission["status"])) + " · v" + submission["version"]);

@@ -32,16 +32,16 @@ public async Task PublishStudioMod(string folder) {
  using(var dialog=new Form{Text="Publish and manage · "+package.name,ClientSize=new Size(600,600),StartPosition=FormStartPosition.CenterParent,BackColor=Ink,ForeColor=Color.White,FormBorderStyle=FormBorderStyle.FixedDialog,MaximizeBox=false,MinimizeBox=false}){
   var ownerLabel=Label("Community mod · Created by "+package.publisher+"\nRequired PNG artwork: Library 462x174; Discover 1232x706.\nSeparate compositions; title readable at thumbnail size.",550,60,12,Color.White);ownerLabel.Location=new Point(25,20);dialog.Controls.Add(ownerLabel);
   var state=Label("Local draft. Refresh status to check an earlier submission.",550,90,11,Muted);state.Location=new Point(25,82);dialog.Controls.Add(state);
-  var vl=Label("RELEASE VERSION",160,25,10,Muted);vl.Location=new Point(25,178);dialog.Controls.Add(vl);
+  var versionLabel=Label("RELEASE VERSION",160,25,10,Muted);versionLabel.Location=new Point(25,178);dialog.Controls.Add(versionLabel);
   var version=new TextBox{Text=package.version,MaxLength=28,Bounds=new Rectangle(25,204,180,28)};dialog.Controls.Add(version);
-  var dl=Label("DESCRIPTION / WHAT CHANGED",520,25,10,Muted);dl.Location=new Point(25,242);dialog.Controls.Add(dl);
+  var descriptionLabel=Label("DESCRIPTION / WHAT CHANGED",520,25,10,Muted);descriptionLabel.Location=new Point(25,242);dialog.Controls.Add(descriptionLabel);
   var description=new TextBox{Multiline=true,MaxLength=2000,Bounds=new Rectangle(25,270,550,100),ScrollBars=ScrollBars.Vertical};dialog.Controls.Add(description);
-  var payoutLabel=Label("PUBLISHER NAME (saved to your profile)",520,25,10,Muted);payoutLabel.Location=new Point(25,380);dialog.Controls.Add(payoutLabel);
+  var publisherLabel=Label("PUBLISHER NAME (saved to your profile)",520,25,10,Muted);publisherLabel.Location=new Point(25,380);dialog.Controls.Add(publisherLabel);
   var publisherInput=new TextBox{Enabled=false,MaxLength=64,Bounds=new Rectangle(25,408,550,28)};dialog.Controls.Add(publisherInput);
   // busy belongs to this dialog, while transferring is shared by the library. Every button and the
   // close handler check both.
   bool busy;
-  dialog.Shown+=async delegate{try{var loaded=await Task.Run(()=>json.Deserialize<Dictionary<string,object>>(old.Text));if(loaded.ContainsKey("description"))description.Text=Convert.ToString(loaded["description"]);publisherInput.Text=Convert.ToString(loaded.ContainsKey("publisherName")?loaded["publisherName"]:null);if(string.IsNullOrWhiteSpace(publisherInput.Text)&&loaded.ContainsKey("companyName"))publisherInput.Text=Convert.ToString(loaded["companyName"]);publisherInput.Enabled=true;}catch{}finally{busy=false;transferring=false;}};
+  dialog.Shown+=async delegate{try{var loaded=await Task.Run(()=>json.Deserialize<Dictionary<string,object>>(SavedPublishingProfile.Text));if(loaded.ContainsKey("description"))description.Text=Convert.ToString(loaded["description"]);publisherInput.Text=Convert.ToString(loaded.ContainsKey("publisherName")?loaded["publisherName"]:null);if(string.IsNullOrWhiteSpace(publisherInput.Text)&&loaded.ContainsKey("companyName"))publisherInput.Text=Convert.ToString(loaded["companyName"]);publisherInput.Enabled=true;}catch{}finally{busy=false;transferring=false;}};
   var saved=json.Deserialize<Dictionary<string,object>>(File.ReadAllText(Path.Combine(folder,"mod-package.json")));
   if(saved.ContainsKey("description"))description.Text=Convert.ToString(saved["description"]);
   busy=false;
@@ -83,7 +83,7 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
  // Any running process named BRIROREL blocks submission.
  if(Process.GetProcessesByName("BRIROREL").Length>0)throw new IOException("Close the game/editor before submitting.");
  string releasePublisher=publisherInput.Text.Trim();if(releasePublisher.Length==0||releasePublisher.Any(char.IsControl))throw new IOException("Enter a publisher name.");
- var profile=json.Deserialize<Dictionary<string,object>>(await Task.Run(()=>old.Text));checkAccount();string company=Convert.ToString(profile["companyName"]);if(string.IsNullOrWhiteSpace(company))throw new IOException("Add a company name in Profile before publishing.");
+ var profile=json.Deserialize<Dictionary<string,object>>(await Task.Run(()=>SavedPublishingProfile.Text));checkAccount();string company=Convert.ToString(profile["companyName"]);if(string.IsNullOrWhiteSpace(company))throw new IOException("Add a company name in Profile before publishing.");
  // The typed publisher name is saved to the publishing profile, beside its company name.
  await Task.Run(()=>account.RpcAs(email,"mm_save_publishing_profile",new{p_company_name=company,p_publisher_name=releasePublisher}));checkAccount();
  string releaseVersion=version.Text,releaseDescription=description.Text;
@@ -99,8 +99,7 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
  // The manifest sits in the same staging folder as the archive and is uploaded alongside it.
  byte[] manifest=File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(archive),"mod-package.json"));
  state.Text="Uploading release…";
- string text=await Task.Run(()=>SignedPost.Send(endpoint,token,new Dictionary<string,string>{{"modId",package.id},{"version",releaseVersion},{"displayName",package.name},{"publisher",releasePublisher},{"companyName",company},{"description",releaseDescription},{"runtimeVersion",CompatibilityContract.Runtime}},"package","mod-package.zip",bytes,"manifest","mod-package.json","application/json",manifest));
- String response=text;
+ string response=await Task.Run(()=>SignedPost.Send(endpoint,token,new Dictionary<string,string>{{"modId",package.id},{"version",releaseVersion},{"displayName",package.name},{"publisher",releasePublisher},{"companyName",company},{"description",releaseDescription},{"runtimeVersion",CompatibilityContract.Runtime}},"package","mod-package.zip",bytes,"manifest","mod-package.json","application/json",manifest));
  // The raw response becomes the receipt, whose "version" the next dialog asks the service about.
  checkAccount();var result=json.Deserialize<Dictionary<string,object>>(response);Directory.CreateDirectory(receiptFolder);File.WriteAllText(receiptPath,response);lastVersion=Convert.ToString(result["version"]);
  state.Text=PublisherStatus(Convert.ToString(result["status"]))+" · v"+lastVersion+"\nReceipt saved. You can keep editing your local mod.";
@@ -119,7 +118,7 @@ take.Location=new Point(205,456);dialog.Controls.Add(take);
  /// The signed-in publisher's saved publishing profile ({publisherName, companyName, ...}). Text
  /// asks the account service each time it is read, so it is read off the UI thread.
  /// </summary>
- PublishingProfile old{get{return new PublishingProfile(account,account.Email);}}
+ PublishingProfile SavedPublishingProfile{get{return new PublishingProfile(account,account.Email);}}
  sealed class PublishingProfile{
   readonly MachineAccount account;readonly string email;
   public PublishingProfile(MachineAccount account,string email){this.account=account;this.email=email;}

@@ -58,15 +58,15 @@ namespace BRIROREL.Distribution
             {
                 bool accessEnabled = await Task.Run<bool>(delegate { return StudioAccess.Check(); });
                 if (!accessEnabled) throw new IOException("Studio access is disabled. Contact your administrator.");
-                string uc = Runtime();
-                if (!string.IsNullOrEmpty(uc))
+                string runtime = Runtime();
+                if (!string.IsNullOrEmpty(runtime))
                 {
                     foreach (string folder in projects)
                     {
                         MachineProject item = MachineProjects.Read(folder);
                         // The native SDK is installed only into mods the current user created and
                         // owns.
-                        if (item.userCreated && item.ownerUserId == owner) MachineStudio.InstallNativeSdk(folder, Path.GetDirectoryName(uc));
+                        if (item.userCreated && item.ownerUserId == owner) MachineStudio.InstallNativeSdk(folder, Path.GetDirectoryName(runtime));
                     }
                 }
                 await EnsureStudioService(owner);
@@ -154,7 +154,7 @@ namespace BRIROREL.Distribution
             CoreWebView2Cookie cookie = core.CookieManager.CreateCookie("mm_studio", studioSession, "127.0.0.1", "/");
             cookie.IsHttpOnly = true; cookie.SameSite = CoreWebView2CookieSameSiteKind.Strict;
             core.CookieManager.AddOrUpdateCookie(cookie);
-            HiddenWebView2Client = browser;
+            studioBrowser = browser;
             message.Text = windowsDescription + " · Studio connected · sign-in checked";
             message.Visible = false; message.Height = 0; Fit();
             core.Navigate(workspaceUrl);
@@ -182,7 +182,7 @@ namespace BRIROREL.Distribution
                     CoreWebView2Cookie renewed = core.CookieManager.CreateCookie("mm_studio", studioSession, "127.0.0.1", "/");
                     renewed.IsHttpOnly = true; renewed.SameSite = CoreWebView2CookieSameSiteKind.Strict;
                     core.CookieManager.AddOrUpdateCookie(renewed);
-                    HiddenWebView2Client = browser;
+                    studioBrowser = browser;
                     // The page is reloaded only when the session value changed or the last
                     // navigation failed or returned HTTP 400 or higher.
                     if (previousSession != studioSession || reloadNeeded)

@@ -21,12 +21,12 @@ namespace BRIROREL.Distribution
             if (what != null) { notice.Text = what; return; }
             // When there is neither a cloud mod nor a source path, the base game's name is used.
             var name = cloud != null ? cloud.name : (source == null ? "DC Aftermath" : MachineProjects.Read(source).name);
-            string mod_name;
+            string modName;
             string publisher;
             using (var dialog = ModThisDialog(name, out var mod, out var studio))
             {
                 if (dialog.ShowDialog(this) != DialogResult.OK) return;
-                mod_name = mod.Text.Trim();
+                modName = mod.Text.Trim();
                 publisher = studio.Text.Trim();
             }
             // This is set before the first await, so a second click returns at the guard above
@@ -45,8 +45,8 @@ namespace BRIROREL.Distribution
                 if (!account.SignedIn || account.Email != email) throw new IOException("Sign in again before creating this mod.");
                 accountOwnsGame = granted;
                 if (!granted) throw new IOException("You must own the required game before using Mod this!.");
-                var granted_publisher = await Task.Run(() => account.RpcAs(email, "mm_is_publisher", new { }).Trim() == "true");
-                if (!granted_publisher || !account.SignedIn || account.Email != email) throw new IOException("An administrator must enable publisher access first.");
+                var grantedPublisher = await Task.Run(() => account.RpcAs(email, "mm_is_publisher", new { }).Trim() == "true");
+                if (!grantedPublisher || !account.SignedIn || account.Email != email) throw new IOException("An administrator must enable publisher access first.");
                 // The remote checks can take a while, so availability is checked again in case the
                 // library state changed during them.
                 what = ModThisUnavailable(source, cloud, true);
@@ -60,7 +60,7 @@ namespace BRIROREL.Distribution
                 // This is the last identity check before files are written; the mod is stamped
                 // with the owner id captured at the start.
                 if (!account.SignedIn || account.Email != email || account.UserId != owner) throw new IOException("Sign in again before creating this mod.");
-                selected = MachineStudio.CreateFrom(libraryRoot, mod_name, publisher, source,
+                selected = MachineStudio.CreateFrom(libraryRoot, modName, publisher, source,
                     projects.Where(f => MachineProjects.Read(f).package != null).Select(Path.GetDirectoryName), owner);
                 MachineStudio.InstallNativeSdk(selected, Path.GetDirectoryName(Runtime())!);
                 publisherName = publisher;
@@ -70,7 +70,7 @@ namespace BRIROREL.Distribution
                 ReloadProjects();
                 filter = "All";
                 ShowPage("Library", true);
-                notice.Text = "Created " + mod_name + " in User Created.";
+                notice.Text = "Created " + modName + " in User Created.";
             }
             catch (Exception failure) { notice.Text = failure.Message; }
             finally { creatingStudioMod = false; }
@@ -116,14 +116,14 @@ namespace BRIROREL.Distribution
 
         private void SavePublisher(TextBox publisher)
         {
-            var publisher_name = publisher.Text.Trim();
+            var name = publisher.Text.Trim();
             // Whitespace-only names and names containing control characters are both rejected.
-            if (publisher_name.Length == 0 || publisher_name.Any(char.IsControl))
+            if (name.Length == 0 || name.Any(char.IsControl))
             {
                 notice.Text = "Enter your publisher name.";
                 return;
             }
-            publisherName = publisher_name;
+            publisherName = name;
             SaveLibrarySettings();
             notice.Text = "Studio info saved. Choose Mod this! on any game or mod.";
         }
@@ -145,8 +145,8 @@ namespace BRIROREL.Distribution
                 var owner = account.UserId;
                 if (String.IsNullOrWhiteSpace(owner)) throw new IOException("Sign in again before creating this mod.");
                 var email = account.Email;
-                var granted_publisher = await Task.Run(() => account.RpcAs(email, "mm_is_publisher", new { }).Trim() == "true");
-                if (!granted_publisher || !account.SignedIn || account.Email != email) throw new IOException("An administrator must enable publisher access first.");
+                var grantedPublisher = await Task.Run(() => account.RpcAs(email, "mm_is_publisher", new { }).Trim() == "true");
+                if (!grantedPublisher || !account.SignedIn || account.Email != email) throw new IOException("An administrator must enable publisher access first.");
                 publisherName = publisher.Text.Trim();
                 if (!account.SignedIn || account.UserId != owner) throw new IOException("Sign in again before creating this mod.");
                 selected = MachineStudio.Create(libraryRoot, name.Text, publisherName, (string)template.SelectedItem!,

@@ -63,7 +63,7 @@ namespace BRIROREL.Distribution
                     tasks.Add(Tuple.Create(cloud.name, new Func<Task>(async delegate { await InstallCloudMod(id, false); })));
                 }
             }
-            foreach (UtilityEntry entry in utilities.Where(function => function.update != null && function.update.updateAvailable))
+            foreach (UtilityEntry entry in utilities.Where(utility => utility.update != null && utility.update.updateAvailable))
                 tasks.Add(Tuple.Create(entry.name, new Func<Task>(async delegate { selectedUtility = entry.id; SetDownloadItem("UTILITY", entry.name, entry.update.available, entry.id, null); await UtilityAction(entry, "install", false); downloadOutcome = string.IsNullOrEmpty(entry.outcome) ? "complete" : entry.outcome; })));
             downloadsDetail = false;
             updateQueueRunning = true;

@@ -235,7 +235,7 @@ namespace BRIROREL.Distribution {
 		/// session in use. The email goes as the bearer and the owner as the session header.
 		/// </summary>
 		private async Task RenewStudioSession(string owner, string email) {
-			await EnsureStudioService(owner); studioSession = null; HiddenWebView2Client = null;
+			await EnsureStudioService(owner); studioSession = null; studioBrowser = null;
 			string responseText = StudioRequest("/__studio/session/new", email, owner);
 			Dictionary<string, object> response = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(responseText);
 			studioSession = (string)response["session"]; studioSessionGeneration = Convert.ToInt32(response["generation"]); studioOwner = owner;
@@ -247,7 +247,7 @@ namespace BRIROREL.Distribution {
 		/// Local session state is always cleared and the timer stopped, even when the end request
 		/// fails.
 		/// </summary>
-		private async Task EndStudioSession() { try { if (studioSession != null) await Task.Run(delegate { StudioRequest("/__studio/session/end", null, studioSession); }); } catch { } studioSession = null; HiddenWebView2Client = null; if (studioAccessTimer != null) studioAccessTimer.Stop(); }
+		private async Task EndStudioSession() { try { if (studioSession != null) await Task.Run(delegate { StudioRequest("/__studio/session/end", null, studioSession); }); } catch { } studioSession = null; studioBrowser = null; if (studioAccessTimer != null) studioAccessTimer.Stop(); }
 		/// <summary>
 		/// creatingStudioMod blocks a second open until the finally below resets it. Publisher
 		/// access must belong to the email that is signed in now.
@@ -407,7 +407,7 @@ namespace BRIROREL.Distribution {
 			// released. A normal mod folder is deleted before playtest mods are turned off. A
 			// display profile is deleted only after the display mods are confirmed off and every
 			// file is under Content\Paks or Wwise, or is the UE4SS log.
-			try { if (Process.GetProcessesByName("BRIROREL").Length != 0) throw new IOException("Close the game/editor before deleting its mod folder."); for (int attempt = 0; attempt < 30; attempt++) { await EndStudioSession(); if (studioSession == null && HiddenWebView2Client == null) break; try { File.Delete(builtinStudioProject); } catch { } await Task.Delay(100); } if (HiddenWebView2Client != null) throw new IOException("Close the other native Studio window before deleting this mod."); try { File.Delete(builtinStudioProject); } catch { } Directory.CreateDirectory(displayProfileRoot); if (!path.StartsWith(displayProfileRoot, StringComparison.OrdinalIgnoreCase)) Directory.Delete(folder, true); SetPlaytestMods(new string[0]); if (ActiveDisplayMods().Count != 0) throw new IOException("Could not turn display mods off before deleting. Check ownership of %LOCALAPPDATA%\\ModMachine, then close the game and try again."); if (path.StartsWith(displayProfileRoot, StringComparison.OrdinalIgnoreCase)) { foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories)) if (file.IndexOf("\\Content\\Paks\\", StringComparison.OrdinalIgnoreCase) < 0 && file.IndexOf("\\Wwise\\", StringComparison.OrdinalIgnoreCase) < 0 && !file.EndsWith("\\ue4ss\\UE4SS.log", StringComparison.OrdinalIgnoreCase)) throw new IOException("Could not verify a mod-owned display profile file."); Directory.Delete(folder, true); } projects.Remove(path); RemoveLaunchRecords(path); selected = projects.Count > 0 ? projects[0] : null; SaveLibrarySettings(); notice.Text = "Deleted " + name + "."; } catch (Exception error) { notice.Text = error.Message; }
+			try { if (Process.GetProcessesByName("BRIROREL").Length != 0) throw new IOException("Close the game/editor before deleting its mod folder."); for (int attempt = 0; attempt < 30; attempt++) { await EndStudioSession(); if (studioSession == null && studioBrowser == null) break; try { File.Delete(builtinStudioProject); } catch { } await Task.Delay(100); } if (studioBrowser != null) throw new IOException("Close the other native Studio window before deleting this mod."); try { File.Delete(builtinStudioProject); } catch { } Directory.CreateDirectory(displayProfileRoot); if (!path.StartsWith(displayProfileRoot, StringComparison.OrdinalIgnoreCase)) Directory.Delete(folder, true); SetPlaytestMods(new string[0]); if (ActiveDisplayMods().Count != 0) throw new IOException("Could not turn display mods off before deleting. Check ownership of %LOCALAPPDATA%\\ModMachine, then close the game and try again."); if (path.StartsWith(displayProfileRoot, StringComparison.OrdinalIgnoreCase)) { foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories)) if (file.IndexOf("\\Content\\Paks\\", StringComparison.OrdinalIgnoreCase) < 0 && file.IndexOf("\\Wwise\\", StringComparison.OrdinalIgnoreCase) < 0 && !file.EndsWith("\\ue4ss\\UE4SS.log", StringComparison.OrdinalIgnoreCase)) throw new IOException("Could not verify a mod-owned display profile file."); Directory.Delete(folder, true); } projects.Remove(path); RemoveLaunchRecords(path); selected = projects.Count > 0 ? projects[0] : null; SaveLibrarySettings(); notice.Text = "Deleted " + name + "."; } catch (Exception error) { notice.Text = error.Message; }
 		}
 		private void AddModThis(Control card, string source, CloudMod cloud = null) {
 			// The button goes below the current content, 4 px down. The card grows by 54: a 40 px
@@ -448,7 +448,7 @@ namespace BRIROREL.Distribution {
 		/// Control: Mono lays out every field type when the class loads, and the staged updater
 		/// (--replace-updater) runs alone, without the WebView2 assemblies beside it.
 		/// </summary>
-		private Control HiddenWebView2Client;
+		private Control studioBrowser;
 		/// <summary>
 		/// Shown at the top of the page while a Studio agent is being established; Navigate closes
 		/// it.
@@ -482,7 +482,7 @@ namespace BRIROREL.Distribution {
 			Uri target;
 			if (!Uri.TryCreate(new Uri(studioEndpoint + "/"), location, out target) || target.GetLeftPart(UriPartial.Authority) != studioEndpoint) throw new IOException("Studio returned a location outside the local Studio service.");
 			studioLocation = target.AbsoluteUri; studioCreationPanel.Visible = false;
-			Microsoft.Web.WebView2.WinForms.WebView2 client = HiddenWebView2Client as Microsoft.Web.WebView2.WinForms.WebView2;
+			Microsoft.Web.WebView2.WinForms.WebView2 client = studioBrowser as Microsoft.Web.WebView2.WinForms.WebView2;
 			if (client != null && !client.IsDisposed && client.CoreWebView2 != null) { client.Margin = new Padding(0, Math.Max(0, head), 0, 0); client.CoreWebView2.Navigate(studioLocation + (studioLocation.IndexOf('?') < 0 ? "?" : "&") + "embedded=1"); studioLocation = null; }
 			else if (replace) Clear("Studio", "Your mod, your conversation, your engine preview.");
 			root.Visible = true; Fit();
