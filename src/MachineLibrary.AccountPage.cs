@@ -41,8 +41,7 @@ namespace BRIROREL.Distribution {
             }
             if (IsDisposed || generation != reportsGeneration || page != "Reports") return;
             Clear("Your reports", "Your last 20 reports from the past 30 days.");
-            var jss = new JavaScriptSerializer();
-            var rows = jss.DeserializeObject(json) as object[];
+            var rows = new JavaScriptSerializer().DeserializeObject(json) as object[];
             // A null or non-array payload is treated the same as an empty list.
             if (rows == null || rows.Length == 0) { body.Controls.Add(Label("You have not reported anything yet.", 900, 48, 12f, Muted)); Fit(); return; }
             // Each row must deserialize to a JSON object holding kind, id, status, created_at,
@@ -316,7 +315,7 @@ namespace BRIROREL.Distribution {
         static void UpdateWindows() { Process.Start(new ProcessStartInfo("ms-settings:windowsupdate") { UseShellExecute = true }); }
         static void WindowsDetails() { Process.Start(new ProcessStartInfo("winver.exe") { UseShellExecute = true }); }
         void ResetStudio() { OpenStudioAgent(); }
-        void SessionStudio() { StudioSetup(); }
+        void ShowStudioSetup() { StudioSetup(); }
         void OpenStudioUrl() { OpenStudioAgent(); }
         void StudioNavigationStarting(object sender, CoreWebView2NavigationStartingEventArgs args) {
             Uri uri;
@@ -338,13 +337,13 @@ namespace BRIROREL.Distribution {
         void ShowStatus() { Publishing(null); }
         static bool ActionBusy(UtilityEntry entry) { return entry.busy; }
         static bool UpdateBusy(UtilityEntry entry) { return entry.busy; }
-        async Task RefreshMacines() {
+        async Task RefreshUtilities() {
             // Update checks are skipped while a download is running or updates are queued.
             if (!CanUseUtilities || downloadPhase != "" || queuedUpdateNames.Count != 0) return;
             // A newer check or a closed form makes this one skip rendering.
             var generation = ++utilityGeneration;
             // The editor entry is left out of the utilities list.
-            var snapshot = MachUtilities.DiscoverInstalled().Where(entry => !EditorEntry(entry)).ToArray();
+            var snapshot = utilityShelf.DiscoverInstalled().Where(entry => !EditorEntry(entry)).ToArray();
             // With no installed tools, no update check runs and nothing is re-rendered.
             if (snapshot.Length == 0) { notice.Text = "No Mod Machine tools found. Install & Launch downloads them on first use."; return; }
             await Task.Run(() => {
@@ -363,11 +362,11 @@ namespace BRIROREL.Distribution {
         static bool ActionBusy2(UtilityEntry entry) { return entry.busy; }
         bool HasDarkColorAccess() { return account.HasGame("brirorel"); }
 
-        static void OpenEngineFolder(Updater u) { u.OpenStandaloneEngine(); }
-        static void OpenHostFolder(Updater u) { u.OpenServer(); }
-        static void OpenServerFolder(Updater u) { u.OpenServer(); }
+        static void OpenEngine(Updater u) { u.OpenStandaloneEngine(); }
+        static void OpenHost(Updater u) { u.OpenServer(); }
+        static void OpenServer(Updater u) { u.OpenServer(); }
         static bool MmeCandidate(UtilityEntry entry) { return entry.id == "mme"; }
-        static bool StandaloneCandidate(UtilityEntry entry) { return entry.id == "brirorel-server"; }
+        static bool ServerCandidate(UtilityEntry entry) { return entry.id == "brirorel-server"; }
 
         /// <summary>
         /// Releasing mouse capture and sending WM_NCLBUTTONDOWN (0xA1) with HTCAPTION (2) makes
@@ -415,13 +414,13 @@ namespace BRIROREL.Distribution {
         static bool ActionBusy3(UtilityEntry entry) { return entry.busy; }
         bool DarkColorAccess() { return account.HasGame("brirorel"); }
         void ShowTransfer2(Tuple<string,int> p) { transferStatus = p.Item1; transferPercent = p.Item2; RefreshTransfer(); }
-        void SpeedText(string p) { transferSpeed = p; RefreshTransfer(); }
+        void ShowTransferSpeed(string p) { transferSpeed = p; RefreshTransfer(); }
         void RefreshDownloadLaneUi() { RefreshDownloadLanes(downloadLanePanel, downloadLanes); }
         /// <summary>
         /// The percentage goes to the field for its phase. Any other phase name still updates
         /// downloadPhase but leaves every percentage unchanged.
         /// </summary>
-        void ShowTransfer3(Tuple<string,int> p) { downloadPhase=p.Item1; if(p.Item1=="verify")verifyPercent=p.Item2; else if(p.Item1=="download") downloadPercent=p.Item2; else if(p.Item1=="unpack") unpackPercent=p.Item2; RefreshTransfer(); }
+        void ShowPhaseProgress(Tuple<string,int> p) { downloadPhase=p.Item1; if(p.Item1=="verify")verifyPercent=p.Item2; else if(p.Item1=="download") downloadPercent=p.Item2; else if(p.Item1=="unpack") unpackPercent=p.Item2; RefreshTransfer(); }
     }
     /// <summary>
     /// Text that may carry HTML (a service's error page, markup in a message) made plain for a

@@ -423,7 +423,7 @@ internal sealed partial class MachineLibrary : Form {
             foreach(var mod in projects.Where(p=>File.Exists(p)).Select(AvailableModUpdate).Where(m=>m!=null)) {
                 ReadModState(mod);
                 if(mod.status=="update") updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.version,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{InstallCloudMod(mod.id,false);RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
-                else if(mod.installed!=null) updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.installed,260,30,13,Accent),Label(String.Equals(mod.status,"archived",StringComparison.OrdinalIgnoreCase)?(String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"):(MachineUpdater.ModIsInstalledVersion(mod)?"New version pushed":String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"),170,30,13,Muted)});
+                else if(mod.installed!=null) updates.Add(new object[]{Label(mod.name,360,30,13,Muted),Label(mod.installed,260,30,13,Accent),Label(String.Equals(mod.status,"archived",StringComparison.OrdinalIgnoreCase)?(String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"):(MachineUpdater.HasNewerVersion(mod)?"New version pushed":String.Equals(mod.installed,mod.version,StringComparison.OrdinalIgnoreCase)?"Installed":"Older"),170,30,13,Muted)});
             }
             if(platformUpdate!=null) updates.Add(new object[]{Label("Mod Machine",360,30,13,Muted),Label(platformUpdate.version,260,30,13,Accent),Button("Re-Pull",delegate{Guard(()=>InstallGame(true,false));},170,true)});
             foreach(var utility in utilities) if(utility.HasUpdate) updates.Add(new object[]{Label(utility.name,360,30,13,Muted),Label(utility.update.available,260,30,13,Accent),Button("New Version",delegate{Guard(delegate{UtilityAction(utility,"install",false);RefreshUpdateStrip();ReloadProjects();ShowPage(page);});},170,true)});
@@ -553,7 +553,7 @@ internal sealed partial class MachineLibrary : Form {
                 transferCancellation=new CancellationTokenSource();MachineInstallation.VerifyWithProgress(project,transferCancellation.Token,VerifyObserver,message=>BeginInvoke((Action)(()=>notice.Text=message)));SaveOptionalSettings();BeginInvoke((Action)RefreshTransfer);return MachineMods.Scan(project);
             });
             if(!scope.Ok) throw new IOException("Fix the mod scope before reinstalling.");
-            var Item=Path.Combine(project,"Packaging","Package.json");string name;using(var r=File.OpenText(Item))name=(string)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.ReadToEnd())["name"];
+            var packageFile=Path.Combine(project,"Packaging","Package.json");string name;using(var r=File.OpenText(packageFile))name=(string)new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(r.ReadToEnd())["name"];
             MachineProjects.RegisterProjectLibrary(libraryRoot,project,name);ReloadProjects();
             selected=project;notice.Text=name+" reinstalled.";ClearTransferProgress();ShowPage("Mods",!disposeBeforeCommit);
         } catch(OperationCanceledException){ClearTransferProgress();notice.Text="Reinstall cancelled.";ShowPage(page);}
@@ -566,7 +566,7 @@ internal sealed partial class MachineLibrary : Form {
         // Only a project path other than the imported library counts as external. External mods
         // are addressed under "External\" and their folder is deleted.
         var folder=Path.GetFileName(project); string external=Path.GetFullPath(project)==Path.GetFullPath(MachineProjects.ImportedLibrary)?"":"External\\";
-        EnterMachineBusy(CutTransition.UninstallMod);
+        EnterMachineBusy(BusyJob.UninstallMod);
         transferring=true; selected=null;
         ReloadProjects();
         ShowPage("Updates");
@@ -645,15 +645,15 @@ internal sealed partial class MachineLibrary : Form {
     /// <summary>
     /// Long jobs that hold the window busy, each with its own notice.
     /// </summary>
-    enum CutTransition { UninstallMod }
-    CutTransition? machineBusy;
+    enum BusyJob { UninstallMod }
+    BusyJob? machineBusy;
     /// <summary>
     /// Marks the window busy for a long job: wait cursor and the job's notice, until
     /// ReleaseMachineBusy.
     /// </summary>
-    void EnterMachineBusy(CutTransition transition) {
-        machineBusy=transition; UseWaitCursor=true;
-        if(transition==CutTransition.UninstallMod) notice.Text="Uninstalling mod…";
+    void EnterMachineBusy(BusyJob job) {
+        machineBusy=job; UseWaitCursor=true;
+        if(job==BusyJob.UninstallMod) notice.Text="Uninstalling mod…";
     }
     void ReleaseMachineBusy() {
         if(machineBusy==null) return;
@@ -719,7 +719,7 @@ static class MachineUpdater {
     /// True when the library holds the mod at a valid installed version and the catalogue has since
     /// pushed a newer one. Both versions compare numerically, so 1.10 is newer than 1.9.
     /// </summary>
-    public static bool ModIsInstalledVersion(CloudMod mod) {
+    public static bool HasNewerVersion(CloudMod mod) {
         Version installed, available;
         return mod!=null&&Version.TryParse(mod.installed,out installed)&&Version.TryParse(mod.version,out available)&&available>installed;
     }

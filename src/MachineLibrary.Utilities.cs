@@ -229,7 +229,7 @@ namespace BRIROREL.Distribution
 				// check buttons disabled.
 				checkingUpdates = true;
 				ShowPage(page, true);
-				latestReleaseTask = Task.Run(delegate { return downloader.CheckForUpdate(); });
+				latestReleaseTask = Task.Run(delegate { return gameReleases.CheckForUpdate(); });
 				if (installer != null && installer.Snapshot().Installed)
 				{
 					latestEngineReleaseTask = Task.Run(delegate { return installer.CheckForUpdate(); });
@@ -319,7 +319,7 @@ namespace BRIROREL.Distribution
 		private Task<ReleaseDetails> latestReleaseTask;
 		private Task<EngineReleaseDetails> latestEngineReleaseTask;
 		private long releaseCheckedAt;
-		private GameReleaseSource downloader { get { return new GameReleaseSource(this); } }
+		private GameReleaseSource gameReleases { get { return new GameReleaseSource(this); } }
 		/// <summary>
 		/// The standalone engine ("mme" utility entry); null if the list has none.
 		/// </summary>
@@ -413,7 +413,6 @@ namespace BRIROREL.Distribution
 				CloudMod modAsset = AvailableModUpdate(projectItem);
 				if (modAsset != null)
 				{
-					string projectCaptured = projectItem;
 					string title = MachineProjects.ReadForDisplay(projectItem).name;
 					tasks.Add(Tuple.Create<string, Func<Task>>(title, delegate { return InstallCloudMod(modAsset.id, false); }));
 				}
@@ -434,8 +433,7 @@ namespace BRIROREL.Distribution
 			{
 				if (item.action == "install" && item.outcome != "paused")
 				{
-					UtilityEntry captured = item;
-					tasks.Add(Tuple.Create<string, Func<Task>>(item.name, delegate { return StartUtilityAction(captured, "install"); }));
+					tasks.Add(Tuple.Create<string, Func<Task>>(item.name, delegate { return StartUtilityAction(item, "install"); }));
 				}
 			}
 			// Both callbacks always return true, so every queued item runs with a 700 ms gap
@@ -495,8 +493,7 @@ namespace BRIROREL.Distribution
 		{
 			get
 			{
-				UtilityEntry selected = utilities.Find(delegate(UtilityEntry u) { return u.id == selectedUtility; });
-				return selected ?? utilities[0];
+				return utilities.Find(delegate(UtilityEntry u) { return u.id == selectedUtility; }) ?? utilities[0];
 			}
 		}
 
@@ -711,12 +708,11 @@ namespace BRIROREL.Distribution
 				cards.Name = "utility-cards";
 				foreach (UtilityEntry item in visible)
 				{
-					UtilityEntry captured = item;
-					if (utilityFilter == "Installed" && !captured.Installed)
+					if (utilityFilter == "Installed" && !item.Installed)
 					{
 						continue;
 					}
-					cards.Controls.Add(UtilityCard(captured));
+					cards.Controls.Add(UtilityCard(item));
 				}
 				if (cards.Controls.Count == 0)
 				{
@@ -832,7 +828,7 @@ namespace BRIROREL.Distribution
 			{
 				art.SetBounds(0, 0, hero.Width, 302);
 				art.Visible = true;
-				SetVerificationText(title, entry.name, Math.Max(120, hero.Width - 32));
+				SetHeroTitle(title, entry.name, Math.Max(120, hero.Width - 32));
 				type.SetBounds(16, 316, hero.Width - 168, 24);
 				description.SetBounds(16, 338, hero.Width - 248, 24);
 				requirements.SetBounds(16, 360, hero.Width - 248, 24);
@@ -856,7 +852,7 @@ namespace BRIROREL.Distribution
 		/// Lays out the hero title: the text on one line along the lower edge of the 302-pixel
 		/// artwork, 16 pixels in and at most width wide, cut with an ellipsis when longer.
 		/// </summary>
-		private static void SetVerificationText(Label label, string text, int width)
+		private static void SetHeroTitle(Label label, string text, int width)
 		{
 			label.Text = text;
 			label.AutoEllipsis = true;
@@ -872,7 +868,7 @@ namespace BRIROREL.Distribution
 		/// Counts background utility refreshes, so only the newest one renders.
 		/// </summary>
 		private int utilityGeneration;
-		private UtilityShelf MachUtilities { get { return new UtilityShelf(this); } }
+		private UtilityShelf utilityShelf { get { return new UtilityShelf(this); } }
 		/// <summary>
 		/// The utilities list as the background refresh sees it.
 		/// </summary>

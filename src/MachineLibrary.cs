@@ -315,7 +315,7 @@ namespace BRIROREL.Distribution {
 				string endpoint = (string)response["runningPath"]; string modId = (string)response["modId"];
 				// The created package is verified against the reported hash and size before the
 				// view navigates to it.
-				if (download != null) if (!await download.ValidateAndRepair(modId, (string)response["downloadSha256"], Convert.ToInt64(response["downloadSize"]))) throw new IOException("The created Mod could not be verified for upload.");
+				if (studioModCheck != null) if (!await studioModCheck.ValidateAndRepair(modId, (string)response["downloadSha256"], Convert.ToInt64(response["downloadSize"]))) throw new IOException("The created Mod could not be verified for upload.");
 				head = 220; Navigate(endpoint, true);
 				string message = "Editing " + response["studioMod"] + ", version " + response["studioVersion"];
 				if (account.Windows != null) message += " — enabling Windows only";
@@ -470,7 +470,7 @@ namespace BRIROREL.Distribution {
 		/// </summary>
 		private Control root { get { return body; } }
 		private string launcherVersion { get { return Updater.LauncherVersion.ToString(3); } }
-		private StudioModCheck download { get { return new StudioModCheck(this); } }
+		private StudioModCheck studioModCheck { get { return new StudioModCheck(this); } }
 		/// <summary>
 		/// Opens a Studio location, such as the runningPath of a started job, in the Studio view.
 		/// A relative location is resolved against studioEndpoint, and any other origin is refused,
