@@ -24,7 +24,7 @@ namespace BRIROREL.Distribution
         private readonly TextBox notes;
         private readonly Button install, play, rollback, check, stop, browse;
         private readonly ProgressBar progress;
-        private readonly static Color orange=Color.FromArgb(193,245,106),ink=Color.FromArgb(9,12,14),white=Color.FromArgb(241,244,247);
+        private readonly static Color accent=Color.FromArgb(193,245,106),ink=Color.FromArgb(9,12,14),white=Color.FromArgb(241,244,247);
         private UpdateInfo available;
         private LauncherRelease launcherUpdate;
         private CancellationTokenSource cancellation;
@@ -70,7 +70,7 @@ namespace BRIROREL.Distribution
                         folder.Text = dialog.SelectedPath;
             };
             detected = new Label { Bounds=new Rectangle(340,200,610,52), ForeColor=Color.Silver };
-            LabelAt("WHAT'S NEW",340,267,350,26,10,orange);
+            LabelAt("WHAT'S NEW",340,267,350,26,10,accent);
             Style(check = new MachineButton(), "Check updates", 752, 255, 192);
             check.Click += async delegate { await CheckUpdates(); };
             notes=new TextBox{Bounds=new Rectangle(340,305,604,133),Multiline=true,ReadOnly=true,ScrollBars=ScrollBars.Vertical,BackColor=Color.FromArgb(43,45,44),ForeColor=white,BorderStyle=BorderStyle.FixedSingle,Text="Check for updates to see the available build and its release notes."};
@@ -81,9 +81,9 @@ namespace BRIROREL.Distribution
                 ? "The release service has not been configured yet."
                 : "Choose a folder, then Install / Repair.\nOnly missing or changed game data is downloaded." };
             Style(install = new MachineButton(), "Install / Repair", 340, 566, 191);
-            install.BackColor=orange;install.ForeColor=ink;
+            install.BackColor=accent;install.ForeColor=ink;
             Style(play = new MachineButton(), "Play", 544, 566, 113);
-            play.BackColor=orange;play.ForeColor=ink;
+            play.BackColor=accent;play.ForeColor=ink;
             Style(rollback = new MachineButton(), "Previous", 670, 566, 160);
             Style(stop = new MachineButton(), "Cancel", 843, 566, 101); stop.Enabled = false;
             stop.Click += delegate { if (cancellation != null) { cancellation.Cancel(); status.Text = "Stopping safely…"; } };
@@ -147,7 +147,7 @@ namespace BRIROREL.Distribution
         /// Mod Machine's local storage root (%LocalAppData%\ModMachine). Studio downloads keep their
         /// Mods, Manifests and .cache folders under it, next to the projects library.
         /// </summary>
-        public static string Source()
+        public static string StorageRoot()
         {
             return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ModMachine");
         }
@@ -213,7 +213,6 @@ namespace BRIROREL.Distribution
         }
         private async Task CheckUpdates()
         {
-            UpdateInfo result = null;
             // This stops a check from starting while another check or Work is running, for example
             // Shown firing during a click.
             if (busy) return;
@@ -224,11 +223,10 @@ namespace BRIROREL.Distribution
             RefreshButtons(); ShowStatus("Checking for updates...", 0);
             try
             {
-                result=await Task.Run(delegate {
+                available=await Task.Run(delegate {
                     using(Updater u=new Updater(config,directory,cancellation.Token,null))
                     {launcherUpdate=u.CheckLauncher();return launcherUpdate==null?u.CheckUpdates(false):null;}
                 });
-                available = result;
                 if (launcherUpdate != null)
                 {
                     notes.Text = "Updater " + launcherUpdate.version + "\r\n\r\n" + launcherUpdate.notes;

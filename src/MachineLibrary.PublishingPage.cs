@@ -119,7 +119,7 @@ namespace BRIROREL.Distribution
                         if (button != null) button.Enabled = false;
                         try
                         {
-                            var storage = Launcher.Source();
+                            var storage = Launcher.StorageRoot();
                             Directory.CreateDirectory(storage);
                             var temp = Path.Combine(storage, ".cache", "publish-" + Guid.NewGuid().ToString("N"));
                             var file = Path.Combine(temp, Convert.ToString(item["id"]) + ".mod.zip");
@@ -370,7 +370,7 @@ namespace BRIROREL.Distribution
             if (File.Exists(path)) File.Replace(temp, path, null); else File.Move(temp, path);
         }
         /// <summary>
-        /// A downloaded upload to select, as "mod:" plus its folder under Launcher.Source()'s Mods,
+        /// A downloaded upload to select, as "mod:" plus its folder under Launcher.StorageRoot()'s Mods,
         /// once the library list holds it.
         /// </summary>
         string selectedModId;
@@ -382,7 +382,7 @@ namespace BRIROREL.Distribution
         {
             ReloadProjects();
             if (selectedModId == null) return;
-            string folder = Path.GetFullPath(Path.Combine(Launcher.Source(), "Mods", selectedModId.Substring("mod:".Length)));
+            string folder = Path.GetFullPath(Path.Combine(Launcher.StorageRoot(), "Mods", selectedModId.Substring("mod:".Length)));
             foreach (var project in projects)
                 if (string.Equals(Path.GetDirectoryName(Path.GetFullPath(project)), folder, StringComparison.OrdinalIgnoreCase)) { selected = project; selectedModId = null; break; }
         }

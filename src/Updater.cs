@@ -442,7 +442,7 @@ namespace BRIROREL.Distribution {
         }
         /// <summary>
         /// Capped at 99 and only rising, so only EndVerification reports 100. Done 1990 of 2000
-        /// shows 99. These counters are unlocked, and the shown callers pass reportVerification
+        /// shows 99. These counters are unlocked, and the callers pass reportVerification
         /// only from sequential loops.
         /// </summary>
         void AdvanceVerification(long bytes) {
@@ -683,8 +683,7 @@ namespace BRIROREL.Distribution {
             Need(Uri.TryCreate(config.feedBaseUrl,UriKind.Absolute,out baseUri),"The release service is not connected yet.");
             // The feed must be a secure HTTPS endpoint without embedded
             // credentials, query, or fragment.
-            bool secureScheme = baseUri.Scheme=="https";
-            Need(secureScheme && String.IsNullOrEmpty(baseUri.UserInfo) && String.IsNullOrEmpty(baseUri.Query) && String.IsNullOrEmpty(baseUri.Fragment),"The release service requires a secure HTTPS address.");
+            Need(baseUri.Scheme=="https" && String.IsNullOrEmpty(baseUri.UserInfo) && String.IsNullOrEmpty(baseUri.Query) && String.IsNullOrEmpty(baseUri.Fragment),"The release service requires a secure HTTPS address.");
             return new Uri(baseUri.AbsoluteUri.TrimEnd('/')+"/"+relative);
         }
         /// <summary>
@@ -694,7 +693,7 @@ namespace BRIROREL.Distribution {
         HttpWebRequest Request(string relative) {
             lock(progressGate) if((relative.StartsWith("chunks/") || relative.StartsWith("packs/")) && !downloadClock.IsRunning) downloadClock.Start();
             var request=(HttpWebRequest)WebRequest.Create(Address(relative));
-            request.AllowAutoRedirect=false;request.ServicePoint.ConnectionLimit=Math.Max(request.ServicePoint.ConnectionLimit,4);
+            request.AllowAutoRedirect=false;request.ServicePoint.ConnectionLimit=Math.Max(request.ServicePoint.ConnectionLimit,DownloadWorkers);
             if(GameAccessToken!=null && (relative.StartsWith("chunks/")||relative.StartsWith("packs/")))
                 lock(tokenGate) request.Headers["Authorization"]="Bearer "+GameAccessToken();
             request.Timeout=30000; request.ReadWriteTimeout=30000; request.UserAgent="BRIROREL-Launcher/1";
