@@ -768,13 +768,15 @@ namespace BRIROREL.Distribution {
                 using(var stream=response.GetResponseStream()) using(var output=new MemoryStream()) {
                     var buffer=new byte[65536]; int count;
                     // A cancellation aborts the request, and a read then in progress throws (under
-                    // Mono a WebException): it surfaces as OperationCanceledException like the others.
+                    // Mono a WebException) or, under Mono, ends with 0: either way it surfaces as
+                    // OperationCanceledException like the others.
                     while((count=ReadUnlessCancelled(stream,buffer))>0) {
                         cancel.ThrowIfCancellationRequested();
                         Need(output.Length+count<=maximumBytes,"Release download is too large.");
                         output.Write(buffer,0,count);
                         if(lane!=null) lane.Report(output.Length,Math.Max(0,response.ContentLength));
                     }
+                    cancel.ThrowIfCancellationRequested();
                     if(lane!=null) {lane.Report(output.Length,Math.Max(0,response.ContentLength));lane.Complete();}
                     return output.ToArray();
                 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using BRIROREL.Distribution;
 using Xunit;
@@ -152,15 +154,19 @@ namespace ModMachine.Tests
         /// <summary>
         /// Launcher.cs opens as `--update` starts it from an install folder: its executable beside the
         /// .brirorel-install marker (elsewhere its constructor reads Environment.SystemDirectory, which is
-        /// empty under Mono). So the window runs in a small program compiled into such a folder, named
-        /// ModMachine.Tests for the program's internals; it prints the window's texts after each Check.
+        /// empty under Mono), with the native stand-in and its dll map beside it as the README places them
+        /// for the game folder's copy. So the window runs in a small program compiled into such a folder,
+        /// named ModMachine.Tests for the program's internals. After the check Shown runs against the
+        /// shipped config's feed, the feed is the one given, and each step is a folder to choose or the
+        /// button to click; it prints the window's texts after the first check and after each click.
         /// </summary>
-        [Fact]
-        public void TheDownloadsWindowChecksTheFeedAndPutsANewerUpdaterFirst()
+        string[] DownloadsWindow(string feedUrl, params string[] steps)
         {
             string folder = Path.Combine(root, "install"), bin = Path.GetDirectoryName(typeof(Updater).Assembly.Location);
             Directory.CreateDirectory(folder);
             File.Copy(Path.Combine(bin, "ModMachine.exe"), Path.Combine(folder, "ModMachine.exe"));
+            File.Copy(Path.Combine(bin, "libwindows-api.so"), Path.Combine(folder, "libwindows-api.so"));
+            File.Copy(Path.Combine(feed.Repository, "stubs", "native", "app.config"), Path.Combine(folder, "ModMachine.exe.config"));
             File.WriteAllText(Path.Combine(folder, ".brirorel-install"), BRIROREL.Distribution.Updater.Marker);
             File.WriteAllText(Path.Combine(folder, "window.cs"), @"using System; using System.IO; using System.Net; using System.Threading; using System.Windows.Forms; using System.Web.Script.Serialization; using BRIROREL.Distribution;
 static class Window {
@@ -169,17 +175,49 @@ static class Window {
         for (var until = DateTime.UtcNow.AddSeconds(60); (Field<bool>(w, ""busy"") || Field<Label>(w, ""status"").Text == before) && DateTime.UtcNow < until; Thread.Sleep(10)) Application.DoEvents();
         Console.WriteLine(w.InstallDirectory + ""|"" + Field<Button>(w, ""install"").Text + ""|"" + Field<Label>(w, ""status"").Text + ""|"" + Field<TextBox>(w, ""notes"").Text.Replace(""\r\n"", "" ""));
     }
-    // The check Shown runs against the shipped config's feed, then Check updates against the feed given.
     [STAThread] static void Main(string[] args) {
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
         Config config; using (var reader = new StreamReader(typeof(Launcher).Assembly.GetManifestResourceStream(""installer-config.json""))) config = new JavaScriptSerializer().Deserialize<Config>(reader.ReadToEnd());
         var window = new Launcher(config, null, true); string status = Field<Label>(window, ""status"").Text; window.Show(); Show(window, status);
-        config.feedBaseUrl = args[0]; status = Field<Label>(window, ""status"").Text; Field<Button>(window, ""check"").PerformClick(); Show(window, status);
+        config.feedBaseUrl = args[0];
+        for (int i = 1; i < args.Length; i++)
+            if (Path.IsPathRooted(args[i])) Field<TextBox>(window, ""folder"").Text = args[i];
+            else { status = Field<Label>(window, ""status"").Text; Field<Button>(window, args[i]).PerformClick(); Show(window, status); }
     } }");
             update.Run("mcs", "-out:" + folder + "/ModMachine.Tests.exe -r:" + folder + "/ModMachine.exe -r:System.Windows.Forms -r:System.Web.Extensions -r:System.Drawing " + folder + "/window.cs");
-            string[] lines = update.Run("mono", folder + "/ModMachine.Tests.exe " + update.Url("feed")).Trim().Split('\n');
+            return update.Run("mono", folder + "/ModMachine.Tests.exe " + feedUrl + " " + string.Join(" ", steps)).Trim().Split('\n');
+        }
+
+        [Fact]
+        public void TheDownloadsWindowChecksTheFeedAndPutsANewerUpdaterFirst()
+        {
+            string[] lines = DownloadsWindow(update.Url("feed"), "check");
+            string folder = Path.Combine(root, "install");
             Assert.StartsWith(folder + "|Install|Ready to install brirorel-v447.|BRIROREL v447 (stand-in)", lines[0]);
             Assert.StartsWith(folder + "|Update updater|A newer updater is available. Update updater, then continue with game updates.|Updater " + LauncherUpdateFeed.Version, lines[1]);
+        }
+
+        /// <summary>
+        /// Install / Repair, Previous and Play write through the Updater (MoveFileEx, hard links and file
+        /// identities: the native stand-in under Mono): an older install is updated, goes back to its
+        /// previous release and plays it, and an empty folder gets the game.
+        /// </summary>
+        [Fact]
+        public void TheDownloadsWindowUpdatesGoesBackToThePreviousReleasePlaysAndInstallsIntoAnEmptyFolder()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+            string older = Path.Combine(root, "older"), empty = Path.Combine(root, "empty");
+            Directory.CreateDirectory(empty);
+            using (var updater = new Updater(feed.Config(Path.Combine(root, "data", "ModMachine", "engines")), older, CancellationToken.None, null) { TargetRelease = "brirorel-v446" }) updater.Update();
+            string[] lines = DownloadsWindow(feed.Config(null).feedBaseUrl, older, "install", "rollback", "play", empty, "install");
+            Assert.StartsWith(older + "|Repair|Your game is up to date.|BRIROREL v447", lines[1]);
+            Assert.StartsWith(older + "|Update to latest|Update directly to brirorel-v447. Unchanged content is reused.|", lines[2]);
+            Assert.StartsWith(older + "|Update to latest|DC Aftermath is starting.|", lines[3]);
+            Assert.StartsWith(empty + "|Repair|Your game is up to date.|BRIROREL v447", lines[4]);
+            string current = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(older, "current.json")))["current"].ToString();
+            string log = Path.Combine(older, "releases", current, "BRIROREL.run.log");
+            Ui.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"));
+            Assert.Contains("module BrirorelGame.dll build 446", File.ReadAllText(log));
         }
     }
 
