@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -214,8 +213,7 @@ static class Window {
             Assert.StartsWith(older + "|Update to latest|Update directly to brirorel-v447. Unchanged content is reused.|", lines[2]);
             Assert.StartsWith(older + "|Update to latest|DC Aftermath is starting.|", lines[3]);
             Assert.StartsWith(empty + "|Repair|Your game is up to date.|BRIROREL v447", lines[4]);
-            string current = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(older, "current.json")))["current"].ToString();
-            string log = Path.Combine(older, "releases", current, "BRIROREL.run.log");
+            string log = Path.Combine(older, "releases", new JavaScriptSerializer().Deserialize<Installed>(File.ReadAllText(Path.Combine(older, "current.json"))).current, "BRIROREL.run.log");
             Ui.Pump(() => File.Exists(log) && File.ReadAllText(log).Contains("\nend"));
             Assert.Contains("module BrirorelGame.dll build 446", File.ReadAllText(log));
         }
